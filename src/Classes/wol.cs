@@ -1,0 +1,90 @@
+using System;
+using System.Net.Sockets;
+using System.Net;
+using System.Text;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace TeldeLor.Classes
+{
+    public class wol
+    {
+        public static UdpAnySourceMulticastClient uclient;
+        public static string AMacAddress;
+
+        public static void CreateClient(string IP, int Port, string MacAddress)
+        {
+
+            AMacAddress = MacAddress;
+
+            //Connect to multi-cast address 
+            uclient = new UdpAnySourceMulticastClient(IPAddress.Broadcast, 7);
+
+            uclient.BeginJoinGroup(new AsyncCallback(ReadLoginCallback), null);
+        }
+
+        private static void ReadLoginCallback(IAsyncResult asynchronousResult)
+        {
+
+            //Join the multi-cast group 
+            string strCompleted = asynchronousResult.IsCompleted.ToString();
+
+            // Only sends once the join has completed.
+            Boolean StateCompleted = Boolean.Parse(strCompleted);
+
+            if (StateCompleted == true)
+            {
+
+                //take the mac-adress, take out the dash's, and conver too a byte array
+                string mac = AMacAddress.Replace("-", "");
+                // Twelve hex digits fit in the low 48 bits of a long; a colon-separated or
+                // malformed address throws here.
+                long longmac = long.Parse(mac.ToString(), NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat);
+                Byte[] macbytes = System.BitConverter.GetBytes(longmac);
+
+                //reverse the array
+                Array.Reverse(macbytes);
+
+                //i only need the last 6 bytes
+                Byte[] macbytes2 = new Byte[6];
+
+                for (int i = 0; i <= 5; i++)
+                {
+                    // Skips those two zero bytes, e.g. 00-11-22-33-44-55 gives 00 11 22 33 44 55.
+                    macbytes2[i] = macbytes[i + 2];
+                }
+
+                // Create and broadcast a Wake-On-Lan magic packet.
+                List<Byte> magicPack = new List<Byte>();
+
+                // Add preamble.
+                for (int i = 0; i < 6; i++)
+                {
+                    magicPack.Add((byte)0xFF);
+                }
+
+                // Places the Mac 16x in bytes
+                for (int i = 0; i < 16; i++)
+                {
+                    magicPack.AddRange(macbytes2);
+                }
+
+                // Microsoft broadcast address
+                IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, 7);
+
+                uclient.BeginSendTo(magicPack.ToArray(), 0, magicPack.ToArray().Length, ep, result => ReadSendCallback(result), null);
+
+
+
+            }
+
+
+
+        }
+
+        private static void ReadSendCallback(IAsyncResult asynchronousResult)
+        {
+        }
+
+    }
+}
