@@ -30,7 +30,6 @@ using Microsoft.Phone.BackgroundAudio;
 
 using System.Windows.Threading;
 
-using MetroTransitions;
 
 namespace TeldeLor
 {

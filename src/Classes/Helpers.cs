@@ -12,7 +12,6 @@ using TeldeLor.Pages;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using TeldeLor.Pages.GroupBy;
 using Microsoft.Phone.Tasks;
 using System.IO.IsolatedStorage;
 

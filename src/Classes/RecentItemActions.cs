@@ -6,7 +6,6 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
-using TeldeLor.Resources;
 
 namespace TeldeLor.Classes
 {

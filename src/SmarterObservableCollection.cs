@@ -1,0 +1,11 @@
+using System.Collections.ObjectModel;
+
+namespace TeldeLor
+{
+    /// <summary>
+    /// The observable list the app binds its grouped and queued folder lists to.
+    /// </summary>
+    public class SmarterObservableCollection<T> : ObservableCollection<T>
+    {
+    }
+}

@@ -1,0 +1,598 @@
+// Stand-in for Silverlight for Windows Phone's System.Windows.Controls and System.Windows.Controls.Primitives.
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Navigation;
+
+namespace System.Windows.Controls
+{
+    // a child collection that sets the children's Parent
+    public class UIElementCollection : Collection<UIElement>
+    {
+        private readonly DependencyObject m_Owner;
+
+        internal UIElementCollection(DependencyObject owner)
+        {
+            m_Owner = owner;
+        }
+
+        protected override void InsertItem(int index, UIElement item)
+        {
+            base.InsertItem(index, item);
+            FrameworkElement.SetParent(item, m_Owner);
+        }
+
+        protected override void SetItem(int index, UIElement item)
+        {
+            FrameworkElement.SetParent(this[index], null);
+            base.SetItem(index, item);
+            FrameworkElement.SetParent(item, m_Owner);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            FrameworkElement.SetParent(this[index], null);
+            base.RemoveItem(index);
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (UIElement item in this)
+            {
+                FrameworkElement.SetParent(item, null);
+            }
+            base.ClearItems();
+        }
+    }
+
+    public class ItemCollection : Collection<object>
+    {
+        private readonly DependencyObject m_Owner;
+
+        internal ItemCollection(DependencyObject owner)
+        {
+            m_Owner = owner;
+        }
+
+        protected override void InsertItem(int index, object item)
+        {
+            base.InsertItem(index, item);
+            FrameworkElement.SetParent(item, m_Owner);
+            (m_Owner as ItemsControl)?.RefreshItems(false);
+        }
+
+        protected override void SetItem(int index, object item)
+        {
+            FrameworkElement.SetParent(this[index], null);
+            base.SetItem(index, item);
+            FrameworkElement.SetParent(item, m_Owner);
+            (m_Owner as ItemsControl)?.RefreshItems(false);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            FrameworkElement.SetParent(this[index], null);
+            base.RemoveItem(index);
+            (m_Owner as ItemsControl)?.RefreshItems(false);
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (object item in this)
+            {
+                FrameworkElement.SetParent(item, null);
+            }
+            base.ClearItems();
+            (m_Owner as ItemsControl)?.RefreshItems(false);
+        }
+    }
+
+    public class Control : FrameworkElement
+    {
+        public bool IsEnabled { get; set; } = true;
+        public Brush Background { get; set; }
+        public Brush Foreground { get; set; }
+        public Thickness Padding { get; set; }
+        public double FontSize { get; set; } = 20.0;
+        public FontFamily FontFamily { get; set; }
+
+        public bool Focus()
+        {
+            return IsEnabled && Visibility == Visibility.Visible;
+        }
+    }
+
+    public class ContentControl : Control
+    {
+        private object m_Content;
+
+        public object Content
+        {
+            get { return m_Content; }
+            set
+            {
+                SetParent(m_Content, null);
+                m_Content = value;
+                SetParent(value, this);
+            }
+        }
+    }
+
+    public class UserControl : Control
+    {
+        private UIElement m_Content;
+
+        public UIElement Content
+        {
+            get { return m_Content; }
+            set
+            {
+                SetParent(m_Content, null);
+                m_Content = value;
+                SetParent(value, this);
+            }
+        }
+    }
+
+    public class Page : UserControl
+    {
+        public NavigationContext NavigationContext { get; internal set; }
+        public NavigationService NavigationService { get; internal set; }
+
+        protected virtual void OnNavigatedTo(NavigationEventArgs e)
+        {
+        }
+
+        protected virtual void OnNavigatedFrom(NavigationEventArgs e)
+        {
+        }
+
+        protected virtual void OnNavigatingFrom(NavigatingCancelEventArgs e)
+        {
+        }
+
+        // for the host's navigation
+        internal void RaiseNavigatedTo(NavigationEventArgs e)
+        {
+            OnNavigatedTo(e);
+        }
+
+        internal void RaiseNavigatedFrom(NavigationEventArgs e)
+        {
+            OnNavigatedFrom(e);
+        }
+
+        internal void RaiseNavigatingFrom(NavigatingCancelEventArgs e)
+        {
+            OnNavigatingFrom(e);
+        }
+    }
+
+    public class Frame : ContentControl
+    {
+        internal NavigationService NavigationService { get; } = new NavigationService();
+
+        public event NavigatedEventHandler Navigated;
+        public event NavigationFailedEventHandler NavigationFailed;
+    }
+
+    public class ItemsPanelTemplate : FrameworkTemplate
+    {
+    }
+
+    public class ItemsControl : Control
+    {
+        public ItemsControl()
+        {
+            Items = new ItemCollection(this);
+        }
+
+        private IEnumerable m_ItemsSource;
+        private DataTemplate m_ItemTemplate;
+
+        public ItemCollection Items { get; }
+        public ItemsPanelTemplate ItemsPanel { get; set; }
+
+        public IEnumerable ItemsSource
+        {
+            get { return m_ItemsSource; }
+            set
+            {
+                if (ReferenceEquals(m_ItemsSource, value))
+                {
+                    return;
+                }
+                if (m_ItemsSource is INotifyCollectionChanged old)
+                {
+                    old.CollectionChanged -= OnCollectionChanged;
+                }
+                m_ItemsSource = value;
+                if (value is INotifyCollectionChanged changing)
+                {
+                    changing.CollectionChanged += OnCollectionChanged;
+                }
+                RefreshItems(true);
+            }
+        }
+
+        public DataTemplate ItemTemplate
+        {
+            get { return m_ItemTemplate; }
+            set
+            {
+                if (!ReferenceEquals(m_ItemTemplate, value))
+                {
+                    m_ItemTemplate = value;
+                    RefreshItems(false);
+                }
+            }
+        }
+
+        // one container per shown item, in order: the item itself when it is a UIElement, else built from the template
+        internal List<UIElement> ItemContainers { get; } = new List<UIElement>();
+
+        internal void RefreshItems(bool reset)
+        {
+            StandIn.Tree.Rebuild(this, reset);
+        }
+
+        // the element that holds a data item's template (null: the template's root itself)
+        internal virtual ContentControl CreateContainer()
+        {
+            return null;
+        }
+
+        internal virtual DataTemplate SelectItemTemplate(object item, DependencyObject container)
+        {
+            return ItemTemplate;
+        }
+
+        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            RefreshItems(false);
+        }
+
+        // the items shown: ItemsSource when set, else Items
+        internal IList ItemList
+        {
+            get
+            {
+                if (ItemsSource == null)
+                {
+                    return Items;
+                }
+                return ItemsSource as IList ?? ItemsSource.Cast<object>().ToList();
+            }
+        }
+    }
+
+    public class ListBox : Selector
+    {
+    }
+
+    public class Panel : FrameworkElement
+    {
+        public Panel()
+        {
+            Children = new UIElementCollection(this);
+        }
+
+        public UIElementCollection Children { get; }
+        public Brush Background { get; set; }
+    }
+
+    public class StackPanel : Panel
+    {
+        public Orientation Orientation { get; set; } = Orientation.Vertical;
+    }
+
+    public class Canvas : Panel
+    {
+        public static readonly DependencyProperty LeftProperty = DependencyProperty.RegisterAttached("Left", typeof(double), typeof(Canvas), 0.0);
+        public static readonly DependencyProperty TopProperty = DependencyProperty.RegisterAttached("Top", typeof(double), typeof(Canvas), 0.0);
+        public static readonly DependencyProperty ZIndexProperty = DependencyProperty.RegisterAttached("ZIndex", typeof(int), typeof(Canvas), 0);
+
+        public static double GetLeft(UIElement element) => (double)element.GetValue(LeftProperty);
+        public static void SetLeft(UIElement element, double length) => element.SetValue(LeftProperty, length);
+        public static double GetTop(UIElement element) => (double)element.GetValue(TopProperty);
+        public static void SetTop(UIElement element, double length) => element.SetValue(TopProperty, length);
+        public static int GetZIndex(UIElement element) => (int)element.GetValue(ZIndexProperty);
+        public static void SetZIndex(UIElement element, int value) => element.SetValue(ZIndexProperty, value);
+    }
+
+    public class Grid : Panel
+    {
+        public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), 0);
+        public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), 0);
+        public static readonly DependencyProperty RowSpanProperty = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), 1);
+        public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), 1);
+
+        public RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection();
+        public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();
+
+        public static int GetRow(FrameworkElement element) => (int)element.GetValue(RowProperty);
+        public static void SetRow(FrameworkElement element, int value) => element.SetValue(RowProperty, value);
+        public static int GetColumn(FrameworkElement element) => (int)element.GetValue(ColumnProperty);
+        public static void SetColumn(FrameworkElement element, int value) => element.SetValue(ColumnProperty, value);
+        public static int GetRowSpan(FrameworkElement element) => (int)element.GetValue(RowSpanProperty);
+        public static void SetRowSpan(FrameworkElement element, int value) => element.SetValue(RowSpanProperty, value);
+        public static int GetColumnSpan(FrameworkElement element) => (int)element.GetValue(ColumnSpanProperty);
+        public static void SetColumnSpan(FrameworkElement element, int value) => element.SetValue(ColumnSpanProperty, value);
+    }
+
+    public sealed class RowDefinition : DependencyObject
+    {
+        public GridLength Height { get; set; } = new GridLength(1.0, GridUnitType.Star);
+    }
+
+    public sealed class ColumnDefinition : DependencyObject
+    {
+        public GridLength Width { get; set; } = new GridLength(1.0, GridUnitType.Star);
+    }
+
+    public sealed class RowDefinitionCollection : Collection<RowDefinition>
+    {
+    }
+
+    public sealed class ColumnDefinitionCollection : Collection<ColumnDefinition>
+    {
+    }
+
+    public enum Orientation
+    {
+        Vertical,
+        Horizontal
+    }
+
+    public class Border : FrameworkElement
+    {
+        private UIElement m_Child;
+
+        public UIElement Child
+        {
+            get { return m_Child; }
+            set
+            {
+                SetParent(m_Child, null);
+                m_Child = value;
+                SetParent(value, this);
+            }
+        }
+
+        public Brush Background { get; set; }
+        public Thickness Padding { get; set; }
+    }
+
+    public sealed class TextBlock : FrameworkElement
+    {
+        public string Text { get; set; } = "";
+        public Brush Foreground { get; set; }
+        public double FontSize { get; set; } = 20.0;
+        public FontFamily FontFamily { get; set; }
+        public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
+        public TextTrimming TextTrimming { get; set; }
+    }
+
+    public class TextBox : Control
+    {
+        private string m_Text = "";
+
+        public string Text
+        {
+            get { return m_Text; }
+            set
+            {
+                string text = value ?? "";
+                if (text != m_Text)
+                {
+                    m_Text = text;
+                    TextChanged?.Invoke(this, new TextChangedEventArgs());
+                }
+            }
+        }
+
+        public Input.InputScope InputScope { get; set; }
+
+        public event TextChangedEventHandler TextChanged;
+    }
+
+    public class TextChangedEventArgs : RoutedEventArgs
+    {
+    }
+
+    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
+
+    public sealed class PasswordBox : Control
+    {
+        public string Password { get; set; } = "";
+    }
+
+    public sealed class Image : FrameworkElement
+    {
+        public ImageSource Source { get; set; }
+        public Stretch Stretch { get; set; } = Stretch.Uniform;
+
+        public event EventHandler<RoutedEventArgs> ImageOpened;
+        public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
+    }
+
+    // plays nothing; keeps the state the pages read
+    public sealed class MediaElement : FrameworkElement
+    {
+        public Uri Source { get; set; }
+        public bool AutoPlay { get; set; } = true;
+        public TimeSpan Position { get; set; }
+        public TimeSpan BufferingTime { get; set; }
+        public Duration NaturalDuration { get; internal set; }
+        public MediaElementState CurrentState { get; internal set; }
+        public Stretch Stretch { get; set; } = Stretch.Uniform;
+        public bool CanPause { get; internal set; } = true;
+        public bool CanSeek { get; internal set; } = true;
+        public double BufferingProgress { get; internal set; }
+        public double DownloadProgress { get; internal set; }
+        public double Volume { get; set; } = 0.5;
+
+        public event RoutedEventHandler MediaOpened;
+        public event EventHandler<ExceptionRoutedEventArgs> MediaFailed;
+        public event RoutedEventHandler CurrentStateChanged;
+        public event RoutedEventHandler BufferingProgressChanged;
+        public event RoutedEventHandler DownloadProgressChanged;
+
+        public void Play()
+        {
+            CurrentState = MediaElementState.Playing;
+        }
+
+        public void Pause()
+        {
+            CurrentState = MediaElementState.Paused;
+        }
+
+        public void Stop()
+        {
+            CurrentState = MediaElementState.Stopped;
+            Position = TimeSpan.Zero;
+        }
+
+        public void SetSource(Stream stream)
+        {
+            Source = null;
+        }
+    }
+
+    public class Slider : RangeBase
+    {
+        public Slider()
+        {
+            Maximum = 10.0;
+        }
+
+        public Orientation Orientation { get; set; } = Orientation.Horizontal;
+    }
+
+    public class ProgressBar : RangeBase
+    {
+        public bool IsIndeterminate { get; set; }
+    }
+
+    public sealed class ScrollViewer : ContentControl
+    {
+    }
+
+    public class Button : ButtonBase
+    {
+    }
+
+    public class SelectionChangedEventArgs : RoutedEventArgs
+    {
+        public SelectionChangedEventArgs(IList removedItems, IList addedItems)
+        {
+            RemovedItems = removedItems;
+            AddedItems = addedItems;
+        }
+
+        public IList AddedItems { get; }
+        public IList RemovedItems { get; }
+    }
+
+    public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class Selector : ItemsControl
+    {
+        private int m_SelectedIndex = -1;
+        private object m_SelectedItem;
+
+        public int SelectedIndex
+        {
+            get { return m_SelectedIndex; }
+            set
+            {
+                IList items = ItemList;
+                Select(value >= 0 && value < items.Count ? value : -1, items);
+            }
+        }
+
+        public object SelectedItem
+        {
+            get { return m_SelectedItem; }
+            set
+            {
+                IList items = ItemList;
+                Select(value == null ? -1 : items.IndexOf(value), items);
+            }
+        }
+
+        public event SelectionChangedEventHandler SelectionChanged;
+
+        // selects item index (or none) and raises SelectionChanged when the selection changes
+        private void Select(int index, IList items)
+        {
+            object item = index < 0 ? null : items[index];
+            if (index == m_SelectedIndex && Equals(item, m_SelectedItem))
+            {
+                return;
+            }
+            object old = m_SelectedItem;
+            m_SelectedIndex = index;
+            m_SelectedItem = item;
+            IList removed = old == null ? new object[0] : new[] { old };
+            IList added = item == null ? new object[0] : new[] { item };
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, added));
+        }
+    }
+
+    public abstract class RangeBase : Control
+    {
+        private double m_Value;
+
+        public double Minimum { get; set; }
+        public double Maximum { get; set; } = 1.0;
+
+        public double Value
+        {
+            get { return m_Value; }
+            set
+            {
+                double old = m_Value;
+                m_Value = value;
+                if (old != value)
+                {
+                    ValueChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<double>(old, value));
+                }
+            }
+        }
+
+        public event RoutedPropertyChangedEventHandler<double> ValueChanged;
+    }
+
+    public abstract class ButtonBase : ContentControl
+    {
+        public event RoutedEventHandler Click;
+    }
+
+    public sealed class Popup : FrameworkElement
+    {
+        private UIElement m_Child;
+
+        public UIElement Child
+        {
+            get { return m_Child; }
+            set
+            {
+                SetParent(m_Child, null);
+                m_Child = value;
+                SetParent(value, this);
+            }
+        }
+
+        public bool IsOpen { get; set; }
+    }
+}
