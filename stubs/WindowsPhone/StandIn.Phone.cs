@@ -20,6 +20,8 @@ using System.Xml.Linq;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Telerik.Windows.Controls;
+using InputGesture = System.Windows.Input.GestureEventArgs;
+using ToolkitGesture = Microsoft.Phone.Controls.GestureEventArgs;
 
 namespace StandIn
 {
@@ -28,136 +30,100 @@ namespace StandIn
         private static readonly Queue<MessageBoxResult> m_Answers = new Queue<MessageBoxResult>();
         private static Assembly m_App;
         private static PhoneApplicationFrame m_Frame;
-        private static PageOrientation m_Orientation = PageOrientation.PortraitUp;
 
         // set by the host program: shows the message box (given as text) and answers it
         public static Func<string, MessageBoxResult> AnswerMessageBox { get; set; }
-
         // exceptions the app left unhandled; with RethrowUnhandled they are also thrown to the caller
         public static List<Exception> Unhandled { get; } = new List<Exception>();
         public static bool RethrowUnhandled { get; set; } = true;
-
         // every message box shown, as text, and the one waiting for an answer
         public static List<string> MessageBoxes { get; } = new List<string>();
         public static string PendingMessageBox { get; private set; }
-
         public static bool IsRunning { get; private set; }
-        public static PhoneApplicationFrame Frame => m_Frame;
         public static PhoneApplicationPage CurrentPage => m_Frame?.Content as PhoneApplicationPage;
         public static Uri PageUri => m_Frame?.NavigationService.CurrentSource;
         private static Dispatcher UI => Deployment.Current.Dispatcher;
+        private static IEnumerable<IApplicationService> Services => Application.Current.ApplicationLifetimeObjects.OfType<IApplicationService>();
 
         public static void Launch(Assembly app)
         {
             m_App = app;
             UI.UiThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new UiContext());
-            string page;
-            using (Stream manifest = app.GetManifestResourceStream("WMAppManifest.xml"))
-            {
-                page = XDocument.Load(manifest).Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
-            }
-            System.Type appType = app.GetTypes().First(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract);
+            XElement task = XDocument.Load(app.GetManifestResourceStream("WMAppManifest.xml")).Descendants().First(e => e.Name.LocalName == "DefaultTask");
             try
             {
-                Activator.CreateInstance(appType);
+                Activator.CreateInstance(app.GetTypes().First(t => typeof(Application).IsAssignableFrom(t)));
             }
             catch (TargetInvocationException ex)
             {
                 ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
             }
-            if (m_Frame == null)
-            {
-                throw new InvalidOperationException("The app made no PhoneApplicationFrame.");
-            }
             IsRunning = true;
             Input(() =>
             {
-                foreach (IApplicationService service in Application.Current.ApplicationLifetimeObjects.OfType<IApplicationService>())
+                foreach (IApplicationService service in Services)
                 {
                     service.StartService(new ApplicationServiceContext());
                 }
                 PhoneApplicationService.Current?.RaiseLaunching();
-                m_Frame.QueueNavigation(new Uri("/" + page, UriKind.Relative), NavigationMode.New);
+                m_Frame.QueueNavigation(new Uri("/" + (string)task.Attribute("NavigationPage"), UriKind.Relative), NavigationMode.New);
             });
         }
 
-        public static void Deactivate()
+        public static void Deactivate() => Input(() =>
         {
-            Input(() =>
-            {
-                LeavePage();
-                PhoneApplicationService.Current?.RaiseDeactivated();
-            });
-        }
+            LeavePage();
+            PhoneApplicationService.Current?.RaiseDeactivated();
+        });
 
-        public static void Activate()
+        public static void Activate() => Input(() =>
         {
-            Input(() =>
-            {
-                PhoneApplicationService.Current?.RaiseActivated(true);
-                CurrentPage?.RaiseNavigatedTo(new NavigationEventArgs(CurrentPage, PageUri, NavigationMode.Back));
-            });
-        }
+            PhoneApplicationService.Current?.RaiseActivated(true);
+            CurrentPage?.RaiseNavigatedTo(new NavigationEventArgs(CurrentPage, PageUri, NavigationMode.Back));
+        });
 
         public static void Close()
         {
-            if (!IsRunning)
+            if (IsRunning)
             {
-                return;
-            }
-            Input(() =>
-            {
-                LeavePage();
-                PhoneApplicationService.Current?.RaiseClosing();
-                foreach (IApplicationService service in Application.Current.ApplicationLifetimeObjects.OfType<IApplicationService>())
+                IsRunning = false;
+                Input(() =>
                 {
-                    service.StopService();
-                }
-                Application.Current.RaiseExit();
-            });
-            IsRunning = false;
-            lock (DispatcherTimer.Running)
-            {
-                DispatcherTimer.Running.Clear();
+                    LeavePage();
+                    PhoneApplicationService.Current?.RaiseClosing();
+                    foreach (IApplicationService service in Services)
+                    {
+                        service.StopService();
+                    }
+                    Application.Current.RaiseExit();
+                });
             }
         }
 
         // the app is left for another (deactivation or closing)
         private static void LeavePage()
         {
-            Page page = CurrentPage;
-            if (page != null)
-            {
-                Uri external = new Uri("app://external/");
-                page.RaiseNavigatingFrom(new NavigatingCancelEventArgs(external, NavigationMode.New));
-                page.RaiseNavigatedFrom(new NavigationEventArgs(null, external, NavigationMode.New));
-            }
+            Uri external = new Uri("app://external/");
+            CurrentPage?.RaiseNavigatingFrom(new NavigatingCancelEventArgs(external, NavigationMode.New));
+            CurrentPage?.RaiseNavigatedFrom(new NavigationEventArgs(null, external, NavigationMode.New));
         }
 
         // Queues a message box's answer, for a test.
-        public static void Answer(MessageBoxResult result)
-        {
-            m_Answers.Enqueue(result);
-        }
+        public static void Answer(MessageBoxResult result) => m_Answers.Enqueue(result);
 
         internal static MessageBoxResult AskMessageBox(string text, string caption, MessageBoxButton button)
         {
-            string box = (string.IsNullOrEmpty(caption) ? "" : caption + ": ") + OneLine(text)
-                + (button == MessageBoxButton.OKCancel ? "  [ok] [cancel]" : "  [ok]");
+            string box = (string.IsNullOrEmpty(caption) ? "" : caption + ": ") + OneLine(text) + (button == MessageBoxButton.OKCancel ? "  [ok] [cancel]" : "  [ok]");
             MessageBoxes.Add(box);
             if (m_Answers.Count > 0)
             {
                 return m_Answers.Dequeue();
             }
-            if (AnswerMessageBox == null)
-            {
-                throw new InvalidOperationException("Message box with no answer queued: " + box);
-            }
             PendingMessageBox = box;
             try
             {
-                return AnswerMessageBox(box);
+                return (AnswerMessageBox ?? throw new InvalidOperationException("Message box with no answer queued: " + box))(box);
             }
             finally
             {
@@ -165,57 +131,40 @@ namespace StandIn
             }
         }
 
-        // ---- the UI thread ----
-
         // Runs queued work and due timer ticks until there is none (each timer ticks at most once).
         public static void Pump()
         {
             HashSet<DispatcherTimer> ticked = new HashSet<DispatcherTimer>();
-            DateTime limit = DateTime.UtcNow.AddSeconds(60);
-            while (DateTime.UtcNow < limit)
+            for (DateTime limit = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < limit;)
             {
                 Action work = UI.Take();
-                if (work != null)
-                {
-                    Guard(work);
-                    continue;
-                }
-                DispatcherTimer due;
+                DispatcherTimer due = null;
                 lock (DispatcherTimer.Running)
                 {
-                    due = DispatcherTimer.Running.FirstOrDefault(t => t.DueAt <= DateTime.UtcNow && !ticked.Contains(t));
+                    due = work == null ? DispatcherTimer.Running.FirstOrDefault(t => t.DueAt <= DateTime.UtcNow && ticked.Add(t)) : null;
                 }
-                if (due == null)
+                if (work == null && due == null)
                 {
                     return;
                 }
-                ticked.Add(due);
-                Guard(due.RaiseTick);
+                Guard(work ?? due.RaiseTick);
             }
             throw new TimeoutException("The UI thread did not become idle within a minute.");
         }
 
         // Pumps for the given time, so that work posted from other threads (network callbacks) runs.
-        public static void Wait(double seconds)
-        {
-            WaitFor(() => false, seconds);
-        }
+        public static void Wait(double seconds) => WaitFor(() => false, seconds);
 
         // Pumps until the condition holds (true) or the time is up (false).
         public static bool WaitFor(Func<bool> condition, double seconds = 10)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
+            for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); ;)
             {
                 Pump();
-                if (condition())
-                {
-                    return true;
-                }
                 TimeSpan left = end - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero)
+                if (condition() || left <= TimeSpan.Zero)
                 {
-                    return false;
+                    return condition();
                 }
                 UI.Posted.WaitOne(left < TimeSpan.FromMilliseconds(20) ? left : TimeSpan.FromMilliseconds(20));
             }
@@ -234,14 +183,13 @@ namespace StandIn
                 {
                     ex = ex.InnerException;
                 }
-                if (Application.Current != null && Application.Current.RaiseUnhandledException(ex))
+                if (Application.Current == null || !Application.Current.RaiseUnhandledException(ex))
                 {
-                    return;
-                }
-                Unhandled.Add(ex);
-                if (RethrowUnhandled)
-                {
-                    ExceptionDispatchInfo.Capture(ex).Throw();
+                    Unhandled.Add(ex);
+                    if (RethrowUnhandled)
+                    {
+                        ExceptionDispatchInfo.Capture(ex).Throw();
+                    }
                 }
             }
         }
@@ -252,79 +200,36 @@ namespace StandIn
             Pump();
         }
 
+        // WebClient and async code post their callbacks here, as on the phone's UI thread
         private sealed class UiContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                UI.BeginInvoke(() => d(state));
-            }
+            public override void Post(SendOrPostCallback d, object state) => UI.BeginInvoke(() => d(state));
 
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (UI.CheckAccess())
-                {
-                    d(state);
-                    return;
-                }
-                using (ManualResetEventSlim done = new ManualResetEventSlim())
-                {
-                    UI.BeginInvoke(() =>
-                    {
-                        try
-                        {
-                            d(state);
-                        }
-                        finally
-                        {
-                            done.Set();
-                        }
-                    });
-                    done.Wait();
-                }
-            }
-
-            public override SynchronizationContext CreateCopy()
-            {
-                return this;
-            }
+            public override SynchronizationContext CreateCopy() => this;
         }
 
-        // ---- navigation ----
+        internal static void Register(PhoneApplicationFrame frame) => m_Frame = frame;
 
-        internal static void Register(PhoneApplicationFrame frame)
-        {
-            m_Frame = frame;
-        }
-
-        // One navigation, run from the queue: leave the old page, show the new one.
+        // One navigation, run from the queue: leave the old page, show the new one (or the one gone back to).
         internal static void Navigate(PhoneApplicationFrame frame, Uri uri, NavigationMode mode)
         {
             NavigationService nav = frame.NavigationService;
             Page old = frame.Content as Page;
-            JournalEntry back = null;
-            if (mode == NavigationMode.Back)
+            JournalEntry back = mode == NavigationMode.Back ? nav.Entries.FirstOrDefault() : null;
+            if (mode == NavigationMode.Back && back == null)
             {
-                if (nav.Entries.Count == 0)
-                {
-                    return;
-                }
-                back = nav.Entries[0];
-                uri = back.Source;
+                return;
             }
-            if (old != null)
+            NavigatingCancelEventArgs leaving = new NavigatingCancelEventArgs(uri = back?.Source ?? uri, mode);
+            old?.RaiseNavigatingFrom(leaving);
+            if (leaving.Cancel)
             {
-                NavigatingCancelEventArgs leaving = new NavigatingCancelEventArgs(uri, mode);
-                old.RaiseNavigatingFrom(leaving);
-                if (leaving.Cancel)
-                {
-                    return;
-                }
+                return;
             }
-            Page page;
+            Page page = back?.Page;
             if (back != null)
             {
                 nav.Entries.RemoveAt(0);
-                page = back.Page;
             }
             else
             {
@@ -334,40 +239,35 @@ namespace StandIn
                 }
                 catch (Exception ex)
                 {
-                    Exception error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                    NavigationFailedEventArgs failed = new NavigationFailedEventArgs(uri, error);
+                    NavigationFailedEventArgs failed = new NavigationFailedEventArgs(uri, (ex as TargetInvocationException)?.InnerException ?? ex);
                     Fire(frame, "NavigationFailed", frame, failed);
                     if (!failed.Handled)
                     {
-                        ExceptionDispatchInfo.Capture(error).Throw();
+                        ExceptionDispatchInfo.Capture(failed.Exception).Throw();
                     }
                     return;
                 }
-                page.NavigationContext = new NavigationContext(Query(uri));
+                page.NavigationContext = new NavigationContext(Query(uri.OriginalString));
             }
             NavigationEventArgs args = new NavigationEventArgs(page, uri, mode);
-            if (old != null)
+            old?.RaiseNavigatedFrom(args);
+            if (old != null && mode == NavigationMode.New)
             {
-                old.RaiseNavigatedFrom(args);
-                if (mode == NavigationMode.New)
-                {
-                    nav.Entries.Insert(0, new JournalEntry(nav.CurrentSource, old));
-                }
+                nav.Entries.Insert(0, new JournalEntry(nav.CurrentSource, old));
             }
             nav.CurrentSource = uri;
             page.NavigationService = nav;
             frame.Content = page;
             Fire(frame, "Navigated", frame, args);
             page.RaiseNavigatedTo(args);
-            PhoneApplicationPage phonePage = page as PhoneApplicationPage;
-            if (phonePage != null && (m_Orientation & PageOrientation.Landscape) != 0 && (phonePage.Orientation & PageOrientation.Landscape) == 0
-                && phonePage.SupportedOrientations != SupportedPageOrientation.Portrait)
-            {
-                phonePage.OnOrientationChanged(new OrientationChangedEventArgs(m_Orientation));
-            }
-            foreach (object element in Walk(page))
+            foreach (DependencyObject element in Tree.Descendants(page).ToList())
             {
                 Fire(element, "Loaded", element, new RoutedEventArgs { OriginalSource = element });
+                // a new pivot selects its first item when loaded
+                if (back == null && element is Pivot pivot && pivot.SelectedItem != null)
+                {
+                    Fire(pivot, "SelectionChanged", pivot, new SelectionChangedEventArgs(new object[0], new[] { pivot.SelectedItem }));
+                }
             }
         }
 
@@ -375,91 +275,65 @@ namespace StandIn
         private static Page CreatePage(Uri uri)
         {
             Assembly app = m_App ?? Application.Current.GetType().Assembly;
-            string path = uri.OriginalString.Split('?')[0].TrimStart('/');
-            int component = path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
-            if (component >= 0)
-            {
-                path = path.Substring(component + 11);
-            }
-            string resource = app.GetManifestResourceNames().FirstOrDefault(n => string.Equals(n, path, StringComparison.OrdinalIgnoreCase));
-            if (resource == null)
-            {
-                throw new InvalidOperationException("No XAML file at " + uri.OriginalString + ".");
-            }
-            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-            string name;
-            using (Stream xaml = app.GetManifestResourceStream(resource))
-            {
-                name = (string)XDocument.Load(xaml).Root.Attribute(x + "Class");
-            }
-            return (Page)Activator.CreateInstance(app.GetType(name, true));
+            string path = uri.OriginalString.Split('?')[0];
+            path = path.Substring(path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase) + 1 is int at && at > 0 ? at + 10 : 0).TrimStart('/');
+            string resource = app.GetManifestResourceNames().FirstOrDefault(n => string.Equals(n, path, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException("No XAML file at " + uri.OriginalString + ".");
+            XName type = XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml");
+            return (Page)Activator.CreateInstance(app.GetType((string)XDocument.Load(app.GetManifestResourceStream(resource)).Root.Attribute(type), true));
         }
 
-        private static Dictionary<string, string> Query(Uri uri)
+        // the uri's query, decoded
+        private static Dictionary<string, string> Query(string uri)
         {
             Dictionary<string, string> query = new Dictionary<string, string>();
-            string text = uri.OriginalString;
-            int mark = text.IndexOf('?');
-            if (mark < 0)
+            foreach (string pair in uri.Substring(uri.IndexOf('?') + 1 is int at && at > 0 ? at : uri.Length).Split('&', StringSplitOptions.RemoveEmptyEntries))
             {
-                return query;
-            }
-            foreach (string pair in text.Substring(mark + 1).Split('&', StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                string key = Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq));
-                query[key] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1));
+                string[] parts = pair.Split('=', 2);
+                query[Uri.UnescapeDataString(parts[0])] = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : "";
             }
             return query;
         }
 
-        // ---- input ----
+        public static void Tap(string name) => TapOn(Find(name));
 
-        public static void Tap(string name)
-        {
-            TapOn(Find(name));
-        }
+        public static void Tap(string name, int index) => TapOn(Item(name, index));
 
-        public static void Tap(string name, int index)
-        {
-            TapOn(Item(name, index));
-        }
+        public static void Tap(string name, int index, string child) => TapOn(Tree.Descendants(Item(name, index)).OfType<FrameworkElement>()
+            .FirstOrDefault(e => e.Name == child) ?? throw new ArgumentException("Item " + index + " of " + name + " has no element " + child + "."));
 
-        public static void Tap(string name, int index, string child)
-        {
-            TapOn(Child(Item(name, index), child));
-        }
-
+        // a finger's double tap: a tap, then DoubleTap
         public static void DoubleTap(string name)
         {
             UIElement target = Find(name);
             TapOn(target);
-            Input(() => Gesture(target, "DoubleTap", new System.Windows.Input.GestureEventArgs(), new Microsoft.Phone.Controls.GestureEventArgs()));
+            Input(() =>
+            {
+                target.RaiseDoubleTap(new InputGesture());
+                GestureListener.RaiseDoubleTap(target, new ToolkitGesture());
+            });
         }
 
-        public static void Hold(string name, int index = -1)
-        {
-            HoldOn(index < 0 ? Find(name) : Item(name, index));
-        }
+        public static void Hold(string name, int index = -1) => HoldOn(index < 0 ? Find(name) : Item(name, index));
 
-        // direction: left, right, up or down
+        // direction: left, right, up or down; a sideways flick not handled turns a pivot
         public static void Flick(string name, string direction)
         {
             UIElement target = Find(name);
+            int sign = Same(direction, "left") || Same(direction, "up") ? -1 : 1;
+            bool sideways = Same(direction, "left") || Same(direction, "right");
+            FlickGestureEventArgs e = new FlickGestureEventArgs
+            {
+                Direction = sideways ? Orientation.Horizontal : Orientation.Vertical,
+                HorizontalVelocity = sideways ? sign * 2000 : 0,
+                VerticalVelocity = sideways ? 0 : sign * 2000
+            };
+            Pivot pivot = Ancestors(target).Concat(Tree.Descendants(target)).OfType<Pivot>().FirstOrDefault();
             Input(() =>
             {
-                string d = direction.ToLowerInvariant();
-                FlickGestureEventArgs e = new FlickGestureEventArgs
+                if (!GestureListener.RaiseFlick(target, e) && sideways && pivot?.Items.Count > 0)
                 {
-                    Direction = d == "left" || d == "right" ? Orientation.Horizontal : Orientation.Vertical,
-                    HorizontalVelocity = d == "left" ? -2000 : d == "right" ? 2000 : 0,
-                    VerticalVelocity = d == "up" ? -2000 : d == "down" ? 2000 : 0
-                };
-                Gesture(target, "Flick", null, e);
-                Pivot pivot = Up<Pivot>(target);
-                if (!e.Handled && pivot != null && pivot.Items.Count > 0 && e.Direction == Orientation.Horizontal)
-                {
-                    pivot.SelectedIndex = (pivot.SelectedIndex + (d == "left" ? 1 : pivot.Items.Count - 1)) % pivot.Items.Count;
+                    pivot.SelectedIndex = (pivot.SelectedIndex - sign + pivot.Items.Count) % pivot.Items.Count;
                 }
             });
         }
@@ -467,17 +341,9 @@ namespace StandIn
         // Holds the element (or item) to open its context menu, then clicks the menu item with that header.
         public static void Menu(string name, int index, string header)
         {
-            HoldOn(index < 0 ? Find(name) : Item(name, index));
-            ContextMenu menu = ContextMenu.OpenMenus.LastOrDefault();
-            if (menu == null)
-            {
-                throw new InvalidOperationException("No context menu opened on " + name + ".");
-            }
-            MenuItem item = menu.Items.OfType<MenuItem>().FirstOrDefault(m => string.Equals(Text(m.Header), header, StringComparison.OrdinalIgnoreCase));
-            if (item == null)
-            {
-                throw new ArgumentException("The context menu has no item " + header + ".");
-            }
+            Hold(name, index);
+            ContextMenu menu = ContextMenu.OpenMenus.LastOrDefault() ?? throw new InvalidOperationException("No context menu opened on " + name + ".");
+            MenuItem item = menu.Items.OfType<MenuItem>().FirstOrDefault(m => Same(Text(m.Header), header)) ?? throw new ArgumentException("No menu item " + header + ".");
             Input(() =>
             {
                 menu.IsOpen = false;
@@ -489,35 +355,30 @@ namespace StandIn
         public static void AppBar(string text)
         {
             IApplicationBar bar = CurrentPage?.ApplicationBar;
-            IApplicationBarMenuItem item = bar == null || !bar.IsVisible ? null : bar.Buttons.Cast<IApplicationBarMenuItem>().Concat(bar.MenuItems.Cast<IApplicationBarMenuItem>())
-                .FirstOrDefault(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
-            if (item == null || !item.IsEnabled)
+            IApplicationBarMenuItem item = bar?.IsVisible != true ? null
+                : bar.Buttons.Cast<IApplicationBarMenuItem>().Concat(bar.MenuItems.Cast<IApplicationBarMenuItem>()).FirstOrDefault(b => Same(b.Text, text));
+            if (item?.IsEnabled != true)
             {
                 throw new ArgumentException(item == null ? "No application bar item " + text + "." : text + " is disabled.");
             }
             Input(() => Fire(item, "Click", item, EventArgs.Empty));
         }
 
+        // Types into a text or password box (replacing its text).
         public static void Type(string name, string text)
         {
             UIElement target = Find(name);
-            CheckEnabled(target, name);
-            TextBox box = target as TextBox;
-            PasswordBox password = target as PasswordBox;
-            if (box == null && password == null)
-            {
-                throw new ArgumentException(name + " is not a text box.");
-            }
+            CheckEnabled(target);
             Input(() =>
             {
-                if (box != null)
+                if (target is TextBox box)
                 {
                     box.Text = text;
                 }
                 else
                 {
-                    password.Password = text;
-                    Fire(password, "PasswordChanged", password, new RoutedEventArgs { OriginalSource = password });
+                    (target as PasswordBox ?? throw new ArgumentException(name + " is not a text box.")).Password = text;
+                    Fire(target, "PasswordChanged", target, new RoutedEventArgs { OriginalSource = target });
                 }
             });
         }
@@ -525,31 +386,22 @@ namespace StandIn
         public static void Key(string name, string key)
         {
             UIElement target = Find(name);
-            KeyEventArgs e = new KeyEventArgs((System.Windows.Input.Key)Enum.Parse(typeof(System.Windows.Input.Key), key, true)) { OriginalSource = target };
-            Input(() => Bubble(target, "KeyUp", e, () => e.Handled));
+            Input(() => target.RaiseKeyUp(new KeyEventArgs(Enum.Parse<System.Windows.Input.Key>(key, true))));
         }
 
         public static void Select(string name, int index)
         {
-            UIElement target = Find(name);
+            ItemsControl list = Find(name) as ItemsControl ?? throw new ArgumentException(name + " is not a list.");
+            PropertyInfo selected = list.GetType().GetProperty("SelectedIndex");
             Input(() =>
             {
-                switch (target)
+                if (selected == null)
                 {
-                    case Selector selector:
-                        selector.SelectedIndex = index;
-                        break;
-                    case Pivot pivot:
-                        pivot.SelectedIndex = index;
-                        break;
-                    case RadListPicker picker:
-                        picker.SelectedIndex = index;
-                        break;
-                    case RadDataBoundListBox list:
-                        list.SelectedItem = list.ItemList[index];
-                        break;
-                    default:
-                        throw new ArgumentException(name + " is not a list.");
+                    ((RadDataBoundListBox)list).SelectedItem = list.ItemList[index];
+                }
+                else
+                {
+                    selected.SetValue(list, index);
                 }
             });
         }
@@ -558,21 +410,25 @@ namespace StandIn
         public static void Back()
         {
             ContextMenu menu = ContextMenu.OpenMenus.LastOrDefault();
-            if (menu != null)
+            CancelEventArgs e = new CancelEventArgs { Cancel = menu != null };
+            Input(() =>
             {
-                Input(() => menu.IsOpen = false);
-                return;
-            }
-            PhoneApplicationPage page = CurrentPage;
-            CancelEventArgs e = new CancelEventArgs();
-            Input(() => page?.OnBackKeyPress(e));
+                if (menu != null)
+                {
+                    menu.IsOpen = false;
+                }
+                else
+                {
+                    CurrentPage?.OnBackKeyPress(e);
+                }
+            });
             if (e.Cancel)
             {
                 return;
             }
             if (m_Frame.NavigationService.CanGoBack)
             {
-                Input(() => m_Frame.NavigationService.GoBack());
+                Input(m_Frame.NavigationService.GoBack);
             }
             else
             {
@@ -590,113 +446,67 @@ namespace StandIn
             Input(() => m_Frame.QueueNavigation(new Uri(uri, UriKind.RelativeOrAbsolute), NavigationMode.New));
         }
 
-        // landscape, portrait or a PageOrientation name; the page turns only if it supports it
+        // landscape or portrait; the page turns only if it supports it
         public static void Rotate(string orientation)
         {
-            string o = orientation.ToLowerInvariant();
-            m_Orientation = o == "landscape" ? PageOrientation.LandscapeLeft : o == "portrait" ? PageOrientation.PortraitUp
-                : (PageOrientation)Enum.Parse(typeof(PageOrientation), orientation, true);
+            bool landscape = Same(orientation, "landscape");
             PhoneApplicationPage page = CurrentPage;
-            bool landscape = (m_Orientation & PageOrientation.Landscape) != 0;
-            if (page == null || page.Orientation == m_Orientation
-                || (landscape ? page.SupportedOrientations == SupportedPageOrientation.Portrait : page.SupportedOrientations == SupportedPageOrientation.Landscape))
+            if (page != null && ((page.Orientation & PageOrientation.Landscape) != 0) != landscape
+                && (page.SupportedOrientations & (landscape ? SupportedPageOrientation.Landscape : SupportedPageOrientation.Portrait)) != 0)
             {
-                return;
+                Input(() => page.OnOrientationChanged(new OrientationChangedEventArgs(landscape ? PageOrientation.LandscapeLeft : PageOrientation.PortraitUp)));
             }
-            Input(() => page.OnOrientationChanged(new OrientationChangedEventArgs(m_Orientation)));
         }
 
         // A finger down and up: mouse events, a button's Click / toggle / list selection, Tap, a Rad list's ItemTap.
         private static void TapOn(UIElement target)
         {
-            CheckEnabled(target, (target as FrameworkElement)?.Name);
+            CheckEnabled(target);
             Input(() =>
             {
-                MouseButtonEventArgs down = new MouseButtonEventArgs { OriginalSource = target };
-                Bubble(target, "MouseLeftButtonDown", down, () => down.Handled);
-                MouseButtonEventArgs up = new MouseButtonEventArgs { OriginalSource = target };
-                Bubble(target, "MouseLeftButtonUp", up, () => up.Handled);
-                for (object node = target; node != null; node = (node as FrameworkElement)?.Parent)
+                target.RaiseMouseLeftButtonDown(new MouseButtonEventArgs());
+                target.RaiseMouseLeftButtonUp(new MouseButtonEventArgs());
+                object clicked = Ancestors(target).FirstOrDefault(n => n is ButtonBase || n is ToggleSwitch);
+                if (clicked is ToggleSwitch toggle)
                 {
-                    if (node is ButtonBase)
-                    {
-                        Fire(node, "Click", node, new RoutedEventArgs { OriginalSource = target });
-                        break;
-                    }
-                    if (node is ToggleSwitch toggle)
-                    {
-                        toggle.IsChecked = toggle.IsChecked != true;
-                        Fire(node, "Click", node, new RoutedEventArgs { OriginalSource = target });
-                        break;
-                    }
+                    toggle.IsChecked = toggle.IsChecked != true;
                 }
-                ItemsControl list;
-                int index = ItemIndex(target, out list);
+                if (clicked != null)
+                {
+                    Fire(clicked, "Click", clicked, new RoutedEventArgs { OriginalSource = target });
+                }
+                UIElement container = null;
+                ItemsControl list = Ancestors(target).OfType<ItemsControl>()
+                    .FirstOrDefault(c => !(c is Pivot) && (container = Ancestors(target).OfType<UIElement>().FirstOrDefault(c.ItemContainers.Contains)) != null);
                 if (list is Selector selector)
                 {
-                    selector.SelectedIndex = index;
+                    selector.SelectedIndex = list.ItemContainers.IndexOf(container);
                 }
                 else if (list is RadDataBoundListBox rad)
                 {
-                    rad.SelectedItem = rad.ItemList[index];
+                    rad.SelectedItem = rad.ItemList[list.ItemContainers.IndexOf(container)];
                 }
-                Gesture(target, "Tap", new System.Windows.Input.GestureEventArgs { OriginalSource = target }, new Microsoft.Phone.Controls.GestureEventArgs());
-                if (list is RadDataBoundListBox radList)
-                {
-                    radList.RaiseItemTap(Containers(radList)[index] as RadDataBoundListBoxItem ?? new RadDataBoundListBoxItem { DataContext = radList.ItemList[index] });
-                }
+                target.RaiseTap(new InputGesture());
+                GestureListener.RaiseTap(target, new ToolkitGesture());
+                (list as RadDataBoundListBox)?.RaiseItemTap(container as RadDataBoundListBoxItem);
             });
         }
 
-        // A finger held: Hold, then the toolkit opens the context menu of the element or of one around it.
+        // A finger held: Hold, then the toolkit opens the context menu of the element, of one in it or around it.
         private static void HoldOn(UIElement target)
         {
-            CheckEnabled(target, (target as FrameworkElement)?.Name);
+            CheckEnabled(target);
             Input(() =>
             {
-                MouseButtonEventArgs down = new MouseButtonEventArgs { OriginalSource = target };
-                Bubble(target, "MouseLeftButtonDown", down, () => down.Handled);
-                Gesture(target, "Hold", new System.Windows.Input.GestureEventArgs { OriginalSource = target }, new Microsoft.Phone.Controls.GestureEventArgs());
-                ContextMenu menu = Walk(target).Concat(Ancestors(target)).OfType<DependencyObject>()
-                    .Select(ContextMenuService.GetContextMenu).FirstOrDefault(m => m != null);
+                target.RaiseMouseLeftButtonDown(new MouseButtonEventArgs());
+                target.RaiseHold(new InputGesture());
+                GestureListener.RaiseHold(target, new ToolkitGesture());
+                ContextMenu menu = Tree.Descendants(target).Concat(Ancestors(target)).Select(ContextMenuService.GetContextMenu).FirstOrDefault(m => m != null);
                 if (menu != null && ContextMenu.OpenMenus.Count == 0)
                 {
                     menu.IsOpen = true;
                 }
             });
-        }
-
-        // raises a UIElement gesture event and the toolkit listener's, each bubbling until handled
-        private static void Gesture(UIElement target, string name, System.Windows.Input.GestureEventArgs e, Microsoft.Phone.Controls.GestureEventArgs toolkit)
-        {
-            if (e != null)
-            {
-                Bubble(target, name, e, () => e.Handled);
-            }
-            foreach (DependencyObject node in Ancestors(target).OfType<DependencyObject>())
-            {
-                if (toolkit.Handled)
-                {
-                    break;
-                }
-                GestureListener listener = node.GetValue(GestureService.GestureListenerProperty) as GestureListener;
-                if (listener != null)
-                {
-                    Fire(listener, name, node, toolkit);
-                }
-            }
-        }
-
-        private static void Bubble(UIElement target, string name, EventArgs e, Func<bool> handled)
-        {
-            foreach (object node in Ancestors(target))
-            {
-                if (handled())
-                {
-                    break;
-                }
-                Fire(node, name, node, e);
-            }
         }
 
         // Raises the event (a field-like event of owner's class or a base) with the given sender and args.
@@ -713,96 +523,7 @@ namespace StandIn
             }
         }
 
-        private static void CheckEnabled(UIElement target, string name)
-        {
-            foreach (object node in Ancestors(target))
-            {
-                UIElement element = node as UIElement;
-                if (element != null && (element.Visibility != Visibility.Visible || !element.IsHitTestVisible || (element as Control)?.IsEnabled == false))
-                {
-                    throw new InvalidOperationException((name ?? target.GetType().Name) + " is hidden or disabled.");
-                }
-            }
-        }
-
-        // ---- finding elements ----
-
-        // The element of that name on the page (its name scope, then the whole tree and open menus).
-        public static UIElement Find(string name)
-        {
-            PhoneApplicationPage page = CurrentPage;
-            if (page == null)
-            {
-                throw new InvalidOperationException("No page is shown.");
-            }
-            UIElement found = page.FindName(name) as UIElement
-                ?? Walk(page).Concat(ContextMenu.OpenMenus.SelectMany(Walk)).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name);
-            if (found == null)
-            {
-                throw new ArgumentException("No element " + name + " on " + PageUri + ".");
-            }
-            return found;
-        }
-
-        // The container of item index in the items control of that name.
-        public static UIElement Item(string name, int index)
-        {
-            ItemsControl list = Find(name) as ItemsControl;
-            if (list == null)
-            {
-                throw new ArgumentException(name + " is not a list.");
-            }
-            IList<UIElement> items = Containers(list);
-            if (index < 0 || index >= items.Count)
-            {
-                throw new ArgumentException(name + " has no item " + index + " (" + items.Count + " items).");
-            }
-            return items[index];
-        }
-
-        private static UIElement Child(UIElement item, string name)
-        {
-            UIElement found = Walk(item).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name);
-            if (found == null)
-            {
-                throw new ArgumentException("The item has no element " + name + ".");
-            }
-            return found;
-        }
-
-        // the item containers of a list, in order
-        private static IList<UIElement> Containers(ItemsControl list)
-        {
-            return Children(list).OfType<UIElement>().ToList();
-        }
-
-        // the index of the list item holding the element, and the list (null when none)
-        private static int ItemIndex(UIElement target, out ItemsControl list)
-        {
-            object below = null;
-            foreach (object node in Ancestors(target))
-            {
-                list = node as ItemsControl;
-                if (list != null && !(list is Pivot) && below != null)
-                {
-                    int index = Containers(list).IndexOf((UIElement)below);
-                    if (index >= 0)
-                    {
-                        return index;
-                    }
-                }
-                below = node;
-            }
-            list = null;
-            return -1;
-        }
-
-        private static T Up<T>(object node) where T : class
-        {
-            return Ancestors(node).OfType<T>().FirstOrDefault();
-        }
-
-        private static IEnumerable<object> Ancestors(object node)
+        private static IEnumerable<DependencyObject> Ancestors(DependencyObject node)
         {
             for (; node != null; node = (node as FrameworkElement)?.Parent)
             {
@@ -810,68 +531,42 @@ namespace StandIn
             }
         }
 
-        // the element and everything below it, in tree order
-        private static IEnumerable<object> Walk(object root)
+        private static void CheckEnabled(UIElement target)
         {
-            yield return root;
-            foreach (object child in Children(root))
+            if (Ancestors(target).Any(n => !Shown(n) || !((UIElement)n).IsHitTestVisible || (n as Control)?.IsEnabled == false))
             {
-                foreach (object node in Walk(child))
-                {
-                    yield return node;
-                }
+                throw new InvalidOperationException(((target as FrameworkElement)?.Name ?? target.GetType().Name) + " is hidden or disabled.");
             }
         }
 
-        private static MethodInfo m_TreeChildren;
+        private static bool Shown(DependencyObject node) => node is UIElement element && element.Visibility == Visibility.Visible && element.Opacity > 0
+            && (node as Popup)?.IsOpen != false && (node as RadWindow)?.IsOpen != false;
 
-        // The XAML run time's own enumeration when there, else the plain content properties.
-        private static IEnumerable<object> Children(object node)
+        // The element of that name on the page (its name scope, then the whole tree and open menus).
+        public static UIElement Find(string name)
         {
-            if (m_TreeChildren == null)
-            {
-                m_TreeChildren = typeof(Phone).Assembly.GetType("StandIn.Tree")?.GetMethod("Children", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                    ?? typeof(Phone).GetMethod(nameof(PlainChildren), BindingFlags.Static | BindingFlags.NonPublic);
-            }
-            DependencyObject d = node as DependencyObject;
-            return d == null ? Enumerable.Empty<object>() : ((IEnumerable)m_TreeChildren.Invoke(null, new object[] { d })).Cast<object>();
+            PhoneApplicationPage page = CurrentPage ?? throw new InvalidOperationException("No page is shown.");
+            return page.FindName(name) as UIElement
+                ?? Tree.Descendants(page).Concat(ContextMenu.OpenMenus.SelectMany(Tree.Descendants)).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name)
+                ?? throw new ArgumentException("No element " + name + " on " + PageUri + ".");
         }
 
-        private static IEnumerable<object> PlainChildren(DependencyObject node)
+        // The container of item index in the items control of that name.
+        public static UIElement Item(string name, int index)
         {
-            switch (node)
-            {
-                case Panel panel:
-                    return panel.Children;
-                case Border border:
-                    return new object[] { border.Child };
-                case Popup popup:
-                    return new object[] { popup.Child };
-                case UserControl user:
-                    return new object[] { user.Content };
-                case ContentControl content:
-                    return new[] { content.Content }.OfType<UIElement>();
-                case ItemsControl items:
-                    return items.Items.OfType<UIElement>();
-                default:
-                    return Enumerable.Empty<object>();
-            }
+            ItemsControl list = Find(name) as ItemsControl ?? throw new ArgumentException(name + " is not a list.");
+            return index >= 0 && index < list.ItemContainers.Count ? list.ItemContainers[index]
+                : throw new ArgumentException(name + " has no item " + index + " (" + list.ItemContainers.Count + " items).");
         }
-
-        // ---- the screen ----
 
         // The current page as text: what is visible, in tree order, then menus, app bar, message box and launcher.
         public static string Screen()
         {
-            StringBuilder screen = new StringBuilder();
-            if (!IsRunning)
-            {
-                screen.AppendLine("(the app is closed)");
-            }
+            StringBuilder screen = new StringBuilder(IsRunning ? "" : "(the app is closed)\n");
             PhoneApplicationPage page = CurrentPage;
             if (page != null)
             {
-                screen.AppendLine("page " + PageUri + (page.Orientation != PageOrientation.PortraitUp ? " (" + page.Orientation + ")" : ""));
+                screen.AppendLine("page " + PageUri + ((page.Orientation & PageOrientation.Landscape) != 0 ? " (landscape)" : ""));
                 Describe(page, 1, screen);
             }
             foreach (ContextMenu menu in ContextMenu.OpenMenus)
@@ -879,7 +574,7 @@ namespace StandIn
                 screen.AppendLine("context menu: " + string.Join(", ", menu.Items.OfType<MenuItem>().Select(m => Text(m.Header))));
             }
             IApplicationBar bar = page?.ApplicationBar;
-            if (bar != null && bar.IsVisible)
+            if (bar?.IsVisible == true)
             {
                 screen.AppendLine("appbar: " + string.Join(" ", bar.Buttons.Cast<IApplicationBarMenuItem>().Select(b => "[" + b.Text + "]"))
                     + (bar.MenuItems.Count > 0 ? "  menu: " + string.Join(", ", bar.MenuItems.Cast<IApplicationBarMenuItem>().Select(b => b.Text)) : ""));
@@ -897,44 +592,34 @@ namespace StandIn
             return screen.ToString();
         }
 
-        private static void Describe(object node, int depth, StringBuilder screen)
+        // an element's line (if any), then its children one step in; a list shows one line per item
+        private static void Describe(DependencyObject node, int depth, StringBuilder screen)
         {
-            UIElement element = node as UIElement;
-            if (element == null || element.Visibility != Visibility.Visible || element.Opacity == 0
-                || (node as Popup)?.IsOpen == false || (node as RadWindow)?.IsOpen == false)
-            {
-                return;
-            }
-            string line = Line(node);
+            string line = Shown(node) ? Line(node) : null;
             if (line != null)
             {
                 screen.Append(' ', depth * 2).AppendLine(line);
             }
-            if (node is ButtonBase || node is ToggleSwitch || node is TextBox || node is RadListPicker || node is HubTile)
+            if (!Shown(node) || node is ButtonBase || node is ToggleSwitch || node is TextBox || node is RadListPicker)
             {
                 return;
             }
-            int inner = line == null ? depth : depth + 1;
-            if (node is ItemsControl list && !(node is Pivot) && !(node is Panorama))
+            depth += line == null ? 0 : 1;
+            ItemsControl list = node is Pivot || node is Panorama ? null : node as ItemsControl;
+            for (int i = 0; i < list?.ItemContainers.Count; i++)
             {
-                int index = 0;
-                foreach (UIElement item in Containers(list))
+                if (Shown(list.ItemContainers[i]))
                 {
-                    if (item.Visibility == Visibility.Visible)
-                    {
-                        screen.Append(' ', inner * 2).AppendLine("#" + index + " " + string.Join(" | ", Texts(item)));
-                    }
-                    index++;
+                    screen.Append(' ', depth * 2).AppendLine("#" + i + " " + string.Join(" | ", Texts(list.ItemContainers[i])));
                 }
-                return;
             }
-            foreach (object child in Children(node))
+            foreach (DependencyObject child in list == null ? Tree.Children(node) : Enumerable.Empty<DependencyObject>())
             {
-                Describe(child, inner, screen);
+                Describe(child, depth, screen);
             }
         }
 
-        private static string Line(object node)
+        private static string Line(DependencyObject node)
         {
             string name = (node as FrameworkElement)?.Name;
             switch (node)
@@ -947,20 +632,17 @@ namespace StandIn
                     return (name ?? "password") + ": " + new string('*', password.Password.Length);
                 case ButtonBase button:
                     string content = Text(button.Content) ?? string.Join(" ", Texts(button));
-                    return "[" + (string.IsNullOrEmpty(content) ? name : content) + "]";
+                    return "[" + (content.Length > 0 ? content : name) + "]";
                 case ToggleSwitch toggle:
                     return (Text(toggle.Header) ?? name) + ": " + (toggle.IsChecked == true ? "on" : "off");
                 case RadListPicker picker:
-                    int i = picker.SelectedIndex;
-                    return (Text(picker.Header) ?? name) + ": " + (i >= 0 && i < picker.ItemList.Count ? Text(picker.ItemList[i]) : "");
-                case HubTile tile:
-                    return "tile " + tile.Title + (string.IsNullOrEmpty(tile.Message) ? "" : ": " + tile.Message);
-                case RangeBase range when node is Slider:
-                    return (name ?? "slider") + ": " + range.Value;
+                    return (Text(picker.Header) ?? name) + ": " + picker.ItemList.Cast<object>().ElementAtOrDefault(picker.SelectedIndex);
                 case PivotItem pivotItem:
                     return "== " + Text(pivotItem.Header) + " ==";
                 case PanoramaItem panoramaItem:
                     return "== " + Text(panoramaItem.Header) + " ==";
+                case Image image:
+                    return name == null ? null : "(image " + name + ")";
                 case Popup _:
                 case RadWindow _:
                     return "(" + (name ?? "popup") + ")";
@@ -971,78 +653,52 @@ namespace StandIn
             }
         }
 
-        // the visible texts inside an element
-        private static IEnumerable<string> Texts(object root)
+        // the visible texts in an element
+        private static IEnumerable<string> Texts(DependencyObject root)
         {
-            UIElement element = root as UIElement;
-            if (element != null && (element.Visibility != Visibility.Visible || element.Opacity == 0))
-            {
-                yield break;
-            }
-            string own = root is TextBlock text ? text.Text : root is TextBox box ? box.Text : null;
-            if (!string.IsNullOrWhiteSpace(own))
-            {
-                yield return OneLine(own);
-            }
-            foreach (string inner in Children(root).SelectMany(Texts))
-            {
-                yield return inner;
-            }
+            string own = Shown(root) ? (root as TextBlock)?.Text ?? (root as TextBox)?.Text : null;
+            return (string.IsNullOrWhiteSpace(own) ? new string[0] : new[] { OneLine(own) }).Concat(Shown(root) ? Tree.Children(root).SelectMany(Texts) : new string[0]);
         }
 
-        private static string Text(object value)
-        {
-            return value == null || value is UIElement ? null : value.ToString();
-        }
+        private static string Text(object value) => value == null || value is UIElement ? null : value.ToString();
 
-        private static string OneLine(string text)
-        {
-            return text.Replace("\r", "").Replace("\n", " / ").Trim();
-        }
+        private static string OneLine(string text) => text.Replace("\r", "").Replace("\n", " / ").Trim();
 
-        // ---- a new phone, for tests ----
+        private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-        // Clears the stand-in's own state: frame, queue, timers, answers, player, tiles, transfers, launchers.
+        // Clears the stand-in's own state, for a test's new phone: frame, queue, timers, answers, player, tiles, transfers, launchers.
         public static void Reset()
         {
             UI.Clear();
             UI.UiThread = null;
-            lock (DispatcherTimer.Running)
-            {
-                DispatcherTimer.Running.Clear();
-            }
             m_Frame = null;
             m_App = null;
             IsRunning = false;
-            m_Orientation = PageOrientation.PortraitUp;
-            m_Answers.Clear();
-            MessageBoxes.Clear();
-            Unhandled.Clear();
             PendingMessageBox = null;
-            ContextMenu.OpenMenus.Clear();
-            Microsoft.Phone.Tasks.ShownTasks.All.Clear();
-            Microsoft.Phone.Marketplace.LicenseInformation.m_IsTrial = true;
             Application.Current = null;
             SystemTray.IsVisible = true;
+            Microsoft.Phone.Marketplace.LicenseInformation.m_IsTrial = true;
+            foreach (IList list in new IList[] { MessageBoxes, Unhandled, ContextMenu.OpenMenus, Microsoft.Phone.Tasks.ShownTasks.All, DispatcherTimer.Running })
+            {
+                list.Clear();
+            }
+            m_Answers.Clear();
             ResetStatic(typeof(PhoneApplicationService), "<Current>k__BackingField");
             ResetStatic(typeof(Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer), "m_Instance");
             ResetStatic(typeof(Microsoft.Phone.BackgroundTransfer.BackgroundTransferService), "m_Requests");
             ResetStatic(typeof(Microsoft.Xna.Framework.Media.MediaLibrary), "SavedPictures");
             ResetStatic(typeof(LocalyticsSession), "<Events>k__BackingField");
             IList tiles = (IList)typeof(ShellTile).GetField("m_Tiles", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-            while (tiles != null && tiles.Count > 1)
+            while (tiles?.Count > 1)
             {
                 tiles.RemoveAt(1);
             }
             // static events (the media player's) lose the handlers of earlier apps
             foreach (System.Type type in typeof(Phone).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
             {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (EventInfo e in type.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 {
-                    if (typeof(Delegate).IsAssignableFrom(field.FieldType) && type.GetEvent(field.Name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) != null)
-                    {
-                        field.SetValue(null, null);
-                    }
+                    ResetStatic(type, e.Name);
                 }
             }
         }
@@ -1050,14 +706,14 @@ namespace StandIn
         // a static list is emptied, another static field set back to null
         private static void ResetStatic(System.Type type, string name)
         {
-            FieldInfo field = type.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-            if (field?.GetValue(null) is IList list && field.IsInitOnly)
+            FieldInfo field = type.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (field?.IsInitOnly == true)
             {
-                list.Clear();
+                (field.GetValue(null) as IList)?.Clear();
             }
-            else if (field != null && !field.IsInitOnly)
+            else
             {
-                field.SetValue(null, null);
+                field?.SetValue(null, null);
             }
         }
     }

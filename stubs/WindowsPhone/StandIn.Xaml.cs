@@ -3,13 +3,14 @@
 // resources, the item containers of items controls, routed-event bubbling and the tree walk the host uses.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -27,15 +28,32 @@ namespace StandIn
         private const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml";
         private const string Presentation = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
         private const BindingFlags NoWrap = BindingFlags.DoNotWrapExceptions;
+        private const BindingFlags Declared = BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly;
         private static readonly string[] DefaultNamespaces = { "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives",
             "System.Windows.Media", "System.Windows.Media.Animation", "System.Windows.Media.Imaging", "System.Windows.Shapes", "System.Windows.Documents" };
         private static readonly string[] ContentProperties = { "Children", "Items", "Content", "Child", "Text", "Inlines", "KeyFrames", "Buttons" };
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
-        private static readonly Dictionary<string, XElement> s_Documents = new Dictionary<string, XElement>();
-        private static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
-        private static readonly Dictionary<(Type, string), MemberInfo> s_Members = new Dictionary<(Type, string), MemberInfo>();
+        private static readonly ConcurrentDictionary<string, XElement> s_Documents = new ConcurrentDictionary<string, XElement>();
+        private static readonly ConcurrentDictionary<XName, Type> s_Types = new ConcurrentDictionary<XName, Type>();
+        private static readonly ConcurrentDictionary<(Type, string), MemberInfo> s_Members = new ConcurrentDictionary<(Type, string), MemberInfo>();
         private static readonly ConditionalWeakTable<FrameworkTemplate, Context> s_Templates = new ConditionalWeakTable<FrameworkTemplate, Context>();
         private static readonly ConditionalWeakTable<object, List<BindingExpression>> s_Bindings = new ConditionalWeakTable<object, List<BindingExpression>>();
+
+        // how the type converters read an attribute string
+        private static readonly Dictionary<Type, Func<string, object>> Parsers = new Dictionary<Type, Func<string, object>>
+        {
+            { typeof(bool), s => bool.Parse(s) },
+            { typeof(double), s => s == "Auto" ? double.NaN : double.Parse(s, Invariant) },
+            { typeof(Uri), s => new Uri(s, UriKind.RelativeOrAbsolute) },
+            { typeof(TimeSpan), s => TimeSpan.Parse(s, Invariant) },
+            { typeof(Duration), s => s == "Automatic" || s == "Forever" ? Duration.Automatic : new Duration(TimeSpan.Parse(s, Invariant)) },
+            { typeof(KeyTime), s => KeyTime.FromTimeSpan(TimeSpan.Parse(s, Invariant)) },
+            { typeof(RepeatBehavior), s => s == "Forever" ? RepeatBehavior.Forever : new RepeatBehavior(double.Parse(s.TrimEnd('x'), Invariant)) },
+            { typeof(GridLength), s => s == "Auto" ? GridLength.Auto : !s.EndsWith("*") ? new GridLength(double.Parse(s, Invariant))
+                : new GridLength(s == "*" ? 1 : double.Parse(s.TrimEnd('*'), Invariant), GridUnitType.Star) },
+            { typeof(Color), s => ParseColor(s) },
+            { typeof(InputScope), s => new InputScope() }
+        };
 
         // a value that could not be made: the member is left unset
         internal static readonly object Unset = new object();
@@ -67,28 +85,21 @@ namespace StandIn
         {
             string text = uri.OriginalString.TrimStart('/');
             int marker = text.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
-            string assemblyName = marker < 0 ? null : text.Substring(0, marker);
             string path = marker < 0 ? text : text.Substring(marker + 11);
-            Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => string.Equals(a.GetName().Name, assemblyName, StringComparison.OrdinalIgnoreCase))
+            Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => marker > 0 && string.Equals(a.GetName().Name, text.Substring(0, marker), StringComparison.OrdinalIgnoreCase))
                 ?? component.GetType().Assembly;
-            XElement root;
-            lock (s_Documents)
+            XElement root = s_Documents.GetOrAdd(assembly.FullName + "|" + path.ToLowerInvariant(), key =>
             {
-                string key = assembly.FullName + "|" + path.ToLowerInvariant();
-                if (!s_Documents.TryGetValue(key, out root))
+                string name = assembly.GetManifestResourceNames().FirstOrDefault(n => string.Equals(n.Replace('\\', '/'), path, StringComparison.OrdinalIgnoreCase));
+                if (name == null)
                 {
-                    string name = assembly.GetManifestResourceNames().FirstOrDefault(n => string.Equals(n.Replace('\\', '/'), path, StringComparison.OrdinalIgnoreCase));
-                    if (name == null)
-                    {
-                        throw new InvalidOperationException("No XAML resource " + path + " in " + assembly.GetName().Name + ".");
-                    }
-                    using (System.IO.Stream stream = assembly.GetManifestResourceStream(name))
-                    {
-                        root = XDocument.Load(stream, LoadOptions.SetLineInfo).Root;
-                    }
-                    s_Documents[key] = root;
+                    throw new InvalidOperationException("No XAML resource " + path + " in " + assembly.GetName().Name + ".");
                 }
-            }
+                using (System.IO.Stream stream = assembly.GetManifestResourceStream(name))
+                {
+                    return XDocument.Load(stream).Root;
+                }
+            });
             Fill(component, root, new Context { Root = component, Scope = component as FrameworkElement, Source = path });
         }
 
@@ -97,12 +108,8 @@ namespace StandIn
         {
             Context saved;
             XElement element = s_Templates.TryGetValue(template, out saved) ? saved.Element.Elements().FirstOrDefault(c => !c.Name.LocalName.Contains('.')) : null;
-            if (element == null)
-            {
-                return null;
-            }
-            Context context = new Context { Root = saved.Root, IsTemplate = true, Ancestors = new List<object>(saved.Ancestors), Source = saved.Source };
-            return Create(element, context) as DependencyObject;
+            return element == null ? null
+                : Create(element, new Context { Root = saved.Root, IsTemplate = true, Ancestors = new List<object>(saved.Ancestors), Source = saved.Source }) as DependencyObject;
         }
 
         private static object Create(XElement e, Context ctx)
@@ -113,24 +120,19 @@ namespace StandIn
                 Warn(ctx.Source + ": unknown element " + e.Name);
                 return Unset;
             }
-            if (typeof(FrameworkTemplate).IsAssignableFrom(type))
-            {
-                FrameworkTemplate template = (FrameworkTemplate)New(type);
-                s_Templates.AddOrUpdate(template, new Context { Root = ctx.Root, Ancestors = new List<object>(ctx.Ancestors), Element = e, Source = ctx.Source });
-                return template;
-            }
             if (type.IsValueType || type == typeof(string))
             {
                 return FromString(Normalize(e.Value), type, e);
             }
-            object obj = New(type);
+            object obj = Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | NoWrap, null, null, null);
+            if (obj is FrameworkTemplate template)
+            {
+                // a template keeps its XAML and where it was
+                s_Templates.AddOrUpdate(template, new Context { Root = ctx.Root, Ancestors = new List<object>(ctx.Ancestors), Element = e, Source = ctx.Source });
+                return obj;
+            }
             Fill(obj, e, ctx);
             return obj;
-        }
-
-        private static object New(Type type)
-        {
-            return Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | NoWrap, null, null, null);
         }
 
         // puts the element's name, attributes, property elements and content onto obj
@@ -164,15 +166,9 @@ namespace StandIn
                 {
                     SetAttribute(obj, a, ctx);
                 }
-                string text = null;
-                foreach (XNode node in e.Nodes())
+                foreach (XElement child in e.Elements())
                 {
-                    XElement child = node as XElement;
-                    if (child == null)
-                    {
-                        text += (node as XText)?.Value;
-                    }
-                    else if (child.Name.LocalName.Contains('.'))
+                    if (child.Name.LocalName.Contains('.'))
                     {
                         SetPropertyElement(obj, child, ctx);
                     }
@@ -181,6 +177,7 @@ namespace StandIn
                         AddContent(obj, child, Create(child, ctx));
                     }
                 }
+                string text = string.Concat(e.Nodes().OfType<XText>().Select(t => t.Value));
                 if (!string.IsNullOrWhiteSpace(text))
                 {
                     AddContent(obj, e, Normalize(text));
@@ -203,14 +200,9 @@ namespace StandIn
             {
                 return;
             }
-            if (obj is IDictionary dictionary)
+            if (obj is IDictionary || obj is IList)
             {
-                dictionary[Key(e, value)] = value;
-                return;
-            }
-            if (obj is IList list)
-            {
-                list.Add(value);
+                Add(obj, e, value);
                 return;
             }
             PropertyInfo property = ContentProperties.Select(n => Property(obj.GetType(), n)).FirstOrDefault(p => p != null);
@@ -222,6 +214,18 @@ namespace StandIn
             Put(obj, property, e, value);
         }
 
+        private static void Add(object collection, XElement e, object value)
+        {
+            if (collection is IDictionary dictionary)
+            {
+                dictionary[(string)e.Attribute(XName.Get("Key", XamlNs)) ?? (string)e.Attribute(XName.Get("Name", XamlNs)) ?? (object)(value as Style)?.TargetType ?? value.GetType()] = value;
+            }
+            else
+            {
+                ((IList)collection).Add(value);
+            }
+        }
+
         // sets the property, or adds to the collection it holds
         private static void Put(object obj, PropertyInfo property, XElement e, object value)
         {
@@ -231,28 +235,14 @@ namespace StandIn
             }
             bool settable = property.CanWrite && (value == null || property.PropertyType.IsInstanceOfType(value));
             object current = property.CanRead && property.PropertyType != typeof(object) ? property.GetValue(obj, NoWrap, null, null, null) : null;
-            if (current is IDictionary dictionary && !settable)
+            if ((current is IDictionary || (current is IList && !(current is string))) && !settable)
             {
-                dictionary[Key(e, value)] = value;
+                Add(current, e, value);
             }
-            else if (current is IList list && !(current is string) && !settable)
+            else if (property.CanWrite && (value = ConvertValue(value, property.PropertyType, e)) != Unset)
             {
-                list.Add(value);
+                property.SetValue(obj, value, NoWrap, null, null, null);
             }
-            else if (property.CanWrite)
-            {
-                object converted = ConvertValue(value, property.PropertyType, e);
-                if (converted != Unset)
-                {
-                    property.SetValue(obj, converted, NoWrap, null, null, null);
-                }
-            }
-        }
-
-        private static object Key(XElement e, object value)
-        {
-            return (string)e.Attribute(XName.Get("Key", XamlNs)) ?? (string)e.Attribute(XName.Get("Name", XamlNs))
-                ?? (object)(value as Style)?.TargetType ?? value.GetType();
         }
 
         // <Owner.Prop>: an attached property (Owner.SetProp, or filling what Owner.GetProp gives), else a property of obj
@@ -264,23 +254,18 @@ namespace StandIn
             string name = local.Substring(dot + 1);
             if (owner != null && !owner.IsInstanceOfType(obj))
             {
-                MethodInfo get = Static(owner, "Get" + name, 1);
-                MethodInfo set = Static(owner, "Set" + name, 2);
+                MethodInfo get = Static(owner, "Get" + name, 1, obj);
+                MethodInfo set = Static(owner, "Set" + name, 2, obj);
                 foreach (XElement child in pe.Elements())
                 {
-                    object existing = get != null && get.GetParameters()[0].ParameterType.IsInstanceOfType(obj) ? get.Invoke(null, NoWrap, null, new[] { obj }, null) : null;
+                    object existing = get?.Invoke(null, NoWrap, null, new[] { obj }, null);
                     if (existing != null && existing.GetType() == ResolveType(child.Name))
                     {
                         Fill(existing, child, ctx);
                         continue;
                     }
                     object value = Create(child, ctx);
-                    if (set == null || !set.GetParameters()[0].ParameterType.IsInstanceOfType(obj))
-                    {
-                        Warn(ctx.Source + ": cannot set " + pe.Name);
-                        continue;
-                    }
-                    value = value == Unset ? Unset : ConvertValue(value, set.GetParameters()[1].ParameterType, child);
+                    value = value == Unset || set == null ? Unset : ConvertValue(value, set.GetParameters()[1].ParameterType, child);
                     if (value != Unset)
                     {
                         set.Invoke(null, NoWrap, null, new[] { obj, value }, null);
@@ -313,16 +298,16 @@ namespace StandIn
             {
                 return;
             }
-            XElement e = a.Parent;
             int dot = local.IndexOf('.');
             if (dot > 0)
             {
-                Type owner = ResolveType((ns.Length == 0 ? e.GetDefaultNamespace() : a.Name.Namespace) + local.Substring(0, dot));
+                // Owner.Prop="v": Owner.SetProp(obj, v)
+                Type owner = ResolveType((ns.Length == 0 ? a.Parent.GetDefaultNamespace() : a.Name.Namespace) + local.Substring(0, dot));
                 local = local.Substring(dot + 1);
-                MethodInfo set = owner == null ? null : Static(owner, "Set" + local, 2);
-                if (set != null && set.GetParameters()[0].ParameterType.IsInstanceOfType(obj))
+                MethodInfo set = owner == null ? null : Static(owner, "Set" + local, 2, obj);
+                if (set != null)
                 {
-                    Assign(a.Value, set.GetParameters()[1].ParameterType, v => set.Invoke(null, NoWrap, null, new[] { obj, v }, null), null, obj, e, ctx);
+                    Assign(a.Value, set.GetParameters()[1].ParameterType, v => set.Invoke(null, NoWrap, null, new[] { obj, v }, null), null, obj, a.Parent, ctx);
                     return;
                 }
                 if (owner == null || !owner.IsInstanceOfType(obj))
@@ -331,7 +316,7 @@ namespace StandIn
                     return;
                 }
             }
-            EventInfo ev = Event(obj.GetType(), local);
+            EventInfo ev = (EventInfo)Member(obj.GetType(), "event " + local, (t, n) => t.GetEvent(n.Substring(6), Declared));
             if (ev != null)
             {
                 ev.AddEventHandler(obj, Handler(ev.EventHandlerType, a.Value, ctx));
@@ -343,10 +328,10 @@ namespace StandIn
                 Warn(ctx.Source + ": no settable property " + obj.GetType().Name + "." + local);
                 return;
             }
-            Assign(a.Value, property.PropertyType, v => property.SetValue(obj, v, NoWrap, null, null, null), property, obj, e, ctx);
+            Assign(a.Value, property.PropertyType, v => property.SetValue(obj, v, NoWrap, null, null, null), property, obj, a.Parent, ctx);
         }
 
-        // an attribute's value: a markup extension or a string converted to the member's type
+        // an attribute's value: a markup extension, or the string read as the member's type
         private static void Assign(string raw, Type type, Action<object> set, PropertyInfo property, object target, XElement e, Context ctx)
         {
             object value;
@@ -361,7 +346,7 @@ namespace StandIn
                     }
                     return;
                 }
-                value = Provide(markup, e, ctx);
+                value = Provide(markup, ctx);
                 value = value == Unset ? Unset : ConvertValue(value, type, e);
             }
             else
@@ -374,29 +359,19 @@ namespace StandIn
             }
         }
 
-        private static object Provide(Markup markup, XElement e, Context ctx)
+        // {StaticResource K}: the resources of the objects around (innermost first), the application's, the theme's;
+        // {x:Null}; others (TemplateBinding...) leave the member unset, as no control templates are applied
+        private static object Provide(Markup markup, Context ctx)
         {
-            switch (markup.Name)
+            if (markup.Name == "Null")
             {
-                case "StaticResource":
-                    string key = markup["ResourceKey"] ?? markup.First;
-                    object found = FindResource(key, ctx);
-                    if (found == Unset)
-                    {
-                        Warn(ctx.Source + ": no resource " + key);
-                    }
-                    return found;
-                case "Null":
-                    return null;
-                default:
-                    // TemplateBinding, RelativeSource and the like: no templates of controls are applied
-                    return Unset;
+                return null;
             }
-        }
-
-        // the resources of the objects around (innermost first), then the application's, then the theme's
-        private static object FindResource(string key, Context ctx)
-        {
+            if (markup.Name != "StaticResource")
+            {
+                return Unset;
+            }
+            string key = markup["ResourceKey"] ?? markup.First;
             object value;
             for (int i = ctx.Ancestors.Count - 1; i >= 0; i--)
             {
@@ -406,111 +381,77 @@ namespace StandIn
                     return value;
                 }
             }
-            return Application.Current?.Resources[key] ?? Theme.Find(key) ?? Unset;
+            value = Application.Current?.Resources[key] ?? Theme.Find(key);
+            if (value == null)
+            {
+                Warn(ctx.Source + ": no resource " + key);
+            }
+            return value ?? Unset;
         }
 
         // a delegate of the event's type calling the root component's method of that name
         private static Delegate Handler(Type delegateType, string methodName, Context ctx)
         {
-            ParameterInfo[] parameters = delegateType.GetMethod("Invoke").GetParameters();
             for (Type type = ctx.Root.GetType(); type != null; type = type.BaseType)
             {
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (method.Name != methodName || method.GetParameters().Length != parameters.Length)
-                    {
-                        continue;
-                    }
-                    Delegate handler = Delegate.CreateDelegate(delegateType, ctx.Root, method, false);
+                    Delegate handler = method.Name == methodName ? Delegate.CreateDelegate(delegateType, ctx.Root, method, false) : null;
                     if (handler != null)
                     {
                         return handler;
                     }
-                    // the method takes narrower arguments than the event gives: cast them
-                    ParameterExpression[] args = parameters.Select(p => Expression.Parameter(p.ParameterType)).ToArray();
-                    ParameterInfo[] wanted = method.GetParameters();
-                    return Expression.Lambda(delegateType, Expression.Call(Expression.Constant(ctx.Root), method,
-                        args.Select((p, i) => (Expression)Expression.Convert(p, wanted[i].ParameterType))), args).Compile();
                 }
             }
-            throw new InvalidOperationException("XAML " + ctx.Source + ": no method " + methodName + " on " + ctx.Root.GetType().FullName + ".");
+            throw new InvalidOperationException("XAML " + ctx.Source + ": no method " + methodName + " fit for " + delegateType.Name + " on " + ctx.Root.GetType().FullName + ".");
         }
 
         internal static Type ResolveType(XName name)
         {
-            string key = name.ToString();
-            Type type;
-            lock (s_Types)
+            return s_Types.GetOrAdd(name, n =>
             {
-                if (s_Types.TryGetValue(key, out type))
-                {
-                    return type;
-                }
-            }
-            string ns = name.NamespaceName;
-            IEnumerable<string> candidates = ns == Presentation ? DefaultNamespaces.Select(n => n + "." + name.LocalName)
-                : ns.StartsWith("clr-namespace:") ? new[] { ns.Substring(14).Split(';')[0].Trim() + "." + name.LocalName }
-                : ns == XamlNs ? new[] { "System." + name.LocalName } : new string[0];
-            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-            type = candidates.SelectMany(c => assemblies.Select(a => a.GetType(c))).FirstOrDefault(t => t != null);
-            lock (s_Types)
-            {
-                s_Types[key] = type;
-            }
-            return type;
-        }
-
-        // "prefix:Name" or "Name", as in Style TargetType
-        private static Type ResolveTypeName(string text, XElement scope)
-        {
-            int colon = text.IndexOf(':');
-            XNamespace ns = colon < 0 ? scope.GetDefaultNamespace() : scope.GetNamespaceOfPrefix(text.Substring(0, colon));
-            return ns == null ? null : ResolveType(ns + text.Substring(colon + 1));
+                string ns = n.NamespaceName;
+                IEnumerable<string> candidates = ns == Presentation ? DefaultNamespaces.Select(d => d + "." + n.LocalName)
+                    : ns.StartsWith("clr-namespace:") ? new[] { ns.Substring(14).Split(';')[0].Trim() + "." + n.LocalName }
+                    : ns == XamlNs ? new[] { "System." + n.LocalName } : new string[0];
+                Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+                return candidates.SelectMany(c => assemblies.Select(a => a.GetType(c))).FirstOrDefault(t => t != null);
+            });
         }
 
         // the most derived public instance property of that name
         internal static PropertyInfo Property(Type type, string name)
         {
-            return (PropertyInfo)Member(type, name, (t, n) => t.GetProperty(n, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly));
-        }
-
-        private static EventInfo Event(Type type, string name)
-        {
-            return (EventInfo)Member(type, "event " + name, (t, n) => t.GetEvent(n.Substring(6), BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly));
+            return (PropertyInfo)Member(type, name, (t, n) => t.GetProperty(n, Declared));
         }
 
         private static MemberInfo Member(Type type, string name, Func<Type, string, MemberInfo> find)
         {
-            MemberInfo member;
-            lock (s_Members)
+            return s_Members.GetOrAdd((type, name), key =>
             {
-                if (s_Members.TryGetValue((type, name), out member))
+                MemberInfo member = null;
+                for (Type t = type; t != null && member == null; t = t.BaseType)
                 {
-                    return member;
+                    member = find(t, name);
                 }
-            }
-            for (Type t = type; t != null && member == null; t = t.BaseType)
-            {
-                member = find(t, name);
-            }
-            lock (s_Members)
-            {
-                s_Members[(type, name)] = member;
-            }
-            return member;
+                return member;
+            });
         }
 
-        private static MethodInfo Static(Type owner, string name, int count)
+        // Owner's static method taking obj first
+        private static MethodInfo Static(Type owner, string name, int count, object obj)
         {
-            return owner.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == count);
+            return owner.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
+                .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == count && m.GetParameters()[0].ParameterType.IsInstanceOfType(obj));
         }
 
         // a value (a resource, a bound value) as the member's type; Unset when it cannot be
         internal static object ConvertValue(object value, Type type, XElement scope)
         {
+            Type t = Nullable.GetUnderlyingType(type) ?? type;
             if (value == null)
             {
-                return type.IsValueType && Nullable.GetUnderlyingType(type) == null ? Activator.CreateInstance(type) : null;
+                return type.IsValueType && t == type ? Activator.CreateInstance(type) : null;
             }
             if (type.IsInstanceOfType(value))
             {
@@ -520,18 +461,13 @@ namespace StandIn
             {
                 return FromString(text, type, scope);
             }
-            Type t = Nullable.GetUnderlyingType(type) ?? type;
             if (t == typeof(string))
             {
                 return Convert.ToString(value, Invariant);
             }
-            if (value is Uri uri && t.IsAssignableFrom(typeof(BitmapImage)))
+            if (value is Uri || value is Color)
             {
-                return new BitmapImage(uri);
-            }
-            if (value is Color color && t.IsAssignableFrom(typeof(SolidColorBrush)))
-            {
-                return new SolidColorBrush(color);
+                return FromString(value.ToString(), type, scope);
             }
             try
             {
@@ -548,91 +484,47 @@ namespace StandIn
         internal static object FromString(string s, Type type, XElement scope)
         {
             Type t = Nullable.GetUnderlyingType(type) ?? type;
+            Func<string, object> parse;
             try
             {
                 if (t == typeof(string) || t == typeof(object))
                 {
                     return s;
                 }
-                if (t.IsEnum)
+                if (Parsers.TryGetValue(t, out parse))
                 {
-                    return Enum.Parse(t, s, true);
+                    return parse(s);
                 }
-                if (t == typeof(bool))
+                if (t.IsEnum || t.IsPrimitive)
                 {
-                    return bool.Parse(s);
+                    return t.IsEnum ? Enum.Parse(t, s, true) : Convert.ChangeType(s, t, Invariant);
                 }
-                if (t == typeof(double))
+                if (t.IsAssignableFrom(typeof(SolidColorBrush)) || t.IsAssignableFrom(typeof(BitmapImage)))
                 {
-                    return s == "Auto" ? double.NaN : double.Parse(s, Invariant);
-                }
-                if (t.IsPrimitive)
-                {
-                    return Convert.ChangeType(s, t, Invariant);
-                }
-                if (t == typeof(Uri))
-                {
-                    return new Uri(s, UriKind.RelativeOrAbsolute);
-                }
-                if (t == typeof(TimeSpan))
-                {
-                    return TimeSpan.Parse(s, Invariant);
-                }
-                if (t == typeof(Duration))
-                {
-                    return s == "Automatic" || s == "Forever" ? Duration.Automatic : new Duration(TimeSpan.Parse(s, Invariant));
-                }
-                if (t == typeof(KeyTime))
-                {
-                    return KeyTime.FromTimeSpan(TimeSpan.Parse(s, Invariant));
-                }
-                if (t == typeof(RepeatBehavior))
-                {
-                    return s == "Forever" ? RepeatBehavior.Forever : new RepeatBehavior(double.Parse(s.TrimEnd('x'), Invariant));
-                }
-                if (t == typeof(GridLength))
-                {
-                    return s == "Auto" ? GridLength.Auto : s.EndsWith("*") ? new GridLength(s == "*" ? 1 : double.Parse(s.TrimEnd('*'), Invariant), GridUnitType.Star)
-                        : new GridLength(double.Parse(s, Invariant));
-                }
-                if (t == typeof(Color))
-                {
-                    return ParseColor(s);
-                }
-                if (t.IsAssignableFrom(typeof(SolidColorBrush)))
-                {
-                    return new SolidColorBrush(ParseColor(s));
-                }
-                if (t.IsAssignableFrom(typeof(BitmapImage)))
-                {
-                    return new BitmapImage(new Uri(s, UriKind.RelativeOrAbsolute));
+                    return t.IsAssignableFrom(typeof(SolidColorBrush)) ? new SolidColorBrush(ParseColor(s)) : new BitmapImage(new Uri(s, UriKind.RelativeOrAbsolute));
                 }
                 if (t == typeof(Type))
                 {
-                    return ResolveTypeName(s, scope) ?? Unset;
+                    // "prefix:Name" or "Name", as in Style TargetType
+                    int colon = s.IndexOf(':');
+                    XNamespace ns = colon < 0 ? scope.GetDefaultNamespace() : scope.GetNamespaceOfPrefix(s.Substring(0, colon));
+                    return (ns == null ? null : ResolveType(ns + s.Substring(colon + 1))) ?? Unset;
                 }
-                if (t == typeof(InputScope))
+                ConstructorInfo byText = t.GetConstructor(new[] { typeof(string) });
+                if (byText != null)
                 {
-                    return new InputScope();
+                    return byText.Invoke(new object[] { s });
                 }
-                ConstructorInfo byName = t.GetConstructor(new[] { typeof(string) });
-                if (byName != null)
+                // numbers: "1", "1,2" or "1,2,3,4" for a Thickness, as many as a constructor takes otherwise (Point, Size, Rect)
+                object[] n = s.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => (object)double.Parse(x, Invariant)).ToArray();
+                if (t == typeof(Thickness) && n.Length < 4)
                 {
-                    return byName.Invoke(new object[] { s });
+                    n = n.Length == 1 ? new[] { n[0], n[0], n[0], n[0] } : new[] { n[0], n[1], n[0], n[1] };
                 }
-                if (t.IsValueType)
+                ConstructorInfo byNumbers = t.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == n.Length && c.GetParameters().All(p => p.ParameterType == typeof(double)));
+                if (t.IsValueType && byNumbers != null)
                 {
-                    // "1", "1,2" or "1,2,3,4" (Thickness); otherwise as many numbers as a constructor takes (Point, Size, Rect)
-                    object[] n = s.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => (object)double.Parse(x, Invariant)).ToArray();
-                    if (t == typeof(Thickness) && n.Length < 4)
-                    {
-                        n = n.Length == 1 ? new[] { n[0], n[0], n[0], n[0] } : new[] { n[0], n[1], n[0], n[1] };
-                    }
-                    ConstructorInfo byNumbers = t.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == n.Length && c.GetParameters().All(p => p.ParameterType == typeof(double)));
-                    if (byNumbers != null)
-                    {
-                        return byNumbers.Invoke(n);
-                    }
+                    return byNumbers.Invoke(n);
                 }
             }
             catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentException || ex is InvalidCastException || ex is IndexOutOfRangeException)
@@ -645,27 +537,19 @@ namespace StandIn
         // "#AARRGGBB", "#RRGGBB", "#ARGB", "#RGB" or a colour's name
         internal static Color ParseColor(string s)
         {
-            if (s.StartsWith("#"))
+            if (!s.StartsWith("#"))
             {
-                string hex = s.Substring(1);
-                if (hex.Length <= 4)
+                PropertyInfo named = typeof(Colors).GetProperty(s, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
+                System.Drawing.Color known = System.Drawing.Color.FromName(s);
+                if (named == null && !known.IsKnownColor)
                 {
-                    hex = string.Concat(hex.Select(c => new string(c, 2)));
+                    throw new FormatException("No colour " + s);
                 }
-                uint argb = uint.Parse(hex.Length == 6 ? "FF" + hex : hex, NumberStyles.HexNumber, Invariant);
-                return Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+                return named != null ? (Color)named.GetValue(null) : Color.FromArgb(known.A, known.R, known.G, known.B);
             }
-            PropertyInfo named = typeof(Colors).GetProperty(s, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-            if (named != null)
-            {
-                return (Color)named.GetValue(null);
-            }
-            System.Drawing.Color known = System.Drawing.Color.FromName(s);
-            if (!known.IsKnownColor)
-            {
-                throw new FormatException("No colour " + s);
-            }
-            return Color.FromArgb(known.A, known.R, known.G, known.B);
+            string hex = s.Length <= 5 ? string.Concat(s.Substring(1).Select(c => new string(c, 2))) : s.Substring(1);
+            uint argb = uint.Parse(hex.Length == 6 ? "FF" + hex : hex, NumberStyles.HexNumber, Invariant);
+            return Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
         }
 
         // ends the bindings of the element and everything below it (containers an items control dropped)
@@ -692,76 +576,40 @@ namespace StandIn
             internal string this[string key] => Named.TryGetValue(key, out string value) ? value : null;
             internal string First => Args.Count > 0 ? Args[0] : null;
 
+            // one level of nesting is enough for the phone's XAML
             internal static Markup Parse(string text)
             {
-                string body = text.Trim();
-                body = body.Substring(1, body.Length - 2).Trim();
-                int space = body.IndexOfAny(new[] { ' ', '\t', '\r', '\n' });
-                string name = space < 0 ? body : body.Substring(0, space);
-                Markup markup = new Markup { Name = name.Substring(name.IndexOf(':') + 1) };
-                string rest = space < 0 ? "" : body.Substring(space + 1);
-                int depth = 0;
-                int start = 0;
-                bool quoted = false;
-                for (int i = 0; i <= rest.Length; i++)
+                Match match = Regex.Match(text.Trim(), @"^\{\s*(?:\w+:)?(\w+)\s*(.*)\}$", RegexOptions.Singleline);
+                Markup markup = new Markup { Name = match.Groups[1].Value };
+                foreach (Match part in Regex.Matches(match.Groups[2].Value, @"(?:[^,{']|\{[^}]*\}|'[^']*')+"))
                 {
-                    if (i == rest.Length || (rest[i] == ',' && depth == 0 && !quoted))
+                    Match named = Regex.Match(part.Value.Trim(), @"^(\w+)\s*=(.*)$", RegexOptions.Singleline);
+                    string value = (named.Success ? named.Groups[2].Value : part.Value).Trim().Trim('\'');
+                    if (named.Success)
                     {
-                        markup.Add(rest.Substring(start, i - start).Trim());
-                        start = i + 1;
+                        markup.Named[named.Groups[1].Value] = value;
                     }
-                    else if (rest[i] == '\'')
+                    else if (value.Length > 0)
                     {
-                        quoted = !quoted;
-                    }
-                    else if (!quoted)
-                    {
-                        depth += rest[i] == '{' ? 1 : rest[i] == '}' ? -1 : 0;
+                        markup.Args.Add(value);
                     }
                 }
                 return markup;
             }
-
-            private void Add(string part)
-            {
-                int equals = part.IndexOf('=');
-                int brace = part.IndexOf('{');
-                if (part.Length == 0)
-                {
-                    return;
-                }
-                if (equals > 0 && (brace < 0 || equals < brace))
-                {
-                    Named[part.Substring(0, equals).Trim()] = Unquote(part.Substring(equals + 1).Trim());
-                }
-                else
-                {
-                    Args.Add(Unquote(part));
-                }
-            }
-
-            private static string Unquote(string s)
-            {
-                return s.Length >= 2 && s[0] == '\'' && s[s.Length - 1] == '\'' ? s.Substring(1, s.Length - 2) : s;
-            }
         }
 
-        // a {Binding}: evaluated against the inherited DataContext (or Source / ElementName), again when that
-        // changes or the source raises PropertyChanged; TwoWay writes the target's changes back
+        // a {Binding Path, Converter=, ConverterParameter=, Mode=}: evaluated against the inherited DataContext, again when
+        // that changes or the source raises PropertyChanged; TwoWay writes the target's changes back
         private sealed class BindingExpression
         {
             private readonly object m_Target;
             private readonly PropertyInfo m_Property;
             private readonly FrameworkElement m_Element;
-            private readonly FrameworkElement m_Scope;
             private readonly XElement m_Xml;
             private readonly string[] m_Path;
             private readonly IValueConverter m_Converter;
             private readonly object m_Parameter;
             private readonly BindingMode m_Mode = BindingMode.OneWay;
-            private readonly string m_ElementName;
-            private readonly string m_Format;
-            private readonly object m_Source = Unset;
             private readonly object m_Default;
             private readonly List<INotifyPropertyChanged> m_Watched = new List<INotifyPropertyChanged>();
             private bool m_Busy;
@@ -771,51 +619,33 @@ namespace StandIn
                 m_Target = target;
                 m_Property = property;
                 m_Xml = e;
-                m_Scope = ctx.Scope;
                 m_Element = ctx.Ancestors.OfType<FrameworkElement>().LastOrDefault();
                 string path = markup["Path"] ?? markup.First;
                 m_Path = string.IsNullOrEmpty(path) || path == "." ? new string[0] : path.Split('.');
-                m_Converter = markup["Converter"] == null ? null : Value(markup["Converter"], e, ctx) as IValueConverter;
-                m_Parameter = markup["ConverterParameter"] == null ? null : Value(markup["ConverterParameter"], e, ctx);
-                if (markup["Mode"] != null)
-                {
-                    m_Mode = (BindingMode)Enum.Parse(typeof(BindingMode), markup["Mode"], true);
-                }
-                m_ElementName = markup["ElementName"];
-                m_Format = markup["StringFormat"];
-                if (markup["Source"] != null)
-                {
-                    m_Source = Value(markup["Source"], e, ctx);
-                }
+                m_Converter = Value(markup["Converter"], ctx) as IValueConverter;
+                m_Parameter = Value(markup["ConverterParameter"], ctx);
+                m_Mode = markup["Mode"] == null ? m_Mode : (BindingMode)Enum.Parse(typeof(BindingMode), markup["Mode"], true);
                 m_Default = property.CanRead ? property.GetValue(target) : null;
             }
 
-            private static object Value(string text, XElement e, Context ctx)
+            private static object Value(string text, Context ctx)
             {
-                object value = text.StartsWith("{") ? Provide(Markup.Parse(text), e, ctx) : text;
+                object value = text != null && text.StartsWith("{") ? Provide(Markup.Parse(text), ctx) : text;
                 return value == Unset ? null : value;
             }
 
             internal void Attach()
             {
-                object key = (object)m_Element ?? m_Target;
-                s_Bindings.GetOrCreateValue(key).Add(this);
+                s_Bindings.GetOrCreateValue((object)m_Element ?? m_Target).Add(this);
                 if (m_Element != null)
                 {
                     m_Element.DataContextChanged += OnContextChanged;
                 }
-                if (m_Mode == BindingMode.TwoWay)
+                // TextChanged, ValueChanged, Checked/Unchecked... tell of the target's changes
+                foreach (string name in m_Mode != BindingMode.TwoWay ? new string[0] : m_Property.Name == "IsChecked" ? new[] { "Checked", "Unchecked" } : new[] { m_Property.Name + "Changed" })
                 {
-                    Action back = WriteBack;
-                    foreach (string name in m_Property.Name == "IsChecked" ? new[] { "Checked", "Unchecked" } : new[] { m_Property.Name + "Changed" })
-                    {
-                        EventInfo ev = Event(m_Target.GetType(), name);
-                        if (ev != null)
-                        {
-                            ParameterExpression[] args = ev.EventHandlerType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
-                            ev.AddEventHandler(m_Target, Expression.Lambda(ev.EventHandlerType, Expression.Invoke(Expression.Constant(back)), args).Compile());
-                        }
-                    }
+                    EventInfo ev = m_Target.GetType().GetEvent(name);
+                    ev?.AddEventHandler(m_Target, Delegate.CreateDelegate(ev.EventHandlerType, this, typeof(BindingExpression).GetMethod(nameof(WriteBack), BindingFlags.Instance | BindingFlags.NonPublic)));
                 }
                 Update();
             }
@@ -826,7 +656,7 @@ namespace StandIn
                 {
                     m_Element.DataContextChanged -= OnContextChanged;
                 }
-                Unwatch();
+                Watch(null);
             }
 
             private void OnContextChanged(object sender, EventArgs e)
@@ -842,24 +672,25 @@ namespace StandIn
                 }
             }
 
-            private object Source()
+            // watches the source (null: stops watching all)
+            private void Watch(object source)
             {
-                if (m_Source != Unset)
+                if (source is INotifyPropertyChanged notifying)
                 {
-                    return m_Source;
+                    notifying.PropertyChanged += OnSourceChanged;
+                    m_Watched.Add(notifying);
                 }
-                if (m_ElementName != null)
+                else if (source == null)
                 {
-                    return m_Scope?.FindName(m_ElementName);
+                    m_Watched.ForEach(w => w.PropertyChanged -= OnSourceChanged);
+                    m_Watched.Clear();
                 }
-                // a binding of DataContext itself reads the parent's
-                return m_Property.Name == "DataContext" && m_Target == m_Element ? (m_Element.Parent as FrameworkElement)?.DataContext : m_Element?.DataContext;
             }
 
-            private void Unwatch()
+            // a binding of DataContext itself reads the parent's
+            private object Source()
             {
-                m_Watched.ForEach(w => w.PropertyChanged -= OnSourceChanged);
-                m_Watched.Clear();
+                return m_Property.Name == "DataContext" && m_Target == m_Element ? (m_Element.Parent as FrameworkElement)?.DataContext : m_Element?.DataContext;
             }
 
             private void Update()
@@ -871,36 +702,22 @@ namespace StandIn
                 m_Busy = true;
                 try
                 {
-                    Unwatch();
+                    Watch(null);
                     object value = Source();
                     bool found = value != null || m_Path.Length == 0;
                     for (int i = 0; i < m_Path.Length && found; i++)
                     {
-                        if (value is INotifyPropertyChanged source)
-                        {
-                            source.PropertyChanged += OnSourceChanged;
-                            m_Watched.Add(source);
-                        }
+                        Watch(m_Mode == BindingMode.OneTime ? Unset : value);
                         PropertyInfo property = Property(value.GetType(), m_Path[i]);
                         value = property?.GetValue(value, NoWrap, null, null, null);
                         found = property != null && (value != null || i == m_Path.Length - 1);
                     }
-                    if (!found)
+                    if (found && m_Converter != null)
                     {
-                        value = m_Default;
+                        value = m_Converter.Convert(value, m_Property.PropertyType, m_Parameter, CultureInfo.CurrentCulture);
                     }
-                    else
-                    {
-                        if (m_Converter != null)
-                        {
-                            value = m_Converter.Convert(value, m_Property.PropertyType, m_Parameter, CultureInfo.CurrentCulture);
-                        }
-                        if (m_Format != null)
-                        {
-                            value = string.Format(CultureInfo.CurrentCulture, m_Format.Contains("{0") ? m_Format : "{0:" + m_Format + "}", value);
-                        }
-                        value = ConvertValue(value, m_Property.PropertyType, m_Xml);
-                    }
+                    // an unresolved path leaves the target's own value
+                    value = found ? ConvertValue(value, m_Property.PropertyType, m_Xml) : m_Default;
                     if (value != Unset)
                     {
                         m_Property.SetValue(m_Target, value, NoWrap, null, null, null);
@@ -912,29 +729,20 @@ namespace StandIn
                 }
             }
 
-            private void WriteBack()
+            private void WriteBack(object sender, EventArgs e)
             {
-                if (m_Busy || m_Path.Length == 0)
-                {
-                    return;
-                }
-                object owner = Source();
+                object owner = m_Busy || m_Path.Length == 0 ? null : Source();
                 for (int i = 0; i < m_Path.Length - 1 && owner != null; i++)
                 {
                     owner = Property(owner.GetType(), m_Path[i])?.GetValue(owner);
                 }
                 PropertyInfo property = owner == null ? null : Property(owner.GetType(), m_Path[m_Path.Length - 1]);
-                if (property == null || !property.CanWrite)
-                {
-                    return;
-                }
-                object value = m_Property.GetValue(m_Target);
-                if (m_Converter != null)
+                object value = property == null || !property.CanWrite ? Unset : m_Property.GetValue(m_Target);
+                if (value != Unset && m_Converter != null)
                 {
                     value = m_Converter.ConvertBack(value, property.PropertyType, m_Parameter, CultureInfo.CurrentCulture);
                 }
-                value = ConvertValue(value, property.PropertyType, m_Xml);
-                if (value == Unset)
+                if (value == Unset || (value = ConvertValue(value, property.PropertyType, m_Xml)) == Unset)
                 {
                     return;
                 }
@@ -957,13 +765,9 @@ namespace StandIn
         // an element's children: an items control's containers, a panel's children, the content or child
         internal static IEnumerable<DependencyObject> Children(DependencyObject node)
         {
-            if (node is ItemsControl items)
+            if (node is ItemsControl || node is Panel)
             {
-                return items.ItemContainers;
-            }
-            if (node is Panel panel)
-            {
-                return panel.Children;
+                return node is Panel panel ? panel.Children : ((ItemsControl)node).ItemContainers;
             }
             PropertyInfo content = node is FrameworkElement ? Xaml.Property(node.GetType(), "Content") ?? Xaml.Property(node.GetType(), "Child") : null;
             return content?.GetValue(node) is DependencyObject child ? new[] { child } : Enumerable.Empty<DependencyObject>();
@@ -971,14 +775,7 @@ namespace StandIn
 
         internal static IEnumerable<DependencyObject> Descendants(DependencyObject node)
         {
-            yield return node;
-            foreach (DependencyObject child in Children(node).ToList())
-            {
-                foreach (DependencyObject below in Descendants(child))
-                {
-                    yield return below;
-                }
-            }
+            return new[] { node }.Concat(Children(node).ToList().SelectMany(Descendants));
         }
 
         // raises an event on origin, then on each parent until a handler sets Handled; answers whether one did
@@ -1005,13 +802,10 @@ namespace StandIn
         internal static void Rebuild(ItemsControl control, bool reset)
         {
             List<object> items = control.ItemList.Cast<object>().ToList();
-            foreach (UIElement old in control.ItemContainers)
+            foreach (UIElement old in control.ItemContainers.Where(c => !items.Contains(c)))
             {
-                if (!items.Contains(old))
-                {
-                    FrameworkElement.SetParent(old, null);
-                    Xaml.Detach(old);
-                }
+                FrameworkElement.SetParent(old, null);
+                Xaml.Detach(old);
             }
             control.ItemContainers.Clear();
             foreach (object item in items)
@@ -1038,7 +832,7 @@ namespace StandIn
                 control.ItemContainers.Add(container);
             }
             Selector selector = control as Selector;
-            if (selector != null && selector.SelectedItem != null && (reset || !items.Contains(selector.SelectedItem)))
+            if (selector?.SelectedItem != null && (reset || !items.Contains(selector.SelectedItem)))
             {
                 selector.SelectedIndex = -1;
             }
@@ -1080,7 +874,6 @@ namespace StandIn
                 { "PhoneLightThemeVisibility", Visibility.Collapsed }, { "PhoneDarkThemeVisibility", Visibility.Visible },
                 { "PhoneLightThemeOpacity", 0.0 }, { "PhoneDarkThemeOpacity", 1.0 },
                 { "PhoneHorizontalMargin", new Thickness(12, 0, 12, 0) }, { "PhoneVerticalMargin", new Thickness(0, 12, 0, 12) },
-                { "PhoneMargin", new Thickness(12, 12, 12, 12) }, { "PhoneTouchTargetOverhang", new Thickness(12, 12, 12, 12) },
                 { "PhoneTouchTargetLargeOverhang", new Thickness(12, 20, 12, 20) }, { "PhoneBorderThickness", new Thickness(3, 3, 3, 3) },
                 { "PhoneStrokeThickness", 3.0 }
             };

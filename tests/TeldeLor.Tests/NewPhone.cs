@@ -25,6 +25,7 @@ namespace TeldeLor.Tests
 
         protected NewPhone()
         {
+            StandIn.Phone.Reset();
             IsolatedStorageFile.GetUserStoreForApplication().Remove();
             foreach (Type type in typeof(App).Assembly.GetTypes())
             {
