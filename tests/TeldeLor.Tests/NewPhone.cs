@@ -1,8 +1,12 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using StandIn;
+using TeldeLor.Classes;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,11 +14,15 @@ using Xunit;
 namespace TeldeLor.Tests
 {
     /// <summary>
-    /// Each test starts as a new phone: an empty isolated store under a temporary XDG_DATA_HOME
-    /// and the app's static fields back at their defaults.
+    /// Each test starts as a new phone: an empty isolated store under a temporary XDG_DATA_HOME,
+    /// the stand-in's state cleared and the app's static fields back at their defaults. Media is
+    /// a fresh folder the test fills and serves with the stand-in media server.
     /// </summary>
-    public abstract class NewPhone
+    public abstract class NewPhone : IDisposable
     {
+        protected readonly string Media = Directory.CreateTempSubdirectory("teldelor-media-").FullName;
+        protected MediaServer Server;
+
         [ModuleInitializer]
         internal static void UseTemporaryStore()
         {
@@ -25,7 +33,7 @@ namespace TeldeLor.Tests
 
         protected NewPhone()
         {
-            StandIn.Phone.Reset();
+            Phone.Reset();
             IsolatedStorageFile.GetUserStoreForApplication().Remove();
             foreach (Type type in typeof(App).Assembly.GetTypes())
             {
@@ -39,11 +47,58 @@ namespace TeldeLor.Tests
             }
         }
 
+        public virtual void Dispose()
+        {
+            Phone.Close();
+            Server?.Dispose();
+            Directory.Delete(Media, true);
+        }
+
+        /// <summary>Writes a file under the media folder (bytes of its own name when none are given).</summary>
+        protected string MediaFile(string path, byte[] bytes = null)
+        {
+            string full = Path.Combine(Media, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            File.WriteAllBytes(full, bytes ?? System.Text.Encoding.UTF8.GetBytes(path));
+            return full;
+        }
+
+        /// <summary>Serves the media folder and stores it as the phone's selected server, as the settings pages would.</summary>
+        protected void StoreServer(string user = null, string password = null)
+        {
+            Server = new MediaServer(Media, 0, user, password);
+            Server.Start();
+            DataStore.ConnectionDetails = new ObservableCollection<Servers>
+            {
+                new Servers { Name = "Home", URI = "http://127.0.0.1", PORT = Server.Port, LOGINNAME = user ?? "", PASSWORD = password ?? "", SELECTED = true, ID = Guid.NewGuid() }
+            };
+            RecentItemActions.SaveServers();
+            DataStore.ConnectionDetails = null;
+        }
+
+        /// <summary>Starts the app, as from Start, and lets it settle.</summary>
+        protected static void Launch()
+        {
+            Phone.Launch(typeof(App).Assembly);
+        }
+
+        /// <summary>The paths and queries the media server was asked for.</summary>
+        protected string[] Asked(string path) => Server.Requests.Where(r => r.StartsWith(path, StringComparison.Ordinal)).ToArray();
+
         protected static bool StoreHas(string path)
         {
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 return store.FileExists(path);
+            }
+        }
+
+        protected static string StoreText(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (StreamReader reader = new StreamReader(store.OpenFile(path, FileMode.Open)))
+            {
+                return reader.ReadToEnd();
             }
         }
     }
