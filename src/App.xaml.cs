@@ -91,10 +91,15 @@ namespace TeldeLor
                 rateReminder.RecurrencePerUsageCount = 20;
                 rateReminder.AllowUsersToSkipFurtherReminders= true;
 
-                // A value of 2 marks an upgrade, which shows the new-version notice.
+                // A value of 2 marks an upgrade, which shows the new-version notice. A new install
+                // (1) writes the version marker at once, so it is not taken for an upgrade later.
                 if (Helpers.NewOrUpgrade == 2)
                 {
                     ShowNewVersion = true;
+                }
+                else if (Helpers.NewOrUpgrade == 1)
+                {
+                    Helpers.DoneNewVersion();
                 }
 
                 mtiks.Instance.Start("YOUR_MTIKS_APP_KEY", Assembly.GetExecutingAssembly());

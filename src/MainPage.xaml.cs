@@ -472,15 +472,12 @@ namespace TeldeLor
 
                  ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
                  {
-                     if (AnItem.Count != MenuItems.Count)
-                     {
-                         AnItem = MenuItems;
-                         _CommunicatingProgress.IsRunning = false;
-                         _MainMenu.ItemsSource = AnItem;
-                         _LandscapeMainMenu.ItemsSource = AnItem;
-                         _MainMenu.IsHitTestVisible = true;
-                         _RecentLists.IsHitTestVisible = true;
-                     }
+                     AnItem = MenuItems;
+                     _CommunicatingProgress.IsRunning = false;
+                     _MainMenu.ItemsSource = AnItem;
+                     _LandscapeMainMenu.ItemsSource = AnItem;
+                     _MainMenu.IsHitTestVisible = true;
+                     _RecentLists.IsHitTestVisible = true;
 
                  }));
 
@@ -491,9 +488,8 @@ namespace TeldeLor
                 String message = ex.Message;
                 ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
                 {
-                    ConnectionMade = false;
+                    Helpers.ConnectionMade = false;
                     _CommunicatingProgress.IsRunning = false;
-                    ConnectionMade = false;
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
                     _RecentLists.IsHitTestVisible = false;

@@ -164,7 +164,7 @@ namespace TeldeLor
                     MessageBoxResult result = MessageBox.Show("Would you like to see what's new in this version?\n\nYou can always view the information later from the settings --> info page.", "What's New", MessageBoxButton.OKCancel);
                     if (result == MessageBoxResult.OK)
                     {
-                        NavigationService.Navigate(new Uri("/Pages/NewStuff/1point7.xaml", UriKind.Relative));
+                        NavigationService.Navigate(new Uri("/Pages/VideoPages/WhatsNewVideo.xaml", UriKind.Relative));
                     }
                     Helpers.DoneNewVersion();
                 }

@@ -410,7 +410,7 @@ namespace TeldeLor.Classes
                 }
                 try
                 {
-                    Helpers.myParent.NavigationService.Navigate(new Uri(string.Format("/Pages/TestPicture.xaml?index={0}", item.Tag), UriKind.RelativeOrAbsolute));
+                    Helpers.myParent.NavigationService.Navigate(new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", AlbumStore[int.Parse(item.Tag)].URL, AlbumStore[int.Parse(item.Tag)].Name), UriKind.RelativeOrAbsolute));
                 }
                 catch
                 {

@@ -578,6 +578,8 @@ namespace TeldeLor.Classes
         public static void LoadBookmarks(string filename)
         {
             string path = "/bookmarks/" + filename;
+            // A file with no readable bookmarks gets none, not the previous file's list.
+            DataStore.Bookmarks = null;
 
             using (IsolatedStorageFile isFile = IsolatedStorageFile.GetUserStoreForApplication())
             {

@@ -119,11 +119,14 @@ namespace TeldeLor.Pages
             {
                 var results = from items in DataStore.ConnectionDetails where items.ID.ToString() == _DisplayName.Tag.ToString() select items;
 
-                // The selected state and its tick icon carry over from the entry being replaced.
+                // The selected state and its tick icon carry over from the entry being replaced, and
+                // the replacement becomes the current server.
                 if (results.ElementAt(0).SELECTED)
                 {
                     thisServer.IMAGE = "/Images/accept.png";
                     thisServer.SELECTED = true;
+                    DataStore.SelectedServer = thisServer;
+                    Helpers.ConnectionMade = false;
                 }
 
                 // The index lets the replacement take the old entry's position, keeping the list
@@ -146,6 +149,13 @@ namespace TeldeLor.Pages
                 if (DataStore.ConnectionDetails == null)
                 {
                     DataStore.ConnectionDetails = new System.Collections.ObjectModel.ObservableCollection<Servers>();
+                }
+                // With no server selected yet, the new one is selected, as ServerSelector_Tap does.
+                if (!DataStore.ConnectionDetails.Any(item => item.SELECTED))
+                {
+                    thisServer.SELECTED = true;
+                    thisServer.IMAGE = "/Images/accept.png";
+                    DataStore.SelectedServer = thisServer;
                 }
                 DataStore.ConnectionDetails.Add(thisServer);
             }

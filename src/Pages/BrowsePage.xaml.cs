@@ -47,7 +47,7 @@ namespace TeldeLor.Pages
         /// </summary>
         private ObservableCollection<BramevelFolders> Smh;
         private BackgroundWorker bw;
-        private string Artist, StoredArtist;
+        private string Artist, StoredArtist = String.Empty;
         private bool ImageAlreadyExists;
         private XNamespace dc = "http://purl.org/dc/elements/1.1/";
         private XNamespace ns = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
@@ -577,8 +577,8 @@ namespace TeldeLor.Pages
                 }
 
 
-                // StoredArtist is set only by _PlayItemTap_Tap. While it is null, the comparison
-                // with String.Empty is true, so Album is set to null.
+                // StoredArtist is set only by _PlayItemTap_Tap; until then it is empty and Album is
+                // left as the server gave it.
                 if (StoredArtist != String.Empty)
                 {
                     Folder.Album = StoredArtist;
@@ -821,8 +821,9 @@ namespace TeldeLor.Pages
                 if (Folder.Type == "photo")
                 {
                     // Photo taps hand the whole folder to the viewer with the tapped index.
-                    // AlbumStore must be the same Smh instance so the index lines up.
-                    Helpers.CreateStandaloneRecentItem(Folder, 1, 3, Smh.IndexOf(Folder).ToString());
+                    // AlbumStore must be the same Smh instance so the index lines up. The recent
+                    // item keeps only this photo, so its tag is empty (its index 0).
+                    Helpers.CreateStandaloneRecentItem(Folder, 1, 3, string.Empty);
 
 
                     if (Helpers.AlbumStore == null)
@@ -832,7 +833,7 @@ namespace TeldeLor.Pages
 
                     Helpers.AlbumStore = Smh;
 
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/TestPicture.xaml?index={0}", Smh.IndexOf(Folder)), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Helpers.AlbumStore[Smh.IndexOf(Folder)].URL, Helpers.AlbumStore[Smh.IndexOf(Folder)].Name), UriKind.RelativeOrAbsolute)));
                 }
             }
             
@@ -1390,7 +1391,7 @@ namespace TeldeLor.Pages
 
                 if (Folder.Type == "photo")
                 {
-                    Helpers.CreateStandaloneRecentItem(Folder, 1, 3, Smh.IndexOf(Folder).ToString());
+                    Helpers.CreateStandaloneRecentItem(Folder, 1, 3, string.Empty);
 
                     if (Helpers.AlbumStore == null)
                     {
@@ -1400,7 +1401,7 @@ namespace TeldeLor.Pages
                     Helpers.AlbumStore = Smh;
 
 
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/TestPicture.xaml?index={0}", Smh.IndexOf(Folder)), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Helpers.AlbumStore[Smh.IndexOf(Folder)].URL, Helpers.AlbumStore[Smh.IndexOf(Folder)].Name), UriKind.RelativeOrAbsolute)));
                 }
             }
         }

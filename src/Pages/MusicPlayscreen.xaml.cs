@@ -70,7 +70,8 @@ namespace TeldeLor.Pages
                 }
                 else
                 {
-                    Item.URL = Helpers.GetProperURL(Item.URL);
+                    // A stream elsewhere than on a known server keeps its own URL.
+                    Item.URL = Helpers.CleanURL(Item.URL).Contains("://") ? Item.URL : Helpers.GetProperURL(Item.URL);
                     _AlbumImage.Source = new BitmapImage(new Uri("/Images/PlaceHolders/streaming.png", UriKind.Relative));
                     Item.LargeImage = "/Images/PlaceHolders/streaming.png";
                     Item.Album = "Streaming Audio";
@@ -313,7 +314,7 @@ namespace TeldeLor.Pages
                 
                 PageTitle.Text = RandomCollection.ElementAt(CurrentIndex).Name;
                 _ArtistDisplay.Text = "Streaming Audio";
-                _AlbumImage.Source = new BitmapImage(new Uri(RandomCollection.ElementAt(CurrentIndex).LargeImage));
+                _AlbumImage.Source = new BitmapImage(new Uri(RandomCollection.ElementAt(CurrentIndex).LargeImage, UriKind.Relative));
                 setDuration(CurrentIndex);
             }
 

@@ -52,6 +52,19 @@ namespace TeldeLor.Pages
 
             _bufferSelect.SelectedIndex = settings.BufferIndex; 
 
+            // Each toggle shows its stored setting.
+            _ForcedProfile.IsChecked = settings.ForceGUID;
+            _CustomVideo.IsChecked = settings.UseCustomVideoPortal;
+            _AllowLandscape.IsChecked = settings.AllowLandscape;
+            _Rununderlock.IsChecked = settings.RunsUnderLock;
+            _MusicArt.IsChecked = settings.DownloadMusicArt;
+            _TileArt.IsChecked = settings.TileArt;
+            _VibrateTouch.IsChecked = settings.AVibe;
+            _MovieArt.IsChecked = settings.DownloadMovieArt;
+            __TVArt.IsChecked = settings.DownloadTVArt;
+            _DownloadBattery.IsChecked = settings.DownloadBattery;
+            _Download3G.IsChecked = settings.Download3g;
+
             // Same dependency as in _CustomVideo_Click: the tile art toggle is usable only while
             // music art downloading is on.
             if (settings.DownloadMusicArt == true)
@@ -175,7 +188,7 @@ namespace TeldeLor.Pages
 
         private void NewButton_Click(object sender, EventArgs e)
         {
-            NavigationService.Navigate(new Uri("/Pages/NewStuff/1point7.xaml", UriKind.Relative)); 
+            NavigationService.Navigate(new Uri("/Pages/VideoPages/WhatsNewVideo.xaml", UriKind.Relative)); 
         }
 
         private void HelpButton_Click(object sender, EventArgs e)
@@ -247,6 +260,11 @@ namespace TeldeLor.Pages
         {
             base.OnNavigatingFrom(e);
 
+            // These toggles have no handler of their own, so they are read here.
+            settings.AllowLandscape = _AllowLandscape.IsChecked == true;
+            settings.DownloadMovieArt = _MovieArt.IsChecked == true;
+            settings.DownloadTVArt = __TVArt.IsChecked == true;
+
             RecentItemActions.SaveSettings(); 
         }
 
@@ -317,6 +335,8 @@ namespace TeldeLor.Pages
                 {
                     DataStore.ConnectionDetails.ElementAt(0).SELECTED = true;
                     DataStore.ConnectionDetails.ElementAt(0).IMAGE = "/Images/accept.png";
+                    DataStore.SelectedServer = DataStore.ConnectionDetails.ElementAt(0);
+                    Helpers.ConnectionMade = false;
                 }
 
                 RecentItemActions.SaveServers();
@@ -411,7 +431,8 @@ namespace TeldeLor.Pages
         }
         /// <summary>
         /// Shared by the Now playing, Download music art and Custom video player toggles. Each
-        /// click refreshes the Now playing label and the tile art dependency, then saves.
+        /// click refreshes the Now playing label and the tile art dependency, stores the toggles,
+        /// then saves.
         /// </summary>
         private void _CustomVideo_Click(object sender, RoutedEventArgs e)
         {
@@ -437,6 +458,11 @@ namespace TeldeLor.Pages
                 _TileArt.IsEnabled = false;
             }
 
+            settings.UseCustomVideoPortal = _CustomVideo.IsChecked == true;
+            settings.RunsUnderLock = _Rununderlock.IsChecked == true;
+            settings.DownloadMusicArt = _MusicArt.IsChecked == true;
+            settings.TileArt = _TileArt.IsChecked == true;
+
             RecentItemActions.SaveSettings();
 
 
@@ -444,6 +470,7 @@ namespace TeldeLor.Pages
 
         private void _ForcedProfile_Click(object sender, RoutedEventArgs e)
         {
+            settings.ForceGUID = _ForcedProfile.IsChecked == true;
             RecentItemActions.SaveSettings();
 
             if (_ForcedProfile.IsChecked == true)
@@ -626,6 +653,7 @@ namespace TeldeLor.Pages
 
         private void _TileArt_Click(object sender, RoutedEventArgs e)
         {
+            settings.TileArt = _TileArt.IsChecked == true;
             RecentItemActions.SaveSettings();
 
             if (_TileArt.IsChecked == false)
@@ -636,12 +664,13 @@ namespace TeldeLor.Pages
 
         private void _VibrateTouch_Click(object sender, RoutedEventArgs e)
         {
+            settings.AVibe = _VibrateTouch.IsChecked == true;
             RecentItemActions.SaveSettings();
         }
 
         private void _WhatsNew_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Navigate(new Uri("/Pages/NewStuff/1point7.xaml", UriKind.Relative)); 
+            NavigationService.Navigate(new Uri("/Pages/VideoPages/WhatsNewVideo.xaml", UriKind.Relative)); 
         }
 
         private void _Help_Click(object sender, RoutedEventArgs e)

@@ -11,7 +11,7 @@ namespace PhoneHost
     internal static class Program
     {
         private const string Help = "commands: screen, tap NAME [INDEX [CHILD]], doubletap NAME, hold NAME [INDEX], flick NAME left|right, "
-            + "menu NAME INDEX HEADER, appbar TEXT, type NAME TEXT, key NAME Enter, select NAME INDEX, back, open URI, "
+            + "menu NAME INDEX HEADER, appbar TEXT, type NAME TEXT, key NAME Enter, select NAME INDEX, check NAME INDEX, back, open URI, "
             + "rotate landscape|portrait, deactivate, activate, wait SECONDS, ok, cancel, quit";
 
         // stdin lines, read on their own thread so that the UI thread keeps pumping meanwhile; null at the end
@@ -120,6 +120,9 @@ namespace PhoneHost
                     break;
                 case "select":
                     Phone.Select(Arg(args, 0), int.Parse(Arg(args, 1)));
+                    break;
+                case "check":
+                    Phone.Check(Arg(args, 0), int.Parse(Arg(args, 1)));
                     break;
                 case "back":
                     Phone.Back();

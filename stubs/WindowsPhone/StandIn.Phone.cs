@@ -297,7 +297,8 @@ namespace StandIn
 
         public static void Tap(string name) => TapOn(Find(name));
 
-        public static void Tap(string name, int index) => TapOn(Item(name, index));
+        // the finger lands on the item's content, inside its container, so both see the tap
+        public static void Tap(string name, int index) => TapOn(Item(name, index) is ContentControl item && item.Content is UIElement content ? content : Item(name, index));
 
         public static void Tap(string name, int index, string child) => TapOn(Tree.Descendants(Item(name, index)).OfType<FrameworkElement>()
             .FirstOrDefault(e => e.Name == child) ?? throw new ArgumentException("Item " + index + " of " + name + " has no element " + child + "."));
@@ -402,6 +403,25 @@ namespace StandIn
                 else
                 {
                     selected.SetValue(list, index);
+                }
+            });
+        }
+
+        // Ticks (or unticks) the check box of item index of a Rad list whose check mode is on.
+        public static void Check(string name, int index)
+        {
+            RadDataBoundListBox list = Find(name) as RadDataBoundListBox;
+            if (list?.IsCheckModeEnabled != true)
+            {
+                throw new ArgumentException(name + " has no check boxes.");
+            }
+            CheckEnabled(Item(name, index));
+            object item = list.ItemList[index];
+            Input(() =>
+            {
+                if (!list.CheckedItems.Remove(item))
+                {
+                    list.CheckedItems.Add(item);
                 }
             });
         }
@@ -540,13 +560,20 @@ namespace StandIn
         }
 
         private static bool Shown(DependencyObject node) => node is UIElement element && element.Visibility == Visibility.Visible && element.Opacity > 0
-            && (node as Popup)?.IsOpen != false && (node as RadWindow)?.IsOpen != false;
+            && (node as Popup)?.IsOpen != false && (node as RadWindow)?.IsOpen != false && !OffScreen(element);
+
+        // slid off the 480x800 screen by its translate transform (down past the bottom, or up by its own height)
+        private static bool OffScreen(UIElement element) => element.RenderTransform is System.Windows.Media.TranslateTransform slide
+            && (Math.Abs(slide.X) >= 800 || slide.Y >= 800 || slide.Y <= -((element as FrameworkElement)?.Height > 0 ? ((FrameworkElement)element).Height : 800));
 
         // The element of that name on the page (its name scope, then the whole tree and open menus).
         public static UIElement Find(string name)
         {
             PhoneApplicationPage page = CurrentPage ?? throw new InvalidOperationException("No page is shown.");
-            return page.FindName(name) as UIElement
+            object named = page.FindName(name);
+            return named as UIElement
+                // a named gesture listener stands for the element it listens on
+                ?? (named is GestureListener ? Tree.Descendants(page).OfType<UIElement>().FirstOrDefault(e => e.GetValue(GestureService.GestureListenerProperty) == named) : null)
                 ?? Tree.Descendants(page).Concat(ContextMenu.OpenMenus.SelectMany(Tree.Descendants)).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name)
                 ?? throw new ArgumentException("No element " + name + " on " + PageUri + ".");
         }
@@ -610,7 +637,8 @@ namespace StandIn
             {
                 if (Shown(list.ItemContainers[i]))
                 {
-                    screen.Append(' ', depth * 2).AppendLine("#" + i + " " + string.Join(" | ", Texts(list.ItemContainers[i])));
+                    string check = (list as RadDataBoundListBox)?.IsCheckModeEnabled != true ? "" : ((RadDataBoundListBox)list).CheckedItems.Contains(list.ItemList[i]) ? "[x] " : "[ ] ";
+                    screen.Append(' ', depth * 2).AppendLine("#" + i + " " + check + string.Join(" | ", Texts(list.ItemContainers[i])));
                 }
             }
             foreach (DependencyObject child in list == null ? Tree.Children(node) : Enumerable.Empty<DependencyObject>())
@@ -646,6 +674,10 @@ namespace StandIn
                 case Popup _:
                 case RadWindow _:
                     return "(" + (name ?? "popup") + ")";
+                case MediaElement media:
+                    return media.Source == null ? null : "(media " + name + ": " + media.CurrentState + " " + media.Source + ")";
+                case Microsoft.SilverlightMediaFramework.Core.SMFPlayer player:
+                    return player.CurrentPlaylistItem == null ? null : "(player " + name + ": " + player.CurrentPlaylistItem.Title + " " + player.CurrentPlaylistItem.MediaSource + ")";
                 case RadBusyIndicator busy:
                     return busy.IsRunning ? "(busy) " + Text(busy.Content) : null;
                 default:
@@ -688,6 +720,8 @@ namespace StandIn
             ResetStatic(typeof(Microsoft.Phone.BackgroundTransfer.BackgroundTransferService), "m_Requests");
             ResetStatic(typeof(Microsoft.Xna.Framework.Media.MediaLibrary), "SavedPictures");
             ResetStatic(typeof(LocalyticsSession), "<Events>k__BackingField");
+            com.mtiks.winmobile.mtiks.Instance.Events.Clear();
+            ResetStatic(typeof(Control), "Focused");
             IList tiles = (IList)typeof(ShellTile).GetField("m_Tiles", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
             while (tiles?.Count > 1)
             {

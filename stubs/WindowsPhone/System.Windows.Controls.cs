@@ -101,9 +101,28 @@ namespace System.Windows.Controls
         public double FontSize { get; set; } = 20.0;
         public FontFamily FontFamily { get; set; }
 
+        // the control with the focus; it loses it to the next control focused or when its page goes
+        internal static Control Focused;
+
         public bool Focus()
         {
-            return IsEnabled && Visibility == Visibility.Visible;
+            if (!IsEnabled || Visibility != Visibility.Visible)
+            {
+                return false;
+            }
+            if (Focused != this)
+            {
+                Unfocus();
+                Focused = this;
+            }
+            return true;
+        }
+
+        internal static void Unfocus()
+        {
+            Control old = Focused;
+            Focused = null;
+            old?.RaiseLostFocus();
         }
     }
 
@@ -164,6 +183,7 @@ namespace System.Windows.Controls
 
         internal void RaiseNavigatedFrom(NavigationEventArgs e)
         {
+            Control.Unfocus();
             OnNavigatedFrom(e);
         }
 
@@ -258,7 +278,7 @@ namespace System.Windows.Controls
         }
 
         // the items shown: ItemsSource when set, else Items
-        internal IList ItemList
+        internal virtual IList ItemList
         {
             get
             {
@@ -414,25 +434,95 @@ namespace System.Windows.Controls
 
     public sealed class Image : FrameworkElement
     {
-        public ImageSource Source { get; set; }
+        private ImageSource m_Source;
+
+        // The picture's ImageOpened and ImageFailed are raised as the image's own; a picture that is
+        // already open raises ImageOpened once more for the image showing it.
+        public ImageSource Source
+        {
+            get { return m_Source; }
+            set
+            {
+                if (m_Source is Media.Imaging.BitmapImage old)
+                {
+                    old.ImageOpened -= Opened;
+                    old.ImageFailed -= Failed;
+                }
+                m_Source = value;
+                if (value is Media.Imaging.BitmapImage bitmap)
+                {
+                    bitmap.ImageOpened += Opened;
+                    bitmap.ImageFailed += Failed;
+                    if (bitmap.IsOpened)
+                    {
+                        Dispatcher.BeginInvoke(() =>
+                        {
+                            if (m_Source == bitmap)
+                            {
+                                Opened(bitmap, null);
+                            }
+                        });
+                    }
+                }
+            }
+        }
+
         public Stretch Stretch { get; set; } = Stretch.Uniform;
+
+        private void Opened(object sender, RoutedEventArgs e)
+        {
+            ImageOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+        }
+
+        private void Failed(object sender, ExceptionRoutedEventArgs e)
+        {
+            ImageFailed?.Invoke(this, e);
+        }
 
         public event EventHandler<RoutedEventArgs> ImageOpened;
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
     }
 
-    // plays nothing; keeps the state the pages read
+    // Plays nothing. A source opens through the dispatcher (Opening, then MediaOpened and Playing with
+    // AutoPlay); the position advances while Playing. The media's length is not known.
     public sealed class MediaElement : FrameworkElement
     {
-        public Uri Source { get; set; }
+        private Uri m_Source;
+        private TimeSpan m_Position;
+        private DateTime m_Since;
+        private int m_Opening;
+
+        public Uri Source
+        {
+            get { return m_Source; }
+            set
+            {
+                m_Source = value;
+                if (value != null)
+                {
+                    Open();
+                }
+            }
+        }
+
         public bool AutoPlay { get; set; } = true;
-        public TimeSpan Position { get; set; }
+
+        public TimeSpan Position
+        {
+            get { return CurrentState == MediaElementState.Playing ? m_Position + (DateTime.UtcNow - m_Since) : m_Position; }
+            set
+            {
+                m_Position = value < TimeSpan.Zero ? TimeSpan.Zero : value;
+                m_Since = DateTime.UtcNow;
+            }
+        }
+
         public TimeSpan BufferingTime { get; set; }
         public Duration NaturalDuration { get; internal set; }
         public MediaElementState CurrentState { get; internal set; }
         public Stretch Stretch { get; set; } = Stretch.Uniform;
-        public bool CanPause { get; internal set; } = true;
-        public bool CanSeek { get; internal set; } = true;
+        public bool CanPause { get; internal set; }
+        public bool CanSeek { get; internal set; }
         public double BufferingProgress { get; internal set; }
         public double DownloadProgress { get; internal set; }
         public double Volume { get; set; } = 0.5;
@@ -445,23 +535,92 @@ namespace System.Windows.Controls
 
         public void Play()
         {
-            CurrentState = MediaElementState.Playing;
+            if (CanPause)
+            {
+                SetState(MediaElementState.Playing);
+            }
         }
 
         public void Pause()
         {
-            CurrentState = MediaElementState.Paused;
+            if (CanPause)
+            {
+                SetState(MediaElementState.Paused);
+            }
         }
 
         public void Stop()
         {
-            CurrentState = MediaElementState.Stopped;
+            SetState(MediaElementState.Stopped);
             Position = TimeSpan.Zero;
         }
 
+        // The stream's length in time is read from its container (MP4, WMV, MP3) with TagLib; an
+        // unreadable one has no known duration. Nothing is decoded, so the stream is then let go of
+        // (closed), as the phone's player does when its page goes.
         public void SetSource(Stream stream)
         {
-            Source = null;
+            m_Source = null;
+            NaturalDuration = Duration.Automatic;
+            foreach (string type in new[] { "taglib/mp4", "taglib/wmv", "taglib/mp3" })
+            {
+                try
+                {
+                    stream.Position = 0;
+                    using (TagLib.File file = TagLib.File.Create(new StreamAbstraction(stream), type, TagLib.ReadStyle.Average))
+                    {
+                        NaturalDuration = new Duration(file.Properties.Duration);
+                        break;
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            stream.Dispose();
+            Open();
+        }
+
+        // the stream as a file TagLib reads; left open for the player
+        private sealed class StreamAbstraction : TagLib.File.IFileAbstraction
+        {
+            public StreamAbstraction(Stream stream)
+            {
+                ReadStream = stream;
+            }
+
+            public string Name => "stream";
+            public Stream ReadStream { get; }
+            public Stream WriteStream => ReadStream;
+
+            public void CloseStream(Stream stream)
+            {
+            }
+        }
+
+        private void Open()
+        {
+            int opening = ++m_Opening;
+            CanPause = CanSeek = false;
+            Position = TimeSpan.Zero;
+            SetState(MediaElementState.Opening);
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (opening == m_Opening)
+                {
+                    CanPause = CanSeek = true;
+                    MediaOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+                    SetState(AutoPlay ? MediaElementState.Playing : MediaElementState.Stopped);
+                }
+            });
+        }
+
+        private void SetState(MediaElementState state)
+        {
+            m_Position = Position;
+            m_Since = DateTime.UtcNow;
+            CurrentState = state;
+            Dispatcher.BeginInvoke(() => CurrentStateChanged?.Invoke(this, new RoutedEventArgs { OriginalSource = this }));
         }
     }
 

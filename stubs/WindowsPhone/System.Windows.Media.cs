@@ -1,10 +1,17 @@
 // Stand-in for Silverlight's System.Windows.Media, .Media.Imaging and .Media.Animation, the phone's SaveJpeg
-// extension and the WriteableBitmapEx extension methods.
+// extension and the WriteableBitmapEx extension methods. Pictures are decoded and encoded (JPEG, PNG) with
+// SixLabors.ImageSharp.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Media.Animation;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats.Jpeg;
+using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
 
 namespace System.Windows.Media
 {
@@ -190,22 +197,57 @@ namespace System.Windows.Media.Imaging
     {
         // ARGB pixels, premultiplied as on the phone; null until the image is decoded
         internal int[] m_Pixels;
-        // The bytes given to SetSource, kept for decoding
-        internal byte[] m_Encoded;
 
         public int PixelWidth { get; internal set; }
         public int PixelHeight { get; internal set; }
 
+        // Decodes the JPEG or PNG at once; a BitmapImage then raises ImageOpened (or ImageFailed).
         public void SetSource(Stream streamSource)
         {
             MemoryStream copy = new MemoryStream();
             streamSource.CopyTo(copy);
-            m_Encoded = copy.ToArray();
+            Exception error = Decode(copy.ToArray());
+            Dispatcher.BeginInvoke(() => Decoded(error));
+        }
+
+        internal virtual void Decoded(Exception error)
+        {
+        }
+
+        // null when the bytes are a picture, else why not
+        internal Exception Decode(byte[] encoded)
+        {
+            try
+            {
+                using (SixLabors.ImageSharp.Image<Rgba32> image = SixLabors.ImageSharp.Image.Load<Rgba32>(encoded))
+                {
+                    int[] pixels = new int[image.Width * image.Height];
+                    for (int y = 0; y < image.Height; y++)
+                    {
+                        for (int x = 0; x < image.Width; x++)
+                        {
+                            Rgba32 p = image[x, y];
+                            pixels[y * image.Width + x] = (p.A << 24) | (p.R * p.A / 255 << 16) | (p.G * p.A / 255 << 8) | (p.B * p.A / 255);
+                        }
+                    }
+                    PixelWidth = image.Width;
+                    PixelHeight = image.Height;
+                    m_Pixels = pixels;
+                }
+                return null;
+            }
+            catch (Exception ex)
+            {
+                return ex;
+            }
         }
     }
 
     public sealed class BitmapImage : BitmapSource
     {
+        private static readonly HttpClient m_Http = new HttpClient();
+        private Uri m_UriSource;
+
         public BitmapImage()
         {
         }
@@ -215,12 +257,49 @@ namespace System.Windows.Media.Imaging
             UriSource = uriSource;
         }
 
-        public Uri UriSource { get; set; }
+        // An http(s) address is downloaded off the UI thread, then decoded on it; the app's own
+        // files (relative addresses) are not shipped, so they load nothing.
+        public Uri UriSource
+        {
+            get { return m_UriSource; }
+            set
+            {
+                m_UriSource = value;
+                if (value != null && value.IsAbsoluteUri && (value.Scheme == Uri.UriSchemeHttp || value.Scheme == Uri.UriSchemeHttps))
+                {
+                    System.Windows.Threading.Dispatcher dispatcher = Dispatcher;
+                    m_Http.GetByteArrayAsync(value).ContinueWith(download => dispatcher.BeginInvoke(() =>
+                    {
+                        if (m_UriSource == value)
+                        {
+                            Decoded(download.IsFaulted ? download.Exception.InnerException : download.IsCanceled ? new TaskCanceledException() : Decode(download.Result));
+                        }
+                    }));
+                }
+            }
+        }
+
         public BitmapCreateOptions CreateOptions { get; set; } = BitmapCreateOptions.DelayCreation;
+
+        // true once ImageOpened has been raised
+        internal bool IsOpened { get; private set; }
 
         public event EventHandler<RoutedEventArgs> ImageOpened;
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
         public event EventHandler<DownloadProgressEventArgs> DownloadProgress;
+
+        internal override void Decoded(Exception error)
+        {
+            if (error == null)
+            {
+                IsOpened = true;
+                ImageOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            }
+            else
+            {
+                ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs(error));
+            }
+        }
     }
 
     public sealed class WriteableBitmap : BitmapSource
@@ -257,9 +336,24 @@ namespace System.Windows.Media.Imaging
     // The phone's JPEG extension (Microsoft.Phone.dll).
     public static class Extensions
     {
-        // Encoding comes with the image-decoding work; until then nothing is written.
+        // Writes the pixels as a JPEG, scaled to the target size; orientation is not applied.
         public static void SaveJpeg(this WriteableBitmap bitmap, Stream targetStream, int targetWidth, int targetHeight, int orientation, int quality)
         {
+            using (SixLabors.ImageSharp.Image<Rgba32> image = new SixLabors.ImageSharp.Image<Rgba32>(bitmap.PixelWidth, bitmap.PixelHeight))
+            {
+                for (int i = 0; i < bitmap.Pixels.Length; i++)
+                {
+                    int p = bitmap.Pixels[i];
+                    int a = (p >> 24) & 0xFF;
+                    Func<int, byte> straight = shift => (byte)(a == 0 ? 0 : Math.Min(255, ((p >> shift) & 0xFF) * 255 / a));
+                    image[i % bitmap.PixelWidth, i / bitmap.PixelWidth] = new Rgba32(straight(16), straight(8), straight(0), (byte)a);
+                }
+                if (targetWidth != image.Width || targetHeight != image.Height)
+                {
+                    image.Mutate(c => c.Resize(targetWidth, targetHeight));
+                }
+                image.SaveAsJpeg(targetStream, new JpegEncoder { Quality = quality });
+            }
         }
     }
 

@@ -125,6 +125,8 @@ namespace System.Windows
         public event EventHandler<ManipulationCompletedEventArgs> ManipulationCompleted;
         public event RoutedEventHandler LostFocus;
 
+        internal void RaiseLostFocus() => LostFocus?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+
         public void UpdateLayout()
         {
         }

@@ -244,6 +244,11 @@ namespace Telerik.Windows.Controls
         // Called when an item is tapped, with the item's container
         internal void RaiseItemTap(RadDataBoundListBoxItem container)
         {
+            // a jump list's group header is no item
+            if (container == null)
+            {
+                return;
+            }
             ItemTap?.Invoke(this, new ListBoxItemTapEventArgs(container));
         }
     }
@@ -279,6 +284,10 @@ namespace Telerik.Windows.Controls
                     .Select(g => new DataGroup(g.Key, g.ToList())).ToList();
             }
         }
+
+        // Shown as the phone shows it: each group's header (its key), then the group's items
+        internal override IList ItemList => GroupDescriptors.Count == 0 ? base.ItemList
+            : Groups.SelectMany(g => new object[] { new TextBlock { Text = g.Key?.ToString() } }.Concat(g.Items.Cast<object>())).ToList();
 
         public void BeginAsyncBalance()
         {

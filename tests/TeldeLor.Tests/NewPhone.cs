@@ -35,6 +35,12 @@ namespace TeldeLor.Tests
         {
             Phone.Reset();
             IsolatedStorageFile.GetUserStoreForApplication().Remove();
+            ForgetApp();
+        }
+
+        /// <summary>Sets the app's static fields back to their defaults, as a new process has them.</summary>
+        protected static void ForgetApp()
+        {
             foreach (Type type in typeof(App).Assembly.GetTypes())
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

@@ -148,8 +148,8 @@ namespace TeldeLor.Classes.ImageCaching
                 isoFile.CreateDirectory("cache");
             }
             // The stream length is only a size hint; ReadFully grows or shrinks to the real byte
-            // count.
-            byte[] Buffer = ReadFully(str, (int)str.Length);
+            // count. A response stream that cannot seek has no length, and 0 lets ReadFully choose.
+            byte[] Buffer = ReadFully(str, str.CanSeek ? (int)str.Length : 0);
             str.Close();
             try
             {

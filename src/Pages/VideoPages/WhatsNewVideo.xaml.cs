@@ -39,7 +39,14 @@ namespace TeldeLor.Pages.VideoPages
         {
             InitializeComponent();
             UpdatePosition = new DispatcherTimer();
+            UpdatePosition.Interval = new TimeSpan(0, 0, 0, 0, 25);
+            UpdatePosition.Tick += UpdatePosition_Tick;
+            UpdatePosition.Start();
             PlaybackControls = new DispatcherTimer();
+            // The controls hide 5 seconds after the page opens; the Tick handler stops the timer.
+            PlaybackControls.Interval = new TimeSpan(0, 0, 5);
+            PlaybackControls.Tick += PlaybackControls_Tick;
+            PlaybackControls.Start();
             Collapse.Completed += (s, e) => Collapse_Completed(s, e);
             Expand.Completed += (s, e) => Expand_Completed(s, e);
         }
