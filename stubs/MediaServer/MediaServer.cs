@@ -53,7 +53,8 @@ namespace StandIn
             {
                 while (true)
                 {
-                    var client = await listener.AcceptTcpClientAsync();
+                    // not on the starting thread's context: a test's context must not see the server's work
+                    var client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
                     _ = Task.Run(() => Serve(client));
                 }
             }

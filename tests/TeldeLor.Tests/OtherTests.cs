@@ -46,9 +46,8 @@ namespace TeldeLor.Tests
 
             int browsed = Asked("/medialib/browse").Length;
             Phone.AppBar("refresh");
-            Phone.WaitFor(() => Asked("/medialib/browse").Length > browsed, 5);
-            Phone.Pump();
-            Assert.DoesNotContain("(busy)", Phone.Screen());
+            Assert.True(Phone.WaitFor(() => Asked("/medialib/browse").Length > browsed && !Phone.Screen().Contains("(busy)"), 5));
+            Assert.Contains("#0 Music", Phone.Screen());
 
             Phone.Select("_MainMenu", 0);
             Assert.EndsWith("&name=Music&method=browse", Phone.PageUri.OriginalString);

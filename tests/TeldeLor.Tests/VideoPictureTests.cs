@@ -51,7 +51,6 @@ namespace TeldeLor.Tests
             Phone.Tap("_SettingsImage");
             Phone.Tap("_CustomVideo");
             Phone.Back();
-            Phone.Back();
             OpenItem("Videos", 0, "#0 Clip");
             Assert.StartsWith("/Pages/VideoPlayer.xaml", Phone.PageUri.OriginalString);
             MediaElement video = (MediaElement)Phone.Find("CoreVideo");
@@ -79,13 +78,14 @@ namespace TeldeLor.Tests
             Assert.Equal(Visibility.Collapsed, Phone.Find("PlaybackGrid").Visibility);
             Phone.Tap("ControlsTouch");
             Assert.Equal(Visibility.Visible, Phone.Find("PlaybackGrid").Visibility);
+            Assert.True(Phone.IsRunning);
         }
 
         [Fact]
         public void VideoPlayerWithoutItsQueryOffersTheDebugMail()
         {
-            StoreServer();
-            Launch();
+            MediaFile("Videos/Clip.mp4");
+            LaunchWithServer();
             Phone.Answer(MessageBoxResult.OK);
             Phone.Open("/Pages/VideoPlayer.xaml?name=Clip");
             Assert.Contains("oops, something went wrong", Phone.MessageBoxes.Last());
@@ -133,11 +133,12 @@ namespace TeldeLor.Tests
         [Fact]
         public void WhatsNewShowsOnceAfterAnUpgradeAndPlaysItsVideo()
         {
-            StoreServer();
-            Launch();
+            MediaFile("Videos/Clip.mp4");
+            LaunchWithServer();
             Phone.Close();
             ForgetApp();
             Launch();
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 ")), Phone.Screen());
             Assert.DoesNotContain(Phone.MessageBoxes, m => m.StartsWith("What's New"));
 
             Phone.Close();
@@ -161,8 +162,8 @@ namespace TeldeLor.Tests
         [Fact]
         public void SmfPageHandsTheMediaToItsPlayer()
         {
-            StoreServer();
-            Launch();
+            MediaFile("Videos/Clip.mp4");
+            LaunchWithServer();
             Phone.Open("/Pages/SMF.xaml?uri=/media/clip.mp4&name=Clip");
             Assert.Contains("(player _NewPlaylist: Clip http://127.0.0.1:" + Server.Port + "/media/clip.mp4)", Phone.Screen());
         }
