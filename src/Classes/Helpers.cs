@@ -317,7 +317,7 @@ namespace TeldeLor.Classes
         /// <summary>
         /// Reloads the saved album store for the tapped item, opens the matching player, then moves
         /// the item to the top of the recent list. TV items go to the music play screen. Empty
-        /// music and playlist stores remove the item, yet MoveItem still reinserts it afterwards.
+        /// music and playlist stores remove the item instead.
         /// </summary>
         public static void OnRecentTap(RecentItem item)
         {
@@ -351,6 +351,7 @@ namespace TeldeLor.Classes
                 else
                 {
                     RemoveItem(item);
+                    return;
                 }
 
 

@@ -49,6 +49,7 @@ namespace TeldeLor.Classes
                 try
                 {
                     ThisIsArtistName = ArtistName;
+                    CurrentArtist = ArtistName;
                     ThisIsmyPage = myPage;
                     ThisIsMyGrid = ThisIsmyPage.FindName("LayoutRoot") as Grid;
                     
@@ -212,9 +213,8 @@ namespace TeldeLor.Classes
                     {
                         isolatedStorage.CreateDirectory("/Shared/ShellContent/Tiles");
                     }
-                    // The new file is created before the old ones are deleted. Deletion of this
-                    // open file fails and is caught, so only older tile images are removed.
-                    IsolatedStorageFileStream fileStream = isolatedStorage.CreateFile(filename);
+                    // The old tile images are deleted before the new file is created, so only
+                    // older ones are removed.
                     bitmap.Render(tileartistimage, null);
 
                     if (isolatedStorage.DirectoryExists("Shared/ShellContent/Tiles"))
@@ -231,6 +231,7 @@ namespace TeldeLor.Classes
                         }
 
                     }
+                    IsolatedStorageFileStream fileStream = isolatedStorage.CreateFile(filename);
                     bitmap.Invalidate();
                     // The last two arguments are orientation 0 and JPEG quality 100.
                     bitmap.SaveJpeg(fileStream, 173, 173, 0, 100);

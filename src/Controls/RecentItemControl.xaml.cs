@@ -22,14 +22,19 @@ namespace TeldeLor.Controls
         public List<ColorARGB> RandomColor;
         public RecentItem files;
         /// <summary>
-        /// The item comes from Helpers.temprecent, not from DataContext, so callers must set it
-        /// before creating each control.
+        /// The item is the control's DataContext (the recent template's item), known once it is
+        /// loaded.
         /// </summary>
         public RecentItemControl()
         {
             InitializeComponent();
             RandomColor = new List<ColorARGB>();
-            files = Helpers.temprecent;
+            Loaded += RecentItemControl_Loaded;
+        }
+
+        private void RecentItemControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            files = DataContext as RecentItem;
 
             ColorARGB color = new ColorARGB();
             color.A = Helpers.RandomInt();

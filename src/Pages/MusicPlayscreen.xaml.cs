@@ -185,7 +185,8 @@ namespace TeldeLor.Pages
                 if (BackgroundAudioPlayer.Instance.Track != null)
                 {
                     // The artist backdrop is downloaded only when the setting is on and
-                    // ArtistHolder differs from CurrentArtist.
+                    // the track's artist (ArtistHolder) differs from CurrentArtist.
+                    ArtistHolder = BackgroundAudioPlayer.Instance.Track.Artist;
                     if (settings.DownloadMusicArt && ArtistHolder != CurrentArtist)
                     {
                         downloadartists.TheArtist(BackgroundAudioPlayer.Instance.Track.Artist, this);

@@ -56,7 +56,7 @@ namespace TeldeLor.Pages
             _ForcedProfile.IsChecked = settings.ForceGUID;
             _CustomVideo.IsChecked = settings.UseCustomVideoPortal;
             _AllowLandscape.IsChecked = settings.AllowLandscape;
-            _Rununderlock.IsChecked = settings.RunsUnderLock;
+            _Rununderlock.IsChecked = settings.RecentTileType;
             _MusicArt.IsChecked = settings.DownloadMusicArt;
             _TileArt.IsChecked = settings.TileArt;
             _VibrateTouch.IsChecked = settings.AVibe;
@@ -459,7 +459,7 @@ namespace TeldeLor.Pages
             }
 
             settings.UseCustomVideoPortal = _CustomVideo.IsChecked == true;
-            settings.RunsUnderLock = _Rununderlock.IsChecked == true;
+            settings.RecentTileType = _Rununderlock.IsChecked == true;
             settings.DownloadMusicArt = _MusicArt.IsChecked == true;
             settings.TileArt = _TileArt.IsChecked == true;
 

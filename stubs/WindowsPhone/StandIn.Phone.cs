@@ -49,6 +49,11 @@ namespace StandIn
         {
             m_App = app;
             UI.UiThread = Thread.CurrentThread;
+            // an installed app's store has the folder for its tiles' images, as on the phone
+            using (System.IO.IsolatedStorage.IsolatedStorageFile store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                store.CreateDirectory("Shared/ShellContent");
+            }
             SynchronizationContext.SetSynchronizationContext(new UiContext());
             XElement task = XDocument.Load(app.GetManifestResourceStream("WMAppManifest.xml")).Descendants().First(e => e.Name.LocalName == "DefaultTask");
             try
@@ -529,6 +534,18 @@ namespace StandIn
             });
         }
 
+        // An element that enters the shown page's tree later (an items control's new container) is loaded then, as on the phone.
+        internal static void Entered(UIElement element)
+        {
+            if (CurrentPage != null && Ancestors(element).Contains(CurrentPage))
+            {
+                foreach (DependencyObject node in Tree.Descendants(element).ToList())
+                {
+                    Fire(node, "Loaded", node, new RoutedEventArgs { OriginalSource = node });
+                }
+            }
+        }
+
         // Raises the event (a field-like event of owner's class or a base) with the given sender and args.
         private static void Fire(object owner, string name, object sender, object args)
         {
@@ -616,6 +633,17 @@ namespace StandIn
                 screen.AppendLine("launcher: " + task.GetType().Name + " " + string.Join(" ", task.GetType().GetProperties()
                     .Select(p => new { p.Name, Value = p.GetValue(task) }).Where(p => p.Value != null).Select(p => p.Name + "=" + p.Value)));
             }
+            // the app's tiles pinned to Start (its own tile, the first, is not listed): uri | title | back content | back title
+            foreach (ShellTile tile in ShellTile.ActiveTiles.Skip(1))
+            {
+                StandardTileData data = tile.Data as StandardTileData;
+                screen.AppendLine("start tile: " + string.Join(" | ", new[] { tile.NavigationUri.OriginalString, tile.Data?.Title, data?.BackContent, data?.BackTitle }.Where(t => !string.IsNullOrEmpty(t))));
+            }
+            // the app's own tile, once the app has given it a picture: image | title
+            if (ShellTile.ActiveTiles.First().Data is StandardTileData own)
+            {
+                screen.AppendLine("app tile: " + own.BackgroundImage?.OriginalString + " | " + own.Title);
+            }
             return screen.ToString();
         }
 
@@ -688,7 +716,7 @@ namespace StandIn
         // the visible texts in an element
         private static IEnumerable<string> Texts(DependencyObject root)
         {
-            string own = Shown(root) ? (root as TextBlock)?.Text ?? (root as TextBox)?.Text : null;
+            string own = Shown(root) ? (root as TextBlock)?.Text ?? (root as TextBox)?.Text ?? (root as HubTile)?.Title : null;
             return (string.IsNullOrWhiteSpace(own) ? new string[0] : new[] { OneLine(own) }).Concat(Shown(root) ? Tree.Children(root).SelectMany(Texts) : new string[0]);
         }
 
@@ -727,6 +755,7 @@ namespace StandIn
             {
                 tiles.RemoveAt(1);
             }
+            ShellTile.ActiveTiles.First().Update(null);
             // static events (the media player's) lose the handlers of earlier apps
             foreach (System.Type type in typeof(Phone).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
             {

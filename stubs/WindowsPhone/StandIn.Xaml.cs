@@ -830,6 +830,10 @@ namespace StandIn
                 }
                 FrameworkElement.SetParent(container, control);
                 control.ItemContainers.Add(container);
+                if (container != item)
+                {
+                    Phone.Entered(container);
+                }
             }
             Selector selector = control as Selector;
             if (selector?.SelectedItem != null && (reset || !items.Contains(selector.SelectedItem)))

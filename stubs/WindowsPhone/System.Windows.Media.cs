@@ -117,7 +117,34 @@ namespace System.Windows.Media
 
     public sealed class ImageBrush : TileBrush
     {
-        public ImageSource ImageSource { get; set; }
+        private ImageSource m_ImageSource;
+
+        // Raises ImageOpened when its picture opens (through the dispatcher when it is open already).
+        public ImageSource ImageSource
+        {
+            get { return m_ImageSource; }
+            set
+            {
+                m_ImageSource = value;
+                if (value is Imaging.BitmapImage bitmap)
+                {
+                    bitmap.ImageOpened += (s, e) => Opened(bitmap);
+                    if (bitmap.IsOpened)
+                    {
+                        Dispatcher.BeginInvoke(() => Opened(bitmap));
+                    }
+                }
+            }
+        }
+
+        private void Opened(ImageSource bitmap)
+        {
+            if (m_ImageSource == bitmap)
+            {
+                ImageOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            }
+        }
+
         public event EventHandler<RoutedEventArgs> ImageOpened;
     }
 
@@ -327,9 +354,37 @@ namespace System.Windows.Media.Imaging
         {
         }
 
-        // Draws nothing: there is no rendering.
+        // Draws only an Image showing a decoded picture, at the top left, sized by its Width/Height
+        // (else this bitmap's) and its Stretch, nearest pixel; anything else draws nothing.
         public void Render(UIElement element, Transform transform)
         {
+            System.Windows.Controls.Image image = element as System.Windows.Controls.Image;
+            BitmapSource source = image?.Source as BitmapSource;
+            if (source?.m_Pixels == null || source.PixelWidth == 0 || source.PixelHeight == 0)
+            {
+                return;
+            }
+            int w = double.IsNaN(image.Width) ? PixelWidth : (int)image.Width;
+            int h = double.IsNaN(image.Height) ? PixelHeight : (int)image.Height;
+            double sx = (double)w / source.PixelWidth, sy = (double)h / source.PixelHeight;
+            Stretch stretch = image.Stretch;
+            if (stretch != Stretch.Fill)
+            {
+                sx = sy = stretch == Stretch.None ? 1 : stretch == Stretch.Uniform ? Math.Min(sx, sy) : Math.Max(sx, sy);
+            }
+            // the picture is centred in the element, and cut to it
+            double left = (w - source.PixelWidth * sx) / 2, top = (h - source.PixelHeight * sy) / 2;
+            for (int y = 0; y < Math.Min(h, PixelHeight); y++)
+            {
+                for (int x = 0; x < Math.Min(w, PixelWidth); x++)
+                {
+                    int px = (int)Math.Floor((x - left) / sx), py = (int)Math.Floor((y - top) / sy);
+                    if (px >= 0 && py >= 0 && px < source.PixelWidth && py < source.PixelHeight)
+                    {
+                        m_Pixels[y * PixelWidth + x] = source.m_Pixels[py * source.PixelWidth + px];
+                    }
+                }
+            }
         }
     }
 

@@ -29,7 +29,17 @@ namespace TeldeLor.Tests
             string home = Path.Combine(Path.GetTempPath(), "teldelor-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            // web requests off this machine go to ProxyPort on 127.0.0.1 (.NET reads these once)
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            ProxyPort = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ProxyPort);
+            Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
         }
+
+        /// <summary>The port the web service stand-ins (the artist backdrops) listen on.</summary>
+        protected static int ProxyPort { get; private set; }
 
         protected NewPhone()
         {

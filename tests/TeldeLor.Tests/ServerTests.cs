@@ -175,7 +175,7 @@ namespace TeldeLor.Tests
             {
                 Phone.Tap(toggle);
             }
-            Assert.True(settings.UseCustomVideoPortal && settings.RunsUnderLock && settings.DownloadMusicArt && settings.TileArt && settings.AVibe);
+            Assert.True(settings.UseCustomVideoPortal && settings.RecentTileType && settings.DownloadMusicArt && settings.TileArt && settings.AVibe);
             Assert.False(settings.ForceGUID);
             Phone.Back();
             Assert.Contains("<string>my-profile</string>\n  <string>00:01:00</string>\n  <string>3</string>", StoreText("settings.xml").Replace("\r", ""));
