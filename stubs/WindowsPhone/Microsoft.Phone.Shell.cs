@@ -91,7 +91,7 @@ namespace Microsoft.Phone.Shell
             Current = this;
         }
 
-        public static PhoneApplicationService Current { get; private set; }
+        public static PhoneApplicationService Current { get; internal set; }
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
 
         public event EventHandler<LaunchingEventArgs> Launching;
@@ -145,7 +145,7 @@ namespace Microsoft.Phone.Shell
     public sealed class ShellTile
     {
         // The application's own tile is always there, and first.
-        private static readonly List<ShellTile> m_Tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+        internal static readonly List<ShellTile> m_Tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
 
         private ShellTile(Uri navigationUri, ShellTileData data)
         {

@@ -166,7 +166,7 @@ namespace Microsoft.Phone.BackgroundAudio
     public sealed class BackgroundAudioPlayer
     {
         private static readonly System.Net.Http.HttpClient m_Http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        private static BackgroundAudioPlayer m_Instance;
+        internal static BackgroundAudioPlayer m_Instance;
         private PlayState m_PlayerState = PlayState.Unknown;
         private AudioTrack m_Track;
         private TimeSpan m_Position;
@@ -592,7 +592,7 @@ namespace Microsoft.Phone.BackgroundTransfer
     // UI thread. The phone is on Wi-Fi and external power, so no TransferPreferences holds a request.
     public static class BackgroundTransferService
     {
-        private static readonly List<BackgroundTransferRequest> m_Requests = new List<BackgroundTransferRequest>();
+        internal static readonly List<BackgroundTransferRequest> m_Requests = new List<BackgroundTransferRequest>();
         private static readonly System.Net.Http.HttpClient m_Http = new System.Net.Http.HttpClient();
 
         public static IEnumerable<BackgroundTransferRequest> Requests

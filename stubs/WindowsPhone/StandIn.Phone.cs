@@ -743,40 +743,25 @@ namespace StandIn
                 list.Clear();
             }
             m_Answers.Clear();
-            ResetStatic(typeof(PhoneApplicationService), "<Current>k__BackingField");
-            ResetStatic(typeof(Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer), "m_Instance");
-            ResetStatic(typeof(Microsoft.Phone.BackgroundTransfer.BackgroundTransferService), "m_Requests");
-            ResetStatic(typeof(Microsoft.Xna.Framework.Media.MediaLibrary), "SavedPictures");
-            ResetStatic(typeof(LocalyticsSession), "<Events>k__BackingField");
-            com.mtiks.winmobile.mtiks.Instance.Events.Clear();
-            ResetStatic(typeof(Control), "Focused");
-            IList tiles = (IList)typeof(ShellTile).GetField("m_Tiles", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-            while (tiles?.Count > 1)
+            PhoneApplicationService.Current = null;
+            Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.m_Instance = null;
+            lock (Microsoft.Phone.BackgroundTransfer.BackgroundTransferService.m_Requests)
             {
-                tiles.RemoveAt(1);
+                Microsoft.Phone.BackgroundTransfer.BackgroundTransferService.m_Requests.Clear();
             }
+            Microsoft.Xna.Framework.Media.MediaLibrary.SavedPictures.Clear();
+            LocalyticsSession.Events.Clear();
+            com.mtiks.winmobile.mtiks.Instance.Events.Clear();
+            Control.Focused = null;
+            ShellTile.m_Tiles.RemoveRange(1, ShellTile.m_Tiles.Count - 1);
             ShellTile.ActiveTiles.First().Update(null);
             // static events (the media player's) lose the handlers of earlier apps
             foreach (System.Type type in typeof(Phone).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
             {
                 foreach (EventInfo e in type.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 {
-                    ResetStatic(type, e.Name);
+                    type.GetField(e.Name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)?.SetValue(null, null);
                 }
-            }
-        }
-
-        // a static list is emptied, another static field set back to null
-        private static void ResetStatic(System.Type type, string name)
-        {
-            FieldInfo field = type.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (field?.IsInitOnly == true)
-            {
-                (field.GetValue(null) as IList)?.Clear();
-            }
-            else
-            {
-                field?.SetValue(null, null);
             }
         }
     }
