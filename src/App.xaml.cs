@@ -148,8 +148,6 @@ namespace TeldeLor
             // Activation after tombstoning does not run Launching, so this repeats that setup
             // apart from the one-time parts: MenuItems, the rate reminder and the version check.
             mtiks.Instance.Start("YOUR_MTIKS_APP_KEY", Assembly.GetExecutingAssembly());
-            DataStore.Recent = new ObservableCollection<RecentItem>();
-            DataStore.SelectedServer = new Servers();
             appSession = new LocalyticsSession("YOUR_LOCALYTICS_APP_KEY");
             appSession.open();
             appSession.upload();
@@ -173,9 +171,15 @@ namespace TeldeLor
                 DataStore.IsTrialVersion = false;
                 DataStore.TrialAmount = 10000000;
             }
-            RecentItemActions.LoadServers();
-            RecentItemActions.LoadRecent();
-            RecentItemActions.LoadSettings();
+            // An instance kept in memory still holds its data, which the pages are bound to.
+            if (!e.IsApplicationInstancePreserved)
+            {
+                DataStore.Recent = new ObservableCollection<RecentItem>();
+                DataStore.SelectedServer = new Servers();
+                RecentItemActions.LoadServers();
+                RecentItemActions.LoadRecent();
+                RecentItemActions.LoadSettings();
+            }
         }
 
         // Code to execute when the application is deactivated (sent to background)

@@ -134,7 +134,8 @@ namespace TeldeLor
 
         private void _RecentTap_Tap(object sender, Microsoft.Phone.Controls.GestureEventArgs e)
         {
-          
+            BramevelFolders it = (sender as Grid).DataContext as BramevelFolders;
+            NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", it.ID, HttpUtility.UrlEncode(it.Name)), UriKind.Relative));
         }
 
    

@@ -962,6 +962,8 @@ namespace TeldeLor.Pages
                 ShellTile.Create(PageToGo, NewTileData);
             }
 
+            IsPinned = true;
+            IconPath.Fill = Application.Current.Resources["PhoneAccentBrush"] as SolidColorBrush;
         }
 
         /// <summary>

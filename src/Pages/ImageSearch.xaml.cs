@@ -84,7 +84,7 @@ namespace TeldeLor.Pages
             {
                 try
                 {
-                    string IdString = NavigationContext.QueryString["artist"];
+                    string IdString = HttpUtility.UrlDecode(NavigationContext.QueryString["artist"]);
                     _ArtistSearch.Text = IdString;
                     SearchText = _ArtistSearch.Text;
                     // Clearing stops the same search from running again when the page is returned

@@ -83,9 +83,10 @@ namespace TeldeLor.Pages
                 else
                 {
                     MediaPlayerLauncher mediaPlayerLauncher = new MediaPlayerLauncher();
-                    // The launcher resolves a relative Uri against isolated storage, which is why
-                    // the relative "Shared/videos/..." path is passed as is.
+                    // The launcher resolves the relative "Shared/videos/..." path against isolated
+                    // storage because Location is Data.
                     mediaPlayerLauncher.Media = new Uri(FileLocation, UriKind.RelativeOrAbsolute);
+                    mediaPlayerLauncher.Location = MediaLocationType.Data;
                     mediaPlayerLauncher.Show();
                 }
 

@@ -47,12 +47,41 @@ namespace Microsoft.Phone.Tasks
         }
     }
 
+    public enum MediaLocationType
+    {
+        None,
+        Install,
+        Data
+    }
+
+    // A relative Media is found by its Location: Data, the app's isolated store; Install, the app's folder.
     public sealed class MediaPlayerLauncher
     {
         public Uri Media { get; set; }
+        public MediaLocationType Location { get; set; }
 
         public void Show()
         {
+            if (!Media.IsAbsoluteUri)
+            {
+                string path = Media.OriginalString.TrimStart('/');
+                bool found;
+                if (Location == MediaLocationType.Data)
+                {
+                    using (System.IO.IsolatedStorage.IsolatedStorageFile store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+                    {
+                        found = store.FileExists(path);
+                    }
+                }
+                else
+                {
+                    found = Location == MediaLocationType.Install && System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, path));
+                }
+                if (!found)
+                {
+                    throw new System.IO.FileNotFoundException("The media was not found where its Location says.", path);
+                }
+            }
             ShownTasks.Add(this);
         }
     }
@@ -159,13 +188,12 @@ namespace Microsoft.Phone.BackgroundAudio
     // The phone's background player. The app's calls are user actions handed to the app's agent (the
     // AudioPlayerAgent named in WMAppManifest.xml), which runs on the UI thread after the caller, as the
     // phone's agent runs after the app; the agent's own calls act on the player. Setting Track opens the
-    // media (a GET of its URL: the length of a WAV is read from its header, other media have no known
-    // length), then TrackReady; Position moves with the clock while Playing (four times as fast while
+    // media (a GET of its URL, whose length is read as MediaElement reads it; a live stream has none),
+    // then TrackReady; Position moves with the clock while Playing (four times as fast while
     // fast-forwarding or rewinding); a track of known length ends (TrackEnded) when Position reaches it.
     // Each state change raises PlayStateChanged and is told to the agent. No sound.
     public sealed class BackgroundAudioPlayer
     {
-        private static readonly System.Net.Http.HttpClient m_Http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         internal static BackgroundAudioPlayer m_Instance;
         private PlayState m_PlayerState = PlayState.Unknown;
         private AudioTrack m_Track;
@@ -404,74 +432,26 @@ namespace Microsoft.Phone.BackgroundAudio
         // Opens the track's media as the phone does, away from the UI thread, then TrackReady (or Error).
         private void Open(AudioTrack track)
         {
-            System.Threading.Tasks.Task.Run(async () =>
+            System.Windows.Controls.MediaElement.FetchLength(track.Source).ContinueWith(fetch => Later(() =>
             {
-                TimeSpan duration = TimeSpan.Zero;
-                Exception error = null;
-                try
+                if (m_Track != track)
                 {
-                    using (System.Net.Http.HttpResponseMessage response = await m_Http.GetAsync(track.Source, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
-                    {
-                        response.EnsureSuccessStatusCode();
-                        byte[] head = new byte[4096];
-                        int read = 0;
-                        using (System.IO.Stream stream = await response.Content.ReadAsStreamAsync())
-                        {
-                            for (int n; read < head.Length && (n = await stream.ReadAsync(head, read, head.Length - read)) > 0;)
-                            {
-                                read += n;
-                            }
-                        }
-                        duration = WaveLength(head, read);
-                    }
+                    return;
                 }
-                catch (Exception ex)
+                if (fetch.IsCompletedSuccessfully)
                 {
-                    error = ex;
+                    track.Duration = fetch.Result;
+                    SetState(PlayState.TrackReady);
+                    return;
                 }
-                Later(() =>
+                Exception error = fetch.IsCanceled ? new TimeoutException("The track did not answer.") : fetch.Exception.InnerException;
+                Error = error;
+                SetState(PlayState.Error);
+                if (m_Agent != null)
                 {
-                    if (m_Track != track)
-                    {
-                        return;
-                    }
-                    track.Duration = duration;
-                    if (error == null)
-                    {
-                        SetState(PlayState.TrackReady);
-                        return;
-                    }
-                    Error = error;
-                    SetState(PlayState.Error);
-                    if (m_Agent != null)
-                    {
-                        RunAgent(agent => agent.OnError(this, track, error, false));
-                    }
-                });
-            });
-        }
-
-        // The length of a RIFF/WAVE file from its header: the data chunk's size over the format's bytes per second.
-        private static TimeSpan WaveLength(byte[] head, int count)
-        {
-            string Id(int at) => System.Text.Encoding.ASCII.GetString(head, at, 4);
-            if (count < 12 || Id(0) != "RIFF" || Id(8) != "WAVE")
-            {
-                return TimeSpan.Zero;
-            }
-            long bytesPerSecond = 0;
-            for (int at = 12; at + 8 <= count; at += 8 + (int)BitConverter.ToUInt32(head, at + 4) + (int)(BitConverter.ToUInt32(head, at + 4) & 1))
-            {
-                if (Id(at) == "fmt " && at + 20 <= count)
-                {
-                    bytesPerSecond = BitConverter.ToUInt32(head, at + 16);
+                    RunAgent(agent => agent.OnError(this, track, error, false));
                 }
-                else if (Id(at) == "data" && bytesPerSecond > 0)
-                {
-                    return TimeSpan.FromSeconds(BitConverter.ToUInt32(head, at + 4) / (double)bytesPerSecond);
-                }
-            }
-            return TimeSpan.Zero;
+            }));
         }
     }
 

@@ -82,9 +82,10 @@ namespace StandIn
             PhoneApplicationService.Current?.RaiseDeactivated();
         });
 
-        public static void Activate() => Input(() =>
+        // preserved: the app was kept in memory; else it was tombstoned (its instance is new)
+        public static void Activate(bool preserved = true) => Input(() =>
         {
-            PhoneApplicationService.Current?.RaiseActivated(true);
+            PhoneApplicationService.Current?.RaiseActivated(preserved);
             CurrentPage?.RaiseNavigatedTo(new NavigationEventArgs(CurrentPage, PageUri, NavigationMode.Back));
         });
 

@@ -213,6 +213,8 @@ namespace System.Windows.Controls
         }
 
         private IEnumerable m_ItemsSource;
+        // a source that tells no changes is enumerated once, when set, as the phone's ItemCollection does
+        private IList m_Enumerated;
         private DataTemplate m_ItemTemplate;
 
         public ItemCollection Items { get; }
@@ -232,6 +234,7 @@ namespace System.Windows.Controls
                     old.CollectionChanged -= OnCollectionChanged;
                 }
                 m_ItemsSource = value;
+                m_Enumerated = value == null || value is INotifyCollectionChanged ? null : value.Cast<object>().ToList();
                 if (value is INotifyCollectionChanged changing)
                 {
                     changing.CollectionChanged += OnCollectionChanged;
@@ -286,7 +289,7 @@ namespace System.Windows.Controls
                 {
                     return Items;
                 }
-                return ItemsSource as IList ?? ItemsSource.Cast<object>().ToList();
+                return m_Enumerated ?? ItemsSource as IList ?? ItemsSource.Cast<object>().ToList();
             }
         }
     }
@@ -485,8 +488,11 @@ namespace System.Windows.Controls
 
     // Plays nothing. A source opens through the dispatcher (Opening, then MediaOpened and Playing with
     // AutoPlay); the position advances while Playing. The media's length is not known.
+    // Opening a Source fetches it off the UI thread: an HTTP error or a refused connection raises
+    // MediaFailed, else the length is read and MediaOpened raised. Position stops at the length.
     public sealed class MediaElement : FrameworkElement
     {
+        private static readonly System.Net.Http.HttpClient m_Http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         private Uri m_Source;
         private TimeSpan m_Position;
         private DateTime m_Since;
@@ -500,7 +506,7 @@ namespace System.Windows.Controls
                 m_Source = value;
                 if (value != null)
                 {
-                    Open();
+                    Open(value, Duration.Automatic);
                 }
             }
         }
@@ -509,7 +515,11 @@ namespace System.Windows.Controls
 
         public TimeSpan Position
         {
-            get { return CurrentState == MediaElementState.Playing ? m_Position + (DateTime.UtcNow - m_Since) : m_Position; }
+            get
+            {
+                TimeSpan position = CurrentState == MediaElementState.Playing ? m_Position + (DateTime.UtcNow - m_Since) : m_Position;
+                return NaturalDuration.HasTimeSpan && position > NaturalDuration.TimeSpan ? NaturalDuration.TimeSpan : position;
+            }
             set
             {
                 m_Position = value < TimeSpan.Zero ? TimeSpan.Zero : value;
@@ -555,30 +565,50 @@ namespace System.Windows.Controls
             Position = TimeSpan.Zero;
         }
 
-        // The stream's length in time is read from its container (MP4, WMV, MP3) with TagLib; an
-        // unreadable one has no known duration. Nothing is decoded, so the stream is then let go of
-        // (closed), as the phone's player does when its page goes.
+        // Nothing is decoded, so the stream is let go of (closed) once its length is read, as the
+        // phone's player does when its page goes.
         public void SetSource(Stream stream)
         {
             m_Source = null;
-            NaturalDuration = Duration.Automatic;
-            foreach (string type in new[] { "taglib/mp4", "taglib/wmv", "taglib/mp3" })
+            TimeSpan length = ReadLength(stream);
+            stream.Dispose();
+            Open(null, length > TimeSpan.Zero ? new Duration(length) : Duration.Automatic);
+        }
+
+        // The length in time read from the container (MP4/M4A, WMV/WMA, WAV, MP3) with TagLib; zero when unreadable.
+        internal static TimeSpan ReadLength(Stream stream)
+        {
+            foreach (string type in new[] { "taglib/mp4", "taglib/wmv", "taglib/wav", "taglib/mp3" })
             {
                 try
                 {
                     stream.Position = 0;
                     using (TagLib.File file = TagLib.File.Create(new StreamAbstraction(stream), type, TagLib.ReadStyle.Average))
                     {
-                        NaturalDuration = new Duration(file.Properties.Duration);
-                        break;
+                        return file.Properties.Duration;
                     }
                 }
                 catch (Exception)
                 {
                 }
             }
-            stream.Dispose();
-            Open();
+            return TimeSpan.Zero;
+        }
+
+        // Fetches media as the phone's players do (throwing on an HTTP error or a refused connection),
+        // and reads its length from the whole file when its size is known (not a live stream) and not too large to hold.
+        internal static async System.Threading.Tasks.Task<TimeSpan> FetchLength(Uri source)
+        {
+            using (System.Net.Http.HttpResponseMessage response = await m_Http.GetAsync(source, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
+            {
+                response.EnsureSuccessStatusCode();
+                long? size = response.Content.Headers.ContentLength;
+                if (size == null || size > 64 << 20)
+                {
+                    return TimeSpan.Zero;
+                }
+                return ReadLength(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
+            }
         }
 
         // the stream as a file TagLib reads; left open for the player
@@ -598,21 +628,45 @@ namespace System.Windows.Controls
             }
         }
 
-        private void Open()
+        // Opens the source (null: a stream of the given length), then MediaOpened or MediaFailed on the UI thread.
+        private void Open(Uri source, Duration length)
         {
             int opening = ++m_Opening;
+            Application app = Application.Current;
             CanPause = CanSeek = false;
+            NaturalDuration = Duration.Automatic;
             Position = TimeSpan.Zero;
             SetState(MediaElementState.Opening);
-            Dispatcher.BeginInvoke(() =>
+            void Opened(Exception error)
             {
-                if (opening == m_Opening)
+                if (opening != m_Opening || app != Application.Current)
                 {
-                    CanPause = CanSeek = true;
-                    MediaOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-                    SetState(AutoPlay ? MediaElementState.Playing : MediaElementState.Stopped);
+                    return;
                 }
-            });
+                if (error != null)
+                {
+                    SetState(MediaElementState.Closed);
+                    MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(error) { OriginalSource = this });
+                    return;
+                }
+                NaturalDuration = length;
+                CanPause = CanSeek = true;
+                MediaOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+                SetState(AutoPlay ? MediaElementState.Playing : MediaElementState.Stopped);
+            }
+            if (source == null)
+            {
+                Dispatcher.BeginInvoke(() => Opened(null));
+                return;
+            }
+            FetchLength(source).ContinueWith(fetch => Dispatcher.BeginInvoke(() =>
+            {
+                if (fetch.IsCompletedSuccessfully && fetch.Result > TimeSpan.Zero)
+                {
+                    length = new Duration(fetch.Result);
+                }
+                Opened(fetch.IsCanceled ? new TimeoutException("The media did not answer.") : fetch.Exception?.InnerException);
+            }));
         }
 
         private void SetState(MediaElementState state)

@@ -21,6 +21,7 @@ namespace Telerik.Windows.Controls
         }
     }
 
+    // Once initialised, an exception that the app leaves unhandled offers to e-mail a report of it to EmailTo.
     public class RadDiagnostics
     {
         public string EmailTo { get; set; }
@@ -30,18 +31,43 @@ namespace Telerik.Windows.Controls
         public void Init()
         {
             IsInitialized = true;
+            Application.Current.UnhandledException += (sender, e) =>
+            {
+                if (!e.Handled && MessageBox.Show("An unexpected error occurred. Would you like to send a report of it by e-mail?", "Error report", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+                {
+                    new Microsoft.Phone.Tasks.EmailComposeTask { To = EmailTo, Subject = "Error report", Body = e.ExceptionObject.ToString() }.Show();
+                }
+            };
         }
     }
 
+    // Counts the calls to Notify across starts, in the phone's store; every RecurrencePerUsageCount-th asks to rate the app.
     public class RadRateApplicationReminder
     {
+        private const string CountFile = "RadRateApplicationReminder.txt";
+
         public int RecurrencePerUsageCount { get; set; }
         public bool AllowUsersToSkipFurtherReminders { get; set; }
-        public int NotifyCount { get; private set; }
 
         public void Notify()
         {
-            NotifyCount++;
+            int count;
+            using (System.IO.IsolatedStorage.IsolatedStorageFile store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                using (System.IO.Stream file = store.OpenFile(CountFile, System.IO.FileMode.OpenOrCreate))
+                {
+                    int.TryParse(new System.IO.StreamReader(file).ReadToEnd(), out count);
+                    count++;
+                    file.SetLength(0);
+                    byte[] text = System.Text.Encoding.ASCII.GetBytes(count.ToString());
+                    file.Write(text, 0, text.Length);
+                }
+            }
+            if (RecurrencePerUsageCount > 0 && count % RecurrencePerUsageCount == 0
+                && MessageBox.Show("Would you like to rate this app in the Marketplace?", "Rate", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+            {
+                new Microsoft.Phone.Tasks.MarketplaceReviewTask().Show();
+            }
         }
     }
 

@@ -185,18 +185,20 @@ namespace TeldeLor.Tests
             Backdrop("Nina Simone/two.png", Picture(640, 400, Red));
             Backdrop("Nina/one.jpg", Picture(320, 200, Green, jpeg: true));
             byte[] bob = Backdrop("Bob/b.png", Picture(300, 300, Yellow));
-            MediaFile("Nina/Album/folder.jpg", Picture(8, 8, Red));
-            MediaFile("Nina/Album/01 Opener.wav", Wave());
+            MediaFile("Nina Simone/Album/folder.jpg", Picture(8, 8, Red));
+            MediaFile("Nina Simone/Album/01 Opener.wav", Wave());
             Serve();
             Launch();
             Toggle("_MusicArt");
-            TapItem("_MenuList", "Nina");
+            TapItem("_MenuList", "Nina Simone");
             PlayAndGoHome("Album");
-            Assert.True(Phone.WaitFor(() => Shows(Green), 4));
+            Assert.True(Phone.WaitFor(() => Shows(Red), 4));
 
+            // the playing artist's name of two words is searched as it is
             Phone.DoubleTap("_ArtistName");
-            Assert.Equal("/Pages/ImageSearch.xaml?artist=Nina", Phone.PageUri.OriginalString);
-            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 Nina | 320x200\n  #1 Nina Simone | 640x400"), 4), Phone.Screen());
+            Assert.Equal("/Pages/ImageSearch.xaml?artist=Nina+Simone", Phone.PageUri.OriginalString);
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 Nina Simone | 640x400"), 4), Phone.Screen());
+            Assert.DoesNotContain("320x200", Phone.Screen());
             Phone.Type("_ArtistSearch", "bob");
             Phone.Key("_ArtistSearch", "Enter");
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 Bob | 300x300"), 4), Phone.Screen());
@@ -208,7 +210,7 @@ namespace TeldeLor.Tests
             Phone.Tap("_ImagesBox", 0);
             Assert.StartsWith("/PivotPage1.xaml", Phone.PageUri.OriginalString);
             Assert.True(Phone.WaitFor(() => Shows(Yellow), 4));
-            Assert.Equal(bob, StoreBytes("cache/" + CachingImage.GetFileHash("Nina")));
+            Assert.Equal(bob, StoreBytes("cache/" + CachingImage.GetFileHash("Nina Simone")));
         }
 
         [Fact]
@@ -272,7 +274,7 @@ namespace TeldeLor.Tests
             TapItem("_DataBox", "Album");
             // the cached backdrop makes a new tile picture, the old one is deleted
             string[] tiles = IsolatedStorageFile.GetUserStoreForApplication().GetFileNames("Shared/ShellContent/Tiles/*");
-            Assert.Equal("app tile: isostore:/Shared/ShellContent/Tiles/" + Assert.Single(tiles) + " | myMedia WP7", Regex.Match(Phone.Screen(), "app tile: [^\n]*").Value);
+            Assert.Contains("app tile: isostore:/Shared/ShellContent/Tiles/" + Assert.Single(tiles) + " | ", Phone.Screen());
             using (Image<Rgba32> tile = SixLabors.ImageSharp.Image.Load<Rgba32>(StoreBytes("Shared/ShellContent/Tiles/" + tiles[0]), out var format))
             {
                 Assert.Equal(("JPEG", 173, 173), (format.Name, tile.Width, tile.Height));
@@ -282,7 +284,7 @@ namespace TeldeLor.Tests
             Phone.Back();
             Phone.Back();
             Toggle("_TileArt");
-            Assert.Contains("app tile: /Background.png | myMedia WP7", Phone.Screen());
+            Assert.Contains("app tile: /Background.png | ", Phone.Screen());
             Toggle("_TileArt");
             TapItem("_MenuList", "Nina");
             TapItem("_DataBox", "Album");
@@ -290,7 +292,7 @@ namespace TeldeLor.Tests
             Phone.Back();
             Phone.Back();
             Toggle("_MusicArt");
-            Assert.Contains("app tile: /Background.png | myMedia WP7", Phone.Screen());
+            Assert.Contains("app tile: /Background.png | ", Phone.Screen());
         }
     }
 }

@@ -30,15 +30,6 @@ namespace TeldeLor.Tests
 
         private static bool Shows(string text, double seconds = 4) => Phone.WaitFor(() => Phone.Screen().Contains(text), seconds);
 
-        // an MP4 holding only its header, that lasts the given seconds
-        private static byte[] Mp4(int seconds)
-        {
-            static byte[] BE(int v) => BitConverter.GetBytes(IPAddress.HostToNetworkOrder(v));
-            static byte[] Box(string type, params byte[][] parts) => BE(parts.Sum(p => p.Length) + 8).Concat(Encoding.ASCII.GetBytes(type)).Concat(parts.SelectMany(p => p)).ToArray();
-            byte[] mvhd = Box("mvhd", new byte[12], BE(1000), BE(seconds * 1000), BE(0x10000), new byte[] { 1, 0 }, new byte[70], BE(2));
-            return Box("ftyp", Encoding.ASCII.GetBytes("isom"), BE(0x200), Encoding.ASCII.GetBytes("isommp41")).Concat(Box("moov", mvhd)).ToArray();
-        }
-
         // launches and opens the first top-level folder
         private void Browse()
         {
@@ -193,7 +184,7 @@ namespace TeldeLor.Tests
             Launch();
             Phone.Tap("_ServerImage");
             Phone.Tap("_LocalFileList", 0);
-            Assert.Contains("launcher: MediaPlayerLauncher Media=Shared/videos/Film.mp4", Phone.Screen());
+            Assert.Contains("launcher: MediaPlayerLauncher Media=Shared/videos/Film.mp4 Location=Data", Phone.Screen());
 
             settings.UseCustomVideoPortal = true;
             Phone.Tap("_LocalFileList", 0);

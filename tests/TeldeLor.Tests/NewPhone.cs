@@ -79,6 +79,15 @@ namespace TeldeLor.Tests
             return full;
         }
 
+        // an MP4 holding only its header, that lasts the given seconds
+        protected static byte[] Mp4(int seconds)
+        {
+            static byte[] BE(int v) => BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(v));
+            static byte[] Box(string type, params byte[][] parts) => BE(parts.Sum(p => p.Length) + 8).Concat(System.Text.Encoding.ASCII.GetBytes(type)).Concat(parts.SelectMany(p => p)).ToArray();
+            byte[] mvhd = Box("mvhd", new byte[12], BE(1000), BE(seconds * 1000), BE(0x10000), new byte[] { 1, 0 }, new byte[70], BE(2));
+            return Box("ftyp", System.Text.Encoding.ASCII.GetBytes("isom"), BE(0x200), System.Text.Encoding.ASCII.GetBytes("isommp41")).Concat(Box("moov", mvhd)).ToArray();
+        }
+
         /// <summary>Serves the media folder and stores it as the phone's selected server, as the settings pages would.</summary>
         protected void StoreServer(string user = null, string password = null)
         {

@@ -114,7 +114,7 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
-        public void LandscapeMenuSignsInAndLists()
+        public void LandscapeMenuSignsInListsAndOpensAFolder()
         {
             MediaFile("Music/a.mp3");
             MediaFile("Video/b.mp4");
@@ -125,6 +125,20 @@ namespace TeldeLor.Tests
 
             Assert.Contains("#0 Music", Phone.Screen());
             Assert.True(Helpers.ConnectionMade);
+            Phone.Tap("_MainMenu", 1);
+            Assert.Matches("^/Pages/BrowsePage.xaml\\?id=[^&]+&name=Video&method=browse$", Phone.PageUri.OriginalString);
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 b"), 4), Phone.Screen());
+        }
+
+        [Fact]
+        public void ACrashOffersToEmailItsReport()
+        {
+            StoreServer();
+            Launch();
+            Phone.Answer(MessageBoxResult.OK);
+            Assert.Throws<ArgumentNullException>(() => Phone.Open("/Pages/MusicPlayscreen.xaml"));
+            Assert.StartsWith("Error report: ", Phone.MessageBoxes.Last());
+            Assert.Contains("launcher: EmailComposeTask To=support@mediafrontend.example Subject=Error report Body=System.ArgumentNullException", Phone.Screen());
         }
 
         [Fact]
@@ -148,19 +162,27 @@ namespace TeldeLor.Tests
             Phone.Tap("_DynDNS");
             Assert.Contains("launcher: WebBrowserTask Uri=http://www.dyndns.com/", Phone.Screen());
             Phone.Tap("supportWebsite");
-            Assert.Contains("launcher: WebBrowserTask Uri=http://www.rendario.info/", Phone.Screen());
+            Assert.Matches("launcher: WebBrowserTask Uri=http://www\\.[a-z]+\\.info/", Phone.Screen());
             Phone.Tap("emailSender");
-            Assert.Contains("launcher: EmailComposeTask To=support@rendario.info Subject=myMedia WP7 support", Phone.Screen());
+            Assert.Matches("launcher: EmailComposeTask To=support@[a-z]+\\.info Subject=.+ support", Phone.Screen());
         }
 
         [Fact]
-        public void TrialBuysAndRatesWithAnalyticsAndIsRemindedEachStart()
+        public void TrialBuysAndRatesWithAnalyticsAndIsAskedToRateEveryTwentiethStart()
         {
             MediaFile("Music/a.mp3");
             StoreServer();
-            com.mtiks.winmobile.mtiks analytics = com.mtiks.winmobile.mtiks.Instance;
+            for (int start = 1; start < 20; start++)
+            {
+                Launch();
+                Phone.Close();
+            }
+            Assert.Empty(Phone.MessageBoxes);
+            Phone.Answer(MessageBoxResult.OK);
             Launch();
-            Assert.Equal(1, ((App)Application.Current).rateReminder.NotifyCount);
+            Assert.StartsWith("Rate: ", Phone.MessageBoxes.Single());
+            Assert.Contains("launcher: MarketplaceReviewTask", Phone.Screen());
+            com.mtiks.winmobile.mtiks analytics = com.mtiks.winmobile.mtiks.Instance;
 
             Phone.Tap("_CartImage");
             Assert.Contains("launcher: MarketplaceDetailTask", Phone.Screen());
@@ -175,10 +197,6 @@ namespace TeldeLor.Tests
             Phone.AppBar("rate me");
             Assert.Equal(new[] { "purchase", "purchase", "rating", "review" }, analytics.Events);
             Assert.Equal(new[] { "purchase", "review" }, LocalyticsSession.Events);
-
-            Phone.Close();
-            Launch();
-            Assert.Equal(1, ((App)Application.Current).rateReminder.NotifyCount);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace TeldeLor.Tests
 
         private static bool Playing(string title) => Phone.WaitFor(() => BackgroundAudioPlayer.Instance.Track?.Title == title && BackgroundAudioPlayer.Instance.PlayerState == PlayState.Playing, 4);
 
-        // the album Nina/Album (three tracks) played from its cover, then the video Films/Holiday; back home
+        // the album Nina/Album (three tracks) played from its cover, then, after leaving the app and coming back, the video Films/Holiday; back home
         private void PlayAlbumThenVideo()
         {
             MediaFile("Nina/Album/01 Song 1.mp3");
@@ -46,9 +46,11 @@ namespace TeldeLor.Tests
             Phone.Tap("_AlbumImage");
             Assert.True(Playing("Song 1"));
             Phone.AppBar("home");
+            Phone.Deactivate();
+            Phone.Activate();
             TapItem("_MenuList", "Films");
             TapItem("_DataBox", "Holiday");
-            Phone.AppBar("home");
+            Phone.Back();
         }
 
         [Fact]
@@ -144,6 +146,8 @@ namespace TeldeLor.Tests
             Phone.Menu("_AlbumImage", -1, "pin to start");
             Phone.Menu("_AlbumImage", -1, "pin to start");
             Assert.Equal(tile, ShellTile.ActiveTiles.Single(t => t.NavigationUri.OriginalString != "/").NavigationUri.OriginalString);
+            Phone.Tap("_PinRectangle");
+            Assert.Single(ShellTile.ActiveTiles);
         }
 
         [Fact]

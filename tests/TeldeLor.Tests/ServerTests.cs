@@ -228,7 +228,7 @@ namespace TeldeLor.Tests
 
             Phone.Deactivate();
             ForgetApp();
-            Phone.Activate();
+            Phone.Activate(preserved: false);
             Assert.Equal(2, DataStore.ConnectionDetails.Count);
             Assert.Equal("Work", DataStore.SelectedServer.Name);
             Assert.True(settings.AVibe);

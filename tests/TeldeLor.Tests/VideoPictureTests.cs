@@ -40,7 +40,7 @@ namespace TeldeLor.Tests
         [Fact]
         public void VideoPlaysInThePhonePlayerOrTheCustomPlayer()
         {
-            MediaFile("Videos/Clip.mp4");
+            MediaFile("Videos/Clip.mp4", Mp4(95));
             LaunchWithServer();
             OpenItem("Videos", 0, "#0 Clip");
             string launched = Phone.Screen();
@@ -54,9 +54,10 @@ namespace TeldeLor.Tests
             OpenItem("Videos", 0, "#0 Clip");
             Assert.StartsWith("/Pages/VideoPlayer.xaml", Phone.PageUri.OriginalString);
             MediaElement video = (MediaElement)Phone.Find("CoreVideo");
-            Assert.Equal(launched.Split("Media=")[1].Trim(), video.Source.AbsoluteUri);
+            Assert.Equal(launched.Split("Media=")[1].Split(' ')[0], video.Source.AbsoluteUri);
             Assert.True(Phone.WaitFor(() => video.CurrentState == MediaElementState.Playing, 2));
             Assert.Contains("Clip", Phone.Screen());
+            Assert.Contains("00:01:35", Phone.Screen());
 
             Phone.Tap("_PausePlay");
             Assert.Equal(MediaElementState.Paused, video.CurrentState);
@@ -79,6 +80,11 @@ namespace TeldeLor.Tests
             Phone.Tap("ControlsTouch");
             Assert.Equal(Visibility.Visible, Phone.Find("PlaybackGrid").Visibility);
             Assert.True(Phone.IsRunning);
+
+            // a video the server does not have
+            string gone = "http://127.0.0.1:" + Server.Port + "/media/gone.mp4";
+            Phone.Open("/Pages/VideoPlayer.xaml?uri=" + gone + "&name=Gone");
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("Error streaming " + gone), 4), Phone.Screen());
         }
 
         [Fact]
@@ -131,7 +137,7 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
-        public void WhatsNewShowsOnceAfterAnUpgradeAndPlaysItsVideo()
+        public void WhatsNewShowsOnceAfterAnUpgradeAndOpensItsVideo()
         {
             MediaFile("Videos/Clip.mp4");
             LaunchWithServer();
@@ -149,7 +155,8 @@ namespace TeldeLor.Tests
             Assert.Contains(Phone.MessageBoxes, m => m.StartsWith("What's New"));
             Assert.Equal("/Pages/VideoPages/WhatsNewVideo.xaml", Phone.PageUri.OriginalString);
             Assert.True(StoreHas(AppDetails.AppVersion));
-            Assert.True(Phone.WaitFor(() => ((TextBlock)Phone.Find("_CurrentPosition")).Text is string at && at.Length > 0 && at != "00:00:00", 3), Phone.Screen());
+            // its video is on the internet, which the test's phone does not reach
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("Error streaming http://media.example/video/new.mp4"), 4), Phone.Screen());
             Assert.True(Field<DispatcherTimer>("PlaybackControls").IsEnabled);
 
             Phone.Back();
