@@ -632,7 +632,7 @@ namespace StandIn
             if (task != null)
             {
                 screen.AppendLine("launcher: " + task.GetType().Name + " " + string.Join(" ", task.GetType().GetProperties()
-                    .Select(p => new { p.Name, Value = p.GetValue(task) }).Where(p => p.Value != null).Select(p => p.Name + "=" + p.Value)));
+                    .Select(p => new { p.Name, Value = p.GetValue(task) }).Where(p => p.Value != null).Select(p => p.Name + "=" + OneLine(p.Value.ToString()))));
             }
             // the app's tiles pinned to Start (its own tile, the first, is not listed): uri | title | back content | back title
             foreach (ShellTile tile in ShellTile.ActiveTiles.Skip(1))

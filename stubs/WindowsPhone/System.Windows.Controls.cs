@@ -487,9 +487,8 @@ namespace System.Windows.Controls
     }
 
     // Plays nothing. A source opens through the dispatcher (Opening, then MediaOpened and Playing with
-    // AutoPlay); the position advances while Playing. The media's length is not known.
-    // Opening a Source fetches it off the UI thread: an HTTP error or a refused connection raises
-    // MediaFailed, else the length is read and MediaOpened raised. Position stops at the length.
+    // AutoPlay); a Source is fetched off the UI thread first, and an HTTP error or a refused connection
+    // raises MediaFailed instead. The position advances while Playing and stops at the length, when known.
     public sealed class MediaElement : FrameworkElement
     {
         private static readonly System.Net.Http.HttpClient m_Http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
