@@ -21,7 +21,8 @@ namespace TeldeLor.Tests
         {
             Launch();
             Phone.Open("/MainPage.xaml");
-            Phone.WaitFor(() => !Phone.Screen().Contains("please wait..."), 5);
+            // the menu's first row, once it is not the placeholder (the home page may have signed in already)
+            Phone.WaitFor(() => Phone.Screen() is string screen && screen.Contains("#0 ") && !screen.Contains("please wait..."), 5);
         }
 
         private static void Went(string page)
