@@ -444,7 +444,7 @@ namespace Microsoft.Phone.BackgroundAudio
                     SetState(PlayState.TrackReady);
                     return;
                 }
-                Exception error = fetch.IsCanceled ? new TimeoutException("The track did not answer.") : fetch.Exception.InnerException;
+                Exception error = fetch.Exception.InnerException;
                 Error = error;
                 SetState(PlayState.Error);
                 if (m_Agent != null)

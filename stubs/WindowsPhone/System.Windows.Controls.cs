@@ -505,7 +505,7 @@ namespace System.Windows.Controls
                 m_Source = value;
                 if (value != null)
                 {
-                    Open(value, Duration.Automatic);
+                    Open(value, TimeSpan.Zero);
                 }
             }
         }
@@ -571,7 +571,7 @@ namespace System.Windows.Controls
             m_Source = null;
             TimeSpan length = ReadLength(stream);
             stream.Dispose();
-            Open(null, length > TimeSpan.Zero ? new Duration(length) : Duration.Automatic);
+            Open(null, length);
         }
 
         // The length in time read from the container (MP4/M4A, WMV/WMA, WAV, MP3) with TagLib; zero when unreadable.
@@ -594,19 +594,27 @@ namespace System.Windows.Controls
             return TimeSpan.Zero;
         }
 
-        // Fetches media as the phone's players do (throwing on an HTTP error or a refused connection),
-        // and reads its length from the whole file when its size is known (not a live stream) and not too large to hold.
+        // Fetches media as the phone's players do (throwing on an HTTP error, a refused connection or
+        // no answer in time), and reads its length from the whole file when its size is known (not a
+        // live stream) and not too large to hold.
         internal static async System.Threading.Tasks.Task<TimeSpan> FetchLength(Uri source)
         {
-            using (System.Net.Http.HttpResponseMessage response = await m_Http.GetAsync(source, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
+            try
             {
-                response.EnsureSuccessStatusCode();
-                long? size = response.Content.Headers.ContentLength;
-                if (size == null || size > 64 << 20)
+                using (System.Net.Http.HttpResponseMessage response = await m_Http.GetAsync(source, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
                 {
-                    return TimeSpan.Zero;
+                    response.EnsureSuccessStatusCode();
+                    long? size = response.Content.Headers.ContentLength;
+                    if (size == null || size > 64 << 20)
+                    {
+                        return TimeSpan.Zero;
+                    }
+                    return ReadLength(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
                 }
-                return ReadLength(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
+            }
+            catch (System.Threading.Tasks.TaskCanceledException ex)
+            {
+                throw new TimeoutException("The media did not answer.", ex);
             }
         }
 
@@ -627,8 +635,9 @@ namespace System.Windows.Controls
             }
         }
 
-        // Opens the source (null: a stream of the given length), then MediaOpened or MediaFailed on the UI thread.
-        private void Open(Uri source, Duration length)
+        // Opens the source (null: a stream of the given length, zero when unknown), then MediaOpened or
+        // MediaFailed on the UI thread.
+        private void Open(Uri source, TimeSpan length)
         {
             int opening = ++m_Opening;
             Application app = Application.Current;
@@ -648,7 +657,7 @@ namespace System.Windows.Controls
                     MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(error) { OriginalSource = this });
                     return;
                 }
-                NaturalDuration = length;
+                NaturalDuration = length > TimeSpan.Zero ? new Duration(length) : Duration.Automatic;
                 CanPause = CanSeek = true;
                 MediaOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
                 SetState(AutoPlay ? MediaElementState.Playing : MediaElementState.Stopped);
@@ -660,11 +669,8 @@ namespace System.Windows.Controls
             }
             FetchLength(source).ContinueWith(fetch => Dispatcher.BeginInvoke(() =>
             {
-                if (fetch.IsCompletedSuccessfully && fetch.Result > TimeSpan.Zero)
-                {
-                    length = new Duration(fetch.Result);
-                }
-                Opened(fetch.IsCanceled ? new TimeoutException("The media did not answer.") : fetch.Exception?.InnerException);
+                length = fetch.IsCompletedSuccessfully ? fetch.Result : TimeSpan.Zero;
+                Opened(fetch.Exception?.InnerException);
             }));
         }
 

@@ -355,7 +355,8 @@ namespace System.Windows.Media.Imaging
         }
 
         // Draws only an Image showing a decoded picture, at the top left, sized by its Width/Height
-        // (else this bitmap's) and its Stretch, nearest pixel; anything else draws nothing.
+        // (else this bitmap's), the picture placed in it by its Stretch, nearest pixel; anything else
+        // draws nothing.
         public void Render(UIElement element, Transform transform)
         {
             System.Windows.Controls.Image image = element as System.Windows.Controls.Image;
