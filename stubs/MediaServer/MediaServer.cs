@@ -1,5 +1,6 @@
 // Stands in for the user's home media server (DIDL-Lite browse and search, media files) and for the
-// artist-backdrop web service, reached through http_proxy. A minimal HTTP/1.1 server on 127.0.0.1.
+// artist-backdrop web service and the web host of the what's-new video (any other path: a file under the
+// web folder), both reached through http_proxy. A minimal HTTP/1.1 server on 127.0.0.1.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -16,16 +17,18 @@ namespace StandIn
         private readonly int m_Port;
         private readonly string m_Login;
         private readonly string m_Backdrops;
+        private readonly string m_Web;
         private TcpListener m_Listener;
 
         private sealed record Reply(int Status, string Type, byte[] Body, string File = null, string Headers = "");
 
-        public MediaServer(string root, int port = 0, string user = null, string password = null, string backdrops = null)
+        public MediaServer(string root, int port = 0, string user = null, string password = null, string backdrops = null, string web = null)
         {
             m_Library = new Library(root);
             m_Port = port;
             m_Login = user == null ? null : user + ":" + password;
             m_Backdrops = backdrops == null ? null : Path.GetFullPath(backdrops).TrimEnd('/');
+            m_Web = web == null ? null : Path.GetFullPath(web).TrimEnd('/');
         }
 
         // path and query of every request, as sent
@@ -143,6 +146,11 @@ namespace StandIn
             {
                 string file = Library.Resolve(m_Backdrops, seg[3]);
                 return FileReply(file != null && File.Exists(file) && Library.IsImage(file) ? file : null);
+            }
+            if (m_Web != null && seg[0] != "medialib" && seg[0] != "media" && seg[0] != "api")
+            {
+                string file = Path.GetFullPath(m_Web + path);
+                return FileReply(file.StartsWith(m_Web + "/") && File.Exists(file) ? file : null);
             }
             return Text(404, "Not found");
         }

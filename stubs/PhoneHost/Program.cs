@@ -171,6 +171,11 @@ namespace PhoneHost
                 {
                     return MessageBoxResult.OK;
                 }
+                if (command == null)
+                {
+                    // the end of input also ends the main loop
+                    m_Lines.Add(null);
+                }
                 if (command == "cancel" || command == null)
                 {
                     return MessageBoxResult.Cancel;

@@ -519,10 +519,14 @@ namespace System.Windows.Controls
                 TimeSpan position = CurrentState == MediaElementState.Playing ? m_Position + (DateTime.UtcNow - m_Since) : m_Position;
                 return NaturalDuration.HasTimeSpan && position > NaturalDuration.TimeSpan ? NaturalDuration.TimeSpan : position;
             }
+            // no effect while the media can't seek (opening, or after MediaFailed), as on the phone
             set
             {
-                m_Position = value < TimeSpan.Zero ? TimeSpan.Zero : value;
-                m_Since = DateTime.UtcNow;
+                if (CanSeek)
+                {
+                    m_Position = value < TimeSpan.Zero ? TimeSpan.Zero : value;
+                    m_Since = DateTime.UtcNow;
+                }
             }
         }
 
@@ -561,7 +565,7 @@ namespace System.Windows.Controls
         public void Stop()
         {
             SetState(MediaElementState.Stopped);
-            Position = TimeSpan.Zero;
+            m_Position = TimeSpan.Zero;
         }
 
         // Nothing is decoded, so the stream is let go of (closed) once its length is read, as the
@@ -643,8 +647,8 @@ namespace System.Windows.Controls
             Application app = Application.Current;
             CanPause = CanSeek = false;
             NaturalDuration = Duration.Automatic;
-            Position = TimeSpan.Zero;
             SetState(MediaElementState.Opening);
+            m_Position = TimeSpan.Zero;
             void Opened(Exception error)
             {
                 if (opening != m_Opening || app != Application.Current)

@@ -139,7 +139,10 @@ namespace TeldeLor.Tests
         [Fact]
         public void WhatsNewShowsOnceAfterAnUpgradeAndOpensItsVideo()
         {
-            MediaFile("Videos/Clip.mp4");
+            // the video's web host, reached through the proxy
+            MediaFile("video/new.mp4", Mp4(8));
+            using var web = new MediaServer(Media, ProxyPort, null, null, null, Media);
+            web.Start();
             LaunchWithServer();
             Phone.Close();
             ForgetApp();
@@ -155,8 +158,9 @@ namespace TeldeLor.Tests
             Assert.Contains(Phone.MessageBoxes, m => m.StartsWith("What's New"));
             Assert.Equal("/Pages/VideoPages/WhatsNewVideo.xaml", Phone.PageUri.OriginalString);
             Assert.True(StoreHas(AppDetails.AppVersion));
-            // its video is on the internet, which the test's phone does not reach
-            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("Error streaming http://media.example/video/new.mp4"), 4), Phone.Screen());
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("00:00:08"), 4), Phone.Screen());
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("00:00:01"), 4), Phone.Screen());
+            Assert.Contains("/video/new.mp4", web.Requests);
             Assert.True(Field<DispatcherTimer>("PlaybackControls").IsEnabled);
 
             Phone.Back();
