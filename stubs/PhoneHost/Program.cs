@@ -69,6 +69,11 @@ namespace PhoneHost
             {
                 Run(() => Phone.Wait(0.05));
             }
+            if (line == null)
+            {
+                // the end of input stays for the next reader: a message box answered by it, then the main loop
+                m_Lines.Add(null);
+            }
             return line;
         }
 
@@ -170,11 +175,6 @@ namespace PhoneHost
                 if (command == "ok")
                 {
                     return MessageBoxResult.OK;
-                }
-                if (command == null)
-                {
-                    // the end of input also ends the main loop
-                    m_Lines.Add(null);
                 }
                 if (command == "cancel" || command == null)
                 {
