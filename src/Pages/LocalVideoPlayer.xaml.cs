@@ -22,6 +22,8 @@ namespace TeldeLor.Pages
         #region vars
         // The timer that will update the position slider.
         private DispatcherTimer UpdatePosition;
+        // The open video file, closed when the page is left.
+        private IsolatedStorageFileStream VideoStream;
 
         private bool IsOpened = false;
         private bool IgnoreTap = false;
@@ -93,6 +95,7 @@ namespace TeldeLor.Pages
                 {
                     MessageShow.PostDebugIssue("error with querystring", NavigationContext.QueryString.ToString());
                     NavigationService.GoBack();
+                    return;
                 }
 
                 try
@@ -100,9 +103,9 @@ namespace TeldeLor.Pages
                     using (IsolatedStorageFile Store = IsolatedStorageFile.GetUserStoreForApplication())
                     {
                         // The stream is not disposed with the store, because the MediaElement
-                        // keeps reading it after SetSource returns.
-                        var stream = new IsolatedStorageFileStream(URLToConvert, System.IO.FileMode.Open, Store);
-                        CoreVideo.SetSource(stream);
+                        // keeps reading it after SetSource returns; OnNavigatingFrom closes it.
+                        VideoStream = new IsolatedStorageFileStream(URLToConvert, System.IO.FileMode.Open, Store);
+                        CoreVideo.SetSource(VideoStream);
                     }
 
                     //Set Volume to 100%
@@ -172,9 +175,9 @@ namespace TeldeLor.Pages
 
                 CoreVideo.Stop();
 
-                UpdatePosition.Stop();
+                VideoStream.Dispose();
 
-                CoreVideo = null;
+                UpdatePosition.Stop();
             }
             catch { }
         }
@@ -183,7 +186,7 @@ namespace TeldeLor.Pages
         {
             try
             {
-                _Failure._Action.Text = string.Format("Error streaming {0}", CoreVideo.Source.AbsoluteUri.ToString());
+                _Failure._Action.Text = string.Format("Error streaming {0}", _FileName.Text);
                 _Failure.Expand.Begin();
             }
             catch { }

@@ -238,7 +238,7 @@ namespace TeldeLor.Pages
             }
 
             BackgroundAudioPlayer.Instance.PlayStateChanged += new EventHandler(Instance_PlayStateChanged);
-            UpdatePosition.Tick += new EventHandler(UpdatePosition_Tick);
+            UpdatePosition.Start();
 
             if (RandomCollection == null && !FirstInstance)
             {
@@ -409,7 +409,7 @@ namespace TeldeLor.Pages
             try
             {
                 BackgroundAudioPlayer.Instance.PlayStateChanged -= Instance_PlayStateChanged;
-                UpdatePosition.Tick -= UpdatePosition_Tick;
+                UpdatePosition.Stop();
             }
             catch { }
         }

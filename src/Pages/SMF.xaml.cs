@@ -34,8 +34,8 @@ namespace TeldeLor.Pages
 
             if (NavigationContext.QueryString.Count > 0)
             {
-                // If either key is missing, a debug issue is posted and the page navigates back.
-                // Execution still continues below with whatever was read.
+                // If either key is missing, a debug issue is posted and the page navigates back
+                // without building a playlist.
                 try
                 {
                     URI = NavigationContext.QueryString["uri"];
@@ -46,6 +46,7 @@ namespace TeldeLor.Pages
 
                     MessageShow.PostDebugIssue("error with querystring", NavigationContext.QueryString.ToString());
                     NavigationService.GoBack();
+                    return;
                 }
 
             }

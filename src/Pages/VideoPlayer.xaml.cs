@@ -20,9 +20,9 @@ namespace TeldeLor.Pages
     public partial class VideoPlayer : PhoneApplicationPage
     {
         /// <summary>
-        /// Refreshes the position display every 25 ms, about 40 updates per second. Its Tick
-        /// handler is detached when the controls finish collapsing and re-attached when they are
-        /// shown, so the timer keeps running but updates nothing while hidden.
+        /// Refreshes the position display every 25 ms, about 40 updates per second. It is stopped
+        /// when the controls finish collapsing and started again when they are shown, so it
+        /// updates nothing while hidden.
         /// </summary>
         DispatcherTimer UpdatePosition;
         DispatcherTimer PlaybackControls;
@@ -68,7 +68,7 @@ namespace TeldeLor.Pages
 
         void Collapse_Completed(object sender, EventArgs e)
         {
-            UpdatePosition.Tick -= UpdatePosition_Tick;
+            UpdatePosition.Stop();
             IsOpened = false;
         }
         protected override void OnNavigatedTo(NavigationEventArgs e)
@@ -96,12 +96,13 @@ namespace TeldeLor.Pages
                 {
                     MessageShow.PostDebugIssue("error with querystring", NavigationContext.QueryString.ToString());
                     NavigationService.GoBack();
+                    return;
                 }
                 try
                 {
                     NetworkCredential creds = new NetworkCredential(DataStore.SelectedServer.LOGINNAME, DataStore.SelectedServer.PASSWORD);
                     
-                    Helpers.CleanURL(psURI);
+                    psURI = Helpers.CleanURL(psURI);
                     if (!psURI.Contains("http://"))
                     {
                        
@@ -109,8 +110,8 @@ namespace TeldeLor.Pages
                     }
                     CoreVideo.Source = new Uri(psURI, UriKind.Absolute);
                     CoreVideo.Volume = 1;
-                    // Days 0, hours 1: one hour of buffering.
-                    CoreVideo.BufferingTime = new TimeSpan(0, 1, 0, 0);
+                    // The buffer time picked on the settings page.
+                    CoreVideo.BufferingTime = settings.BufferTime;
 
                
                     UpdatePosition = new DispatcherTimer();
@@ -178,13 +179,13 @@ namespace TeldeLor.Pages
         {
             try
             {
-                // Stops playback and detaches both Tick handlers on leaving, so no timer touches
-                // the element afterwards. Any failure is swallowed so navigation is never blocked.
+                // Stops playback and both timers on leaving; OnNavigatedTo opens the video and
+                // starts new timers on coming back. Any failure is swallowed so navigation is
+                // never blocked.
                 base.OnNavigatingFrom(e);
                 CoreVideo.Stop();
-                UpdatePosition.Tick -= UpdatePosition_Tick;
-                PlaybackControls.Tick -= PlaybackControls_Tick;
-                CoreVideo = null;
+                UpdatePosition.Stop();
+                PlaybackControls.Stop();
             }
             catch
             { }
@@ -257,7 +258,7 @@ namespace TeldeLor.Pages
             
             // Any tap on the play button also re-shows the controls and resumes position updates.
             Expand.Begin();
-            UpdatePosition.Tick += UpdatePosition_Tick;
+            UpdatePosition.Start();
             try
             {
                 // Marked handled so the page-wide tap listener does not toggle the controls as
@@ -292,7 +293,7 @@ namespace TeldeLor.Pages
                 }
                 else
                 {
-                    UpdatePosition.Tick += UpdatePosition_Tick;
+                    UpdatePosition.Start();
                     Expand.Begin();
                 }
             }

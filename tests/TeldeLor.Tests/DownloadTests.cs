@@ -203,6 +203,12 @@ namespace TeldeLor.Tests
             Assert.Equal(MediaElementState.Paused, video.CurrentState);
             Phone.Tap("_PlayButton");
             Assert.Equal(MediaElementState.Playing, video.CurrentState);
+
+            // leaving the app and coming back plays the file again
+            Phone.Deactivate();
+            Phone.Activate();
+            Assert.Equal("/Pages/LocalVideoPlayer.xaml?uri=Film.mp4", Phone.PageUri.OriginalString);
+            Assert.True(Phone.WaitFor(() => video.CurrentState == MediaElementState.Playing, 2));
         }
 
         [Fact]

@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using System.Xml.Linq;
 using Microsoft.Phone.BackgroundAudio;
 using StandIn;
@@ -84,8 +86,10 @@ namespace TeldeLor.Tests
             Assert.Equal(new[] { "Lone Song" }, Queue());
             Assert.Contains("<Name>Lone Song</Name>", StoreText("recent.xml"));
 
-            // the play icon of a track on the album page plays that track alone
+            // the play icon of a track on the album page plays that track alone; the play screen's clock stops when it is left
+            DispatcherTimer clock = (DispatcherTimer)Phone.CurrentPage.GetType().GetField("UpdatePosition", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Phone.CurrentPage);
             Phone.Back();
+            Assert.False(clock.IsEnabled);
             Phone.Back();
             TapItem("_DataBox", "Album");
             Phone.Tap("_MusicList", 1, "_PlayItem");

@@ -50,11 +50,13 @@ namespace TeldeLor.Tests
             Phone.Back();
             Phone.Tap("_SettingsImage");
             Phone.Tap("_CustomVideo");
+            Phone.Select("_bufferSelect", 2);
             Phone.Back();
             OpenItem("Videos", 0, "#0 Clip");
             Assert.StartsWith("/Pages/VideoPlayer.xaml", Phone.PageUri.OriginalString);
             MediaElement video = (MediaElement)Phone.Find("CoreVideo");
             Assert.Equal(launched.Split("Media=")[1].Split(' ')[0], video.Source.AbsoluteUri);
+            Assert.Equal(TimeSpan.FromSeconds(30), video.BufferingTime);
             Assert.True(Phone.WaitFor(() => video.CurrentState == MediaElementState.Playing, 2));
             Assert.Contains("Clip", Phone.Screen());
             Assert.Contains("00:01:35", Phone.Screen());
@@ -81,10 +83,23 @@ namespace TeldeLor.Tests
             Assert.Equal(Visibility.Visible, Phone.Find("PlaybackGrid").Visibility);
             Assert.True(Phone.IsRunning);
 
+            // leaving the app stops the page's timers; coming back plays the video again
+            DispatcherTimer position = Field<DispatcherTimer>("UpdatePosition");
+            Phone.Deactivate();
+            Assert.False(position.IsEnabled);
+            Phone.Activate();
+            Assert.StartsWith("/Pages/VideoPlayer.xaml", Phone.PageUri.OriginalString);
+            Assert.True(Phone.WaitFor(() => video.CurrentState == MediaElementState.Playing, 2));
+
             // a video the server does not have
             string gone = "http://127.0.0.1:" + Server.Port + "/media/gone.mp4";
             Phone.Open("/Pages/VideoPlayer.xaml?uri=" + gone + "&name=Gone");
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("Error streaming " + gone), 4), Phone.Screen());
+
+            // an address on another of the phone's servers plays from the selected one
+            DataStore.ConnectionDetails.Add(new Servers { Name = "Old", URI = "http://127.0.0.1", PORT = 1 });
+            Phone.Open("/Pages/VideoPlayer.xaml?uri=http://127.0.0.1:1/media/clip.mp4&name=Clip");
+            Assert.Equal("http://127.0.0.1:" + Server.Port + "/media/clip.mp4", ((MediaElement)Phone.Find("CoreVideo")).Source.AbsoluteUri);
         }
 
         [Fact]
@@ -162,6 +177,11 @@ namespace TeldeLor.Tests
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("00:00:01"), 4), Phone.Screen());
             Assert.Contains("/video/new.mp4", web.Requests);
             Assert.True(Field<DispatcherTimer>("PlaybackControls").IsEnabled);
+
+            // leaving the app and coming back plays the video again
+            Phone.Deactivate();
+            Phone.Activate();
+            Assert.True(Phone.WaitFor(() => ((MediaElement)Phone.Find("CoreVideo")).CurrentState == MediaElementState.Playing, 4), Phone.Screen());
 
             Phone.Back();
             Phone.Tap("_SettingsImage");

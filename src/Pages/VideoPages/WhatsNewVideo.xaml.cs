@@ -19,8 +19,8 @@ namespace TeldeLor.Pages.VideoPages
     public partial class WhatsNewVideo : PhoneApplicationPage
     {
         /// <summary>
-        /// Drives the seek bar and elapsed-time text while the controls are shown. Its Tick handler
-        /// is attached when the panel opens and detached when Collapse finishes.
+        /// Drives the seek bar and elapsed-time text while the controls are shown. It is started
+        /// when the panel opens and stopped when Collapse finishes.
         /// </summary>
         DispatcherTimer UpdatePosition;
         DispatcherTimer PlaybackControls;
@@ -55,6 +55,9 @@ namespace TeldeLor.Pages.VideoPages
         {
             // Assigning Source starts opening the stream again on every visit to the page.
             CoreVideo.Source = new Uri("http://media.example/video/new.mp4", UriKind.Absolute);
+            // OnNavigatingFrom stops both timers, so a return to the page starts them again.
+            UpdatePosition.Start();
+            PlaybackControls.Start();
 
             try
             {
@@ -84,7 +87,7 @@ namespace TeldeLor.Pages.VideoPages
 
         private void Collapse_Completed(object sender, EventArgs e)
         {
-            UpdatePosition.Tick -= UpdatePosition_Tick;
+            UpdatePosition.Stop();
             IsOpened = false;
         }
 
@@ -121,12 +124,8 @@ namespace TeldeLor.Pages.VideoPages
                 base.OnNavigatingFrom(e);
 
                 CoreVideo.Stop();
-                UpdatePosition.Tick -= UpdatePosition_Tick;
-                PlaybackControls.Tick -= PlaybackControls_Tick;
-
-                // After this, any handler that still fires sees a null CoreVideo, and its catch
-                // block absorbs the exception.
-                CoreVideo = null;
+                UpdatePosition.Stop();
+                PlaybackControls.Stop();
             }
             catch { }
         }
@@ -184,7 +183,7 @@ namespace TeldeLor.Pages.VideoPages
         private void _PausePlay_Tap(object sender, Microsoft.Phone.Controls.GestureEventArgs e)
         {
             Expand.Begin();
-            UpdatePosition.Tick += new EventHandler(UpdatePosition_Tick);
+            UpdatePosition.Start();
             try
             {
                 // Marks the tap handled so it does not also reach ControlsTouch_Tap and toggle the
@@ -216,7 +215,7 @@ namespace TeldeLor.Pages.VideoPages
             }
             else
             {
-                UpdatePosition.Tick += new EventHandler(UpdatePosition_Tick);
+                UpdatePosition.Start();
                 Expand.Begin();
             }
         }
