@@ -836,10 +836,9 @@ namespace TeldeLor.Classes
                 // The 0 is the orientation argument and 100 is the JPEG quality.
                 wBitmap.SaveJpeg(stream, wBitmap.PixelWidth, wBitmap.PixelHeight, 0, 100);
                 stream.Seek(0, SeekOrigin.Begin);
-                // GetBuffer hands back the stream's internal array, which can be longer than the
-                // JPEG written into it. The array is still usable after the stream is disposed,
-                // which is why it is returned from outside the using block.
-                data = stream.GetBuffer();
+                // ToArray copies just the JPEG written. The array is still usable after the stream
+                // is disposed, which is why it is returned from outside the using block.
+                data = stream.ToArray();
             }
             return data;
         }

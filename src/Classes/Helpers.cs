@@ -317,7 +317,7 @@ namespace TeldeLor.Classes
         /// <summary>
         /// Reloads the saved album store for the tapped item, opens the matching player, then moves
         /// the item to the top of the recent list. TV items go to the music play screen. Empty
-        /// music and playlist stores remove the item instead.
+        /// music, playlist and video stores remove the item instead.
         /// </summary>
         public static void OnRecentTap(RecentItem item)
         {
@@ -367,22 +367,26 @@ namespace TeldeLor.Classes
                 AlbumStore.Clear();
 
                 AlbumStore = RecentItemActions.RecentCollection(item.GUID);
-                // An empty saved store makes ElementAt(0) throw here.
+                if (AlbumStore.Count == 0)
+                {
+                    RemoveItem(item);
+                    return;
+                }
                 string URI = Helpers.CleanURL(AlbumStore.ElementAt(0).URL);
                 string name = AlbumStore.ElementAt(0).Name;
 
                 if (settings.UseCustomVideoPortal)
                 {
-                    if (!URI.Contains("http://"))
+                    if (!URI.Contains("://"))
                     {
                         URI = Helpers.RecombineURL(URI);
                     }
-                    Helpers.myParent.NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", URI, name), UriKind.RelativeOrAbsolute));
+                    Helpers.myParent.NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(URI), Uri.EscapeDataString(name)), UriKind.RelativeOrAbsolute));
                 }
                 else
                 {
                     MediaPlayerLauncher mediaPlayerLauncher = new MediaPlayerLauncher();
-                    if (!URI.Contains("http://"))
+                    if (!URI.Contains("://"))
                     {
                         mediaPlayerLauncher.Media = new Uri(Helpers.RecombineURL(URI), UriKind.RelativeOrAbsolute);
                     }
@@ -411,7 +415,7 @@ namespace TeldeLor.Classes
                 }
                 try
                 {
-                    Helpers.myParent.NavigationService.Navigate(new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", AlbumStore[int.Parse(item.Tag)].URL, AlbumStore[int.Parse(item.Tag)].Name), UriKind.RelativeOrAbsolute));
+                    Helpers.myParent.NavigationService.Navigate(new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(AlbumStore[int.Parse(item.Tag)].URL), Uri.EscapeDataString(AlbumStore[int.Parse(item.Tag)].Name)), UriKind.RelativeOrAbsolute));
                 }
                 catch
                 {
@@ -554,7 +558,7 @@ namespace TeldeLor.Classes
             {
                 if (!isoFile.FileExists(AppDetails.AppVersion))
                 {
-                    isoFile.CreateFile(AppDetails.AppVersion);
+                    isoFile.CreateFile(AppDetails.AppVersion).Dispose();
                 }
             }
         }

@@ -87,11 +87,10 @@ namespace TeldeLor.Classes
                             var ser = new XmlSerializer(typeof(ObservableCollection<Servers>));
                             DataStore.ConnectionDetails = ser.Deserialize(isoFileStream) as ObservableCollection<Servers>;
 
-                            // If no stored server has SELECTED set, ElementAt(0) throws. The catch
-                            // below then deletes servers.xml, although ConnectionDetails has
-                            // already been replaced by then.
+                            // If no stored server has SELECTED set, SelectedServer is left as it
+                            // was and the list is kept.
                             IEnumerable<Servers> col = from item in DataStore.ConnectionDetails where item.SELECTED == true select item;
-                            DataStore.SelectedServer = col.ElementAt(0);
+                            DataStore.SelectedServer = col.FirstOrDefault() ?? DataStore.SelectedServer;
                         }
                     }
                 }

@@ -77,10 +77,16 @@ namespace TeldeLor.Classes
                         Stream sr = CachingImage.StreamFileFromIsoStore(st);
                         if (sr != null)
                         {
-                            bi.SetSource(sr);
-                            // The stream can be closed here because SetSource has already read it
-                            // into the bitmap.
-                            sr.Close();
+                            try
+                            {
+                                bi.SetSource(sr);
+                            }
+                            finally
+                            {
+                                // The stream can be closed here because SetSource has already
+                                // read it into the bitmap, or failed.
+                                sr.Close();
+                            }
                             myBrush.ImageSource = bi;
                             CreateTile(ArtistName, bi);
                             if (ThisIsMyGrid != null)
@@ -152,9 +158,9 @@ namespace TeldeLor.Classes
                             // that was just set.
                             return;
                         }
-                        // When the search finds no image the background is cleared. On a request
-                        // error nothing changes.
-                        if (ThisIsMyGrid != null)
+                        // When the search finds no image the current artist's background is
+                        // cleared. On a request error nothing changes.
+                        if (ThisIsMyGrid != null && ArtistName.ToString() == CurrentArtist)
                         {                                               
                             ThisIsmyPage.Dispatcher.BeginInvoke(() =>
                             {

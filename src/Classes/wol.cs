@@ -17,6 +17,12 @@ namespace TeldeLor.Classes
 
             AMacAddress = MacAddress;
 
+            // The client of an earlier call is closed before it is replaced.
+            if (uclient != null)
+            {
+                uclient.Dispose();
+            }
+
             //Connect to multi-cast address 
             uclient = new UdpAnySourceMulticastClient(IPAddress.Broadcast, 7);
 
@@ -26,7 +32,15 @@ namespace TeldeLor.Classes
         private static void ReadLoginCallback(IAsyncResult asynchronousResult)
         {
 
-            //Join the multi-cast group 
+            //Join the multi-cast group; a failed join sends nothing.
+            try
+            {
+                uclient.EndJoinGroup(asynchronousResult);
+            }
+            catch (Exception)
+            {
+                return;
+            }
             string strCompleted = asynchronousResult.IsCompleted.ToString();
 
             // Only sends once the join has completed.
@@ -38,8 +52,12 @@ namespace TeldeLor.Classes
                 //take the mac-adress, take out the dash's, and conver too a byte array
                 string mac = AMacAddress.Replace("-", "");
                 // Twelve hex digits fit in the low 48 bits of a long; a colon-separated or
-                // malformed address throws here.
-                long longmac = long.Parse(mac.ToString(), NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat);
+                // malformed address is not sent.
+                long longmac;
+                if (!long.TryParse(mac.ToString(), NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat, out longmac))
+                {
+                    return;
+                }
                 Byte[] macbytes = System.BitConverter.GetBytes(longmac);
 
                 //reverse the array

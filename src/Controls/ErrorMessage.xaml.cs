@@ -53,9 +53,9 @@ namespace TeldeLor.Controls
             if (thisTimer == null)
             {
                 thisTimer = new DispatcherTimer();
+                thisTimer.Tick += new EventHandler(thisTimer_Tick);
             }
             thisTimer.Interval = new TimeSpan(0, 0, 5);
-            thisTimer.Tick += new EventHandler(thisTimer_Tick);
             thisTimer.Start();
             FirstLoad = true;
         }

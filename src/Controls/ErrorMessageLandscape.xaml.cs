@@ -50,11 +50,9 @@ namespace TeldeLor.Controls
             if (thisTimer == null)
             {
                 thisTimer = new DispatcherTimer();
+                thisTimer.Tick += new EventHandler(thisTimer_Tick);
             }
             thisTimer.Interval = new TimeSpan(0, 0, 5);
-            // Tick is added again on every expand, so after repeated expands one tick runs the
-            // handler more than once.
-            thisTimer.Tick += new EventHandler(thisTimer_Tick);
             thisTimer.Start();
             FirstLoad = true;
         }
@@ -67,7 +65,10 @@ namespace TeldeLor.Controls
                 // runs DismissComplete.
                 if (e.HorizontalVelocity > 0)
                 {
-                    thisTimer.Stop();
+                    if (thisTimer != null)
+                    {
+                        thisTimer.Stop();
+                    }
                     Dismiss.Begin();
                 }
             }

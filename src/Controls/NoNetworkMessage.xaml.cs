@@ -41,6 +41,7 @@ namespace TeldeLor.Controls
         void thisTimer_Tick(object sender, EventArgs e)
         {
             Expand.Stop();
+            Net = Microsoft.Phone.Net.NetworkInformation.NetworkInterface.NetworkInterfaceType;
 
             // The message collapses only once Net is something other than None. This is checked
             // every 5 seconds after Expand finishes.
@@ -58,9 +59,9 @@ namespace TeldeLor.Controls
             if (thisTimer == null)
             {
                 thisTimer = new DispatcherTimer();
+                thisTimer.Tick += new EventHandler(thisTimer_Tick);
             }
             thisTimer.Interval = new TimeSpan(0, 0, 5);
-            thisTimer.Tick += new EventHandler(thisTimer_Tick);
             thisTimer.Start();
         }
 
@@ -69,7 +70,10 @@ namespace TeldeLor.Controls
             // Only a rightward horizontal flick dismisses the message.
             if ((e.Direction == Orientation.Horizontal) && (e.HorizontalVelocity > 0))
             {
-                thisTimer.Stop();
+                if (thisTimer != null)
+                {
+                    thisTimer.Stop();
+                }
                 Dismiss.Begin();
             }
         }

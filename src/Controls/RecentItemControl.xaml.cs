@@ -171,8 +171,13 @@ namespace TeldeLor.Controls
                             Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
 
 
-                            // Only the first entry is used. An empty collection makes ElementAt(0)
-                            // throw ArgumentOutOfRangeException.
+                            // Only the first entry is used. An empty collection removes the item,
+                            // as Helpers.OnRecentTap does.
+                            if (Helpers.AlbumStore.Count == 0)
+                            {
+                                Helpers.RemoveItem(files);
+                                return;
+                            }
                             string VideoUrl = Helpers.CleanURL(Helpers.AlbumStore.ElementAt(0).URL);
                             string VideoName = Helpers.AlbumStore.ElementAt(0).Name;
 
@@ -182,18 +187,17 @@ namespace TeldeLor.Controls
                             // MediaPlayerLauncher.
                             if (settings.UseCustomVideoPortal)
                             {
-                                if (!VideoUrl.Contains("http://"))
+                                if (!VideoUrl.Contains("://"))
                                 {
                                     VideoUrl = Helpers.RecombineURL(VideoUrl);
                                 }
-                                // The URL and name go into the query string unescaped.
-                                Helpers.myParent.NavigationService.Navigate(new Uri(String.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", VideoUrl, VideoName), UriKind.RelativeOrAbsolute));
+                                Helpers.myParent.NavigationService.Navigate(new Uri(String.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(VideoUrl), Uri.EscapeDataString(VideoName)), UriKind.RelativeOrAbsolute));
                             }
                             else
                             {
                                 MediaPlayerLauncher media = new MediaPlayerLauncher();
 
-                                if (!VideoUrl.Contains("http://"))
+                                if (!VideoUrl.Contains("://"))
                                 {
                                     media.Media = new Uri(Helpers.RecombineURL(VideoUrl), UriKind.RelativeOrAbsolute);
                                 }
@@ -218,10 +222,14 @@ namespace TeldeLor.Controls
                                 Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
 
                                 // The picture page gets the first entry's URL, but the tile's own
-                                // name.
+                                // name. An empty collection opens nothing.
+                                if (Helpers.AlbumStore.Count == 0)
+                                {
+                                    return;
+                                }
                                 string PhotoURL = Helpers.CleanURL(Helpers.AlbumStore.ElementAt(0).URL);
                              
-                                Helpers.myParent.NavigationService.Navigate(new Uri(String.Format("/Pages/pictures.xaml?uri={0}&name={1}", Helpers.RecombineURL(PhotoURL), files.Name), UriKind.RelativeOrAbsolute));
+                                Helpers.myParent.NavigationService.Navigate(new Uri(String.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.RecombineURL(PhotoURL)), Uri.EscapeDataString(files.Name)), UriKind.RelativeOrAbsolute));
 
                             }
                         }

@@ -732,7 +732,17 @@ namespace Microsoft.Phone.Net.NetworkInformation
 {
     public enum NetworkInterfaceType
     {
-        None = 0
+        None = 0,
+        Wireless80211 = 71
+    }
+
+    // The phone is on this machine's LAN over Wi-Fi.
+    public static class NetworkInterface
+    {
+        public static NetworkInterfaceType NetworkInterfaceType
+        {
+            get { return NetworkInterfaceType.Wireless80211; }
+        }
     }
 }
 

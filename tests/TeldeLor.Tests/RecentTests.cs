@@ -101,6 +101,49 @@ namespace TeldeLor.Tests
             Assert.Equal(new[] { "Holiday" }, Recent());
             Assert.False(StoreHas("playlists/" + album));
             Assert.Matches("#0 Holiday \\| video \\| 1\\s+== playing", Phone.Screen());
+
+            // so is a remembered video that is empty
+            RecentItemActions.SaveAlbumStore(DataStore.Recent[0].GUID, new ObservableCollection<BramevelFolders>());
+            Phone.Tap("_RecentLists", 0);
+            Assert.Empty(Recent());
+        }
+
+        // the name in the page's query, as the page reads it
+        private static string QueryName(Uri uri) => Uri.UnescapeDataString(uri.OriginalString.Split('&').Single(p => p.StartsWith("name=")).Substring(5));
+
+        [Fact]
+        public void ReopeningAVideoOrPhotoKeepsAnAmpersandOrHashInItsName()
+        {
+            MediaFile("Films/Tom & Jerry #1.mp4", Mp4(5));
+            MediaFile("Photos/Sun & Sea.png");
+            StoreServer();
+            Launch();
+            Phone.Tap("_SettingsImage");
+            Phone.Tap("_CustomVideo");
+            Phone.Back();
+            TapItem("_MenuList", "Films");
+            TapItem("_DataBox", "Tom & Jerry #1");
+            Phone.Back();
+            Phone.Back();
+            TapItem("_MenuList", "Photos");
+            TapItem("_DataBox", "Sun & Sea");
+            Phone.Back();
+            Phone.Back();
+
+            Phone.Tap("_RecentLists", 1);
+            Assert.Equal("Tom & Jerry #1", QueryName(Phone.PageUri));
+            Assert.Equal("http://127.0.0.1:" + Server.Port + "/media/" + Id("Films/Tom & Jerry #1.mp4") + ".mp4", ((MediaElement)Phone.Find("CoreVideo")).Source.AbsoluteUri);
+
+            // the panorama's rows open the item themselves as well as through the home page's handler
+            Phone.Open("/MainPage.xaml");
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#1 Sun & Sea"), 4), Phone.Screen());
+            Phone.Tap("_RecentLists", 1, "_RecentItemName");
+            Assert.StartsWith("/Pages/pictures.xaml", Phone.PageUri.OriginalString);
+            Assert.All(new[] { Phone.PageUri, Phone.CurrentPage.NavigationService.BackStack.First().Source }, u => Assert.Equal("Sun & Sea", QueryName(u)));
+            Phone.Open("/MainPage.xaml");
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#1 Tom & Jerry #1"), 4), Phone.Screen());
+            Phone.Tap("_RecentLists", 1, "_RecentItemName");
+            Assert.All(new[] { Phone.PageUri, Phone.CurrentPage.NavigationService.BackStack.First().Source }, u => Assert.Equal("Tom & Jerry #1", QueryName(u)));
         }
 
         [Fact]

@@ -162,6 +162,19 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
+        public void AStoredListWithNoServerSelectedIsKept()
+        {
+            StoreTwoServers(false);
+            RecentItemActions.LoadServers();
+            DataStore.ConnectionDetails[0].SELECTED = false;
+            RecentItemActions.SaveServers();
+
+            RecentItemActions.LoadServers();
+            Assert.Equal(2, DataStore.ConnectionDetails.Count);
+            Assert.Equal(new[] { "Home false ", "Work false " }, Stored());
+        }
+
+        [Fact]
         public void SettingsAreShownStoredAndReadBackAtTheNextLaunch()
         {
             StoreServer();

@@ -124,6 +124,7 @@ namespace TeldeLor.Tests
             using (Image<Rgba32> jpeg = SixLabors.ImageSharp.Image.Load<Rgba32>(bytes, out SixLabors.ImageSharp.Formats.IImageFormat format))
             {
                 Assert.Equal("JPEG", format.Name);
+                Assert.Equal(new byte[] { 0xFF, 0xD9 }, bytes[^2..]);
                 Assert.Equal((6, 4), (jpeg.Width, jpeg.Height));
                 Assert.InRange(jpeg[3, 2].R, 200, 240);
                 Assert.InRange(jpeg[3, 2].B, 0, 40);

@@ -89,6 +89,10 @@ namespace TeldeLor.Classes.ImageCaching
                 {
                     BitArt.SetSource(File);
                 }
+                else
+                {
+                    BitArt.UriSource = new System.Uri(Uri, UriKind.Absolute);
+                }
                 try
                 {
                     File.Close();
@@ -162,6 +166,7 @@ namespace TeldeLor.Classes.ImageCaching
             catch
             {
             }
+            isoFile.Dispose();
         }
 
         public static bool ImageFileExists(string FileName)
