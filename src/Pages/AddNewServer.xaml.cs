@@ -41,8 +41,9 @@ namespace TeldeLor.Pages
             }
 
             // Any query string switches to edit mode; "id" must match an existing server, because
-            // ElementAt(0) throws on an empty result.
-            if (NavigationContext.QueryString.Count > 0)
+            // ElementAt(0) throws on an empty result. The fields are filled once, so coming back
+            // from the help page keeps the user's unsaved edits.
+            if (NavigationContext.QueryString.Count > 0 && !IsEditing)
             {
                 string ServerGUID = NavigationContext.QueryString["id"];
                 IEnumerable<Servers> result = from items in DataStore.ConnectionDetails where items.ID.ToString() == ServerGUID select items;
@@ -68,9 +69,8 @@ namespace TeldeLor.Pages
         private void _SaveButton_Click(object sender, EventArgs e)
         {
             int intPort = 0;
-            // TryParse accepts any integer, including zero and negatives; only text that is not an
-            // integer is rejected here.
-            bool isPortValid = int.TryParse(_ServerPort.Text, out intPort);
+            // Only an integer from 1 to 65535 is a port.
+            bool isPortValid = int.TryParse(_ServerPort.Text, out intPort) && intPort > 0 && intPort <= 65535;
             Servers thisServer = new Servers();
             thisServer.SELECTED = false;
             

@@ -395,8 +395,8 @@ namespace TeldeLor.Pages
                             _MusicList.UpdateLayout();
 
                         }
-                        // Hides the loading overlay on every successful path. After a WebException
-                        // the overlay stays up and the error banner expands instead.
+                        // Hides the loading overlay on every successful path. After a failure the
+                        // overlay stays up and the error banner expands instead.
                         _HideSorry.Begin();
                     });
                 }
@@ -416,6 +416,16 @@ namespace TeldeLor.Pages
                         _Error.Expand.Begin();
                     });
                 }
+            }
+            catch (Exception)
+            {
+                // A reply that is not DIDL-Lite, or an entry without title or id, fails the page
+                // the same way instead of ending the app on this background thread.
+                Dispatcher.BeginInvoke(() =>
+                {
+                    _Error._Action.Text = "Can't read the server's reply.\nClick to choose new one";
+                    _Error.Expand.Begin();
+                });
             }
         }
 
@@ -446,9 +456,9 @@ namespace TeldeLor.Pages
             }
             try
             {
-                // The icon is read before the class is checked, so a missing upnp:icon element
-                // throws here and skips type detection entirely. That leaves Type null.
-                NewFolder.ICON = Helpers.CleanURL(tt.Element(upnp + "icon").Value);
+                // The icon is optional: a missing upnp:icon element leaves it empty, and the class
+                // is still read.
+                NewFolder.ICON = Helpers.CleanURL((string)tt.Element(upnp + "icon"));
                 if (tt.Element(upnp + "class").Value == "object.container")
                 {
                     NewFolder.Type = "container";
@@ -617,7 +627,7 @@ namespace TeldeLor.Pages
 
                     if (settings.UseCustomVideoPortal == true)
                     {
-                        NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Folder.URL, Folder.Name), UriKind.RelativeOrAbsolute));
+                        NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(Folder.URL), Uri.EscapeDataString(Folder.Name)), UriKind.RelativeOrAbsolute));
                     }
                     else
                     {
@@ -644,7 +654,7 @@ namespace TeldeLor.Pages
                 if (Folder.Type == "photo")
                 {
                     Helpers.CreateStandaloneRecentItem(Folder, 1, 3, string.Empty);
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Folder.URL, Folder.Name), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Folder.URL), Uri.EscapeDataString(Folder.Name)), UriKind.RelativeOrAbsolute)));
                 }
             }
              
@@ -808,7 +818,7 @@ namespace TeldeLor.Pages
                     //use custom player or native player....
                     if (settings.UseCustomVideoPortal == true)
                     {
-                        NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Folder.URL, Folder.Name), UriKind.RelativeOrAbsolute));
+                        NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(Folder.URL), Uri.EscapeDataString(Folder.Name)), UriKind.RelativeOrAbsolute));
                     }
                     else
                     {
@@ -833,7 +843,7 @@ namespace TeldeLor.Pages
 
                     Helpers.AlbumStore = Smh;
 
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Helpers.AlbumStore[Smh.IndexOf(Folder)].URL, Helpers.AlbumStore[Smh.IndexOf(Folder)].Name), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].URL), Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].Name)), UriKind.RelativeOrAbsolute)));
                 }
             }
             
@@ -1381,7 +1391,7 @@ namespace TeldeLor.Pages
                     //use custom player or native player....
                     if (settings.UseCustomVideoPortal == true)
                     {
-                        NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Folder.URL, Folder.Name), UriKind.RelativeOrAbsolute));
+                        NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(Folder.URL), Uri.EscapeDataString(Folder.Name)), UriKind.RelativeOrAbsolute));
                     }
                     else
                     {
@@ -1403,7 +1413,7 @@ namespace TeldeLor.Pages
                     Helpers.AlbumStore = Smh;
 
 
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Helpers.AlbumStore[Smh.IndexOf(Folder)].URL, Helpers.AlbumStore[Smh.IndexOf(Folder)].Name), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].URL), Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].Name)), UriKind.RelativeOrAbsolute)));
                 }
             }
         }

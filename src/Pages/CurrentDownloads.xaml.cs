@@ -132,9 +132,12 @@ namespace TeldeLor.Pages
                                 // The request Tag holds the file name the download is filed under.
                                 string FilePathTag = transfer.Tag;
 
-                                if (isoStore.FileExists(FilePathTag))
+                                // A file of that name in /Shared/videos is replaced by the
+                                // new download. A request seen twice finds its download moved
+                                // already and deletes nothing.
+                                if (isoStore.FileExists(transfer.DownloadLocation.OriginalString) && isoStore.FileExists("/Shared/videos/" + FilePathTag))
                                 {
-                                    isoStore.DeleteFile(FilePathTag);
+                                    isoStore.DeleteFile("/Shared/videos/" + FilePathTag);
                                 }
 
                                 // The download is moved from its DownloadLocation into

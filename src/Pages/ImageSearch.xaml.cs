@@ -130,12 +130,30 @@ namespace TeldeLor.Pages
                     {
                         if (e.Error == null)
                         {
-                            XDocument xdoc = XDocument.Parse(e.Result);
+                            XDocument xdoc;
+                            try
+                            {
+                                xdoc = XDocument.Parse(e.Result);
+                            }
+                            catch (System.Xml.XmlException)
+                            {
+                                // A reply that is not XML, such as a network's sign-in page, did
+                                // not come from the service.
+                                _NoImages.Text = "Unable to contact HTbackdrops server...";
+                                _NoImages.Visibility = Visibility.Visible;
+                                return;
+                            }
 
                             var query = new List<ImageData>();
 
                             foreach (XElement c in xdoc.Descendants("image"))
                             {
+                                // An entry without an id has no picture to fetch and is left out.
+                                if (c.Element("id") == null)
+                                {
+                                    continue;
+                                }
+
                                 ImageData imageToAdd = new ImageData();
 
                                 // The address is built from the image id and always asks for the
@@ -248,6 +266,12 @@ namespace TeldeLor.Pages
 
                             _ImagesBox.ItemsSource = null;
                         }
+                        else
+                        {
+                            // The cleared background comes back as it was.
+                            downloadartists.TheArtist(SearchText, Helpers.MainPage);
+                            NewTray.IsVisible = false;
+                        }
 
                     };
 
@@ -309,9 +333,13 @@ namespace TeldeLor.Pages
 
             try
             {
-                // Clearing the visual tree when leaving releases the loaded images.
-                LayoutRoot.Children.Clear();
-                DownloadStuff = null;
+                // Clearing the visual tree when leaving for good releases the loaded images; a
+                // page left for another page or app is shown again when it is returned to.
+                if (e.NavigationMode == NavigationMode.Back)
+                {
+                    LayoutRoot.Children.Clear();
+                    DownloadStuff = null;
+                }
             }
             catch { }
 

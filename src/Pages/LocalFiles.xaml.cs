@@ -78,7 +78,7 @@ namespace TeldeLor.Pages
                 {
                     // The custom player gets only the bare name and is expected to rebuild the
                     // folder path itself.
-                    NavigationService.Navigate(new Uri(string.Format("/Pages/LocalVideoPlayer.xaml?uri={0}", FileName), UriKind.RelativeOrAbsolute));
+                    NavigationService.Navigate(new Uri(string.Format("/Pages/LocalVideoPlayer.xaml?uri={0}", Uri.EscapeDataString(FileName)), UriKind.RelativeOrAbsolute));
                 }
                 else
                 {
@@ -267,11 +267,11 @@ namespace TeldeLor.Pages
                                 // that name.
                                 string fileName = transfer.Tag;
 
-                                // This checks the name at the store root, not in Shared/videos, so
-                                // an existing file of that name in the videos folder makes
-                                // MoveFile throw.
-                                if (isoStore.FileExists(fileName))
-                                    isoStore.DeleteFile(fileName);
+                                // A file of that name in Shared/videos is replaced by the new
+                                // download, and keeps its one entry in the list. A request seen
+                                // twice finds its download moved already and deletes nothing.
+                                if (isoStore.FileExists(transfer.DownloadLocation.OriginalString) && isoStore.FileExists("Shared/videos/" + fileName))
+                                    isoStore.DeleteFile("Shared/videos/" + fileName);
 
                                 isoStore.MoveFile(transfer.DownloadLocation.OriginalString, "/Shared/videos/" + fileName);
 
@@ -280,7 +280,8 @@ namespace TeldeLor.Pages
                                 LocalToAdd.PrettyName = fileName;
                                 LocalToAdd.FileLocation = "Shared/videos/" + fileName;
 
-                                AllLocals.Add(LocalToAdd);
+                                if (!AllLocals.Any(l => l.FileLocation == LocalToAdd.FileLocation))
+                                    AllLocals.Add(LocalToAdd);
 
                             }
                         }

@@ -551,7 +551,7 @@ namespace TeldeLor.Pages
         /// <summary>
         /// Isolated storage cannot delete a directory that still holds files, so each file is
         /// deleted first. A file that fails to delete is skipped, and the loop goes on with the
-        /// rest.
+        /// rest; the folder then stays, since it is not empty.
         /// </summary>
         private void ClearImages()
         {
@@ -573,7 +573,13 @@ namespace TeldeLor.Pages
                         {
                         }
                     }
-                    storage.DeleteDirectory("cache");
+                    try
+                    {
+                        storage.DeleteDirectory("cache");
+                    }
+                    catch (IsolatedStorageException)
+                    {
+                    }
                 }
             }
         }

@@ -79,6 +79,7 @@ namespace TeldeLor.Pages
             // Without a passed name, the page's own Name is used as the picture title in the
             // library.
             medialib.SavePicture(string.IsNullOrEmpty(picName) ? this.Name : picName, content);
+            medialib.Dispose();
             MessageBox.Show(string.Format("{0} saved to picture library", picName), "Photo saved", MessageBoxButton.OK);
             _Loading.IsRunning = false;
         }

@@ -199,6 +199,9 @@ namespace TeldeLor.Tests
             Assert.Equal("/Pages/ImageSearch.xaml?artist=Nina+Simone", Phone.PageUri.OriginalString);
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 Nina Simone | 640x400"), 4), Phone.Screen());
             Assert.DoesNotContain("320x200", Phone.Screen());
+            // the page left for another app and come back to still searches
+            Phone.Deactivate();
+            Phone.Activate();
             Phone.Type("_ArtistSearch", "bob");
             Phone.Key("_ArtistSearch", "Enter");
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("#0 Bob | 300x300"), 4), Phone.Screen());
@@ -231,6 +234,14 @@ namespace TeldeLor.Tests
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("No matching artists found..."), 4), Phone.Screen());
             Assert.DoesNotContain("#0", Phone.Screen());
             m_Backdrops.Dispose();
+            Phone.Key("_ArtistSearch", "Enter");
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("Unable to contact HTbackdrops server..."), 4), Phone.Screen());
+
+            // an entry without its id is left out; a reply that is not XML is not the service's
+            AnswerOnce(ProxyPort, "<search><images><image><mb_name>Nina</mb_name></image></images></search>");
+            Phone.Key("_ArtistSearch", "Enter");
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("No matching artists found..."), 4), Phone.Screen());
+            AnswerOnce(ProxyPort, "Service unavailable");
             Phone.Key("_ArtistSearch", "Enter");
             Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("Unable to contact HTbackdrops server..."), 4), Phone.Screen());
         }

@@ -152,6 +152,26 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
+        public void AReplyThatIsNotDidlShowsTheBannerAndAnItemWithoutIconKeepsItsType()
+        {
+            MediaFile("Music/Artist/01 Song.mp3");
+            StoreServer();
+            Connected();
+
+            DataStore.SelectedServer.PORT = AnswerOnce(0, "Service unavailable");
+            Phone.Tap("_MenuList", 0);
+            Assert.True(Shows("Can't read the server's reply. / Click to choose new one"), Phone.Screen());
+            Phone.Back();
+
+            int port = DataStore.SelectedServer.PORT = AnswerOnce(0, "<DIDL-Lite xmlns=\"urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\">"
+                + "<item id=\"v1\" parentID=\"0\"><dc:title>Clip</dc:title><upnp:class>object.item.videoItem</upnp:class><res>/media/clip.mp4</res></item></DIDL-Lite>");
+            Phone.Tap("_MenuList", 0);
+            Assert.True(Shows("#0 Clip"), Phone.Screen());
+            Phone.Tap("_DataBox", 0);
+            Assert.Contains("launcher: MediaPlayerLauncher Media=http://127.0.0.1:" + port + "/media/clip.mp4", Phone.Screen());
+        }
+
+        [Fact]
         public void FailuresAtConnectAndDuringBrowse()
         {
             MediaFile("Music/Artist/01 Song.mp3");

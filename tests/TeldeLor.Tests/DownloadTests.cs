@@ -110,6 +110,31 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
+        public void DownloadsReplaceTheLocalFileOfTheirName()
+        {
+            LocalFile("Clip.mp4", new byte[] { 1 });
+            MediaFile("Videos/Clip.mp4", new byte[] { 2, 2 });
+            StoreServer();
+            Browse();
+
+            Phone.Menu("_DataBox", 0, "download");
+            Assert.True(Shows("Nothing downloading..."), Phone.Screen());
+            Assert.Contains("#0 [ ] Clip.mp4", Phone.Screen());
+            Assert.DoesNotContain("#1", Phone.Screen());
+            Assert.Equal("\u0002\u0002", StoreText("Shared/videos/Clip.mp4"));
+
+            // one done while the app was elsewhere, seen on the queue page
+            MediaFile("Videos/Clip.mp4", new byte[] { 3, 3, 3 });
+            BackgroundTransferService.Add(new BackgroundTransferRequest(new Uri("http://127.0.0.1:" + Server.Port + Asked("/media/").Single()))
+                { DownloadLocation = new Uri("Shared/Transfers/Clip.mp4", UriKind.Relative), Tag = "Clip.mp4" });
+            Assert.True(Phone.WaitFor(() => BackgroundTransferService.Requests.Single().TransferStatus == TransferStatus.Completed, 4));
+            Phone.Open("/MainPage.xaml");
+            Phone.Tap("_Queued");
+            Assert.Empty(BackgroundTransferService.Requests);
+            Assert.Equal("\u0003\u0003\u0003", StoreText("Shared/videos/Clip.mp4"));
+        }
+
+        [Fact]
         public void PreferencesFollowSizeAndSettingsAndFiveAtMost()
         {
             for (int i = 0; i < 5; i++)

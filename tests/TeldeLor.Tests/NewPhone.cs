@@ -118,6 +118,23 @@ namespace TeldeLor.Tests
             }
         }
 
+        /// <summary>Answers the next request on the port (a free one for 0) with the body, and returns the port.</summary>
+        protected static int AnswerOnce(int port, string body)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    listener.Stop();
+                    client.GetStream().Read(new byte[8192]);
+                    client.GetStream().Write(System.Text.Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + System.Text.Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body));
+                }
+            }) { IsBackground = true }.Start();
+            return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
         protected static string StoreText(string path)
         {
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())

@@ -133,6 +133,10 @@ namespace TeldeLor.Tests
             Assert.Contains("_ServerPort: " + Server.Port, form);
             Phone.Type("_DisplayName", "Den");
             Phone.Type("_ServerPort", m_Other.Port.ToString());
+            // the help page and back keep the edits
+            Phone.Tap("_Help");
+            Phone.Back();
+            Assert.Contains("_DisplayName: Den", Phone.Screen());
             Phone.AppBar("save");
 
             Assert.Contains("#0 Den", Phone.Screen());

@@ -137,6 +137,29 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
+        public void NamesWithAnAmpersandReachThePlayerAndThePictureWhole()
+        {
+            using (Image<Rgba32> red = new Image<Rgba32>(6, 4, new Rgba32(220, 20, 20)))
+            using (MemoryStream png = new MemoryStream())
+            {
+                red.SaveAsPng(png);
+                MediaFile("Media/Rock & Roll.png", png.ToArray());
+            }
+            MediaFile("Media/Tom & Jerry.mp4", Mp4(5));
+            LaunchWithServer();
+            settings.UseCustomVideoPortal = true;
+            OpenItem("Media", 1, "#1 Tom & Jerry");
+            Assert.Equal("Tom & Jerry", ((TextBlock)Phone.Find("_FileName")).Text);
+
+            Phone.Back();
+            Phone.Tap("_DataBox", 0);
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("appbar: [save]"), 3), Phone.Screen());
+            Phone.Answer(MessageBoxResult.OK);
+            Phone.AppBar("save");
+            Assert.Equal("Photo saved: Rock & Roll saved to picture library  [ok]", Phone.MessageBoxes.Last());
+        }
+
+        [Fact]
         public void WhatsNewShowsOnceAfterAnUpgradeAndOpensItsVideo()
         {
             // the video's web host, reached through the proxy
