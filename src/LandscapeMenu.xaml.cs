@@ -38,12 +38,13 @@ namespace TeldeLor
             {
                 GetLogin = (HttpWebRequest)HttpWebRequest.Create(String.Format("{0}:{1}", DataStore.SelectedServer.URI, DataStore.SelectedServer.PORT));
                 GetLogin.Credentials = new NetworkCredential(DataStore.SelectedServer.LOGINNAME, DataStore.SelectedServer.PASSWORD);
-                // Any exception while creating or starting the request is swallowed here, and the
-                // menu then stays empty.
+                // An exception while creating or starting the request is reported, and the menu
+                // then stays empty.
                 GetLogin.BeginGetResponse(new AsyncCallback(ReadLoginCallback), GetLogin);
             }
             catch
             {
+                MessageBox.Show("error");
             }
         }
 
@@ -102,7 +103,7 @@ namespace TeldeLor
                    
                     // Each DIDL-Lite container becomes one folder: the dc:title text is the Name
                     // and the id attribute is the ID. A container missing either throws
-                    // NullReferenceException, which the WebException handler does not catch.
+                    // NullReferenceException, which is reported like a reply that is no XML.
                     foreach (XElement entry in MainMenu)
                     {
 
@@ -121,7 +122,7 @@ namespace TeldeLor
                     });
                 }
             }
-            catch(System.Net.WebException)
+            catch(Exception)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {

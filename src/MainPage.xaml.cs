@@ -114,7 +114,7 @@ namespace TeldeLor
                     np.Margin = new Thickness(0, -25, 0, 0);
                     _Panorama.Items.Insert(1, np);
                 }
-                else if (BackgroundAudioPlayer.Instance == null && _Panorama.Items.Count == 5)
+                else if (BackgroundAudioPlayer.Instance.Track == null && _Panorama.Items.Count == 4)
                 {
                     _Panorama.Items.RemoveAt(1);
                 }
@@ -276,11 +276,12 @@ namespace TeldeLor
                 {
                     String pageURI = NavigationContext.QueryString["pageURI"];
                     String albumName = NavigationContext.QueryString["albumname"];
-                    String mediaType = NavigationContext.QueryString["mediaType"];
+                    String mediaType;
+                    NavigationContext.QueryString.TryGetValue("mediaType", out mediaType);
                     NavigationContext.QueryString.Clear();
 
-                    // A mediaType of "1" opens a folder view; every other value goes to the video
-                    // player.
+                    // A mediaType of "1" opens a folder view; every other value, or none, goes to
+                    // the video player.
                     if (mediaType == "1")
                     {
                         // Only the album name is URL-encoded; pageURI is passed as it arrives.
@@ -288,7 +289,7 @@ namespace TeldeLor
                     }
                     else
                     {
-                        NavigationService.Navigate(new Uri(String.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", pageURI, albumName), UriKind.Relative));
+                        NavigationService.Navigate(new Uri(String.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(pageURI), Uri.EscapeDataString(albumName)), UriKind.Relative));
                     }
                 }
                 catch { }
@@ -362,10 +363,10 @@ namespace TeldeLor
                     // ReadMenuCallback parses the containers out of it.
                     HttpWebRequest GetMenu = (HttpWebRequest)WebRequest.Create(String.Format("{0}:{1}/medialib/browse?format=didlite",  DataStore.SelectedServer.URI, DataStore.SelectedServer.PORT)); 
                     GetMenu.Credentials = new NetworkCredential(DataStore.SelectedServer.LOGINNAME, DataStore.SelectedServer.PASSWORD);
-                    GetMenu.BeginGetResponse(new AsyncCallback(ReadMenuCallback), GetMenu);
-                    // Set before the menu has arrived, so search and the recent list become usable
-                    // as soon as the sign-in succeeds.
+                    // Set before the menu is asked for, so search and the recent list become usable
+                    // as soon as the sign-in succeeds, and a failed menu can still reset it.
                     Helpers.ConnectionMade = true;
+                    GetMenu.BeginGetResponse(new AsyncCallback(ReadMenuCallback), GetMenu);
                     this.Dispatcher.BeginInvoke(() =>
                     {
                        _MainMenu.IsHitTestVisible = true;
@@ -419,8 +420,8 @@ namespace TeldeLor
 
                     String resultString = streamReader.ReadToEnd();
 
-                    // A reply that is not well-formed XML makes Parse throw a non-WebException,
-                    // which this catch does not handle.
+                    // A reply that is not well-formed XML makes Parse throw, and the catch below
+                    // shows "No connection" for it as for a network failure.
                     XDocument loadedData = XDocument.Parse(resultString);
 
 
@@ -440,7 +441,7 @@ namespace TeldeLor
 
                     // Each DIDL container becomes one menu row; a container without a title
                     // element or an id attribute makes Element or Attribute return null, and the
-                    // Value read then throws.
+                    // Value read then throws into the same catch.
                     foreach (var item in ids)
                     {
 
@@ -483,7 +484,7 @@ namespace TeldeLor
 
                 
             }
-            catch (System.Net.WebException ex)
+            catch (Exception ex)
             {
                 String message = ex.Message;
                 ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
@@ -546,7 +547,7 @@ namespace TeldeLor
             // search parameter.
             if (e.Key == Key.Enter && SearchField.Text != String.Empty)
             {
-                NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?method=search&name=Search&search={0}&id=1",SearchField.Text),UriKind.Relative));
+                NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?method=search&name=Search&search={0}&id=1",Uri.EscapeDataString(SearchField.Text)),UriKind.Relative));
                 SearchField.Text = String.Empty;
             }
         }

@@ -14,11 +14,11 @@ namespace TeldeLor
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // The split result is discarded, so the whole value is still searched below.
-            value.ToString().Split(char.Parse("|"));
-            //Determine the type
             try
             {
+                // The split result is discarded, so the whole value is still searched below.
+                value.ToString().Split(char.Parse("|"));
+                //Determine the type
                 if (value.ToString().ToLower().Contains("audio") || value.ToString().ToLower().Contains("music"))
                 {
                     return "/Images/Tiles/appbar.music.png";

@@ -100,7 +100,9 @@ namespace TeldeLor
             
             // The timer is started here, but its Tick handler is only attached in OnNavigatedTo
             // and detached in OnNavigatingFrom, so the position text only updates while this page
-            // is shown.
+            // is shown. OnNavigatingFrom also stops the timer and drops the player events, and
+            // OnNavigatedTo starts and adds them again, so a home page that was left and replaced
+            // is not kept alive by them.
             UpdateTimer = new DispatcherTimer();
             UpdateTimer.Interval = TimeSpan.FromSeconds(0.25);
             UpdateTimer.Start();
@@ -388,14 +390,18 @@ namespace TeldeLor
         #region Navigations
 
         /// <summary>
-        /// The tick handler is removed on leaving the page and added again on OnNavigatedTo, so the
-        /// two must stay paired or ticks will pile up.
+        /// The tick handler, the timer and the player events are removed on leaving the page and
+        /// added again on OnNavigatedTo, so the two must stay paired or ticks will pile up.
         /// </summary>
         protected override void OnNavigatingFrom(System.Windows.Navigation.NavigatingCancelEventArgs e)
         {
             base.OnNavigatingFrom(e);
 
             UpdateTimer.Tick -= UpdateTimer_Tick;
+            UpdateTimer.Stop();
+            MediaPlayer.ActiveSongChanged -= MediaPlayer_ActiveSongChanged;
+            MediaPlayer.MediaStateChanged -= MediaPlayer_MediaStateChanged;
+            BackgroundAudioPlayer.Instance.PlayStateChanged -= Player_PlayStateChanged;
         }
 
         /// <summary>
@@ -406,9 +412,18 @@ namespace TeldeLor
         {
             base.OnNavigatedTo(e);
 
-            // Paired with the removal in OnNavigatingFrom, so each visit attaches exactly one tick
-            // handler.
+            // Paired with the removal in OnNavigatingFrom. Each is removed first, because the
+            // retry tap runs this again without leaving the page, so each visit attaches exactly
+            // one of each handler.
+            UpdateTimer.Tick -= UpdateTimer_Tick;
             UpdateTimer.Tick += UpdateTimer_Tick;
+            UpdateTimer.Start();
+            MediaPlayer.ActiveSongChanged -= MediaPlayer_ActiveSongChanged;
+            MediaPlayer.ActiveSongChanged += MediaPlayer_ActiveSongChanged;
+            MediaPlayer.MediaStateChanged -= MediaPlayer_MediaStateChanged;
+            MediaPlayer.MediaStateChanged += MediaPlayer_MediaStateChanged;
+            BackgroundAudioPlayer.Instance.PlayStateChanged -= Player_PlayStateChanged;
+            BackgroundAudioPlayer.Instance.PlayStateChanged += Player_PlayStateChanged;
             
             if (DataStore.IsTrialVersion)
             {
@@ -457,21 +472,22 @@ namespace TeldeLor
                     {
                         string URI = NavigationContext.QueryString["pageURI"];
                         string Title = NavigationContext.QueryString["albumname"];
-                        string type = NavigationContext.QueryString["mediaType"];
+                        string type;
+                        NavigationContext.QueryString.TryGetValue("mediaType", out type);
                         // The query is cleared before navigating away, so returning to this page
                         // does not repeat the redirect.
                         NavigationContext.QueryString.Clear();
 
                         // A mediaType of "1" opens a browse folder; any other value, including a
-                        // missing one, opens the video player. Only the browse path URL-encodes
-                        // the title.
+                        // missing one, opens the video player. The browse path URL-encodes the
+                        // title, the video path escapes both values.
                         if (type == "1")
                         {
                              NavigationService.Navigate(new Uri(string.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", URI, HttpUtility.UrlEncode(Title)), UriKind.Relative));
                         }
                         else
                         {
-                            NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", URI, Title), UriKind.Relative));
+                            NavigationService.Navigate(new Uri(string.Format("/Pages/VideoPlayer.xaml?uri={0}&name={1}", Uri.EscapeDataString(URI), Uri.EscapeDataString(Title)), UriKind.Relative));
                         }
                         
                     }
@@ -1052,10 +1068,8 @@ namespace TeldeLor
                 }
 
                 // Album art is only reloaded when the album name changes, so the many state events
-                // during one album do not rebuild the image. AlbumArt.ToString() runs before the
-                // null check below, so a null AlbumArt throws here and is swallowed by the outer
-                // catch.
-                if (BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString() != string.Empty && _AlbumName.Text != AlbumNameHolder)
+                // during one album do not rebuild the image. A null AlbumArt clears the image below.
+                if ((BackgroundAudioPlayer.Instance.Track.AlbumArt == null || BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString() != string.Empty) && _AlbumName.Text != AlbumNameHolder)
                 {
                     AlbumNameHolder = _AlbumName.Text;
                     BitmapImage image = new BitmapImage();

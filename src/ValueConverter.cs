@@ -302,8 +302,8 @@ namespace TeldeLor
             }           
             catch(Exception)
             {
-                // Any other failure falls back to the raw value.
-                return value.ToString();
+                // Any other failure falls back to the raw value, and a null value gives null.
+                return value == null ? null : value.ToString();
             }
         }
 

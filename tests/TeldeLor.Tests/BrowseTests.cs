@@ -49,6 +49,13 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
+        public void IconConvertersGiveNoPictureForAFolderWithoutIcon()
+        {
+            Assert.Null(new MenuImage().Convert(null, typeof(object), null, null));
+            Assert.Null(new ImageIcon().Convert(null, typeof(object), null, null));
+        }
+
+        [Fact]
         public void BrowseShowsListAlbumAndEmptyFolder()
         {
             for (int i = 0; i < 12; i++)

@@ -165,12 +165,15 @@ namespace TeldeLor.Tests
             MediaFile("Ray/Hits/02 Second.mp3");
             StoreServer();
             Launch();
+            TextBlock left = (TextBlock)Phone.Find("_SongName");
             TapItem("_MenuList", "Ray");
             TapItem("_DataBox", "Hits");
             Phone.Tap("_AlbumImage");
             Playing("First");
             Phone.AppBar("home");
             Assert.Equal("/PivotPage1.xaml?home=true", Phone.PageUri.OriginalString);
+            // the home page that was left and replaced no longer follows the player
+            Assert.NotEqual("First", left.Text);
 
             Assert.Equal(("Ray", "Hits", "First", "Playing"), (Text("_ArtistName"), Text("_AlbumName"), Text("_SongName"), Text("_PlayState")));
             Assert.True(Phone.WaitFor(() => Text("_PositionText") == "0:01", 3), Text("_PositionText"));

@@ -92,6 +92,38 @@ namespace TeldeLor.Tests
         }
 
         [Fact]
+        public void PanoramaAndLandscapeMenuTellOfAServerWhoseReplyIsNoFolderList()
+        {
+            StoreServer();
+            int port = Server.Port;
+            Server.Dispose();
+            // the address is a web server's, whose every page is HTML
+            HttpListener web = new HttpListener();
+            web.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            web.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (true)
+                {
+                    web.GetContext().Response.Close("<html><body>It works!<br></body></html>"u8.ToArray(), false);
+                }
+            });
+            try
+            {
+                Launch();
+                Phone.Open("/MainPage.xaml");
+                Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("No connection") && !Phone.Screen().Contains("(busy)"), 5), Phone.Screen());
+                Phone.Answer(MessageBoxResult.OK);
+                Phone.Open("/LandscapeMenu.xaml");
+                Assert.True(Phone.WaitFor(() => Phone.MessageBoxes.Contains("error  [ok]"), 5));
+            }
+            finally
+            {
+                web.Stop();
+            }
+        }
+
+        [Fact]
         public void PanoramaShowsNowPlayingAndTogglesIt()
         {
             MediaFile("Music/a.mp3");

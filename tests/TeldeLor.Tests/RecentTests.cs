@@ -168,7 +168,7 @@ namespace TeldeLor.Tests
 
             string media = "http://127.0.0.1:" + Server.Port + "/media/" + Id("Films/Holiday.mp4") + ".mp4";
             Phone.Open("/PivotPage1.xaml?pageURI=" + media + "&albumname=Holiday&mediaType=2");
-            Assert.Equal("/Pages/VideoPlayer.xaml?uri=" + media + "&name=Holiday", Phone.PageUri.OriginalString);
+            Assert.Equal("/Pages/VideoPlayer.xaml?uri=" + Uri.EscapeDataString(media) + "&name=Holiday", Phone.PageUri.OriginalString);
             Assert.Equal(media, ((MediaElement)Phone.Find("CoreVideo")).Source.AbsoluteUri);
         }
     }
