@@ -791,7 +791,7 @@ namespace TeldeLor
             // so returning from the results shows it empty.
             if (e.Key == System.Windows.Input.Key.Enter && SearchField.Text != string.Empty)
             {
-                NavigationService.Navigate(new Uri(string.Format("/Pages/BrowsePage.xaml?method=search&name=Search&search={0}&id=1", HttpUtility.UrlEncode(SearchField.Text)), UriKind.Relative));
+                NavigationService.Navigate(new Uri(string.Format("/Pages/BrowsePage.xaml?method=search&name=Search&search={0}&id=1", Uri.EscapeDataString(SearchField.Text)), UriKind.Relative));
                 SearchField.Text = string.Empty;
             }
 

@@ -218,11 +218,11 @@ namespace TeldeLor.Pages
                     {
                         if (settings.ForceGUID == false)
                         {
-                            GetMenu = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/medialib/search?q={2}&count={3}&format=didlite", DataStore.SelectedServer.URI, DataStore.SelectedServer.PORT, NavigationContext.QueryString["search"], DataStore.TrialAmount));
+                            GetMenu = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/medialib/search?q={2}&count={3}&format=didlite", DataStore.SelectedServer.URI, DataStore.SelectedServer.PORT, Uri.EscapeDataString(NavigationContext.QueryString["search"]), DataStore.TrialAmount));
                         }
                         else
                         {
-                            GetMenu = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/medialib/search?q={2}&count={3}&format=didlite&pfid={4}", DataStore.SelectedServer.URI, DataStore.SelectedServer.PORT, NavigationContext.QueryString["search"], DataStore.TrialAmount, settings.ProfileGUID));
+                            GetMenu = (HttpWebRequest)WebRequest.Create(string.Format("{0}:{1}/medialib/search?q={2}&count={3}&format=didlite&pfid={4}", DataStore.SelectedServer.URI, DataStore.SelectedServer.PORT, Uri.EscapeDataString(NavigationContext.QueryString["search"]), DataStore.TrialAmount, settings.ProfileGUID));
                         }
                     }
                     else

@@ -156,6 +156,15 @@ namespace TeldeLor.Tests
             Assert.Contains("#1 Blue World", screen);
             Assert.DoesNotContain("Red", screen);
             Assert.StartsWith("/medialib/search?q=blue&count=10&format=didlite&pfid=", Asked("/medialib/search").Single());
+
+            // a search of more than one word, or with an ampersand, reaches the server whole
+            MediaFile("Music/Tom & Jerry/01 Cat.mp3");
+            Phone.Back();
+            Phone.Tap("_SearchButton");
+            Phone.Type("SearchField", "tom & jerry");
+            Phone.Key("SearchField", "Enter");
+            Assert.True(Shows("#0 Tom & Jerry"), Phone.Screen());
+            Assert.StartsWith("/medialib/search?q=tom%20%26%20jerry&count=10", Asked("/medialib/search").Last());
         }
 
         [Fact]
