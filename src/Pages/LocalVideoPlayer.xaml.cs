@@ -175,9 +175,9 @@ namespace TeldeLor.Pages
 
                 CoreVideo.Stop();
 
-                VideoStream.Dispose();
-
                 UpdatePosition.Stop();
+
+                VideoStream.Dispose();
             }
             catch { }
         }
