@@ -113,16 +113,21 @@ namespace TeldeLor.Tests
             Assert.Matches("launcher: EmailComposeTask To=support@mediaclient.example Subject=.* bug report - error with querystring", Phone.Screen());
         }
 
-        [Fact]
-        public void PictureOpensFullScreenIsSavedAsJpegAndReopensFromRecent()
+        private static byte[] RedPng()
         {
             using (Image<Rgba32> red = new Image<Rgba32>(6, 4, new Rgba32(220, 20, 20)))
             using (MemoryStream png = new MemoryStream())
             {
                 red.SaveAsPng(png);
-                MediaFile("Photos/Red.png", png.ToArray());
-                MediaFile("Photos/Blue.png", png.ToArray());
+                return png.ToArray();
             }
+        }
+
+        [Fact]
+        public void PictureOpensFullScreenIsSavedAsJpegAndReopensFromRecent()
+        {
+            MediaFile("Photos/Red.png", RedPng());
+            MediaFile("Photos/Blue.png", RedPng());
             LaunchWithServer();
             OpenItem("Photos", 1, "#1 Red");
             Assert.StartsWith("/Pages/pictures.xaml?uri=", Phone.PageUri.OriginalString);
@@ -155,12 +160,7 @@ namespace TeldeLor.Tests
         [Fact]
         public void NamesWithAnAmpersandReachThePlayerAndThePictureWhole()
         {
-            using (Image<Rgba32> red = new Image<Rgba32>(6, 4, new Rgba32(220, 20, 20)))
-            using (MemoryStream png = new MemoryStream())
-            {
-                red.SaveAsPng(png);
-                MediaFile("Media/Rock & Roll.png", png.ToArray());
-            }
+            MediaFile("Media/Rock & Roll.png", RedPng());
             MediaFile("Media/Tom & Jerry.mp4", Mp4(5));
             LaunchWithServer();
             settings.UseCustomVideoPortal = true;
