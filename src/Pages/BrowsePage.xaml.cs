@@ -45,7 +45,7 @@ namespace TeldeLor.Pages
         /// and photo paths all read from it, so it is replaced, never appended to, on each
         /// response.
         /// </summary>
-        private ObservableCollection<BramevelFolders> Smh;
+        private ObservableCollection<BramevelFolders> ResponseItems;
         private BackgroundWorker bw;
         private string Artist, StoredArtist = String.Empty;
         private bool ImageAlreadyExists;
@@ -280,11 +280,11 @@ namespace TeldeLor.Pages
                 {
                     // A fresh collection per response. Items from an earlier response must not mix
                     // into this page's list.
-                    Smh = new ObservableCollection<BramevelFolders>();
+                    ResponseItems = new ObservableCollection<BramevelFolders>();
                     var results = httpwebStreamReader.ReadToEnd();
                     XDocument xmlRespEntity = XDocument.Parse(results);
                     // Each DIDL-Lite root contributes its containers first and then its items, so
-                    // folders precede files in Smh before any sorting.
+                    // folders precede files in ResponseItems before any sorting.
                     var MenuItems = xmlRespEntity.Descendants(ns + "DIDL-Lite");
 
                     foreach (var listItem in MenuItems)
@@ -292,12 +292,12 @@ namespace TeldeLor.Pages
                         var FolderIDs = listItem.Descendants(ns + "container");
                         foreach (var folder in FolderIDs)
                         {
-                            Smh.Add(FolderItem(folder));
+                            ResponseItems.Add(FolderItem(folder));
                         }
                         var ItemIDs = listItem.Descendants(ns + "item");
                         foreach (var ItemId in ItemIDs)
                         {
-                            Smh.Add(FolderItem(ItemId));
+                            ResponseItems.Add(FolderItem(ItemId));
                         }
                     }
 
@@ -305,19 +305,19 @@ namespace TeldeLor.Pages
                     {
                         // CompareItems is true only when every entry is music. That list is shown
                         // as an album page; anything else goes to a list view.
-                        if (CompareItems(Smh) == false)                     // THE ITEM IS NOT A SINGLE ALBUM
+                        if (CompareItems(ResponseItems) == false)                     // THE ITEM IS NOT A SINGLE ALBUM
                         {
                             // An empty result gets a single placeholder entry so the list never
                             // shows blank. Its Type stays unset, so tapping it is handled by the
                             // folder branch.
-                            if (Smh.Count == 0)
+                            if (ResponseItems.Count == 0)
                             {
                                 BramevelFolders DummyInfo = new BramevelFolders();
                                 DummyInfo.Name = "No items found";
                                 DummyInfo.ICON = "/Images/appbar.cancel.rest.png";
                                 DummyInfo.ID = "1223123";
-                                Smh.Add(DummyInfo);
-                                _DataBox.ItemsSource = Smh;
+                                ResponseItems.Add(DummyInfo);
+                                _DataBox.ItemsSource = ResponseItems;
                                 _DataBox.Margin = new Thickness(-88, 0, 0, 0);
                                 _DataBox.Visibility = Visibility.Visible;  
                             }
@@ -325,14 +325,14 @@ namespace TeldeLor.Pages
                             {
                                 // Above 45 entries the grouped jump list with the alphabet picker
                                 // is used. Smaller sets go into the plain list, sorted by name.
-                                if (Smh.Count > 45)
+                                if (ResponseItems.Count > 45)
                                 {
                                     _RadJList.Visibility = Visibility.Visible;
                                     // BeginAsyncBalance is called before ItemsSource is assigned,
                                     // so the jump list fills in gradually rather than blocking the
                                     // UI thread.
                                     _RadJList.BeginAsyncBalance();
-                                    _RadJList.ItemsSource = Smh;
+                                    _RadJList.ItemsSource = ResponseItems;
 
 
 
@@ -342,7 +342,7 @@ namespace TeldeLor.Pages
                                 }
                                 else
                                 {
-                                    IOrderedEnumerable<BramevelFolders> SortedSet = Smh.OrderBy(n => n.Name);
+                                    IOrderedEnumerable<BramevelFolders> SortedSet = ResponseItems.OrderBy(n => n.Name);
 
                                     _DataBox.Visibility = Visibility.Visible;
                                     _DataBox.ItemsSource = SortedSet;
@@ -354,17 +354,17 @@ namespace TeldeLor.Pages
                         {
                             if (settings.DownloadMusicArt == true)
                             {
-                                // Smh is known to be non-empty and all music here, because
+                                // ResponseItems is known to be non-empty and all music here, because
                                 // CompareItems needs at least one music item. This makes
                                 // ElementAt(0) safe in this branch.
-                                downloadartists.TheArtist(Smh.ElementAt<BramevelFolders>(0).Artist, this);
+                                downloadartists.TheArtist(ResponseItems.ElementAt<BramevelFolders>(0).Artist, this);
                             }
 
-                            Artist = Smh.ElementAt<BramevelFolders>(0).Artist;
+                            Artist = ResponseItems.ElementAt<BramevelFolders>(0).Artist;
 
                             // Album tracks play in track-number order. Tracks without a parsable
                             // number get 0 and sort first.
-                            IOrderedEnumerable<BramevelFolders> SortedSet = Smh.OrderBy(t => t.TrackNumber);                //sort it & put it in a new collection
+                            IOrderedEnumerable<BramevelFolders> SortedSet = ResponseItems.OrderBy(t => t.TrackNumber);                //sort it & put it in a new collection
 
                             _RadJList.Visibility = Visibility.Collapsed;
                             _AlbumPage.Visibility = Visibility.Visible;
@@ -703,7 +703,7 @@ namespace TeldeLor.Pages
 
             // The null check above is overwritten straight away. RandCollection always returns a
             // new collection.
-            Helpers.AlbumStore = RandCollection(Smh);          // randomize the collection 
+            Helpers.AlbumStore = RandCollection(ResponseItems);          // randomize the collection 
 
             string RecentItem;
 
@@ -831,7 +831,7 @@ namespace TeldeLor.Pages
                 if (Folder.Type == "photo")
                 {
                     // Photo taps hand the whole folder to the viewer with the tapped index.
-                    // AlbumStore must be the same Smh instance so the index lines up. The recent
+                    // AlbumStore must be the same ResponseItems instance so the index lines up. The recent
                     // item keeps only this photo, so its tag is empty (its index 0).
                     Helpers.CreateStandaloneRecentItem(Folder, 1, 3, string.Empty);
 
@@ -841,9 +841,9 @@ namespace TeldeLor.Pages
                         Helpers.AlbumStore = new ObservableCollection<BramevelFolders>();
                     }
 
-                    Helpers.AlbumStore = Smh;
+                    Helpers.AlbumStore = ResponseItems;
 
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].URL), Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].Name)), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.AlbumStore[ResponseItems.IndexOf(Folder)].URL), Uri.EscapeDataString(Helpers.AlbumStore[ResponseItems.IndexOf(Folder)].Name)), UriKind.RelativeOrAbsolute)));
                 }
             }
             
@@ -861,7 +861,7 @@ namespace TeldeLor.Pages
                 Helpers.AlbumStore = new ObservableCollection<BramevelFolders>();
             }
 
-            Helpers.AlbumStore = Smh;
+            Helpers.AlbumStore = ResponseItems;
 
             StandardTileData NewTileData;
 
@@ -881,9 +881,9 @@ namespace TeldeLor.Pages
             string BackImageName = string.Format("/Shared/ShellContent/{0}_back.jpg", Guid.NewGuid());
             string BackPinnedURI = string.Format("isostore:{0}", BackImageName);
 
-            // Smh must be non-empty here, because the first track supplies both the artwork and
+            // ResponseItems must be non-empty here, because the first track supplies both the artwork and
             // the back title.
-            IOrderedEnumerable<BramevelFolders> SortedSet = Smh.OrderBy(n => n.TrackNumber);
+            IOrderedEnumerable<BramevelFolders> SortedSet = ResponseItems.OrderBy(n => n.TrackNumber);
 
 
             Image Image_Front = new Image();
@@ -1115,7 +1115,7 @@ namespace TeldeLor.Pages
                 Helpers.AlbumStore = new ObservableCollection<BramevelFolders>();
             }
 
-            Helpers.AlbumStore = Smh;
+            Helpers.AlbumStore = ResponseItems;
 
             string PageToGo = string.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", PageID, PageTitle.Text);
 
@@ -1138,7 +1138,7 @@ namespace TeldeLor.Pages
                 string BackImageName = string.Format("/Shared/ShellContent/{0}_back.jpg", Guid.NewGuid());
                 string BackPinnedURI = string.Format("isostore:{0}", BackImageName);
 
-                IOrderedEnumerable<BramevelFolders> SortedSet = Smh.OrderBy(n => n.TrackNumber);
+                IOrderedEnumerable<BramevelFolders> SortedSet = ResponseItems.OrderBy(n => n.TrackNumber);
 
 
                 Image Image_Front = new Image();
@@ -1410,10 +1410,10 @@ namespace TeldeLor.Pages
                         Helpers.AlbumStore = new ObservableCollection<BramevelFolders>();
                     }
 
-                    Helpers.AlbumStore = Smh;
+                    Helpers.AlbumStore = ResponseItems;
 
 
-                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].URL), Uri.EscapeDataString(Helpers.AlbumStore[Smh.IndexOf(Folder)].Name)), UriKind.RelativeOrAbsolute)));
+                    NavigationService.Navigate((new Uri(string.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.AlbumStore[ResponseItems.IndexOf(Folder)].URL), Uri.EscapeDataString(Helpers.AlbumStore[ResponseItems.IndexOf(Folder)].Name)), UriKind.RelativeOrAbsolute)));
                 }
             }
         }
