@@ -982,9 +982,9 @@ namespace TeldeLor.Pages
         /// </summary>
         private void _DownloadItem_Click(object sender, RoutedEventArgs e)
         {
-            MenuItem YouTookMyOtherToy = sender as MenuItem;
-            ContextMenu Fatty = YouTookMyOtherToy.Parent as ContextMenu;
-            BramevelFolders HeavyCity = Fatty.DataContext as BramevelFolders;
+            MenuItem menuItem = sender as MenuItem;
+            ContextMenu contextMenu = menuItem.Parent as ContextMenu;
+            BramevelFolders Folder = contextMenu.DataContext as BramevelFolders;
 
             using (IsolatedStorageFile _store = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -1004,9 +1004,9 @@ namespace TeldeLor.Pages
             }
             else
             {
-                string Filename = HeavyCity.Name;
+                string Filename = Folder.Name;
 
-            Uri downloadFileUri = new Uri(Uri.EscapeUriString(Helpers.GetProperURL(HeavyCity.URL)), UriKind.RelativeOrAbsolute);
+            Uri downloadFileUri = new Uri(Uri.EscapeUriString(Helpers.GetProperURL(Folder.URL)), UriKind.RelativeOrAbsolute);
 
             BackgroundTransferRequest transferRequest = new BackgroundTransferRequest(downloadFileUri);
             transferRequest.Method = "GET";
@@ -1019,7 +1019,7 @@ namespace TeldeLor.Pages
             transferRequest.DownloadLocation = downloadUri;
             // The tag records the display name plus extension so the transfer can be identified
             // later.
-            transferRequest.Tag = HeavyCity.Name + Extension;
+            transferRequest.Tag = Folder.Name + Extension;
 
             // 101 stands for "size unknown" and sends the request down the no-preference path
             // below.
@@ -1027,7 +1027,7 @@ namespace TeldeLor.Pages
             
             try
             {
-                string[] Parts = HeavyCity.Size.Split(' ');
+                string[] Parts = Folder.Size.Split(' ');
                 int.TryParse(Parts[0],out Percentage);
             }
             catch
