@@ -1023,22 +1023,22 @@ namespace TeldeLor.Pages
 
             // 101 stands for "size unknown" and sends the request down the no-preference path
             // below.
-            int Percentage = 101;
+            int SizeInMb = 101;
             
             try
             {
                 string[] Parts = Folder.Size.Split(' ');
-                int.TryParse(Parts[0],out Percentage);
+                int.TryParse(Parts[0],out SizeInMb);
             }
             catch
             {
-                Percentage = 101;
+                SizeInMb = 101;
             }
 
            
                 // Files under 90 mb may use the cellular and battery options the user enabled.
                 // Larger or unknown sizes need Wi-Fi and external power.
-                if (Percentage < 90)
+                if (SizeInMb < 90)
                 {
                     if (settings.Download3g == true && settings.DownloadBattery == true)
                     {
