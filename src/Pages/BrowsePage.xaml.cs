@@ -867,9 +867,9 @@ namespace TeldeLor.Pages
 
             NewTileData = new StandardTileData();
 
-            WriteableBitmap videoFragment = new WriteableBitmap(173, 173);
+            WriteableBitmap FrontBitmap = new WriteableBitmap(173, 173);
 
-            WriteableBitmap videoFragment1 = new WriteableBitmap(173, 173);
+            WriteableBitmap BackBitmap = new WriteableBitmap(173, 173);
 
 
 
@@ -917,29 +917,29 @@ namespace TeldeLor.Pages
 
             using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                IsolatedStorageFileStream fileStream = isoStore.CreateFile(FrontImageName);
-                IsolatedStorageFileStream fileStream1 = isoStore.CreateFile(BackImageName);
+                IsolatedStorageFileStream FrontStream = isoStore.CreateFile(FrontImageName);
+                IsolatedStorageFileStream BackStream = isoStore.CreateFile(BackImageName);
 
 
-                videoFragment.Render(Image_Front, null);
+                FrontBitmap.Render(Image_Front, null);
 
-                videoFragment.Invalidate();
+                FrontBitmap.Invalidate();
 
                 // Writes a 173x173 JPEG at quality 100, matching the bitmap size so no scaling
                 // happens on save.
-                videoFragment.SaveJpeg(fileStream, 173, 173, 0, 100);
+                FrontBitmap.SaveJpeg(FrontStream, 173, 173, 0, 100);
 
-                fileStream.Close();
+                FrontStream.Close();
 
 
 
-                videoFragment1.Render(Image_Back, null);
+                BackBitmap.Render(Image_Back, null);
 
-                videoFragment1.Invalidate();
+                BackBitmap.Invalidate();
 
-                videoFragment1.SaveJpeg(fileStream1, 173, 173, 0, 100);
+                BackBitmap.SaveJpeg(BackStream, 173, 173, 0, 100);
 
-                fileStream1.Close();
+                BackStream.Close();
 
 
             }
@@ -1126,9 +1126,9 @@ namespace TeldeLor.Pages
 
                 NewTileData = new StandardTileData();
 
-                WriteableBitmap videoFragment = new WriteableBitmap(173, 173);
+                WriteableBitmap FrontBitmap = new WriteableBitmap(173, 173);
 
-                WriteableBitmap videoFragment1 = new WriteableBitmap(173, 173);
+                WriteableBitmap BackBitmap = new WriteableBitmap(173, 173);
 
 
 
@@ -1177,27 +1177,27 @@ namespace TeldeLor.Pages
 
                 using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    IsolatedStorageFileStream fileStream = isoStore.CreateFile(FrontImageName);
-                    IsolatedStorageFileStream fileStream1 = isoStore.CreateFile(BackImageName);
+                    IsolatedStorageFileStream FrontStream = isoStore.CreateFile(FrontImageName);
+                    IsolatedStorageFileStream BackStream = isoStore.CreateFile(BackImageName);
 
 
-                    videoFragment.Render(Image_Front, null);
+                    FrontBitmap.Render(Image_Front, null);
 
-                    videoFragment.Invalidate();
+                    FrontBitmap.Invalidate();
 
-                    videoFragment.SaveJpeg(fileStream, 173, 173, 0, 100);
+                    FrontBitmap.SaveJpeg(FrontStream, 173, 173, 0, 100);
 
-                    fileStream.Close();
+                    FrontStream.Close();
 
 
 
-                    videoFragment1.Render(Image_Back, null);
+                    BackBitmap.Render(Image_Back, null);
 
-                    videoFragment1.Invalidate();
+                    BackBitmap.Invalidate();
 
-                    videoFragment1.SaveJpeg(fileStream1, 173, 173, 0, 100);
+                    BackBitmap.SaveJpeg(BackStream, 173, 173, 0, 100);
 
-                    fileStream1.Close();
+                    BackStream.Close();
 
 
                 }
