@@ -439,16 +439,16 @@ namespace TeldeLor.Pages
         /// parentID are required and throw if they are missing. Every later field is best-effort,
         /// and a failure there leaves that field and the ones after it unset.
         /// </summary>
-        public BramevelFolders FolderItem(XElement tt)
+        public BramevelFolders FolderItem(XElement element)
         {
             BramevelFolders NewFolder = new BramevelFolders();
-            NewFolder.Name = HttpUtility.UrlDecode(tt.Element(dc + "title").Value);
-            NewFolder.ID = tt.Attribute("id").Value;
-            NewFolder.Parent = tt.Attribute("parentID").Value;
+            NewFolder.Name = HttpUtility.UrlDecode(element.Element(dc + "title").Value);
+            NewFolder.ID = element.Attribute("id").Value;
+            NewFolder.Parent = element.Attribute("parentID").Value;
             try
             {
                 // childCount is optional, and a missing or non-numeric value counts as 0 children.
-                NewFolder.ChildrenCount = Int32.Parse(tt.Attribute("childCount").Value);
+                NewFolder.ChildrenCount = Int32.Parse(element.Attribute("childCount").Value);
             }
             catch
             {
@@ -458,42 +458,42 @@ namespace TeldeLor.Pages
             {
                 // The icon is optional: a missing upnp:icon element leaves it empty, and the class
                 // is still read.
-                NewFolder.ICON = Helpers.CleanURL((string)tt.Element(upnp + "icon"));
-                if (tt.Element(upnp + "class").Value == "object.container")
+                NewFolder.ICON = Helpers.CleanURL((string)element.Element(upnp + "icon"));
+                if (element.Element(upnp + "class").Value == "object.container")
                 {
                     NewFolder.Type = "container";
                     // The {0} in these icon paths is left unformatted here and is expected to be
                     // filled in wherever ICON is consumed.
                     NewFolder.ICON = "/Images/ItemDescriptors/{0}/folder.png";
                 }
-                else if (tt.Element(upnp + "class").Value == "object.container.playlistContainer")
+                else if (element.Element(upnp + "class").Value == "object.container.playlistContainer")
                 {
                     NewFolder.Type = "playlist";
                 }
-                else if (tt.Element(upnp + "class").Value == "object.container.storageFolder" || tt.Element(upnp + "class").Value == "object.container.genre.musicGenre")
+                else if (element.Element(upnp + "class").Value == "object.container.storageFolder" || element.Element(upnp + "class").Value == "object.container.genre.musicGenre")
                 {
                     NewFolder.Type = "folder";
                     NewFolder.ICON = "/Images/ItemDescriptors/{0}/folder.png";
                 }
-                else if (tt.Element(upnp + "class").Value == "object.container.person.musicArtist")
+                else if (element.Element(upnp + "class").Value == "object.container.person.musicArtist")
                 {
                     NewFolder.Type = "folder";
                     NewFolder.ICON = "/Images/ItemDescriptors/{0}/person.png";
                 }
-                else if (tt.Element(upnp + "class").Value == "object.item.audioItem.musicTrack")
+                else if (element.Element(upnp + "class").Value == "object.item.audioItem.musicTrack")
                 {
                     NewFolder.Type = "music";
 
                     try
                     {
-                        NewFolder.LargeImage = Helpers.CleanURL(tt.Element(upnp + "albumArtURI").Value);
-                        NewFolder.ICON = Helpers.CleanURL(tt.Element(upnp + "albumArtURI").Value);
-                        NewFolder.Album = tt.Element(upnp + "album").Value;
-                        NewFolder.Artist = tt.Element(upnp + "artist").Value;
+                        NewFolder.LargeImage = Helpers.CleanURL(element.Element(upnp + "albumArtURI").Value);
+                        NewFolder.ICON = Helpers.CleanURL(element.Element(upnp + "albumArtURI").Value);
+                        NewFolder.Album = element.Element(upnp + "album").Value;
+                        NewFolder.Artist = element.Element(upnp + "artist").Value;
                         int CheckForNANs = 0;
                         // A track number that is not an integer, such as "1/12", becomes 0 instead
                         // of throwing.
-                        bool res = int.TryParse(tt.Element(upnp + "originalTrackNumber").Value.ToString(), out CheckForNANs);
+                        bool res = int.TryParse(element.Element(upnp + "originalTrackNumber").Value.ToString(), out CheckForNANs);
                         if (res == true)
                         {
                             NewFolder.TrackNumber = CheckForNANs;
@@ -508,7 +508,7 @@ namespace TeldeLor.Pages
                     }
                    
                 }
-                else if (tt.Element(upnp + "class").Value.ToString() == "object.item.videoItem")
+                else if (element.Element(upnp + "class").Value.ToString() == "object.item.videoItem")
                 {
                     NewFolder.Type = "video";
                     // Only the server's generic small video icon is swapped for the bundled one.
@@ -518,35 +518,35 @@ namespace TeldeLor.Pages
                         NewFolder.ICON = "/Images/ItemDescriptors/{0}/video.png";
                     }
                 }
-                else if (tt.Element(upnp + "class").Value == "object.item.imageItem.photo")
+                else if (element.Element(upnp + "class").Value == "object.item.imageItem.photo")
                 {
                     NewFolder.Type = "photo";
                 }
-                else if (tt.Element(upnp + "class").Value == "object.item.videoItem.videoBroadcast")
+                else if (element.Element(upnp + "class").Value == "object.item.videoItem.videoBroadcast")
                 {
                     NewFolder.Type = "video";
                 }
-                else if (tt.Element(upnp + "class").Value == "object.item.audioItem.audioBroadcast")
+                else if (element.Element(upnp + "class").Value == "object.item.audioItem.audioBroadcast")
                 {
                     NewFolder.Type = "streamingaudio";
                     NewFolder.ICON = "/Images/ItemDescriptors/{0}/streamingaudio.png";
                 }
 
 
-                NewFolder.URL = Helpers.CleanURL(tt.Element(ns + "res").Value);
+                NewFolder.URL = Helpers.CleanURL(element.Element(ns + "res").Value);
                 try
                 {
                     // The TimeSpan parse only checks the value. An unparsable duration throws and
                     // skips resolution and size as well.
-                    TimeSpan CheckTime = TimeSpan.Parse(tt.Element(ns + "res").Attribute("duration").Value.ToString());
+                    TimeSpan CheckTime = TimeSpan.Parse(element.Element(ns + "res").Attribute("duration").Value.ToString());
                     // Drops a zero millisecond part for display, for example "0:03:25.000" becomes
                     // "0:03:25".
-                    NewFolder.Duration = tt.Element(ns + "res").Attribute("duration").Value.ToString().Replace(".000", "");
-                    NewFolder.Resolution = tt.Element(ns + "res").Attribute("resolution").Value;
+                    NewFolder.Duration = element.Element(ns + "res").Attribute("duration").Value.ToString().Replace(".000", "");
+                    NewFolder.Resolution = element.Element(ns + "res").Attribute("resolution").Value;
                     // Bytes to a rough megabyte count, truncated. For example, 52,428,800 bytes
                     // gives 51200 / 1000 = 51 mb. Sizes above Int32.MaxValue fail to parse and
                     // leave Size unset.
-                    var SizeValue = (Int32.Parse(tt.Element(ns + "res").Attribute("size").Value.ToString()) / 1024) / 1000;
+                    var SizeValue = (Int32.Parse(element.Element(ns + "res").Attribute("size").Value.ToString()) / 1024) / 1000;
                     var SizeString = SizeValue.ToString() + " mb";
                     NewFolder.Size = SizeString;
                 }
@@ -665,13 +665,13 @@ namespace TeldeLor.Pages
         /// True only when at least one item is music and none is a folder, video, stream or photo.
         /// Types such as container or playlist do not block it.
         /// </summary>
-        private bool CompareItems(ObservableCollection<BramevelFolders> TT)
+        private bool CompareItems(ObservableCollection<BramevelFolders> items)
         {
-            var MusicItems = from BramevelFolders item in TT where item.Type == "music" select item;
-            var FolderItems = from BramevelFolders item in TT where item.Type == "folder" select item;
-            var VideoItems = from BramevelFolders item in TT where item.Type == "video" select item;
-            var AudioItems = from BramevelFolders item in TT where item.Type == "streamingaudio" select item;
-            var PhotoItems = from BramevelFolders item in TT where item.Type == "photo" select item;
+            var MusicItems = from BramevelFolders item in items where item.Type == "music" select item;
+            var FolderItems = from BramevelFolders item in items where item.Type == "folder" select item;
+            var VideoItems = from BramevelFolders item in items where item.Type == "video" select item;
+            var AudioItems = from BramevelFolders item in items where item.Type == "streamingaudio" select item;
+            var PhotoItems = from BramevelFolders item in items where item.Type == "photo" select item;
 
             if (MusicItems.Count() > 0 && FolderItems.Count() == 0 && VideoItems.Count() == 0 && AudioItems.Count() == 0 && PhotoItems.Count() == 0)
             {
