@@ -490,13 +490,13 @@ namespace TeldeLor.Pages
                         NewFolder.ICON = Helpers.CleanURL(element.Element(upnp + "albumArtURI").Value);
                         NewFolder.Album = element.Element(upnp + "album").Value;
                         NewFolder.Artist = element.Element(upnp + "artist").Value;
-                        int CheckForNANs = 0;
+                        int ParsedTrackNumber = 0;
                         // A track number that is not an integer, such as "1/12", becomes 0 instead
                         // of throwing.
-                        bool res = int.TryParse(element.Element(upnp + "originalTrackNumber").Value.ToString(), out CheckForNANs);
+                        bool res = int.TryParse(element.Element(upnp + "originalTrackNumber").Value.ToString(), out ParsedTrackNumber);
                         if (res == true)
                         {
-                            NewFolder.TrackNumber = CheckForNANs;
+                            NewFolder.TrackNumber = ParsedTrackNumber;
                         }
                         else
                         {
