@@ -493,7 +493,7 @@ namespace TeldeLor.Pages
                         int ParsedTrackNumber = 0;
                         // A track number that is not an integer, such as "1/12", becomes 0 instead
                         // of throwing.
-                        bool res = int.TryParse(element.Element(upnp + "originalTrackNumber").Value.ToString(), out ParsedTrackNumber);
+                        bool res = int.TryParse(element.Element(upnp + "originalTrackNumber").Value, out ParsedTrackNumber);
                         if (res == true)
                         {
                             NewFolder.TrackNumber = ParsedTrackNumber;
@@ -508,7 +508,7 @@ namespace TeldeLor.Pages
                     }
                    
                 }
-                else if (element.Element(upnp + "class").Value.ToString() == "object.item.videoItem")
+                else if (element.Element(upnp + "class").Value == "object.item.videoItem")
                 {
                     NewFolder.Type = "video";
                     // Only the server's generic small video icon is swapped for the bundled one.
@@ -538,15 +538,15 @@ namespace TeldeLor.Pages
                 {
                     // The TimeSpan parse only checks the value. An unparsable duration throws and
                     // skips resolution and size as well.
-                    TimeSpan CheckTime = TimeSpan.Parse(element.Element(ns + "res").Attribute("duration").Value.ToString());
+                    TimeSpan CheckTime = TimeSpan.Parse(element.Element(ns + "res").Attribute("duration").Value);
                     // Drops a zero millisecond part for display, for example "0:03:25.000" becomes
                     // "0:03:25".
-                    NewFolder.Duration = element.Element(ns + "res").Attribute("duration").Value.ToString().Replace(".000", "");
+                    NewFolder.Duration = element.Element(ns + "res").Attribute("duration").Value.Replace(".000", "");
                     NewFolder.Resolution = element.Element(ns + "res").Attribute("resolution").Value;
                     // Bytes to a rough megabyte count, truncated. For example, 52,428,800 bytes
                     // gives 51200 / 1000 = 51 mb. Sizes above Int32.MaxValue fail to parse and
                     // leave Size unset.
-                    var SizeValue = (Int32.Parse(element.Element(ns + "res").Attribute("size").Value.ToString()) / 1024) / 1000;
+                    var SizeValue = (Int32.Parse(element.Element(ns + "res").Attribute("size").Value) / 1024) / 1000;
                     var SizeString = SizeValue.ToString() + " mb";
                     NewFolder.Size = SizeString;
                 }
@@ -1214,7 +1214,7 @@ namespace TeldeLor.Pages
 
                 // PageToGo is compared as a string, the same form DoesPinExist uses, so pin
                 // detection and updates agree.
-                var ExistingTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString() == PageToGo.ToString());
+                var ExistingTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString() == PageToGo);
 
                 if ((null != ExistingTile))
                 {
@@ -1237,7 +1237,7 @@ namespace TeldeLor.Pages
             }
             else
             {
-                DeleteExistingPin(PageToGo.ToString());
+                DeleteExistingPin(PageToGo);
             }
 
         }
@@ -1307,7 +1307,7 @@ namespace TeldeLor.Pages
 
 
 
-            var pinnedTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString() == PageURI.ToString());
+            var pinnedTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString() == PageURI);
             if (pinnedTile == null)
             {
                 return false;
