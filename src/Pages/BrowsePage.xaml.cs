@@ -181,9 +181,7 @@ namespace TeldeLor.Pages
                 
                 if (NavigationContext.QueryString.Count > 0)
                 {
-                    var IncomingPageId = NavigationContext.QueryString["id"];
-
-                    PageID = IncomingPageId;
+                    PageID = NavigationContext.QueryString["id"];
 
 
                     PageTitle.Text = HttpUtility.UrlDecode(NavigationContext.QueryString["name"]);
@@ -547,8 +545,7 @@ namespace TeldeLor.Pages
                     // gives 51200 / 1000 = 51 mb. Sizes above Int32.MaxValue fail to parse and
                     // leave Size unset.
                     var SizeValue = (Int32.Parse(element.Element(ns + "res").Attribute("size").Value) / 1024) / 1000;
-                    var SizeString = SizeValue.ToString() + " mb";
-                    NewFolder.Size = SizeString;
+                    NewFolder.Size = SizeValue.ToString() + " mb";
                 }
                 catch { }
             }
