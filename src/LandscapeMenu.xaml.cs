@@ -94,17 +94,17 @@ namespace TeldeLor
                     string resultString = streamReader.ReadToEnd();
                     XDocument xmlDoc = XDocument.Parse(resultString);
                     XNamespace dc = "http://purl.org/dc/elements/1.1/";
-                    XNamespace r = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
+                    XNamespace didl = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
                     IEnumerable<XElement> title = xmlDoc.Descendants(dc + "title");
 
-                    IEnumerable<XElement> MainMenu = xmlDoc.Descendants(r + "container");
+                    IEnumerable<XElement> Containers = xmlDoc.Descendants(didl + "container");
                     MenuItems=new ObservableCollection<BramevelFolders>();
 
                    
                     // Each DIDL-Lite container becomes one folder: the dc:title text is the Name
                     // and the id attribute is the ID. A container missing either throws
                     // NullReferenceException, which is reported like a reply that is no XML.
-                    foreach (XElement entry in MainMenu)
+                    foreach (XElement entry in Containers)
                     {
 
                         BramevelFolders menu = new BramevelFolders();
@@ -135,8 +135,8 @@ namespace TeldeLor
 
         private void _RecentTap_Tap(object sender, Microsoft.Phone.Controls.GestureEventArgs e)
         {
-            BramevelFolders it = (sender as Grid).DataContext as BramevelFolders;
-            NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", it.ID, HttpUtility.UrlEncode(it.Name)), UriKind.Relative));
+            BramevelFolders Folder = (sender as Grid).DataContext as BramevelFolders;
+            NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", Folder.ID, HttpUtility.UrlEncode(Folder.Name)), UriKind.Relative));
         }
 
    
