@@ -95,7 +95,6 @@ namespace TeldeLor
                     XDocument xmlDoc = XDocument.Parse(resultString);
                     XNamespace dc = "http://purl.org/dc/elements/1.1/";
                     XNamespace didl = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
-                    IEnumerable<XElement> title = xmlDoc.Descendants(dc + "title");
 
                     IEnumerable<XElement> Containers = xmlDoc.Descendants(didl + "container");
                     MenuItems=new ObservableCollection<BramevelFolders>();
