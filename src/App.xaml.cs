@@ -111,9 +111,9 @@ namespace TeldeLor
                 
                 // Phone resource that is Visible only under the light theme, which is used to
                 // choose theme-specific assets.
-                Visibility x = (Visibility)Application.Current.Resources["PhoneLightThemeVisibility"];
+                Visibility LightThemeVisibility = (Visibility)Application.Current.Resources["PhoneLightThemeVisibility"];
               
-                if (x == Visibility.Visible)
+                if (LightThemeVisibility == Visibility.Visible)
                 {
                     DataStore.IsLightTheme = true;                   
                 }
@@ -151,9 +151,9 @@ namespace TeldeLor
             appSession = new LocalyticsSession("YOUR_LOCALYTICS_APP_KEY");
             appSession.open();
             appSession.upload();
-            Visibility x = (Visibility)Application.Current.Resources["PhoneLightThemeVisibility"];
+            Visibility LightThemeVisibility = (Visibility)Application.Current.Resources["PhoneLightThemeVisibility"];
 
-            if (x == Visibility.Visible)
+            if (LightThemeVisibility == Visibility.Visible)
             {
                 DataStore.IsLightTheme = true;
             }
