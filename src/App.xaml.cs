@@ -93,11 +93,11 @@ namespace TeldeLor
 
                 // A value of 2 marks an upgrade, which shows the new-version notice. A new install
                 // (1) writes the version marker at once, so it is not taken for an upgrade later.
-                if (Helpers.NewOrUpgrade == 2)
+                if (Helpers.NewOrUpgrade == (int)Helpers.AmINeworUpgrade.Upgrade)
                 {
                     ShowNewVersion = true;
                 }
-                else if (Helpers.NewOrUpgrade == 1)
+                else if (Helpers.NewOrUpgrade == (int)Helpers.AmINeworUpgrade.New)
                 {
                     Helpers.DoneNewVersion();
                 }
