@@ -33,7 +33,7 @@ namespace TeldeLor
        
         HttpWebRequest GetLogin;
         Classes.RecentItem ToRemove;
-        ObservableCollection<Classes.BramevelFolders> AnItem;
+        ObservableCollection<Classes.BramevelFolders> ShownMenuItems;
         ObservableCollection<Classes.BramevelFolders> MenuItems;
         
         
@@ -41,8 +41,8 @@ namespace TeldeLor
        // The main constructor
         public MainPage()
         {
-            if (AnItem == null)
-                AnItem = new ObservableCollection<Classes.BramevelFolders>();
+            if (ShownMenuItems == null)
+                ShownMenuItems = new ObservableCollection<Classes.BramevelFolders>();
             
             InitializeComponent();
 
@@ -137,12 +137,12 @@ namespace TeldeLor
             {
                 try
                 {
-                    AnItem.Clear();
+                    ShownMenuItems.Clear();
                     Classes.BramevelFolders it = new Classes.BramevelFolders();
                     it.Name = "please wait...";
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    ShownMenuItems.Add(it);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                     _RecentLists.IsHitTestVisible = false;
                     // SelectedServer can still be null on first launch; the catch keeps that from
@@ -186,10 +186,10 @@ namespace TeldeLor
                     Classes.BramevelFolders it = new Classes.BramevelFolders();
                     it.Name = "No connection";
                     it.ID = "1223123";
-                    AnItem.Clear();
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    ShownMenuItems.Clear();
+                    ShownMenuItems.Add(it);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                     _RecentLists.IsHitTestVisible = false;
                     return;
@@ -396,10 +396,10 @@ namespace TeldeLor
                     // The placeholder row carries a fixed ID, and both menus are made untappable,
                     // so it is never opened as a folder.
                     it.ID = "1223123";
-                    AnItem.Clear();
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    ShownMenuItems.Clear();
+                    ShownMenuItems.Add(it);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                 }));
 
@@ -473,10 +473,10 @@ namespace TeldeLor
 
                  ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
                  {
-                     AnItem = MenuItems;
+                     ShownMenuItems = MenuItems;
                      _CommunicatingProgress.IsRunning = false;
-                     _MainMenu.ItemsSource = AnItem;
-                     _LandscapeMainMenu.ItemsSource = AnItem;
+                     _MainMenu.ItemsSource = ShownMenuItems;
+                     _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                      _MainMenu.IsHitTestVisible = true;
                      _RecentLists.IsHitTestVisible = true;
 
@@ -497,10 +497,10 @@ namespace TeldeLor
                     Classes.BramevelFolders it = new Classes.BramevelFolders();
                     it.Name = "No connection";
                     it.ID = "1223123";
-                    AnItem.Clear();
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    ShownMenuItems.Clear();
+                    ShownMenuItems.Add(it);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                    
                 }));
