@@ -138,9 +138,9 @@ namespace TeldeLor
                 try
                 {
                     ShownMenuItems.Clear();
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "please wait...";
-                    ShownMenuItems.Add(it);
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "please wait...";
+                    ShownMenuItems.Add(placeholder);
                     _MainMenu.ItemsSource = ShownMenuItems;
                     _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
@@ -183,11 +183,11 @@ namespace TeldeLor
                     _CommunicatingProgress.IsRunning = false;
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "No connection";
-                    it.ID = "1223123";
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "No connection";
+                    placeholder.ID = "1223123";
                     ShownMenuItems.Clear();
-                    ShownMenuItems.Add(it);
+                    ShownMenuItems.Add(placeholder);
                     _MainMenu.ItemsSource = ShownMenuItems;
                     _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
@@ -198,11 +198,11 @@ namespace TeldeLor
 
             // Only the first server marked SELECTED is used; when none is marked, ElementAt throws
             // and the user is sent to the servers page.
-            IEnumerable<Servers> ss = DataStore.ConnectionDetails.Where(item => item.SELECTED == true);
+            IEnumerable<Servers> selectedServers = DataStore.ConnectionDetails.Where(item => item.SELECTED == true);
             
             try
             {
-                DataStore.SelectedServer = ss.ElementAt(0);
+                DataStore.SelectedServer = selectedServers.ElementAt(0);
             }
             catch
             {
@@ -391,13 +391,13 @@ namespace TeldeLor
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
                     _RecentLists.IsHitTestVisible = false;
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "No connection";
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "No connection";
                     // The placeholder row carries a fixed ID, and both menus are made untappable,
                     // so it is never opened as a folder.
-                    it.ID = "1223123";
+                    placeholder.ID = "1223123";
                     ShownMenuItems.Clear();
-                    ShownMenuItems.Add(it);
+                    ShownMenuItems.Add(placeholder);
                     _MainMenu.ItemsSource = ShownMenuItems;
                     _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
@@ -431,7 +431,7 @@ namespace TeldeLor
                     // Titles are read from each container below, so this sequence of all titles in
                     // the document is not what fills the menu.
                     var Titles = loadedData.Descendants(dc + "title");
-                    var ids = loadedData.Descendants(didl + "container");
+                    var containers = loadedData.Descendants(didl + "container");
 
 
 
@@ -442,13 +442,13 @@ namespace TeldeLor
                     // Each DIDL container becomes one menu row; a container without a title
                     // element or an id attribute makes Element or Attribute return null, and the
                     // Value read then throws into the same catch.
-                    foreach (var item in ids)
+                    foreach (var item in containers)
                     {
 
 
-                        Classes.BramevelFolders act = new Classes.BramevelFolders();
-                        act.Name = item.Element(dc + "title").Value;
-                        act.ID = item.Attribute("id").Value;
+                        Classes.BramevelFolders folder = new Classes.BramevelFolders();
+                        folder.Name = item.Element(dc + "title").Value;
+                        folder.ID = item.Attribute("id").Value;
 
 
 
@@ -456,7 +456,7 @@ namespace TeldeLor
 
 
 
-                        MenuItems.Add(act);
+                        MenuItems.Add(folder);
 
 
 
@@ -494,11 +494,11 @@ namespace TeldeLor
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
                     _RecentLists.IsHitTestVisible = false;
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "No connection";
-                    it.ID = "1223123";
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "No connection";
+                    placeholder.ID = "1223123";
                     ShownMenuItems.Clear();
-                    ShownMenuItems.Add(it);
+                    ShownMenuItems.Add(placeholder);
                     _MainMenu.ItemsSource = ShownMenuItems;
                     _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
@@ -653,15 +653,15 @@ namespace TeldeLor
             {
                 // The selected index is mapped into MenuItems, the list filled by the last
                 // successful menu fetch.
-                BramevelFolders it = MenuItems.ElementAt(_MainMenu.SelectedIndex);
-                this.SetValue(RadTileAnimation.ContainerToAnimateProperty, it.Parent);
+                BramevelFolders folder = MenuItems.ElementAt(_MainMenu.SelectedIndex);
+                this.SetValue(RadTileAnimation.ContainerToAnimateProperty, folder.Parent);
                 // The selection is reset so that tapping the same folder again raises
                 // SelectionChanged again.
                 _MainMenu.SelectedIndex = -1;
 
-                if (it.ID != string.Empty || it.ID != null)
+                if (folder.ID != string.Empty || folder.ID != null)
                 {
-                    NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", it.ID, HttpUtility.UrlEncode(it.Name)), UriKind.Relative));
+                    NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", folder.ID, HttpUtility.UrlEncode(folder.Name)), UriKind.Relative));
                     return;
                 }
             }
@@ -721,13 +721,13 @@ namespace TeldeLor
             {
                 if (_LandscapeMainMenu.SelectedIndex != -1)
                 {
-                    BramevelFolders it = MenuItems.ElementAt(_LandscapeMainMenu.SelectedIndex);
-                    this.SetValue(RadTileAnimation.ContainerToAnimateProperty, it.Parent);
+                    BramevelFolders folder = MenuItems.ElementAt(_LandscapeMainMenu.SelectedIndex);
+                    this.SetValue(RadTileAnimation.ContainerToAnimateProperty, folder.Parent);
                     _LandscapeMainMenu.SelectedIndex = -1;
 
-                    if (it.ID != string.Empty || it.ID != null)
+                    if (folder.ID != string.Empty || folder.ID != null)
                     {
-                        NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", it.ID, HttpUtility.UrlEncode(it.Name)), UriKind.Relative));
+                        NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", folder.ID, HttpUtility.UrlEncode(folder.Name)), UriKind.Relative));
                         return;
                     }
                 }
