@@ -643,8 +643,8 @@ namespace TeldeLor
             Dictionary<String, String> attributes = new Dictionary<String, String>();
             attributes.Add("Country", System.Globalization.CultureInfo.CurrentCulture.EnglishName);
             mtiks.postEventAttributes(name, attributes);
-            MarketplaceReviewTask MarketplaceReviewTask = new MarketplaceReviewTask();
-            MarketplaceReviewTask.Show();
+            MarketplaceReviewTask marketplaceReviewTask = new MarketplaceReviewTask();
+            marketplaceReviewTask.Show();
         }
 
         private void _MainMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -669,8 +669,8 @@ namespace TeldeLor
 
         private void _RecentTap_Tap(object sender, Microsoft.Phone.Controls.GestureEventArgs e)
         {
-            Grid Selected = sender as Grid;
-            Helpers.OnRecentTap((Selected.DataContext as RecentItem));
+            Grid grid = sender as Grid;
+            Helpers.OnRecentTap((grid.DataContext as RecentItem));
         }
 
         /// <summary>
@@ -711,8 +711,8 @@ namespace TeldeLor
 
         private void HubTile_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            HubTile Selected = sender as HubTile;
-            Helpers.OnRecentTap(Selected.DataContext as RecentItem);
+            HubTile hubTile = sender as HubTile;
+            Helpers.OnRecentTap(hubTile.DataContext as RecentItem);
         }
 
         private void _LandscapeMainMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -816,15 +816,15 @@ namespace TeldeLor
         /// </summary>
         private void DeleteItem_Click(object sender, RoutedEventArgs e)
         {
-            MenuItem Selected = sender as MenuItem;
-            ContextMenu t = Selected.Parent as ContextMenu;
+            MenuItem menuItem = sender as MenuItem;
+            ContextMenu contextMenu = menuItem.Parent as ContextMenu;
 
-            RecentItem rr = t.DataContext as RecentItem;
+            RecentItem recentItem = contextMenu.DataContext as RecentItem;
 
 
-            if(rr != null)
+            if(recentItem != null)
             {
-                Helpers.RemoveItem(rr);
+                Helpers.RemoveItem(recentItem);
             }
         }
 
