@@ -330,13 +330,11 @@ namespace TeldeLor
             // setting.
             if (TeldeLor.Classes.settings.RecentTileType)
             {
-                DataTemplate t = (DataTemplate)this.Resources["_HubtileRecent"];
-                _RecentLists.ItemTemplate = t;
+                _RecentLists.ItemTemplate = (DataTemplate)this.Resources["_HubtileRecent"];
             }
             else
             {
-                DataTemplate t = (DataTemplate)this.Resources["_StandardRecent"];
-                _RecentLists.ItemTemplate = t;
+                _RecentLists.ItemTemplate = (DataTemplate)this.Resources["_StandardRecent"];
             }
             _RecentLists.UpdateLayout();
         }
@@ -378,9 +376,8 @@ namespace TeldeLor
 
 
             }
-            catch (System.Net.WebException ex)
+            catch (System.Net.WebException)
             {
-                String message = ex.Message;
 
                 ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
                 {
@@ -484,9 +481,8 @@ namespace TeldeLor
 
                 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String message = ex.Message;
                 ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     Helpers.ConnectionMade = false;
