@@ -379,7 +379,7 @@ namespace TeldeLor
             catch (System.Net.WebException)
             {
 
-                ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
+                Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     _CommunicatingProgress.IsRunning = false;
                     Helpers.ConnectionMade = false;
@@ -468,7 +468,7 @@ namespace TeldeLor
 
                 }
 
-                 ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
+                 Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                  {
                      ShownMenuItems = MenuItems;
                      _CommunicatingProgress.IsRunning = false;
@@ -483,7 +483,7 @@ namespace TeldeLor
             }
             catch (Exception)
             {
-                ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
+                Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     Helpers.ConnectionMade = false;
                     _CommunicatingProgress.IsRunning = false;
