@@ -188,18 +188,18 @@ namespace TeldeLor
             {
                 if (BackgroundAudioPlayer.Instance.Track != null && BackgroundAudioPlayer.Instance.Error == null)
                 {
-                    TimeSpan nows = BackgroundAudioPlayer.Instance.Position;
+                    TimeSpan position = BackgroundAudioPlayer.Instance.Position;
                     // The hour field is trimmed off for times under an hour. Assuming
                     // RoundedTimeSpan renders as "hh:mm:ss", dropping 3 characters turns
                     // "00:12:34" into "12:34", and dropping 4 turns "00:02:34" into "2:34".
-                    var timespanValue = new RoundedTimeSpan(nows.Ticks, 0).ToString();
-                    if (nows.Hours != 0)
+                    var timespanValue = new RoundedTimeSpan(position.Ticks, 0).ToString();
+                    if (position.Hours != 0)
                     {
                         _PositionText.Text = timespanValue;
                     }
                     else
                     {
-                        if (nows.Minutes < 10)
+                        if (position.Minutes < 10)
                         {
                             _PositionText.Text = timespanValue.Substring(4, timespanValue.Length - 4);
                         }
@@ -221,15 +221,15 @@ namespace TeldeLor
                 MediaQueue QueueCheck = MediaPlayer.Queue;
                 if (QueueCheck.ActiveSongIndex != -1)
                 {
-                    TimeSpan out1 = MediaPlayer.PlayPosition;
-                    var timespanValue = new RoundedTimeSpan(out1.Ticks, 0).ToString();
-                    if (out1.Hours != 0)
+                    TimeSpan position = MediaPlayer.PlayPosition;
+                    var timespanValue = new RoundedTimeSpan(position.Ticks, 0).ToString();
+                    if (position.Hours != 0)
                     {
                         _PositionText.Text = timespanValue;
                     }
                     else
                     {
-                        if (out1.Minutes < 10)
+                        if (position.Minutes < 10)
                         {
                             _PositionText.Text = timespanValue.Substring(4, timespanValue.Length - 4);
                         }
@@ -686,17 +686,17 @@ namespace TeldeLor
 
                         foreach (var Menu in Menus)
                         {
-                            BramevelFolders AnEpisode = new BramevelFolders();
+                            BramevelFolders folder = new BramevelFolders();
                             // Each container needs a dc:title, an id attribute and a upnp:icon. If
                             // any one is missing, a null reference is thrown and the whole list is
                             // reported as a connection failure.
-                            AnEpisode.Name = Menu.Element(dc + "title").Value;
-                            AnEpisode.ID = Menu.Attribute("id").Value;
+                            folder.Name = Menu.Element(dc + "title").Value;
+                            folder.ID = Menu.Attribute("id").Value;
                             // ICON stores the icon value and the folder name joined by "|", for
                             // example "img/music.png|Music".
-                            AnEpisode.ICON = Menu.Element(upnp + "icon").Value + "|" + AnEpisode.Name;
+                            folder.ICON = Menu.Element(upnp + "icon").Value + "|" + folder.Name;
 
-                            ((App)Application.Current).MenuItems.Add(AnEpisode);
+                            ((App)Application.Current).MenuItems.Add(folder);
                         }
 
                         _connect.Visibility = Visibility.Collapsed;
