@@ -43,7 +43,7 @@ namespace TeldeLor
         private DispatcherTimer UpdateTimer;
 
         #region SRC STUFF
-        private ObservableCollection<BramevelFolders> AnItem;
+        private ObservableCollection<BramevelFolders> Folders;
         #endregion
 
         #region network stuff
@@ -54,11 +54,11 @@ namespace TeldeLor
         {
             InitializeComponent();
 
-            // AnItem is null on entry to the constructor, so this branch always runs; the
+            // Folders is null on entry to the constructor, so this branch always runs; the
             // collection is created before any handler can touch it.
-            if (AnItem == null)
+            if (Folders == null)
             {
-                AnItem = new ObservableCollection<BramevelFolders>();
+                Folders = new ObservableCollection<BramevelFolders>();
             }
 
             InitializeComponent();
@@ -554,7 +554,7 @@ namespace TeldeLor
 
                 // Listing is skipped once a connection has been made, so returning to the page
                 // does not download the folders again.
-                PivotPage1_GoneOn();
+                LoadMenu();
             }
             else
             {
@@ -616,7 +616,7 @@ namespace TeldeLor
         /// The folder list is fetched only when MenuItems is empty, and OnNavigatedTo clears it
         /// before calling here, so a retry always downloads again.
         /// </summary>
-        private void PivotPage1_GoneOn()
+        private void LoadMenu()
         {
             if (((App)Application.Current).MenuItems.Count == 0)
             {
