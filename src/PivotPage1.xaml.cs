@@ -297,8 +297,7 @@ namespace TeldeLor
             {
                 try
                 {
-                    MediaQueue queue = MediaPlayer.Queue;
-                    CreatePlaybackScreenXNA(queue);
+                    CreatePlaybackScreenXNA(MediaPlayer.Queue);
                 }
                 catch
                 {
@@ -342,8 +341,7 @@ namespace TeldeLor
                 // The hub-tile template stays the same in both orientations.
                 if (!settings.RecentTileType)
                 {
-                    var resource = (DataTemplate)Resources["_LandscapeStandardRecent"];
-                    _RecentLists.ItemTemplate = resource;  
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_LandscapeStandardRecent"];
                 }
 
                 // The system tray is hidden in landscape to free vertical space and shown again in
@@ -371,13 +369,11 @@ namespace TeldeLor
 
                 if (settings.RecentTileType)
                 {
-                    var resource = (DataTemplate)Resources["_HubtileRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_HubtileRecent"];
                 }
                 else
                 {
-                    var resource = (DataTemplate)Resources["_StandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_StandardRecent"];
                 }                
 
                 SystemTray.IsVisible = true;
@@ -576,20 +572,17 @@ namespace TeldeLor
 
             if (settings.RecentTileType)
             {
-                var resource = (DataTemplate)Resources["_HubtileRecent"];
-                _RecentLists.ItemTemplate = resource;
+                _RecentLists.ItemTemplate = (DataTemplate)Resources["_HubtileRecent"];
             }
             else
             {
                 if (this.Orientation == PageOrientation.LandscapeLeft || this.Orientation == PageOrientation.LandscapeRight) 
                 {
-                    var resource = (DataTemplate)Resources["_LandscapeStandardRecent"];
-                    _RecentLists.ItemTemplate = resource;                    
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_LandscapeStandardRecent"];
                 }
                 else
                 {
-                    var resource = (DataTemplate)Resources["_StandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_StandardRecent"];
                 }
             }
         }
@@ -635,20 +628,17 @@ namespace TeldeLor
 
             if (settings.RecentTileType)
             {
-                var resource = (DataTemplate)Resources["_HubtileRecent"];
-                _RecentLists.ItemTemplate = resource;
+                _RecentLists.ItemTemplate = (DataTemplate)Resources["_HubtileRecent"];
             }
             else
             {
                 if (this.Orientation == PageOrientation.LandscapeLeft || this.Orientation == PageOrientation.LandscapeRight)
                 {
-                    var resource = (DataTemplate)Resources["_LandscapeStandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_LandscapeStandardRecent"];
                 }
                 else
                 {
-                    var resource = (DataTemplate)Resources["_StandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_StandardRecent"];
                 }
             }
 
@@ -1072,7 +1062,6 @@ namespace TeldeLor
                 if ((BackgroundAudioPlayer.Instance.Track.AlbumArt == null || BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString() != string.Empty) && _AlbumName.Text != AlbumNameHolder)
                 {
                     AlbumNameHolder = _AlbumName.Text;
-                    BitmapImage image = new BitmapImage();
 
                     if (BackgroundAudioPlayer.Instance.Track.AlbumArt == null)
                     {
