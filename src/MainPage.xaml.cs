@@ -33,7 +33,7 @@ namespace TeldeLor
        
         HttpWebRequest GetLogin;
         Classes.RecentItem ToRemove;
-        ObservableCollection<Classes.BramevelFolders> AnItem;
+        ObservableCollection<Classes.BramevelFolders> ShownMenuItems;
         ObservableCollection<Classes.BramevelFolders> MenuItems;
         
         
@@ -41,8 +41,8 @@ namespace TeldeLor
        // The main constructor
         public MainPage()
         {
-            if (AnItem == null)
-                AnItem = new ObservableCollection<Classes.BramevelFolders>();
+            if (ShownMenuItems == null)
+                ShownMenuItems = new ObservableCollection<Classes.BramevelFolders>();
             
             InitializeComponent();
 
@@ -137,12 +137,12 @@ namespace TeldeLor
             {
                 try
                 {
-                    AnItem.Clear();
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "please wait...";
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    ShownMenuItems.Clear();
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "please wait...";
+                    ShownMenuItems.Add(placeholder);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                     _RecentLists.IsHitTestVisible = false;
                     // SelectedServer can still be null on first launch; the catch keeps that from
@@ -183,13 +183,13 @@ namespace TeldeLor
                     _CommunicatingProgress.IsRunning = false;
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "No connection";
-                    it.ID = "1223123";
-                    AnItem.Clear();
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "No connection";
+                    placeholder.ID = "1223123";
+                    ShownMenuItems.Clear();
+                    ShownMenuItems.Add(placeholder);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                     _RecentLists.IsHitTestVisible = false;
                     return;
@@ -198,11 +198,11 @@ namespace TeldeLor
 
             // Only the first server marked SELECTED is used; when none is marked, ElementAt throws
             // and the user is sent to the servers page.
-            IEnumerable<Servers> ss = DataStore.ConnectionDetails.Where(item => item.SELECTED == true);
+            IEnumerable<Servers> selectedServers = DataStore.ConnectionDetails.Where(item => item.SELECTED == true);
             
             try
             {
-                DataStore.SelectedServer = ss.ElementAt(0);
+                DataStore.SelectedServer = selectedServers.ElementAt(0);
             }
             catch
             {
@@ -330,13 +330,11 @@ namespace TeldeLor
             // setting.
             if (TeldeLor.Classes.settings.RecentTileType)
             {
-                DataTemplate t = (DataTemplate)this.Resources["_HubtileRecent"];
-                _RecentLists.ItemTemplate = t;
+                _RecentLists.ItemTemplate = (DataTemplate)this.Resources["_HubtileRecent"];
             }
             else
             {
-                DataTemplate t = (DataTemplate)this.Resources["_StandardRecent"];
-                _RecentLists.ItemTemplate = t;
+                _RecentLists.ItemTemplate = (DataTemplate)this.Resources["_StandardRecent"];
             }
             _RecentLists.UpdateLayout();
         }
@@ -378,11 +376,10 @@ namespace TeldeLor
 
 
             }
-            catch (System.Net.WebException ex)
+            catch (System.Net.WebException)
             {
-                String message = ex.Message;
 
-                ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
+                Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     _CommunicatingProgress.IsRunning = false;
                     Helpers.ConnectionMade = false;
@@ -391,15 +388,15 @@ namespace TeldeLor
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
                     _RecentLists.IsHitTestVisible = false;
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "No connection";
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "No connection";
                     // The placeholder row carries a fixed ID, and both menus are made untappable,
                     // so it is never opened as a folder.
-                    it.ID = "1223123";
-                    AnItem.Clear();
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    placeholder.ID = "1223123";
+                    ShownMenuItems.Clear();
+                    ShownMenuItems.Add(placeholder);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                 }));
 
@@ -431,7 +428,7 @@ namespace TeldeLor
                     // Titles are read from each container below, so this sequence of all titles in
                     // the document is not what fills the menu.
                     var Titles = loadedData.Descendants(dc + "title");
-                    var ids = loadedData.Descendants(didl + "container");
+                    var containers = loadedData.Descendants(didl + "container");
 
 
 
@@ -442,13 +439,13 @@ namespace TeldeLor
                     // Each DIDL container becomes one menu row; a container without a title
                     // element or an id attribute makes Element or Attribute return null, and the
                     // Value read then throws into the same catch.
-                    foreach (var item in ids)
+                    foreach (var item in containers)
                     {
 
 
-                        Classes.BramevelFolders act = new Classes.BramevelFolders();
-                        act.Name = item.Element(dc + "title").Value;
-                        act.ID = item.Attribute("id").Value;
+                        Classes.BramevelFolders folder = new Classes.BramevelFolders();
+                        folder.Name = item.Element(dc + "title").Value;
+                        folder.ID = item.Attribute("id").Value;
 
 
 
@@ -456,7 +453,7 @@ namespace TeldeLor
 
 
 
-                        MenuItems.Add(act);
+                        MenuItems.Add(folder);
 
 
 
@@ -471,12 +468,12 @@ namespace TeldeLor
 
                 }
 
-                 ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
+                 Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                  {
-                     AnItem = MenuItems;
+                     ShownMenuItems = MenuItems;
                      _CommunicatingProgress.IsRunning = false;
-                     _MainMenu.ItemsSource = AnItem;
-                     _LandscapeMainMenu.ItemsSource = AnItem;
+                     _MainMenu.ItemsSource = ShownMenuItems;
+                     _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                      _MainMenu.IsHitTestVisible = true;
                      _RecentLists.IsHitTestVisible = true;
 
@@ -484,23 +481,22 @@ namespace TeldeLor
 
                 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String message = ex.Message;
-                ((DependencyObject)Deployment.Current).Dispatcher.BeginInvoke(new Action(delegate()
+                Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     Helpers.ConnectionMade = false;
                     _CommunicatingProgress.IsRunning = false;
                     _MainMenu.ItemsSource = null;
                     _LandscapeMainMenu.ItemsSource = null;
                     _RecentLists.IsHitTestVisible = false;
-                    Classes.BramevelFolders it = new Classes.BramevelFolders();
-                    it.Name = "No connection";
-                    it.ID = "1223123";
-                    AnItem.Clear();
-                    AnItem.Add(it);
-                    _MainMenu.ItemsSource = AnItem;
-                    _LandscapeMainMenu.ItemsSource = AnItem;
+                    Classes.BramevelFolders placeholder = new Classes.BramevelFolders();
+                    placeholder.Name = "No connection";
+                    placeholder.ID = "1223123";
+                    ShownMenuItems.Clear();
+                    ShownMenuItems.Add(placeholder);
+                    _MainMenu.ItemsSource = ShownMenuItems;
+                    _LandscapeMainMenu.ItemsSource = ShownMenuItems;
                     _MainMenu.IsHitTestVisible = false;
                    
                 }));
@@ -643,8 +639,8 @@ namespace TeldeLor
             Dictionary<String, String> attributes = new Dictionary<String, String>();
             attributes.Add("Country", System.Globalization.CultureInfo.CurrentCulture.EnglishName);
             mtiks.postEventAttributes(name, attributes);
-            MarketplaceReviewTask MarketplaceReviewTask = new MarketplaceReviewTask();
-            MarketplaceReviewTask.Show();
+            MarketplaceReviewTask marketplaceReviewTask = new MarketplaceReviewTask();
+            marketplaceReviewTask.Show();
         }
 
         private void _MainMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -653,15 +649,15 @@ namespace TeldeLor
             {
                 // The selected index is mapped into MenuItems, the list filled by the last
                 // successful menu fetch.
-                BramevelFolders it = MenuItems.ElementAt(_MainMenu.SelectedIndex);
-                this.SetValue(RadTileAnimation.ContainerToAnimateProperty, it.Parent);
+                BramevelFolders folder = MenuItems.ElementAt(_MainMenu.SelectedIndex);
+                this.SetValue(RadTileAnimation.ContainerToAnimateProperty, folder.Parent);
                 // The selection is reset so that tapping the same folder again raises
                 // SelectionChanged again.
                 _MainMenu.SelectedIndex = -1;
 
-                if (it.ID != string.Empty || it.ID != null)
+                if (folder.ID != string.Empty || folder.ID != null)
                 {
-                    NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", it.ID, HttpUtility.UrlEncode(it.Name)), UriKind.Relative));
+                    NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", folder.ID, HttpUtility.UrlEncode(folder.Name)), UriKind.Relative));
                     return;
                 }
             }
@@ -669,8 +665,8 @@ namespace TeldeLor
 
         private void _RecentTap_Tap(object sender, Microsoft.Phone.Controls.GestureEventArgs e)
         {
-            Grid Selected = sender as Grid;
-            Helpers.OnRecentTap((Selected.DataContext as RecentItem));
+            Grid grid = sender as Grid;
+            Helpers.OnRecentTap((grid.DataContext as RecentItem));
         }
 
         /// <summary>
@@ -711,8 +707,8 @@ namespace TeldeLor
 
         private void HubTile_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            HubTile Selected = sender as HubTile;
-            Helpers.OnRecentTap(Selected.DataContext as RecentItem);
+            HubTile hubTile = sender as HubTile;
+            Helpers.OnRecentTap(hubTile.DataContext as RecentItem);
         }
 
         private void _LandscapeMainMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -721,13 +717,13 @@ namespace TeldeLor
             {
                 if (_LandscapeMainMenu.SelectedIndex != -1)
                 {
-                    BramevelFolders it = MenuItems.ElementAt(_LandscapeMainMenu.SelectedIndex);
-                    this.SetValue(RadTileAnimation.ContainerToAnimateProperty, it.Parent);
+                    BramevelFolders folder = MenuItems.ElementAt(_LandscapeMainMenu.SelectedIndex);
+                    this.SetValue(RadTileAnimation.ContainerToAnimateProperty, folder.Parent);
                     _LandscapeMainMenu.SelectedIndex = -1;
 
-                    if (it.ID != string.Empty || it.ID != null)
+                    if (folder.ID != string.Empty || folder.ID != null)
                     {
-                        NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", it.ID, HttpUtility.UrlEncode(it.Name)), UriKind.Relative));
+                        NavigationService.Navigate(new Uri(String.Format("/Pages/BrowsePage.xaml?id={0}&name={1}&method=browse", folder.ID, HttpUtility.UrlEncode(folder.Name)), UriKind.Relative));
                         return;
                     }
                 }
@@ -816,15 +812,15 @@ namespace TeldeLor
         /// </summary>
         private void DeleteItem_Click(object sender, RoutedEventArgs e)
         {
-            MenuItem Selected = sender as MenuItem;
-            ContextMenu t = Selected.Parent as ContextMenu;
+            MenuItem menuItem = sender as MenuItem;
+            ContextMenu contextMenu = menuItem.Parent as ContextMenu;
 
-            RecentItem rr = t.DataContext as RecentItem;
+            RecentItem recentItem = contextMenu.DataContext as RecentItem;
 
 
-            if(rr != null)
+            if(recentItem != null)
             {
-                Helpers.RemoveItem(rr);
+                Helpers.RemoveItem(recentItem);
             }
         }
 

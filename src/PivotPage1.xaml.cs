@@ -43,7 +43,7 @@ namespace TeldeLor
         private DispatcherTimer UpdateTimer;
 
         #region SRC STUFF
-        private ObservableCollection<BramevelFolders> AnItem;
+        private ObservableCollection<BramevelFolders> Folders;
         #endregion
 
         #region network stuff
@@ -54,11 +54,11 @@ namespace TeldeLor
         {
             InitializeComponent();
 
-            // AnItem is null on entry to the constructor, so this branch always runs; the
+            // Folders is null on entry to the constructor, so this branch always runs; the
             // collection is created before any handler can touch it.
-            if (AnItem == null)
+            if (Folders == null)
             {
-                AnItem = new ObservableCollection<BramevelFolders>();
+                Folders = new ObservableCollection<BramevelFolders>();
             }
 
             InitializeComponent();
@@ -188,18 +188,18 @@ namespace TeldeLor
             {
                 if (BackgroundAudioPlayer.Instance.Track != null && BackgroundAudioPlayer.Instance.Error == null)
                 {
-                    TimeSpan nows = BackgroundAudioPlayer.Instance.Position;
+                    TimeSpan position = BackgroundAudioPlayer.Instance.Position;
                     // The hour field is trimmed off for times under an hour. Assuming
                     // RoundedTimeSpan renders as "hh:mm:ss", dropping 3 characters turns
                     // "00:12:34" into "12:34", and dropping 4 turns "00:02:34" into "2:34".
-                    var timespanValue = new RoundedTimeSpan(nows.Ticks, 0).ToString();
-                    if (nows.Hours != 0)
+                    var timespanValue = new RoundedTimeSpan(position.Ticks, 0).ToString();
+                    if (position.Hours != 0)
                     {
                         _PositionText.Text = timespanValue;
                     }
                     else
                     {
-                        if (nows.Minutes < 10)
+                        if (position.Minutes < 10)
                         {
                             _PositionText.Text = timespanValue.Substring(4, timespanValue.Length - 4);
                         }
@@ -221,15 +221,15 @@ namespace TeldeLor
                 MediaQueue QueueCheck = MediaPlayer.Queue;
                 if (QueueCheck.ActiveSongIndex != -1)
                 {
-                    TimeSpan out1 = MediaPlayer.PlayPosition;
-                    var timespanValue = new RoundedTimeSpan(out1.Ticks, 0).ToString();
-                    if (out1.Hours != 0)
+                    TimeSpan position = MediaPlayer.PlayPosition;
+                    var timespanValue = new RoundedTimeSpan(position.Ticks, 0).ToString();
+                    if (position.Hours != 0)
                     {
                         _PositionText.Text = timespanValue;
                     }
                     else
                     {
-                        if (out1.Minutes < 10)
+                        if (position.Minutes < 10)
                         {
                             _PositionText.Text = timespanValue.Substring(4, timespanValue.Length - 4);
                         }
@@ -297,8 +297,7 @@ namespace TeldeLor
             {
                 try
                 {
-                    MediaQueue queue = MediaPlayer.Queue;
-                    CreatePlaybackScreenXNA(queue);
+                    CreatePlaybackScreenXNA(MediaPlayer.Queue);
                 }
                 catch
                 {
@@ -342,8 +341,7 @@ namespace TeldeLor
                 // The hub-tile template stays the same in both orientations.
                 if (!settings.RecentTileType)
                 {
-                    var resource = (DataTemplate)Resources["_LandscapeStandardRecent"];
-                    _RecentLists.ItemTemplate = resource;  
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_LandscapeStandardRecent"];
                 }
 
                 // The system tray is hidden in landscape to free vertical space and shown again in
@@ -371,13 +369,11 @@ namespace TeldeLor
 
                 if (settings.RecentTileType)
                 {
-                    var resource = (DataTemplate)Resources["_HubtileRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_HubtileRecent"];
                 }
                 else
                 {
-                    var resource = (DataTemplate)Resources["_StandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_StandardRecent"];
                 }                
 
                 SystemTray.IsVisible = true;
@@ -554,7 +550,7 @@ namespace TeldeLor
 
                 // Listing is skipped once a connection has been made, so returning to the page
                 // does not download the folders again.
-                PivotPage1_GoneOn();
+                LoadMenu();
             }
             else
             {
@@ -576,20 +572,17 @@ namespace TeldeLor
 
             if (settings.RecentTileType)
             {
-                var resource = (DataTemplate)Resources["_HubtileRecent"];
-                _RecentLists.ItemTemplate = resource;
+                _RecentLists.ItemTemplate = (DataTemplate)Resources["_HubtileRecent"];
             }
             else
             {
                 if (this.Orientation == PageOrientation.LandscapeLeft || this.Orientation == PageOrientation.LandscapeRight) 
                 {
-                    var resource = (DataTemplate)Resources["_LandscapeStandardRecent"];
-                    _RecentLists.ItemTemplate = resource;                    
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_LandscapeStandardRecent"];
                 }
                 else
                 {
-                    var resource = (DataTemplate)Resources["_StandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_StandardRecent"];
                 }
             }
         }
@@ -616,7 +609,7 @@ namespace TeldeLor
         /// The folder list is fetched only when MenuItems is empty, and OnNavigatedTo clears it
         /// before calling here, so a retry always downloads again.
         /// </summary>
-        private void PivotPage1_GoneOn()
+        private void LoadMenu()
         {
             if (((App)Application.Current).MenuItems.Count == 0)
             {
@@ -635,20 +628,17 @@ namespace TeldeLor
 
             if (settings.RecentTileType)
             {
-                var resource = (DataTemplate)Resources["_HubtileRecent"];
-                _RecentLists.ItemTemplate = resource;
+                _RecentLists.ItemTemplate = (DataTemplate)Resources["_HubtileRecent"];
             }
             else
             {
                 if (this.Orientation == PageOrientation.LandscapeLeft || this.Orientation == PageOrientation.LandscapeRight)
                 {
-                    var resource = (DataTemplate)Resources["_LandscapeStandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_LandscapeStandardRecent"];
                 }
                 else
                 {
-                    var resource = (DataTemplate)Resources["_StandardRecent"];
-                    _RecentLists.ItemTemplate = resource;
+                    _RecentLists.ItemTemplate = (DataTemplate)Resources["_StandardRecent"];
                 }
             }
 
@@ -686,17 +676,17 @@ namespace TeldeLor
 
                         foreach (var Menu in Menus)
                         {
-                            BramevelFolders AnEpisode = new BramevelFolders();
+                            BramevelFolders folder = new BramevelFolders();
                             // Each container needs a dc:title, an id attribute and a upnp:icon. If
                             // any one is missing, a null reference is thrown and the whole list is
                             // reported as a connection failure.
-                            AnEpisode.Name = Menu.Element(dc + "title").Value;
-                            AnEpisode.ID = Menu.Attribute("id").Value;
+                            folder.Name = Menu.Element(dc + "title").Value;
+                            folder.ID = Menu.Attribute("id").Value;
                             // ICON stores the icon value and the folder name joined by "|", for
                             // example "img/music.png|Music".
-                            AnEpisode.ICON = Menu.Element(upnp + "icon").Value + "|" + AnEpisode.Name;
+                            folder.ICON = Menu.Element(upnp + "icon").Value + "|" + folder.Name;
 
-                            ((App)Application.Current).MenuItems.Add(AnEpisode);
+                            ((App)Application.Current).MenuItems.Add(folder);
                         }
 
                         _connect.Visibility = Visibility.Collapsed;
@@ -1072,7 +1062,6 @@ namespace TeldeLor
                 if ((BackgroundAudioPlayer.Instance.Track.AlbumArt == null || BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString() != string.Empty) && _AlbumName.Text != AlbumNameHolder)
                 {
                     AlbumNameHolder = _AlbumName.Text;
-                    BitmapImage image = new BitmapImage();
 
                     if (BackgroundAudioPlayer.Instance.Track.AlbumArt == null)
                     {
