@@ -31,9 +31,9 @@ namespace TeldeLor.Classes
         /// These statics hold the last page and grid passed to TheArtist, and the background
         /// download writes to whichever page was set most recently.
         /// </summary>
-        private static string ThisIsArtistName;
-        private static Page ThisIsmyPage;
-        private static Grid ThisIsMyGrid;
+        private static string LastArtistName;
+        private static Page LastPage;
+        private static Grid LastGrid;
         /// <summary>
         /// The background download only applies its image when its artist still equals this value,
         /// so a late reply for an earlier artist is dropped.
@@ -48,10 +48,10 @@ namespace TeldeLor.Classes
             {
                 try
                 {
-                    ThisIsArtistName = ArtistName;
+                    LastArtistName = ArtistName;
                     CurrentArtist = ArtistName;
-                    ThisIsmyPage = myPage;
-                    ThisIsMyGrid = ThisIsmyPage.FindName("LayoutRoot") as Grid;
+                    LastPage = myPage;
+                    LastGrid = LastPage.FindName("LayoutRoot") as Grid;
                     
                     // On a cache miss the old backdrop is cleared first, so the previous artist's
                     // picture is not shown while the search runs.
@@ -73,7 +73,7 @@ namespace TeldeLor.Classes
                         myBrush.Opacity = 0.3;
                         // Cached files are stored under cache/ by a hash of the artist name, so
                         // names with characters that are invalid in paths still map to a file.
-                        string st = "cache/" + CachingImage.GetFileHash(ThisIsArtistName);
+                        string st = "cache/" + CachingImage.GetFileHash(LastArtistName);
                         Stream sr = CachingImage.StreamFileFromIsoStore(st);
                         if (sr != null)
                         {
@@ -89,9 +89,9 @@ namespace TeldeLor.Classes
                             }
                             myBrush.ImageSource = bi;
                             CreateTile(ArtistName, bi);
-                            if (ThisIsMyGrid != null)
+                            if (LastGrid != null)
                             {
-                                ThisIsMyGrid.Background = myBrush;
+                                LastGrid.Background = myBrush;
                             }
                         }
                     }
@@ -129,7 +129,7 @@ namespace TeldeLor.Classes
                         }
                         if (AllImages.Count != 0)
                         {
-                            ThisIsmyPage.Dispatcher.BeginInvoke(() =>
+                            LastPage.Dispatcher.BeginInvoke(() =>
                             {
                                 var myBrush = new ImageBrush();
                                 myBrush.Stretch = Stretch.UniformToFill;
@@ -142,9 +142,9 @@ namespace TeldeLor.Classes
                                 myBrush.ImageSource = CachingImage.CachedImageURIWithName(ArtistName.ToString(), string.Format(
                                         "http://htbackdrops.com/api/{0}/download/{1}/intermediate","YOUR_HTBACKDROPS_API_KEY"
                                         ,AllImages.ElementAt(0).uri));
-                                if (ThisIsMyGrid != null && ArtistName.ToString() == CurrentArtist)
+                                if (LastGrid != null && ArtistName.ToString() == CurrentArtist)
                                 {
-                                    ThisIsMyGrid.Background = myBrush;
+                                    LastGrid.Background = myBrush;
                                     // The tile is built only after ImageOpened, since rendering
                                     // before the bitmap has loaded would produce an empty tile.
                                     myBrush.ImageOpened += (asender, myarg) =>
@@ -160,11 +160,11 @@ namespace TeldeLor.Classes
                         }
                         // When the search finds no image the current artist's background is
                         // cleared. On a request error nothing changes.
-                        if (ThisIsMyGrid != null && ArtistName.ToString() == CurrentArtist)
+                        if (LastGrid != null && ArtistName.ToString() == CurrentArtist)
                         {                                               
-                            ThisIsmyPage.Dispatcher.BeginInvoke(() =>
+                            LastPage.Dispatcher.BeginInvoke(() =>
                             {
-                                ThisIsMyGrid.Background = null;
+                                LastGrid.Background = null;
                             });                          
                         }
                     }
@@ -179,8 +179,8 @@ namespace TeldeLor.Classes
             try
             {
                 // This looks up the stored page, not the myPage argument, so TheArtist has to set
-                // ThisIsmyPage before calling it.
-                var MyGrid = ThisIsmyPage.FindName("LayoutRoot") as Grid;
+                // LastPage before calling it.
+                var MyGrid = LastPage.FindName("LayoutRoot") as Grid;
                 if (MyGrid != null)
                 {
                     MyGrid.Background = null;
