@@ -73,8 +73,7 @@ namespace TeldeLor.Classes
                         myBrush.Opacity = 0.3;
                         // Cached files are stored under cache/ by a hash of the artist name, so
                         // names with characters that are invalid in paths still map to a file.
-                        string st = "cache/" + CachingImage.GetFileHash(LastArtistName);
-                        Stream sr = CachingImage.StreamFileFromIsoStore(st);
+                        Stream sr = CachingImage.StreamFileFromIsoStore("cache/" + CachingImage.GetFileHash(LastArtistName));
                         if (sr != null)
                         {
                             try
