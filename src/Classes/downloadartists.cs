@@ -119,9 +119,9 @@ namespace TeldeLor.Classes
                         List<AlbumImages> AllImages = new List<AlbumImages>();
                         foreach (var row in query)
                         {
-                            AlbumImages AllAlbums = new AlbumImages();
-                            AllAlbums.uri = row.Element("id").Value;
-                            AllImages.Add(AllAlbums);
+                            AlbumImages image = new AlbumImages();
+                            image.uri = row.Element("id").Value;
+                            AllImages.Add(image);
                             // Only the first image element is used, and the break stops the loop
                             // after it.
                             break;
