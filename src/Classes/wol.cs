@@ -26,10 +26,10 @@ namespace TeldeLor.Classes
             //Connect to multi-cast address 
             uclient = new UdpAnySourceMulticastClient(IPAddress.Broadcast, 7);
 
-            uclient.BeginJoinGroup(new AsyncCallback(ReadLoginCallback), null);
+            uclient.BeginJoinGroup(new AsyncCallback(JoinGroupCallback), null);
         }
 
-        private static void ReadLoginCallback(IAsyncResult asynchronousResult)
+        private static void JoinGroupCallback(IAsyncResult asynchronousResult)
         {
 
             //Join the multi-cast group; a failed join sends nothing.
@@ -90,7 +90,7 @@ namespace TeldeLor.Classes
                 // Microsoft broadcast address
                 IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, 7);
 
-                uclient.BeginSendTo(magicPack.ToArray(), 0, magicPack.ToArray().Length, ep, result => ReadSendCallback(result), null);
+                uclient.BeginSendTo(magicPack.ToArray(), 0, magicPack.ToArray().Length, ep, result => SendCallback(result), null);
 
 
 
@@ -100,7 +100,7 @@ namespace TeldeLor.Classes
 
         }
 
-        private static void ReadSendCallback(IAsyncResult asynchronousResult)
+        private static void SendCallback(IAsyncResult asynchronousResult)
         {
         }
 
