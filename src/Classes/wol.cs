@@ -64,12 +64,12 @@ namespace TeldeLor.Classes
                 Array.Reverse(macbytes);
 
                 //i only need the last 6 bytes
-                Byte[] macbytes2 = new Byte[6];
+                Byte[] macAddressBytes = new Byte[6];
 
                 for (int i = 0; i <= 5; i++)
                 {
                     // Skips those two zero bytes, e.g. 00-11-22-33-44-55 gives 00 11 22 33 44 55.
-                    macbytes2[i] = macbytes[i + 2];
+                    macAddressBytes[i] = macbytes[i + 2];
                 }
 
                 // Create and broadcast a Wake-On-Lan magic packet.
@@ -84,7 +84,7 @@ namespace TeldeLor.Classes
                 // Places the Mac 16x in bytes
                 for (int i = 0; i < 16; i++)
                 {
-                    magicPack.AddRange(macbytes2);
+                    magicPack.AddRange(macAddressBytes);
                 }
 
                 // Microsoft broadcast address
