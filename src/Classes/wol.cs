@@ -41,12 +41,8 @@ namespace TeldeLor.Classes
             {
                 return;
             }
-            string strCompleted = asynchronousResult.IsCompleted.ToString();
-
             // Only sends once the join has completed.
-            Boolean StateCompleted = Boolean.Parse(strCompleted);
-
-            if (StateCompleted == true)
+            if (asynchronousResult.IsCompleted)
             {
 
                 //take the mac-adress, take out the dash's, and conver too a byte array
@@ -54,7 +50,7 @@ namespace TeldeLor.Classes
                 // Twelve hex digits fit in the low 48 bits of a long; a colon-separated or
                 // malformed address is not sent.
                 long longmac;
-                if (!long.TryParse(mac.ToString(), NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat, out longmac))
+                if (!long.TryParse(mac, NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat, out longmac))
                 {
                     return;
                 }
@@ -78,7 +74,7 @@ namespace TeldeLor.Classes
                 // Add preamble.
                 for (int i = 0; i < 6; i++)
                 {
-                    magicPack.Add((byte)0xFF);
+                    magicPack.Add(0xFF);
                 }
 
                 // Places the Mac 16x in bytes
