@@ -107,8 +107,7 @@ namespace TeldeLor.Classes.ImageCaching
             Thread backgroundThread = new Thread(new ParameterizedThreadStart(cacheAnImage));
             backgroundThread.Start(FileInfo);
 
-            var dummy = new BitmapImage { UriSource = new System.Uri(Uri, UriKind.Absolute) };
-            return dummy;
+            return new BitmapImage { UriSource = new System.Uri(Uri, UriKind.Absolute) };
         }
 
         public static int PortCount(string URI)
@@ -138,8 +137,7 @@ namespace TeldeLor.Classes.ImageCaching
             if (e.Error == null)
             {
                 var Data = (KeyValuePair<string,AutoResetEvent>) e.UserState;
-                string FileInfo = Data.Key;
-                SaveImage(e.Result, FileInfo);
+                SaveImage(e.Result, Data.Key);
             }
         }
 
@@ -207,8 +205,7 @@ namespace TeldeLor.Classes.ImageCaching
             var base64EncodedData = Convert.ToBase64String(crypto);
             // Base64 output can contain '/', which would act as a folder separator; a 32-byte
             // SHA-256 gives 44 characters before removal.
-            string removedCharacters = Regex.Replace(base64EncodedData, @"[?:\/*""<>|]", "");
-            return removedCharacters;
+            return Regex.Replace(base64EncodedData, @"[?:\/*""<>|]", "");
         }
 
         public static byte[] ReadFully(Stream stream, int initialLength)
