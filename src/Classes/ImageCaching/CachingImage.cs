@@ -199,10 +199,10 @@ namespace TeldeLor.Classes.ImageCaching
             // Characters are stripped before hashing, so "a/b" and "ab" produce the same file
             // name.
             URI = Regex.Replace(URI, @"[?:\/*""<>|]", "");
-            SHA256Managed sHA256Managed = new SHA256Managed();
-            Byte[] Asciibytes = Encoding.Unicode.GetBytes(URI);
-            Byte[] crypto = sHA256Managed.ComputeHash(Asciibytes);
-            var base64EncodedData = Convert.ToBase64String(crypto);
+            SHA256Managed sha256 = new SHA256Managed();
+            Byte[] keyBytes = Encoding.Unicode.GetBytes(URI);
+            Byte[] hash = sha256.ComputeHash(keyBytes);
+            var base64EncodedData = Convert.ToBase64String(hash);
             // Base64 output can contain '/', which would act as a folder separator; a 32-byte
             // SHA-256 gives 44 characters before removal.
             return Regex.Replace(base64EncodedData, @"[?:\/*""<>|]", "");
