@@ -83,8 +83,6 @@ namespace TeldeLor.Classes
 
         public static string CleanURL(string URL)
         {
-            string Result;
-
             try
             {
                 string ToReturn = URL;
@@ -94,13 +92,11 @@ namespace TeldeLor.Classes
                     ToReturn = ToReturn.Replace(string.Format("{0}:{1}", item.URI, item.PORT), "");
                 }
 
-                Result = ToReturn;
-                return Result;
+                return ToReturn;
             }
             catch
             {
-                Result= string.Empty;
-                return Result;
+                return string.Empty;
             }
         }
 
@@ -113,10 +109,7 @@ namespace TeldeLor.Classes
         /// </summary>
         public static string RecombineURL(string URL)
         {
-            string ToReturn = string.Format("{0}:{1}{2}",DataStore.SelectedServer.URI,DataStore.SelectedServer.PORT,URL);
-
-
-            return ToReturn;
+            return string.Format("{0}:{1}{2}",DataStore.SelectedServer.URI,DataStore.SelectedServer.PORT,URL);
         }
 
 
@@ -308,8 +301,7 @@ namespace TeldeLor.Classes
             // A new Random is seeded from the clock, so calls made close together can return the
             // same value. The upper bound is exclusive, which gives a range of 80 to 199.
             Random r = new Random();
-            int x = r.Next(80, 200);
-            return x;
+            return r.Next(80, 200);
 
         }
 
@@ -506,8 +498,7 @@ namespace TeldeLor.Classes
             // Vibrates only when the user setting allows it.
             if (settings.AVibe)
             {
-                Microsoft.Devices.VibrateController vb = Microsoft.Devices.VibrateController.Default;
-                vb.Start(TimeSpan.FromMilliseconds(Milliseconds));
+                Microsoft.Devices.VibrateController.Default.Start(TimeSpan.FromMilliseconds(Milliseconds));
             }
         }
 
