@@ -134,10 +134,10 @@ namespace TeldeLor.Classes
             AlbumStore.Clear();
             AlbumStore.Add(item);
 
-            RecentItem temp = new RecentItem();
-            temp.Count = count;
-            temp.Tag = tag;
-            temp.GUID = Guid.NewGuid().ToString();
+            RecentItem recentItem = new RecentItem();
+            recentItem.Count = count;
+            recentItem.Tag = tag;
+            recentItem.GUID = Guid.NewGuid().ToString();
             
             // Non-picture items prefer LargeImage and fall back to ICON. Either way the value is
             // stored server-relative, so it keeps working after the server address changes.
@@ -145,11 +145,11 @@ namespace TeldeLor.Classes
             {
                 if(!string.IsNullOrEmpty(item.LargeImage))
                 {
-                    temp.ImageURI = CleanURL(item.LargeImage);
+                    recentItem.ImageURI = CleanURL(item.LargeImage);
                 }
                 else
                 {
-                    temp.ImageURI = CleanURL(item.ICON);
+                    recentItem.ImageURI = CleanURL(item.ICON);
                 }
 
             }
@@ -159,19 +159,19 @@ namespace TeldeLor.Classes
             }
             else if(type==(int)FolderType.Picture)
             {
-                temp.ImageURI = item.ICON;
+                recentItem.ImageURI = item.ICON;
             }
             else
             {
-                temp.ImageURI = item.ICON;
+                recentItem.ImageURI = item.ICON;
             }
 
             // Saving the album store under the new GUID is what lets OnRecentTap reload this exact
             // content later.
-            temp.Name = item.Name;
-            temp.TYPE = type;
-            AddOrMoveItem(temp);
-            RecentItemActions.SaveAlbumStore(temp.GUID, AlbumStore);
+            recentItem.Name = item.Name;
+            recentItem.TYPE = type;
+            AddOrMoveItem(recentItem);
+            RecentItemActions.SaveAlbumStore(recentItem.GUID, AlbumStore);
         }
 
         /// <summary>
@@ -200,10 +200,10 @@ namespace TeldeLor.Classes
         /// </summary>
         public static void CreatePlaylistRecentItem(int count, int type, string name,string tag)
         {
-            RecentItem temp = new RecentItem();
-            temp.Count = count;
-            temp.GUID = Guid.NewGuid().ToString();
-            temp.Tag = tag;
+            RecentItem recentItem = new RecentItem();
+            recentItem.Count = count;
+            recentItem.GUID = Guid.NewGuid().ToString();
+            recentItem.Tag = tag;
 
             string URI = string.Empty;
 
@@ -217,11 +217,11 @@ namespace TeldeLor.Classes
             }
 
 
-            temp.ImageURI = URI;
-            temp.Name = name;
-            temp.TYPE = type;
-            AddOrMoveItem(temp);
-            RecentItemActions.SaveAlbumStore(temp.GUID, AlbumStore);
+            recentItem.ImageURI = URI;
+            recentItem.Name = name;
+            recentItem.TYPE = type;
+            AddOrMoveItem(recentItem);
+            RecentItemActions.SaveAlbumStore(recentItem.GUID, AlbumStore);
             
         }
             
