@@ -803,11 +803,9 @@ namespace TeldeLor.Classes
             GroupedOC<BramevelFolders> tverArtists;
             foreach (char c in glist)
             {
-                char groupTitle = c;
-
                 // A group is added for every character even when nothing matches it, so the result
                 // always holds 27 groups. HasItems lets the view tell the empty ones apart.
-                tverArtists = new GroupedOC<BramevelFolders>(groupTitle.ToString());
+                tverArtists = new GroupedOC<BramevelFolders>(c.ToString());
                 // Items keep their order from SortedList, so each group is ordered by the full
                 // Name, leading "The" included, not by the key. Every item lands in exactly one
                 // group, because NameKey always yields one of the 27 titles.
