@@ -800,21 +800,21 @@ namespace TeldeLor.Classes
             // The group titles and their order come from this string. Groups are built in this
             // order with "#" first, and each one matches exactly one value NameKey can return.
             var glist = "#abcdefghijklmnopqrstuvwxyz";
-            GroupedOC<BramevelFolders> tverArtists;
+            GroupedOC<BramevelFolders> group;
             foreach (char c in glist)
             {
                 // A group is added for every character even when nothing matches it, so the result
                 // always holds 27 groups. HasItems lets the view tell the empty ones apart.
-                tverArtists = new GroupedOC<BramevelFolders>(c.ToString());
+                group = new GroupedOC<BramevelFolders>(c.ToString());
                 // Items keep their order from SortedList, so each group is ordered by the full
                 // Name, leading "The" included, not by the key. Every item lands in exactly one
                 // group, because NameKey always yields one of the 27 titles.
                 var filteredList = SortedList.Where(con => con.NameKey == c.ToString()).ToList();
                 foreach (BramevelFolders contact in filteredList)
                 {
-                    tverArtists.Add(contact);
+                    group.Add(contact);
                 }
-                groupedContacts.Add(tverArtists);
+                groupedContacts.Add(group);
 
             }
             return groupedContacts;
