@@ -14,8 +14,7 @@ namespace TeldeLor.Classes
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
-                MessageBoxResult x = MessageBox.Show("send error details via email?", "oops, something went wrong", MessageBoxButton.OKCancel);
-                if (x == MessageBoxResult.OK)
+                if (MessageBox.Show("send error details via email?", "oops, something went wrong", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                 {
                     EmailComposeTask emailComposeTask = new EmailComposeTask();
 
