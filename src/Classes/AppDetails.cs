@@ -11,9 +11,7 @@ namespace TeldeLor.Classes
         {
             get
             {
-                string AssemblyVersion = System.Reflection.Assembly.GetExecutingAssembly().FullName;
-                string name = "myMedia WP7";
-                return name;
+                return "myMedia WP7";
             }
 
         }
