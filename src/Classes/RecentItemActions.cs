@@ -483,17 +483,17 @@ namespace TeldeLor.Classes
             {
                 try
                 {
-                    string rp = string.Format("/playlists/{0}", filename);
+                    string path = string.Format("/playlists/{0}", filename);
 
                     // The directory must exist before the stream is created; otherwise opening
                     // /playlists/<filename> fails.
                     if (!isFile.DirectoryExists("playlists"))
                         isFile.CreateDirectory("playlists");
 
-                    if (isFile.FileExists(rp))
-                        isFile.DeleteFile(rp);
+                    if (isFile.FileExists(path))
+                        isFile.DeleteFile(path);
 
-                    using (var isoFileStream = new IsolatedStorageFileStream(rp, FileMode.Create, isFile))
+                    using (var isoFileStream = new IsolatedStorageFileStream(path, FileMode.Create, isFile))
                     {
                         var ser = new XmlSerializer(typeof(ObservableCollection<BramevelFolders>));
                         ser.Serialize(isoFileStream, playlist);
