@@ -169,22 +169,22 @@ namespace TeldeLor.Classes.ImageCaching
 
         public static bool ImageFileExists(string FileName)
         {
-            string lastPath = string.Empty;
+            string path = string.Empty;
             // Takes either a ready "cache/..." path or a raw key, which is hashed the same way the
             // callers hash it.
             if (FileName.Contains("cache"))
             {
-                lastPath = FileName;
+                path = FileName;
             }
             else 
             {
-                lastPath = "cache/" + GetFileHash(FileName);
+                path = "cache/" + GetFileHash(FileName);
             }
 
 
             using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (isoFile.FileExists(lastPath))
+                if (isoFile.FileExists(path))
                 {
                     return true;
                 }
