@@ -83,8 +83,6 @@ namespace TeldeLor.Classes
 
         public static string CleanURL(string URL)
         {
-            string Result;
-
             try
             {
                 string ToReturn = URL;
@@ -94,13 +92,11 @@ namespace TeldeLor.Classes
                     ToReturn = ToReturn.Replace(string.Format("{0}:{1}", item.URI, item.PORT), "");
                 }
 
-                Result = ToReturn;
-                return Result;
+                return ToReturn;
             }
             catch
             {
-                Result= string.Empty;
-                return Result;
+                return string.Empty;
             }
         }
 
@@ -113,10 +109,7 @@ namespace TeldeLor.Classes
         /// </summary>
         public static string RecombineURL(string URL)
         {
-            string ToReturn = string.Format("{0}:{1}{2}",DataStore.SelectedServer.URI,DataStore.SelectedServer.PORT,URL);
-
-
-            return ToReturn;
+            return string.Format("{0}:{1}{2}",DataStore.SelectedServer.URI,DataStore.SelectedServer.PORT,URL);
         }
 
 
@@ -141,10 +134,10 @@ namespace TeldeLor.Classes
             AlbumStore.Clear();
             AlbumStore.Add(item);
 
-            RecentItem temp = new RecentItem();
-            temp.Count = count;
-            temp.Tag = tag;
-            temp.GUID = Guid.NewGuid().ToString();
+            RecentItem recentItem = new RecentItem();
+            recentItem.Count = count;
+            recentItem.Tag = tag;
+            recentItem.GUID = Guid.NewGuid().ToString();
             
             // Non-picture items prefer LargeImage and fall back to ICON. Either way the value is
             // stored server-relative, so it keeps working after the server address changes.
@@ -152,11 +145,11 @@ namespace TeldeLor.Classes
             {
                 if(!string.IsNullOrEmpty(item.LargeImage))
                 {
-                    temp.ImageURI = CleanURL(item.LargeImage);
+                    recentItem.ImageURI = CleanURL(item.LargeImage);
                 }
                 else
                 {
-                    temp.ImageURI = CleanURL(item.ICON);
+                    recentItem.ImageURI = CleanURL(item.ICON);
                 }
 
             }
@@ -166,19 +159,19 @@ namespace TeldeLor.Classes
             }
             else if(type==(int)FolderType.Picture)
             {
-                temp.ImageURI = item.ICON;
+                recentItem.ImageURI = item.ICON;
             }
             else
             {
-                temp.ImageURI = item.ICON;
+                recentItem.ImageURI = item.ICON;
             }
 
             // Saving the album store under the new GUID is what lets OnRecentTap reload this exact
             // content later.
-            temp.Name = item.Name;
-            temp.TYPE = type;
-            AddOrMoveItem(temp);
-            RecentItemActions.SaveAlbumStore(temp.GUID, AlbumStore);
+            recentItem.Name = item.Name;
+            recentItem.TYPE = type;
+            AddOrMoveItem(recentItem);
+            RecentItemActions.SaveAlbumStore(recentItem.GUID, AlbumStore);
         }
 
         /// <summary>
@@ -207,10 +200,10 @@ namespace TeldeLor.Classes
         /// </summary>
         public static void CreatePlaylistRecentItem(int count, int type, string name,string tag)
         {
-            RecentItem temp = new RecentItem();
-            temp.Count = count;
-            temp.GUID = Guid.NewGuid().ToString();
-            temp.Tag = tag;
+            RecentItem recentItem = new RecentItem();
+            recentItem.Count = count;
+            recentItem.GUID = Guid.NewGuid().ToString();
+            recentItem.Tag = tag;
 
             string URI = string.Empty;
 
@@ -224,11 +217,11 @@ namespace TeldeLor.Classes
             }
 
 
-            temp.ImageURI = URI;
-            temp.Name = name;
-            temp.TYPE = type;
-            AddOrMoveItem(temp);
-            RecentItemActions.SaveAlbumStore(temp.GUID, AlbumStore);
+            recentItem.ImageURI = URI;
+            recentItem.Name = name;
+            recentItem.TYPE = type;
+            AddOrMoveItem(recentItem);
+            RecentItemActions.SaveAlbumStore(recentItem.GUID, AlbumStore);
             
         }
             
@@ -308,8 +301,7 @@ namespace TeldeLor.Classes
             // A new Random is seeded from the clock, so calls made close together can return the
             // same value. The upper bound is exclusive, which gives a range of 80 to 199.
             Random r = new Random();
-            int x = r.Next(80, 200);
-            return x;
+            return r.Next(80, 200);
 
         }
 
@@ -506,8 +498,7 @@ namespace TeldeLor.Classes
             // Vibrates only when the user setting allows it.
             if (settings.AVibe)
             {
-                Microsoft.Devices.VibrateController vb = Microsoft.Devices.VibrateController.Default;
-                vb.Start(TimeSpan.FromMilliseconds(Milliseconds));
+                Microsoft.Devices.VibrateController.Default.Start(TimeSpan.FromMilliseconds(Milliseconds));
             }
         }
 

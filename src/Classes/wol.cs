@@ -26,10 +26,10 @@ namespace TeldeLor.Classes
             //Connect to multi-cast address 
             uclient = new UdpAnySourceMulticastClient(IPAddress.Broadcast, 7);
 
-            uclient.BeginJoinGroup(new AsyncCallback(ReadLoginCallback), null);
+            uclient.BeginJoinGroup(new AsyncCallback(JoinGroupCallback), null);
         }
 
-        private static void ReadLoginCallback(IAsyncResult asynchronousResult)
+        private static void JoinGroupCallback(IAsyncResult asynchronousResult)
         {
 
             //Join the multi-cast group; a failed join sends nothing.
@@ -41,12 +41,8 @@ namespace TeldeLor.Classes
             {
                 return;
             }
-            string strCompleted = asynchronousResult.IsCompleted.ToString();
-
             // Only sends once the join has completed.
-            Boolean StateCompleted = Boolean.Parse(strCompleted);
-
-            if (StateCompleted == true)
+            if (asynchronousResult.IsCompleted)
             {
 
                 //take the mac-adress, take out the dash's, and conver too a byte array
@@ -54,7 +50,7 @@ namespace TeldeLor.Classes
                 // Twelve hex digits fit in the low 48 bits of a long; a colon-separated or
                 // malformed address is not sent.
                 long longmac;
-                if (!long.TryParse(mac.ToString(), NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat, out longmac))
+                if (!long.TryParse(mac, NumberStyles.HexNumber, CultureInfo.CurrentCulture.NumberFormat, out longmac))
                 {
                     return;
                 }
@@ -64,12 +60,12 @@ namespace TeldeLor.Classes
                 Array.Reverse(macbytes);
 
                 //i only need the last 6 bytes
-                Byte[] macbytes2 = new Byte[6];
+                Byte[] macAddressBytes = new Byte[6];
 
                 for (int i = 0; i <= 5; i++)
                 {
                     // Skips those two zero bytes, e.g. 00-11-22-33-44-55 gives 00 11 22 33 44 55.
-                    macbytes2[i] = macbytes[i + 2];
+                    macAddressBytes[i] = macbytes[i + 2];
                 }
 
                 // Create and broadcast a Wake-On-Lan magic packet.
@@ -78,19 +74,19 @@ namespace TeldeLor.Classes
                 // Add preamble.
                 for (int i = 0; i < 6; i++)
                 {
-                    magicPack.Add((byte)0xFF);
+                    magicPack.Add(0xFF);
                 }
 
                 // Places the Mac 16x in bytes
                 for (int i = 0; i < 16; i++)
                 {
-                    magicPack.AddRange(macbytes2);
+                    magicPack.AddRange(macAddressBytes);
                 }
 
                 // Microsoft broadcast address
                 IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, 7);
 
-                uclient.BeginSendTo(magicPack.ToArray(), 0, magicPack.ToArray().Length, ep, result => ReadSendCallback(result), null);
+                uclient.BeginSendTo(magicPack.ToArray(), 0, magicPack.ToArray().Length, ep, result => SendCallback(result), null);
 
 
 
@@ -100,7 +96,7 @@ namespace TeldeLor.Classes
 
         }
 
-        private static void ReadSendCallback(IAsyncResult asynchronousResult)
+        private static void SendCallback(IAsyncResult asynchronousResult)
         {
         }
 

@@ -107,8 +107,7 @@ namespace TeldeLor.Classes.ImageCaching
             Thread backgroundThread = new Thread(new ParameterizedThreadStart(cacheAnImage));
             backgroundThread.Start(FileInfo);
 
-            var dummy = new BitmapImage { UriSource = new System.Uri(Uri, UriKind.Absolute) };
-            return dummy;
+            return new BitmapImage { UriSource = new System.Uri(Uri, UriKind.Absolute) };
         }
 
         public static int PortCount(string URI)
@@ -138,8 +137,7 @@ namespace TeldeLor.Classes.ImageCaching
             if (e.Error == null)
             {
                 var Data = (KeyValuePair<string,AutoResetEvent>) e.UserState;
-                string FileInfo = Data.Key;
-                SaveImage(e.Result, FileInfo);
+                SaveImage(e.Result, Data.Key);
             }
         }
 
@@ -171,22 +169,22 @@ namespace TeldeLor.Classes.ImageCaching
 
         public static bool ImageFileExists(string FileName)
         {
-            string lastPath = string.Empty;
+            string path = string.Empty;
             // Takes either a ready "cache/..." path or a raw key, which is hashed the same way the
             // callers hash it.
             if (FileName.Contains("cache"))
             {
-                lastPath = FileName;
+                path = FileName;
             }
             else 
             {
-                lastPath = "cache/" + GetFileHash(FileName);
+                path = "cache/" + GetFileHash(FileName);
             }
 
 
             using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (isoFile.FileExists(lastPath))
+                if (isoFile.FileExists(path))
                 {
                     return true;
                 }
@@ -201,14 +199,13 @@ namespace TeldeLor.Classes.ImageCaching
             // Characters are stripped before hashing, so "a/b" and "ab" produce the same file
             // name.
             URI = Regex.Replace(URI, @"[?:\/*""<>|]", "");
-            SHA256Managed sHA256Managed = new SHA256Managed();
-            Byte[] Asciibytes = Encoding.Unicode.GetBytes(URI);
-            Byte[] crypto = sHA256Managed.ComputeHash(Asciibytes);
-            var base64EncodedData = Convert.ToBase64String(crypto);
+            SHA256Managed sha256 = new SHA256Managed();
+            Byte[] keyBytes = Encoding.Unicode.GetBytes(URI);
+            Byte[] hash = sha256.ComputeHash(keyBytes);
+            var base64EncodedData = Convert.ToBase64String(hash);
             // Base64 output can contain '/', which would act as a folder separator; a 32-byte
             // SHA-256 gives 44 characters before removal.
-            string removedCharacters = Regex.Replace(base64EncodedData, @"[?:\/*""<>|]", "");
-            return removedCharacters;
+            return Regex.Replace(base64EncodedData, @"[?:\/*""<>|]", "");
         }
 
         public static byte[] ReadFully(Stream stream, int initialLength)
