@@ -110,9 +110,9 @@ namespace TeldeLor.Pages
             }
             else if (!settings.IsComingBack)
             {
-                string test = NavigationContext.QueryString["Addnew"]; 
+                string addNew = NavigationContext.QueryString["Addnew"]; 
 
-                if (test == "1")
+                if (addNew == "1")
                 {
                     NavigationService.Navigate(new Uri("/Pages/AddNewServer.xaml", UriKind.RelativeOrAbsolute)); 
                     // Set after Navigate is called. The flag is read on the next visit, not during
@@ -202,9 +202,9 @@ namespace TeldeLor.Pages
         /// </summary>
         private void ServerSelector_Tap(object sender, GestureEventArgs e)
         {
-            Canvas test1 = sender as Canvas;
+            Canvas tappedCanvas = sender as Canvas;
 
-            Servers BoundServer = test1.DataContext as Servers;
+            Servers BoundServer = tappedCanvas.DataContext as Servers;
 
             if (!BoundServer.SELECTED)
             {
@@ -270,12 +270,12 @@ namespace TeldeLor.Pages
 
         private void ServerSelector_Hold(object sender, GestureEventArgs e)
         {
-            Canvas test = sender as Canvas;
+            Canvas heldCanvas = sender as Canvas;
 
-            Servers BoundServer = test.DataContext as Servers;
+            Servers BoundServer = heldCanvas.DataContext as Servers;
 
             AMenu = new ContextMenu();
-            AMenu.DataContext = test.DataContext;
+            AMenu.DataContext = heldCanvas.DataContext;
 
             MenuItem Item1 = new MenuItem();
 
