@@ -218,13 +218,13 @@ namespace TeldeLor.Pages
                 {
                     try
                     {
-                        Servers NotSelected = SelectedList.ElementAt(0);
+                        Servers PreviouslySelected = SelectedList.ElementAt(0);
 
-                        NotSelected.SELECTED = false;
+                        PreviouslySelected.SELECTED = false;
 
-                        NotSelected.IMAGE = "/Images/appbar.basecircle.rest.png";
+                        PreviouslySelected.IMAGE = "/Images/appbar.basecircle.rest.png";
                     }
-                    catch (Exception ex0)
+                    catch (Exception ex)
                     {
                     }
 
