@@ -19,7 +19,7 @@ namespace TeldeLor.Pages
     {
         private bool MenuOpen;
 
-        private ContextMenu AMenu;
+        private ContextMenu ServerMenu;
         ApplicationBar NewServerBar;
         ApplicationBar InfoBar;
 
@@ -274,24 +274,24 @@ namespace TeldeLor.Pages
 
             Servers BoundServer = heldCanvas.DataContext as Servers;
 
-            AMenu = new ContextMenu();
-            AMenu.DataContext = heldCanvas.DataContext;
+            ServerMenu = new ContextMenu();
+            ServerMenu.DataContext = heldCanvas.DataContext;
 
-            MenuItem Item1 = new MenuItem();
+            MenuItem EditItem = new MenuItem();
 
-            Item1.Header = "edit";
-            Item1.Click += new RoutedEventHandler(A1_Click);
+            EditItem.Header = "edit";
+            EditItem.Click += new RoutedEventHandler(A1_Click);
             // The server ID travels in Tag so A1_Click can build the edit page's query string from
             // it.
-            Item1.Tag = BoundServer.ID;
+            EditItem.Tag = BoundServer.ID;
 
-            MenuItem Item2 = new MenuItem();
+            MenuItem DeleteItem = new MenuItem();
 
-            Item2.Header = "delete";
-            Item2.Click += new RoutedEventHandler(A2_Click);
+            DeleteItem.Header = "delete";
+            DeleteItem.Click += new RoutedEventHandler(A2_Click);
 
-            AMenu.Items.Add(Item1);
-            AMenu.Items.Add(Item2);
+            ServerMenu.Items.Add(EditItem);
+            ServerMenu.Items.Add(DeleteItem);
 
             Point offset = e.GetPosition(LayoutRoot);
 
@@ -300,14 +300,14 @@ namespace TeldeLor.Pages
             // opens it at 300.
             if (offset.Y < 640)
             {
-                AMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y;
+                ServerMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y;
             }
             else
             {
-                AMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y - 100;
+                ServerMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y - 100;
             }
 
-            AMenu.IsOpen = true;
+            ServerMenu.IsOpen = true;
             MenuOpen = true;
         }
 
