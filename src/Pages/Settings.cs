@@ -280,15 +280,15 @@ namespace TeldeLor.Pages
             MenuItem EditItem = new MenuItem();
 
             EditItem.Header = "edit";
-            EditItem.Click += new RoutedEventHandler(A1_Click);
-            // The server ID travels in Tag so A1_Click can build the edit page's query string from
+            EditItem.Click += new RoutedEventHandler(EditServer_Click);
+            // The server ID travels in Tag so EditServer_Click can build the edit page's query string from
             // it.
             EditItem.Tag = BoundServer.ID;
 
             MenuItem DeleteItem = new MenuItem();
 
             DeleteItem.Header = "delete";
-            DeleteItem.Click += new RoutedEventHandler(A2_Click);
+            DeleteItem.Click += new RoutedEventHandler(DeleteServer_Click);
 
             ServerMenu.Items.Add(EditItem);
             ServerMenu.Items.Add(DeleteItem);
@@ -316,7 +316,7 @@ namespace TeldeLor.Pages
         /// becomes selected. An empty list is left with nothing selected. Any exception ends the
         /// handler silently and skips the save.
         /// </summary>
-        private void A2_Click(object sender, RoutedEventArgs e)
+        private void DeleteServer_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -348,7 +348,7 @@ namespace TeldeLor.Pages
         /// <summary>
         /// Opens the add-server page in edit mode, passing the server ID as id.
         /// </summary>
-        private void A1_Click(object sender, RoutedEventArgs e)
+        private void EditServer_Click(object sender, RoutedEventArgs e)
         {
             MenuItem Item = sender as MenuItem;
 
@@ -628,7 +628,7 @@ namespace TeldeLor.Pages
         }
 
         /// <summary>
-        /// Same delete-and-reselect rule as A2_Click, but reached from a menu defined in markup.
+        /// Same delete-and-reselect rule as DeleteServer_Click, but reached from a menu defined in markup.
         /// </summary>
         private void _Delete_Click(object sender, RoutedEventArgs e)
         {
