@@ -39,24 +39,24 @@ namespace TeldeLor.Pages
 
     public partial class ImageSearch : PhoneApplicationPage
     {
-        WebClient DownloadStuff;
-        ProgressIndicator NewTray;
+        WebClient SearchClient;
+        ProgressIndicator TrayProgress;
         public string SearchText;
-        WebClient save;
+        WebClient saveClient;
 
         public ImageSearch()
         {
             InitializeComponent();
 
-            this.DownloadStuff = new WebClient();
+            this.SearchClient = new WebClient();
 
-            NewTray = new ProgressIndicator();
-            NewTray.IsIndeterminate = true;
-            NewTray.Text = "Searching";
-            NewTray.IsVisible = true;
+            TrayProgress = new ProgressIndicator();
+            TrayProgress.IsIndeterminate = true;
+            TrayProgress.Text = "Searching";
+            TrayProgress.IsVisible = true;
             // The tray spinner starts visible because a search may begin at once from
             // OnNavigatedTo.
-            SystemTray.SetProgressIndicator(this, NewTray);
+            SystemTray.SetProgressIndicator(this, TrayProgress);
 
             this.OrientationChanged += new EventHandler<OrientationChangedEventArgs>(ImageSearch_OrientationChanged);
         }
@@ -109,7 +109,7 @@ namespace TeldeLor.Pages
             {
                 DoSearch();
                 _ImagesBox.Focus();
-                NewTray.IsVisible = true;
+                TrayProgress.IsVisible = true;
 
                 // Results are cleared after DoSearch starts; the completion handler sets them
                 // again.
@@ -126,7 +126,7 @@ namespace TeldeLor.Pages
             {
                 // A new handler is added on every search and none is removed, so after n searches
                 // each result fires n handlers.
-                this.DownloadStuff.DownloadStringCompleted += (sender, e) =>
+                this.SearchClient.DownloadStringCompleted += (sender, e) =>
                     {
                         if (e.Error == null)
                         {
@@ -185,7 +185,7 @@ namespace TeldeLor.Pages
                             }
 
 
-                            NewTray.IsVisible = false;
+                            TrayProgress.IsVisible = false;
 
                             // Sorted by artist so related backdrops sit together; limit=10 in the
                             // query caps the list at ten.
@@ -218,7 +218,7 @@ namespace TeldeLor.Pages
 
                 // The typed text is escaped so spaces and symbols stay inside the keywords
                 // parameter.
-                this.DownloadStuff.DownloadStringAsync(new Uri(string.Format("http://htbackdrops.com/api/{0}/searchXML?keywords={1}&default_operator=and&aid=1,5,26&fields=title,keywords,caption,mb_name,mb_alias&inc=keywords,caption,mb_name,mb_aliases&limit=10", "YOUR_HTBACKDROPS_API_KEY", Uri.EscapeDataString(this._ArtistSearch.Text)), UriKind.Absolute));
+                this.SearchClient.DownloadStringAsync(new Uri(string.Format("http://htbackdrops.com/api/{0}/searchXML?keywords={1}&default_operator=and&aid=1,5,26&fields=title,keywords,caption,mb_name,mb_alias&inc=keywords,caption,mb_name,mb_aliases&limit=10", "YOUR_HTBACKDROPS_API_KEY", Uri.EscapeDataString(this._ArtistSearch.Text)), UriKind.Absolute));
 
             }
             catch { }
@@ -238,13 +238,13 @@ namespace TeldeLor.Pages
                 // and a new pick replaces the old.
                 string FileName = "cache/" + CachingImage.GetFileHash(SearchText);
 
-                NewTray.Text = "Saving selected image...";
-                NewTray.IsVisible = true;
+                TrayProgress.Text = "Saving selected image...";
+                TrayProgress.IsVisible = true;
 
-                this.save = new WebClient();
+                this.saveClient = new WebClient();
                 // This handler runs after GoBack below, so the page has already been left when the
                 // image is saved.
-                this.save.OpenReadCompleted += (asender, args) =>
+                this.saveClient.OpenReadCompleted += (asender, args) =>
                     {
                         if (args.Error == null)
                         {
@@ -262,7 +262,7 @@ namespace TeldeLor.Pages
 
                             
 
-                            NewTray.IsVisible = false;
+                            TrayProgress.IsVisible = false;
 
                             _ImagesBox.ItemsSource = null;
                         }
@@ -270,14 +270,14 @@ namespace TeldeLor.Pages
                         {
                             // The cleared background comes back as it was.
                             downloadartists.TheArtist(SearchText, Helpers.MainPage);
-                            NewTray.IsVisible = false;
+                            TrayProgress.IsVisible = false;
                         }
 
                     };
 
                 // Replace only matters if an address holds "thumbnail"; the ones built above
                 // already use the intermediate size.
-                this.save.OpenReadAsync(new Uri(note.ImageURI.Replace("thumbnail", "intermediate"), UriKind.Absolute));
+                this.saveClient.OpenReadAsync(new Uri(note.ImageURI.Replace("thumbnail", "intermediate"), UriKind.Absolute));
 
                 this.NavigationService.GoBack();
             }
@@ -338,7 +338,7 @@ namespace TeldeLor.Pages
                 if (e.NavigationMode == NavigationMode.Back)
                 {
                     LayoutRoot.Children.Clear();
-                    DownloadStuff = null;
+                    SearchClient = null;
                 }
             }
             catch { }
