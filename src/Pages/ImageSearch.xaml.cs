@@ -144,7 +144,7 @@ namespace TeldeLor.Pages
                                 return;
                             }
 
-                            var query = new List<ImageData>();
+                            var foundImages = new List<ImageData>();
 
                             foreach (XElement c in xdoc.Descendants("image"))
                             {
@@ -181,7 +181,7 @@ namespace TeldeLor.Pages
                                     imageToAdd.Dimensions = string.Empty;
                                 }
 
-                                query.Add(imageToAdd);
+                                foundImages.Add(imageToAdd);
                             }
 
 
@@ -189,7 +189,7 @@ namespace TeldeLor.Pages
 
                             // Sorted by artist so related backdrops sit together; limit=10 in the
                             // query caps the list at ten.
-                            var ListToDisplay = query.OrderBy(n => n.Artist);
+                            var ListToDisplay = foundImages.OrderBy(n => n.Artist);
 
 
                             if (ListToDisplay.Count() == 0)
@@ -232,7 +232,7 @@ namespace TeldeLor.Pages
                 // The main page's background is cleared before the new image has arrived.
                 downloadartists.ClearBackground(Helpers.MainPage);
 
-                ImageData note = this._ImagesBox.SelectedItem as ImageData;
+                ImageData selectedImage = this._ImagesBox.SelectedItem as ImageData;
 
                 // The cache name is a hash of the search text, so each artist keeps one background
                 // and a new pick replaces the old.
@@ -277,7 +277,7 @@ namespace TeldeLor.Pages
 
                 // Replace only matters if an address holds "thumbnail"; the ones built above
                 // already use the intermediate size.
-                this.saveClient.OpenReadAsync(new Uri(note.ImageURI.Replace("thumbnail", "intermediate"), UriKind.Absolute));
+                this.saveClient.OpenReadAsync(new Uri(selectedImage.ImageURI.Replace("thumbnail", "intermediate"), UriKind.Absolute));
 
                 this.NavigationService.GoBack();
             }
@@ -285,14 +285,14 @@ namespace TeldeLor.Pages
 
         private void _ImageHolder_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            Image ThisImage = ((Grid)sender).FindName("BackgroundImage") as Image;
-            if (ThisImage != null)
+            Image backgroundImage = ((Grid)sender).FindName("BackgroundImage") as Image;
+            if (backgroundImage != null)
             {
-                BitmapImage ThisBitmapImage = ThisImage.Source as BitmapImage;
+                BitmapImage bitmap = backgroundImage.Source as BitmapImage;
 
                 // Records the image address already shown in the list against the artist, instead
                 // of downloading the file.
-                CachingImage.CachedImageURIWithName(SearchText, ThisBitmapImage.UriSource.ToString());
+                CachingImage.CachedImageURIWithName(SearchText, bitmap.UriSource.ToString());
 
 
 
