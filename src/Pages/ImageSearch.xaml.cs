@@ -84,8 +84,7 @@ namespace TeldeLor.Pages
             {
                 try
                 {
-                    string IdString = HttpUtility.UrlDecode(NavigationContext.QueryString["artist"]);
-                    _ArtistSearch.Text = IdString;
+                    _ArtistSearch.Text = HttpUtility.UrlDecode(NavigationContext.QueryString["artist"]);
                     SearchText = _ArtistSearch.Text;
                     // Clearing stops the same search from running again when the page is returned
                     // to.
@@ -309,8 +308,7 @@ namespace TeldeLor.Pages
         public Stream GetBytes(BitmapImage bi)
         {
             var wb = new WriteableBitmap(bi);
-            Stream ms = new MemoryStream(wb.ToByteArray());
-            return ms;
+            return new MemoryStream(wb.ToByteArray());
         }
 
         #endregion
