@@ -24,7 +24,7 @@ namespace TeldeLor.Pages
     public partial class LocalFiles : PhoneApplicationPage
     {
         private IEnumerable<BackgroundTransferRequest> transferRequests;
-        private ApplicationBar ThisBar;
+        private ApplicationBar DeleteBar;
         /// <summary>
         /// Backing list for the files pivot; the delete handlers and completed downloads change it
         /// so the bound list updates without a rebuild.
@@ -33,7 +33,7 @@ namespace TeldeLor.Pages
         public LocalFiles()
         {
             InitializeComponent();
-            ThisBar = base.ApplicationBar as ApplicationBar;
+            DeleteBar = base.ApplicationBar as ApplicationBar;
             // Lists the shared videos folder once per page instance, creating it first so
             // GetFileNames has a folder to read on first run.
             using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
@@ -159,9 +159,9 @@ namespace TeldeLor.Pages
             {
                 try
                 {
-                    string IdString = NavigationContext.QueryString["pivot"];
+                    string pivotIndex = NavigationContext.QueryString["pivot"];
 
-                    if (IdString == "1")
+                    if (pivotIndex == "1")
                     {
                         this._filePivot.SelectedIndex = 1;
                     }
@@ -297,7 +297,7 @@ namespace TeldeLor.Pages
                             // Transfer failed. Remove the request.
                             RemoveTransferRequest(transfer.RequestId);
                         }
-                        catch (Exception exg) { }
+                        catch (Exception ex) { }
                     }
                     break;
             }
@@ -377,11 +377,11 @@ namespace TeldeLor.Pages
             // tab.
             if (_filePivot.SelectedIndex != 0)
             {
-                ThisBar.IsVisible = false;
+                DeleteBar.IsVisible = false;
             }
             else
             {
-                ThisBar.IsVisible = true;
+                DeleteBar.IsVisible = true;
             }
         }
 
