@@ -154,7 +154,6 @@ namespace TeldeLor.Pages
                         try
                         {
                             RemoveTransferRequest(transfer.RequestId);
-                            var statusCode = transfer.TransferError;
                         }
                         catch { }
                     }
