@@ -169,8 +169,7 @@ namespace TeldeLor.Pages
         {
             // Needs http or https, a colon, then slashes or backslashes; the match may sit
             // anywhere in the string, so surrounding text still passes.
-            bool match = Regex.IsMatch(url, @"((https?):((//)|(\\\\))+[\w\d:#@%/;$()~_?\+-=\\\.&]*)");
-            return match;
+            return Regex.IsMatch(url, @"((https?):((//)|(\\\\))+[\w\d:#@%/;$()~_?\+-=\\\.&]*)");
         }
 
         private void _HelpButton_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
