@@ -75,7 +75,6 @@ namespace TeldeLor.Pages
                     _AlbumImage.Source = new BitmapImage(new Uri("/Images/PlaceHolders/streaming.png", UriKind.Relative));
                     Item.LargeImage = "/Images/PlaceHolders/streaming.png";
                     Item.Album = "Streaming Audio";
-                    Item.Name = Item.Name;
                 }
             }
             FirstInstance = true;
@@ -221,8 +220,6 @@ namespace TeldeLor.Pages
             {
                 try
                 {
-                    var ReturnList = this.NavigationContext.QueryString.Keys;
-                    var Value =  this.NavigationContext.QueryString["random"].ToString();
                     ShuffleMe = Boolean.Parse(NavigationContext.QueryString["random"].ToString());
                 }
                 catch
