@@ -538,10 +538,8 @@ namespace TeldeLor.Pages
             try
             {
                 Grid LayoutRoot = this.FindName("LayoutRoot") as Grid;
-                BitmapImage bitmap = new BitmapImage();
-                ImageBrush result = new ImageBrush();
-                result = LayoutRoot.Background as ImageBrush;
-                bitmap = result.ImageSource as BitmapImage;
+                ImageBrush backgroundBrush = LayoutRoot.Background as ImageBrush;
+                BitmapImage bitmap = backgroundBrush.ImageSource as BitmapImage;
               
                 if (firststart)
                 {
@@ -553,7 +551,7 @@ namespace TeldeLor.Pages
                     {
                         LayoutRoot.Width = 480;
                     }
-                    BackgroundAnimation(bitmap.PixelWidth, result, LayoutRoot);
+                    BackgroundAnimation(bitmap.PixelWidth, backgroundBrush, LayoutRoot);
                 }
             }
             catch
@@ -566,13 +564,13 @@ namespace TeldeLor.Pages
         /// stops at the right edge of the 480-pixel screen. A 1200-pixel image ends at X = -720.
         /// The animation repeats forever.
         /// </summary>
-        public void BackgroundAnimation(int ImageWidth, ImageBrush result, Grid ThisGrid)
+        public void BackgroundAnimation(int ImageWidth, ImageBrush backgroundBrush, Grid grid)
         {
-            _BackImage.Source = result.ImageSource as BitmapImage;
+            _BackImage.Source = backgroundBrush.ImageSource as BitmapImage;
             _BackImage.Visibility = System.Windows.Visibility.Visible;
             // The image moves from the grid's brush into _BackImage, because only the element can
             // be animated.
-            ThisGrid.Background = null;
+            grid.Background = null;
 
             animation = this.Resources["radMoveAnimation"] as RadMoveAnimation;
             animation.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
