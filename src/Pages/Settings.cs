@@ -140,7 +140,7 @@ namespace TeldeLor.Pages
             WhatsNew.IconUri = new Uri("/Images/appbar.information.png", UriKind.Relative);
             WhatsNew.Text = "whats new";
 
-            WhatsNew.Click += new EventHandler(NewButton_Click);
+            WhatsNew.Click += new EventHandler(WhatsNewButton_Click);
             InfoBar.Buttons.Add(WhatsNew);
 
             ApplicationBarIconButton RateButton = new ApplicationBarIconButton();
@@ -152,13 +152,13 @@ namespace TeldeLor.Pages
             InfoBar.Buttons.Add(RateButton);
 
 
-            ApplicationBarIconButton AddHelp = new ApplicationBarIconButton();
+            ApplicationBarIconButton HelpButton = new ApplicationBarIconButton();
 
-            AddHelp.IconUri = new Uri("/Images/appbar.questionmark.rest.png", UriKind.Relative);
-            AddHelp.Text = "help";
+            HelpButton.IconUri = new Uri("/Images/appbar.questionmark.rest.png", UriKind.Relative);
+            HelpButton.Text = "help";
 
-            AddHelp.Click += new EventHandler(HelpButton_Click);
-            InfoBar.Buttons.Add(AddHelp);
+            HelpButton.Click += new EventHandler(HelpButton_Click);
+            InfoBar.Buttons.Add(HelpButton);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace TeldeLor.Pages
             marketplaceReviewTask.Show();
         }
 
-        private void NewButton_Click(object sender, EventArgs e)
+        private void WhatsNewButton_Click(object sender, EventArgs e)
         {
             NavigationService.Navigate(new Uri("/Pages/VideoPages/WhatsNewVideo.xaml", UriKind.Relative)); 
         }
