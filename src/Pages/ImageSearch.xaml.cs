@@ -39,24 +39,24 @@ namespace TeldeLor.Pages
 
     public partial class ImageSearch : PhoneApplicationPage
     {
-        WebClient DownloadStuff;
-        ProgressIndicator NewTray;
+        WebClient SearchClient;
+        ProgressIndicator TrayProgress;
         public string SearchText;
-        WebClient save;
+        WebClient saveClient;
 
         public ImageSearch()
         {
             InitializeComponent();
 
-            this.DownloadStuff = new WebClient();
+            this.SearchClient = new WebClient();
 
-            NewTray = new ProgressIndicator();
-            NewTray.IsIndeterminate = true;
-            NewTray.Text = "Searching";
-            NewTray.IsVisible = true;
+            TrayProgress = new ProgressIndicator();
+            TrayProgress.IsIndeterminate = true;
+            TrayProgress.Text = "Searching";
+            TrayProgress.IsVisible = true;
             // The tray spinner starts visible because a search may begin at once from
             // OnNavigatedTo.
-            SystemTray.SetProgressIndicator(this, NewTray);
+            SystemTray.SetProgressIndicator(this, TrayProgress);
 
             this.OrientationChanged += new EventHandler<OrientationChangedEventArgs>(ImageSearch_OrientationChanged);
         }
@@ -84,8 +84,7 @@ namespace TeldeLor.Pages
             {
                 try
                 {
-                    string IdString = HttpUtility.UrlDecode(NavigationContext.QueryString["artist"]);
-                    _ArtistSearch.Text = IdString;
+                    _ArtistSearch.Text = HttpUtility.UrlDecode(NavigationContext.QueryString["artist"]);
                     SearchText = _ArtistSearch.Text;
                     // Clearing stops the same search from running again when the page is returned
                     // to.
@@ -109,7 +108,7 @@ namespace TeldeLor.Pages
             {
                 DoSearch();
                 _ImagesBox.Focus();
-                NewTray.IsVisible = true;
+                TrayProgress.IsVisible = true;
 
                 // Results are cleared after DoSearch starts; the completion handler sets them
                 // again.
@@ -126,7 +125,7 @@ namespace TeldeLor.Pages
             {
                 // A new handler is added on every search and none is removed, so after n searches
                 // each result fires n handlers.
-                this.DownloadStuff.DownloadStringCompleted += (sender, e) =>
+                this.SearchClient.DownloadStringCompleted += (sender, e) =>
                     {
                         if (e.Error == null)
                         {
@@ -144,7 +143,7 @@ namespace TeldeLor.Pages
                                 return;
                             }
 
-                            var query = new List<ImageData>();
+                            var foundImages = new List<ImageData>();
 
                             foreach (XElement c in xdoc.Descendants("image"))
                             {
@@ -181,15 +180,15 @@ namespace TeldeLor.Pages
                                     imageToAdd.Dimensions = string.Empty;
                                 }
 
-                                query.Add(imageToAdd);
+                                foundImages.Add(imageToAdd);
                             }
 
 
-                            NewTray.IsVisible = false;
+                            TrayProgress.IsVisible = false;
 
                             // Sorted by artist so related backdrops sit together; limit=10 in the
                             // query caps the list at ten.
-                            var ListToDisplay = query.OrderBy(n => n.Artist);
+                            var ListToDisplay = foundImages.OrderBy(n => n.Artist);
 
 
                             if (ListToDisplay.Count() == 0)
@@ -218,7 +217,7 @@ namespace TeldeLor.Pages
 
                 // The typed text is escaped so spaces and symbols stay inside the keywords
                 // parameter.
-                this.DownloadStuff.DownloadStringAsync(new Uri(string.Format("http://htbackdrops.com/api/{0}/searchXML?keywords={1}&default_operator=and&aid=1,5,26&fields=title,keywords,caption,mb_name,mb_alias&inc=keywords,caption,mb_name,mb_aliases&limit=10", "YOUR_HTBACKDROPS_API_KEY", Uri.EscapeDataString(this._ArtistSearch.Text)), UriKind.Absolute));
+                this.SearchClient.DownloadStringAsync(new Uri(string.Format("http://htbackdrops.com/api/{0}/searchXML?keywords={1}&default_operator=and&aid=1,5,26&fields=title,keywords,caption,mb_name,mb_alias&inc=keywords,caption,mb_name,mb_aliases&limit=10", "YOUR_HTBACKDROPS_API_KEY", Uri.EscapeDataString(this._ArtistSearch.Text)), UriKind.Absolute));
 
             }
             catch { }
@@ -232,19 +231,19 @@ namespace TeldeLor.Pages
                 // The main page's background is cleared before the new image has arrived.
                 downloadartists.ClearBackground(Helpers.MainPage);
 
-                ImageData note = this._ImagesBox.SelectedItem as ImageData;
+                ImageData selectedImage = this._ImagesBox.SelectedItem as ImageData;
 
                 // The cache name is a hash of the search text, so each artist keeps one background
                 // and a new pick replaces the old.
                 string FileName = "cache/" + CachingImage.GetFileHash(SearchText);
 
-                NewTray.Text = "Saving selected image...";
-                NewTray.IsVisible = true;
+                TrayProgress.Text = "Saving selected image...";
+                TrayProgress.IsVisible = true;
 
-                this.save = new WebClient();
+                this.saveClient = new WebClient();
                 // This handler runs after GoBack below, so the page has already been left when the
                 // image is saved.
-                this.save.OpenReadCompleted += (asender, args) =>
+                this.saveClient.OpenReadCompleted += (asender, args) =>
                     {
                         if (args.Error == null)
                         {
@@ -262,7 +261,7 @@ namespace TeldeLor.Pages
 
                             
 
-                            NewTray.IsVisible = false;
+                            TrayProgress.IsVisible = false;
 
                             _ImagesBox.ItemsSource = null;
                         }
@@ -270,14 +269,14 @@ namespace TeldeLor.Pages
                         {
                             // The cleared background comes back as it was.
                             downloadartists.TheArtist(SearchText, Helpers.MainPage);
-                            NewTray.IsVisible = false;
+                            TrayProgress.IsVisible = false;
                         }
 
                     };
 
                 // Replace only matters if an address holds "thumbnail"; the ones built above
                 // already use the intermediate size.
-                this.save.OpenReadAsync(new Uri(note.ImageURI.Replace("thumbnail", "intermediate"), UriKind.Absolute));
+                this.saveClient.OpenReadAsync(new Uri(selectedImage.ImageURI.Replace("thumbnail", "intermediate"), UriKind.Absolute));
 
                 this.NavigationService.GoBack();
             }
@@ -285,14 +284,14 @@ namespace TeldeLor.Pages
 
         private void _ImageHolder_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            Image ThisImage = ((Grid)sender).FindName("BackgroundImage") as Image;
-            if (ThisImage != null)
+            Image backgroundImage = ((Grid)sender).FindName("BackgroundImage") as Image;
+            if (backgroundImage != null)
             {
-                BitmapImage ThisBitmapImage = ThisImage.Source as BitmapImage;
+                BitmapImage bitmap = backgroundImage.Source as BitmapImage;
 
                 // Records the image address already shown in the list against the artist, instead
                 // of downloading the file.
-                CachingImage.CachedImageURIWithName(SearchText, ThisBitmapImage.UriSource.ToString());
+                CachingImage.CachedImageURIWithName(SearchText, bitmap.UriSource.ToString());
 
 
 
@@ -309,8 +308,7 @@ namespace TeldeLor.Pages
         public Stream GetBytes(BitmapImage bi)
         {
             var wb = new WriteableBitmap(bi);
-            Stream ms = new MemoryStream(wb.ToByteArray());
-            return ms;
+            return new MemoryStream(wb.ToByteArray());
         }
 
         #endregion
@@ -338,7 +336,7 @@ namespace TeldeLor.Pages
                 if (e.NavigationMode == NavigationMode.Back)
                 {
                     LayoutRoot.Children.Clear();
-                    DownloadStuff = null;
+                    SearchClient = null;
                 }
             }
             catch { }

@@ -19,7 +19,7 @@ namespace TeldeLor.Pages
     {
         private bool MenuOpen;
 
-        private ContextMenu AMenu;
+        private ContextMenu ServerMenu;
         ApplicationBar NewServerBar;
         ApplicationBar InfoBar;
 
@@ -110,9 +110,9 @@ namespace TeldeLor.Pages
             }
             else if (!settings.IsComingBack)
             {
-                string test = NavigationContext.QueryString["Addnew"]; 
+                string addNew = NavigationContext.QueryString["Addnew"]; 
 
-                if (test == "1")
+                if (addNew == "1")
                 {
                     NavigationService.Navigate(new Uri("/Pages/AddNewServer.xaml", UriKind.RelativeOrAbsolute)); 
                     // Set after Navigate is called. The flag is read on the next visit, not during
@@ -140,7 +140,7 @@ namespace TeldeLor.Pages
             WhatsNew.IconUri = new Uri("/Images/appbar.information.png", UriKind.Relative);
             WhatsNew.Text = "whats new";
 
-            WhatsNew.Click += new EventHandler(NewButton_Click);
+            WhatsNew.Click += new EventHandler(WhatsNewButton_Click);
             InfoBar.Buttons.Add(WhatsNew);
 
             ApplicationBarIconButton RateButton = new ApplicationBarIconButton();
@@ -152,13 +152,13 @@ namespace TeldeLor.Pages
             InfoBar.Buttons.Add(RateButton);
 
 
-            ApplicationBarIconButton AddHelp = new ApplicationBarIconButton();
+            ApplicationBarIconButton HelpButton = new ApplicationBarIconButton();
 
-            AddHelp.IconUri = new Uri("/Images/appbar.questionmark.rest.png", UriKind.Relative);
-            AddHelp.Text = "help";
+            HelpButton.IconUri = new Uri("/Images/appbar.questionmark.rest.png", UriKind.Relative);
+            HelpButton.Text = "help";
 
-            AddHelp.Click += new EventHandler(HelpButton_Click);
-            InfoBar.Buttons.Add(AddHelp);
+            HelpButton.Click += new EventHandler(HelpButton_Click);
+            InfoBar.Buttons.Add(HelpButton);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace TeldeLor.Pages
             marketplaceReviewTask.Show();
         }
 
-        private void NewButton_Click(object sender, EventArgs e)
+        private void WhatsNewButton_Click(object sender, EventArgs e)
         {
             NavigationService.Navigate(new Uri("/Pages/VideoPages/WhatsNewVideo.xaml", UriKind.Relative)); 
         }
@@ -202,9 +202,9 @@ namespace TeldeLor.Pages
         /// </summary>
         private void ServerSelector_Tap(object sender, GestureEventArgs e)
         {
-            Canvas test1 = sender as Canvas;
+            Canvas tappedCanvas = sender as Canvas;
 
-            Servers BoundServer = test1.DataContext as Servers;
+            Servers BoundServer = tappedCanvas.DataContext as Servers;
 
             if (!BoundServer.SELECTED)
             {
@@ -218,13 +218,13 @@ namespace TeldeLor.Pages
                 {
                     try
                     {
-                        Servers NotSelected = SelectedList.ElementAt(0);
+                        Servers PreviouslySelected = SelectedList.ElementAt(0);
 
-                        NotSelected.SELECTED = false;
+                        PreviouslySelected.SELECTED = false;
 
-                        NotSelected.IMAGE = "/Images/appbar.basecircle.rest.png";
+                        PreviouslySelected.IMAGE = "/Images/appbar.basecircle.rest.png";
                     }
-                    catch (Exception ex0)
+                    catch (Exception ex)
                     {
                     }
 
@@ -270,28 +270,28 @@ namespace TeldeLor.Pages
 
         private void ServerSelector_Hold(object sender, GestureEventArgs e)
         {
-            Canvas test = sender as Canvas;
+            Canvas heldCanvas = sender as Canvas;
 
-            Servers BoundServer = test.DataContext as Servers;
+            Servers BoundServer = heldCanvas.DataContext as Servers;
 
-            AMenu = new ContextMenu();
-            AMenu.DataContext = test.DataContext;
+            ServerMenu = new ContextMenu();
+            ServerMenu.DataContext = heldCanvas.DataContext;
 
-            MenuItem Item1 = new MenuItem();
+            MenuItem EditItem = new MenuItem();
 
-            Item1.Header = "edit";
-            Item1.Click += new RoutedEventHandler(A1_Click);
-            // The server ID travels in Tag so A1_Click can build the edit page's query string from
+            EditItem.Header = "edit";
+            EditItem.Click += new RoutedEventHandler(EditServer_Click);
+            // The server ID travels in Tag so EditServer_Click can build the edit page's query string from
             // it.
-            Item1.Tag = BoundServer.ID;
+            EditItem.Tag = BoundServer.ID;
 
-            MenuItem Item2 = new MenuItem();
+            MenuItem DeleteItem = new MenuItem();
 
-            Item2.Header = "delete";
-            Item2.Click += new RoutedEventHandler(A2_Click);
+            DeleteItem.Header = "delete";
+            DeleteItem.Click += new RoutedEventHandler(DeleteServer_Click);
 
-            AMenu.Items.Add(Item1);
-            AMenu.Items.Add(Item2);
+            ServerMenu.Items.Add(EditItem);
+            ServerMenu.Items.Add(DeleteItem);
 
             Point offset = e.GetPosition(LayoutRoot);
 
@@ -300,14 +300,14 @@ namespace TeldeLor.Pages
             // opens it at 300.
             if (offset.Y < 640)
             {
-                AMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y;
+                ServerMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y;
             }
             else
             {
-                AMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y - 100;
+                ServerMenu.VerticalOffset = e.GetPosition(LayoutRoot).Y - 100;
             }
 
-            AMenu.IsOpen = true;
+            ServerMenu.IsOpen = true;
             MenuOpen = true;
         }
 
@@ -316,7 +316,7 @@ namespace TeldeLor.Pages
         /// becomes selected. An empty list is left with nothing selected. Any exception ends the
         /// handler silently and skips the save.
         /// </summary>
-        private void A2_Click(object sender, RoutedEventArgs e)
+        private void DeleteServer_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -348,7 +348,7 @@ namespace TeldeLor.Pages
         /// <summary>
         /// Opens the add-server page in edit mode, passing the server ID as id.
         /// </summary>
-        private void A1_Click(object sender, RoutedEventArgs e)
+        private void EditServer_Click(object sender, RoutedEventArgs e)
         {
             MenuItem Item = sender as MenuItem;
 
@@ -628,7 +628,7 @@ namespace TeldeLor.Pages
         }
 
         /// <summary>
-        /// Same delete-and-reselect rule as A2_Click, but reached from a menu defined in markup.
+        /// Same delete-and-reselect rule as DeleteServer_Click, but reached from a menu defined in markup.
         /// </summary>
         private void _Delete_Click(object sender, RoutedEventArgs e)
         {
