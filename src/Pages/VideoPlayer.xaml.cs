@@ -54,8 +54,8 @@ namespace TeldeLor.Pages
             {
                 // BufferingProgress runs from 0 to 1, so 0.456 becomes 46 and shows "Buffering
                 // 46%".
-                double doub = Math.Round(CoreVideo.BufferingProgress*100, 0);
-                _BufferingText.Text = String.Format("Buffering {0}%",doub.ToString());
+                double percent = Math.Round(CoreVideo.BufferingProgress*100, 0);
+                _BufferingText.Text = String.Format("Buffering {0}%",percent.ToString());
             }
             catch
             { }
@@ -84,12 +84,12 @@ namespace TeldeLor.Pages
             if (NavigationContext.QueryString.Count > 0)
             {
                 
-                string psURI = String.Empty;
+                string videoUrl = String.Empty;
                 try
                 {
                     // The indexer throws when "uri" or "name" is missing, which offers an error
                     // report and goes back.
-                    psURI = NavigationContext.QueryString["uri"];
+                    videoUrl = NavigationContext.QueryString["uri"];
                     _FileName.Text = NavigationContext.QueryString["name"];
                 }
                 catch
@@ -102,13 +102,13 @@ namespace TeldeLor.Pages
                 {
                     NetworkCredential creds = new NetworkCredential(DataStore.SelectedServer.LOGINNAME, DataStore.SelectedServer.PASSWORD);
                     
-                    psURI = Helpers.CleanURL(psURI);
-                    if (!psURI.Contains("http://"))
+                    videoUrl = Helpers.CleanURL(videoUrl);
+                    if (!videoUrl.Contains("http://"))
                     {
                        
-                        psURI =  Helpers.RecombineURL(psURI);
+                        videoUrl =  Helpers.RecombineURL(videoUrl);
                     }
-                    CoreVideo.Source = new Uri(psURI, UriKind.Absolute);
+                    CoreVideo.Source = new Uri(videoUrl, UriKind.Absolute);
                     CoreVideo.Volume = 1;
                     // The buffer time picked on the settings page.
                     CoreVideo.BufferingTime = settings.BufferTime;
