@@ -74,8 +74,8 @@ namespace TeldeLor.Pages.VideoPages
             try
             {
                 // BufferingProgress runs from 0 to 1, so 0.457 is shown as "Buffering 46%".
-                double Result = Math.Round(CoreVideo.BufferingProgress * 100, 0);
-                _BufferingText.Text = string.Format("Buffering {0}%", Result.ToString());
+                double percent = Math.Round(CoreVideo.BufferingProgress * 100, 0);
+                _BufferingText.Text = string.Format("Buffering {0}%", percent.ToString());
             }
             catch { }
         }
