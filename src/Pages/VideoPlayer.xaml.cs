@@ -216,9 +216,8 @@ namespace TeldeLor.Pages
                     // Duration.TimeSpan throws while the duration is still Automatic; the catch
                     // leaves the bar unchanged until a later state change. For example, 90 s gives
                     // a Maximum of 900,000,000.
-                    _VideoProg.Maximum = double.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    long duration = long.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    _TotalDuration.Text = new CleanCode.Data.RoundedTimeSpan(duration, 0).ToString();
+                    _VideoProg.Maximum = CoreVideo.NaturalDuration.TimeSpan.Ticks;
+                    _TotalDuration.Text = new CleanCode.Data.RoundedTimeSpan(CoreVideo.NaturalDuration.TimeSpan.Ticks, 0).ToString();
                     _PlayButton.Source = new BitmapImage(new Uri("/Images/Playback/pause.png", UriKind.Relative));
                 }
                 else if (CoreVideo.CurrentState == System.Windows.Media.MediaElementState.Playing)
@@ -226,9 +225,8 @@ namespace TeldeLor.Pages
                     _BufferingBar.IsIndeterminate = false;
                     _Buffering.Visibility = System.Windows.Visibility.Collapsed;
                     _PlayButton.Source = new BitmapImage(new Uri("/Images/Playback/pause.png", UriKind.Relative));
-                    _VideoProg.Maximum = double.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    long duration = long.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    _TotalDuration.Text = new CleanCode.Data.RoundedTimeSpan(duration, 0).ToString();
+                    _VideoProg.Maximum = CoreVideo.NaturalDuration.TimeSpan.Ticks;
+                    _TotalDuration.Text = new CleanCode.Data.RoundedTimeSpan(CoreVideo.NaturalDuration.TimeSpan.Ticks, 0).ToString();
                 }
                 else if (CoreVideo.CurrentState == System.Windows.Media.MediaElementState.Paused)
                 {
