@@ -151,9 +151,8 @@ namespace TeldeLor.Pages.VideoPages
                     _Buffering.Visibility = Visibility.Visible;
                     // The duration and maximum are set in both Buffering and Playing, so they get
                     // filled whichever of the two states is reached.
-                    _VideoProg.Maximum = double.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    long Duration = long.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    _TotalDuration.Text = new RoundedTimeSpan(Duration, 0).ToString();
+                    _VideoProg.Maximum = CoreVideo.NaturalDuration.TimeSpan.Ticks;
+                    _TotalDuration.Text = new RoundedTimeSpan(CoreVideo.NaturalDuration.TimeSpan.Ticks, 0).ToString();
                     _PlayButton.Source = new BitmapImage(new Uri("/Images/Playback/pause.png", UriKind.RelativeOrAbsolute));
                 }
                 else if (CoreVideo.CurrentState == MediaElementState.Playing)
@@ -161,9 +160,8 @@ namespace TeldeLor.Pages.VideoPages
                     _BufferingBar.IsIndeterminate = false;
                     _Buffering.Visibility = Visibility.Collapsed;
                     _PlayButton.Source = new BitmapImage(new Uri("/Images/Playback/pause.png", UriKind.RelativeOrAbsolute));
-                    _VideoProg.Maximum = double.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    long Duration = long.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                    _TotalDuration.Text = new RoundedTimeSpan(Duration, 0).ToString();
+                    _VideoProg.Maximum = CoreVideo.NaturalDuration.TimeSpan.Ticks;
+                    _TotalDuration.Text = new RoundedTimeSpan(CoreVideo.NaturalDuration.TimeSpan.Ticks, 0).ToString();
                 }
                 else if (CoreVideo.CurrentState == MediaElementState.Paused)
                 {
