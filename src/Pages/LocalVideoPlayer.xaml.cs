@@ -216,10 +216,9 @@ namespace TeldeLor.Pages
             {
                 // The slider maximum is the duration in ticks; for example a 90-second video gives
                 // 900,000,000.
-                _VideoProg.Maximum = double.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
+                _VideoProg.Maximum = CoreVideo.NaturalDuration.TimeSpan.Ticks;
 
-                long videolen = long.Parse(CoreVideo.NaturalDuration.TimeSpan.Ticks.ToString());
-                _TotalDuration.Text = new RoundedTimeSpan(videolen, 0).ToString();
+                _TotalDuration.Text = new RoundedTimeSpan(CoreVideo.NaturalDuration.TimeSpan.Ticks, 0).ToString();
             }
             catch
             {
