@@ -72,12 +72,12 @@ namespace TeldeLor.Pages
             // leaves; that flag stops the bookmark save that runs on the way out.
             if (NavigationContext.QueryString.Count > 0)
             {
-                string URLToConvert = string.Empty;
+                string videoPath = string.Empty;
 
                 try
                 {
                     //Grab the real URL
-                    URLToConvert = "/Shared/videos/" + NavigationContext.QueryString["uri"];
+                    videoPath = "/Shared/videos/" + NavigationContext.QueryString["uri"];
 
                     _FileName.Text = NavigationContext.QueryString["uri"];
 
@@ -104,7 +104,7 @@ namespace TeldeLor.Pages
                     {
                         // The stream is not disposed with the store, because the MediaElement
                         // keeps reading it after SetSource returns; OnNavigatingFrom closes it.
-                        VideoStream = new IsolatedStorageFileStream(URLToConvert, System.IO.FileMode.Open, Store);
+                        VideoStream = new IsolatedStorageFileStream(videoPath, System.IO.FileMode.Open, Store);
                         CoreVideo.SetSource(VideoStream);
                     }
 
