@@ -27,8 +27,7 @@ namespace TeldeLor.Controls
                 {
                     // Reading the current track throws when there is none. The catch then leaves
                     // the control without art, title or handler.
-                    string tempString = Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString();
-                    Helpers.CleanURL(tempString);
+                    Helpers.CleanURL(Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString());
 
                     Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.PlayStateChanged += new EventHandler(Instance_PlayStateChanged);
 
@@ -84,9 +83,7 @@ namespace TeldeLor.Controls
 
                 // The art and title are refreshed after every state change. Any exception from the
                 // track is swallowed.
-                string tempString = Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString();
-
-                Helpers.CleanURL(tempString);
+                Helpers.CleanURL(Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString());
 
 
                 if (!Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Track.AlbumArt.ToString().Contains("file://"))
