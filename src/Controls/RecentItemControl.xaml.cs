@@ -42,7 +42,6 @@ namespace TeldeLor.Controls
             color.G = Helpers.RandomInt();
             color.R = Helpers.RandomInt();
 
-            var data = this.DataContext;
             _RecentItemName.Text = files.Name;
 
             // Type 7 also shows a count badge with files.Count.
