@@ -20,7 +20,7 @@ namespace TeldeLor.Controls
     public partial class RecentItemControl : UserControl
     {
         public List<ColorARGB> RandomColor;
-        public RecentItem files;
+        public RecentItem item;
         /// <summary>
         /// The item is the control's DataContext (the recent template's item), known once it is
         /// loaded.
@@ -34,7 +34,7 @@ namespace TeldeLor.Controls
 
         private void RecentItemControl_Loaded(object sender, RoutedEventArgs e)
         {
-            files = DataContext as RecentItem;
+            item = DataContext as RecentItem;
 
             ColorARGB color = new ColorARGB();
             color.A = Helpers.RandomInt();
@@ -42,26 +42,26 @@ namespace TeldeLor.Controls
             color.G = Helpers.RandomInt();
             color.R = Helpers.RandomInt();
 
-            _RecentItemName.Text = files.Name;
+            _RecentItemName.Text = item.Name;
 
-            // Type 7 also shows a count badge with files.Count.
-            if (files.TYPE == 7)
+            // Type 7 also shows a count badge with item.Count.
+            if (item.TYPE == 7)
             {
-                _SongCount.Count.Text = files.Count.ToString();
+                _SongCount.Count.Text = item.Count.ToString();
                 _SongCount.Visibility = System.Windows.Visibility.Visible;
-                _RecentItemName.Text = files.Name;
+                _RecentItemName.Text = item.Name;
             }
 
             // Only videos (2) and streams (4) skip the server image. All other types load the
             // cached server image and hide the colour rectangle.
-            if (files.TYPE != 2 && files.TYPE != 4) // not video
+            if (item.TYPE != 2 && item.TYPE != 4) // not video
             {
-                 _RecentItemImage.Source = CachingImage.CachedImageURI(Helpers.RecombineURL(files.ImageURI));
+                 _RecentItemImage.Source = CachingImage.CachedImageURI(Helpers.RecombineURL(item.ImageURI));
                 _SpaceRectangle.Visibility = System.Windows.Visibility.Collapsed;
             }
             else
             {
-                if (files.TYPE == 4)
+                if (item.TYPE == 4)
                 {
                     _RecentItemImage.Source = new BitmapImage(new Uri("/Images/PlaceHolders/streaming.png", UriKind.RelativeOrAbsolute));
                     _SpaceRectangle.Visibility = System.Windows.Visibility.Collapsed;
@@ -79,7 +79,7 @@ namespace TeldeLor.Controls
 
         private void _RecentItemImage_ImageOpened(object sender, RoutedEventArgs e)
         {
-            if (files.TYPE == 2) // is video
+            if (item.TYPE == 2) // is video
             {
                 
                 // Alpha is always 255. Each channel goes through byte.Parse, so Helpers.RandomInt
@@ -114,9 +114,9 @@ namespace TeldeLor.Controls
         /// </summary>
         private void LayoutRoot_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            Helpers.MoveItem(files);
+            Helpers.MoveItem(item);
 
-            if (files.TYPE == 1) // music
+            if (item.TYPE == 1) // music
             {
                 if(Helpers.AlbumStore == null)
                 {
@@ -127,12 +127,12 @@ namespace TeldeLor.Controls
                 // The old collection is cleared before the reference is replaced, so anything
                 // still bound to it is left empty. Types 1, 7 and 4 all open the music play screen
                 // with this collection.
-                Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
+                Helpers.AlbumStore = RecentItemActions.RecentCollection(item.GUID);
                 Helpers.myParent.NavigationService.Navigate(new Uri("/Pages/MusicPlayscreen.xaml", UriKind.RelativeOrAbsolute));
             }
             else
             {
-                if (files.TYPE == 7)
+                if (item.TYPE == 7)
                 {
                     if (Helpers.AlbumStore == null)
                     {
@@ -140,12 +140,12 @@ namespace TeldeLor.Controls
                     }
                     Helpers.AlbumStore.Clear();
 
-                    Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
+                    Helpers.AlbumStore = RecentItemActions.RecentCollection(item.GUID);
                     Helpers.myParent.NavigationService.Navigate(new Uri("/Pages/MusicPlayscreen.xaml", UriKind.RelativeOrAbsolute));
                 }
                 else
                 {
-                    if (files.TYPE == 4)
+                    if (item.TYPE == 4)
                     {
                         if (Helpers.AlbumStore == null)
                         {
@@ -153,12 +153,12 @@ namespace TeldeLor.Controls
                         }
                         Helpers.AlbumStore.Clear();
 
-                        Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
+                        Helpers.AlbumStore = RecentItemActions.RecentCollection(item.GUID);
                         Helpers.myParent.NavigationService.Navigate(new Uri("/Pages/MusicPlayscreen.xaml", UriKind.RelativeOrAbsolute));
                     }
                     else
                     {
-                        if (files.TYPE == 2) // is video
+                        if (item.TYPE == 2) // is video
                         {
 
                             if (Helpers.AlbumStore == null)
@@ -167,14 +167,14 @@ namespace TeldeLor.Controls
                             }
                             Helpers.AlbumStore.Clear();
 
-                            Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
+                            Helpers.AlbumStore = RecentItemActions.RecentCollection(item.GUID);
 
 
                             // Only the first entry is used. An empty collection removes the item,
                             // as Helpers.OnRecentTap does.
                             if (Helpers.AlbumStore.Count == 0)
                             {
-                                Helpers.RemoveItem(files);
+                                Helpers.RemoveItem(item);
                                 return;
                             }
                             string VideoUrl = Helpers.CleanURL(Helpers.AlbumStore.ElementAt(0).URL);
@@ -209,7 +209,7 @@ namespace TeldeLor.Controls
                         }
                         else
                         {
-                            if (files.TYPE == 3) // is pic
+                            if (item.TYPE == 3) // is pic
                             {
 
                                 if (Helpers.AlbumStore == null)
@@ -218,7 +218,7 @@ namespace TeldeLor.Controls
                                 }
                                 Helpers.AlbumStore.Clear();
 
-                                Helpers.AlbumStore = RecentItemActions.RecentCollection(files.GUID);
+                                Helpers.AlbumStore = RecentItemActions.RecentCollection(item.GUID);
 
                                 // The picture page gets the first entry's URL, but the tile's own
                                 // name. An empty collection opens nothing.
@@ -228,7 +228,7 @@ namespace TeldeLor.Controls
                                 }
                                 string PhotoURL = Helpers.CleanURL(Helpers.AlbumStore.ElementAt(0).URL);
                              
-                                Helpers.myParent.NavigationService.Navigate(new Uri(String.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.RecombineURL(PhotoURL)), Uri.EscapeDataString(files.Name)), UriKind.RelativeOrAbsolute));
+                                Helpers.myParent.NavigationService.Navigate(new Uri(String.Format("/Pages/pictures.xaml?uri={0}&name={1}", Uri.EscapeDataString(Helpers.RecombineURL(PhotoURL)), Uri.EscapeDataString(item.Name)), UriKind.RelativeOrAbsolute));
 
                             }
                         }
