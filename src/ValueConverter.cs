@@ -56,26 +56,26 @@ namespace TeldeLor
         {
             try
             {
-                Visibility stylecheck=(Visibility)Application.Current.Resources["PhoneLightThemeVisibility"];
-                string lightcheck = value.ToString();
-                if (!lightcheck.Contains("/Images/accept.png") && stylecheck == Visibility.Visible)
+                Visibility lightThemeVisibility=(Visibility)Application.Current.Resources["PhoneLightThemeVisibility"];
+                string iconPath = value.ToString();
+                if (!iconPath.Contains("/Images/accept.png") && lightThemeVisibility == Visibility.Visible)
                 {
                     return "/Images/appbar.basecircle.rest.dark.png";
                 }
                 else
                 {
-                    if (!lightcheck.Contains("/Images/accept.png"))
+                    if (!iconPath.Contains("/Images/accept.png"))
                     {
                         return "/Images/appbar.basecircle.rest.png";
                     }
                     else
                     {
-                        if (stylecheck == Visibility.Visible)
+                        if (lightThemeVisibility == Visibility.Visible)
                         {
                             return "/Images/accept.dark.png";
                         }
                         else
-                            return lightcheck;
+                            return iconPath;
                     }
                 }
             }
