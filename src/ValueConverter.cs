@@ -260,7 +260,6 @@ namespace TeldeLor
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            string retValue = string.Empty;
             try
             {
                 if (!value.ToString().ToLower().Contains("http://") && !value.ToString().Contains("/Images/ItemDescriptors"))
