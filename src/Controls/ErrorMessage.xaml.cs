@@ -11,7 +11,7 @@ namespace TeldeLor.Controls
 {
     public partial class ErrorMessage : UserControl
     {
-        DispatcherTimer thisTimer;
+        DispatcherTimer hideTimer;
         bool FirstLoad = false;
         
         public ErrorMessage()
@@ -38,9 +38,9 @@ namespace TeldeLor.Controls
         /// <summary>
         /// Five seconds after expanding, the banner collapses on its own.
         /// </summary>
-        void thisTimer_Tick(object sender, EventArgs e)
+        void hideTimer_Tick(object sender, EventArgs e)
         {
-            thisTimer.Stop();
+            hideTimer.Stop();
             Expand.Stop();
             Collapse.Begin();
         }
@@ -50,13 +50,13 @@ namespace TeldeLor.Controls
         /// </summary>
         void Expand_Completed(object sender, EventArgs e)
         {
-            if (thisTimer == null)
+            if (hideTimer == null)
             {
-                thisTimer = new DispatcherTimer();
-                thisTimer.Tick += new EventHandler(thisTimer_Tick);
+                hideTimer = new DispatcherTimer();
+                hideTimer.Tick += new EventHandler(hideTimer_Tick);
             }
-            thisTimer.Interval = new TimeSpan(0, 0, 5);
-            thisTimer.Start();
+            hideTimer.Interval = new TimeSpan(0, 0, 5);
+            hideTimer.Start();
             FirstLoad = true;
         }
 
@@ -70,9 +70,9 @@ namespace TeldeLor.Controls
             {
                 if (e.HorizontalVelocity > 0)
                 {
-                    if (thisTimer != null)
+                    if (hideTimer != null)
                     {
-                        thisTimer.Stop();
+                        hideTimer.Stop();
                     }
                     Dismiss.Begin();
                 }

@@ -10,7 +10,7 @@ namespace TeldeLor.Controls
 {
     public partial class ErrorMessageLandscape : UserControl
     {
-        private DispatcherTimer thisTimer;
+        private DispatcherTimer hideTimer;
         private bool FirstLoad;
 
         public ErrorMessageLandscape()
@@ -35,9 +35,9 @@ namespace TeldeLor.Controls
         /// <summary>
         /// After 5 seconds the banner stops any expand still running and collapses itself.
         /// </summary>
-        private void thisTimer_Tick(Object sender, EventArgs e)
+        private void hideTimer_Tick(Object sender, EventArgs e)
         {
-            thisTimer.Stop();
+            hideTimer.Stop();
             Expand.Stop();
             Collapse.Begin();
         }
@@ -47,13 +47,13 @@ namespace TeldeLor.Controls
         /// </summary>
         private void Expand_Completed(object sender, EventArgs e)
         {
-            if (thisTimer == null)
+            if (hideTimer == null)
             {
-                thisTimer = new DispatcherTimer();
-                thisTimer.Tick += new EventHandler(thisTimer_Tick);
+                hideTimer = new DispatcherTimer();
+                hideTimer.Tick += new EventHandler(hideTimer_Tick);
             }
-            thisTimer.Interval = new TimeSpan(0, 0, 5);
-            thisTimer.Start();
+            hideTimer.Interval = new TimeSpan(0, 0, 5);
+            hideTimer.Start();
             FirstLoad = true;
         }
 
@@ -65,9 +65,9 @@ namespace TeldeLor.Controls
                 // runs DismissComplete.
                 if (e.HorizontalVelocity > 0)
                 {
-                    if (thisTimer != null)
+                    if (hideTimer != null)
                     {
-                        thisTimer.Stop();
+                        hideTimer.Stop();
                     }
                     Dismiss.Begin();
                 }
