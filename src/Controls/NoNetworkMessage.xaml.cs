@@ -13,7 +13,7 @@ namespace TeldeLor.Controls
 {
     public partial class NoNetworkMessage : UserControl
     {
-        DispatcherTimer thisTimer;
+        DispatcherTimer networkCheckTimer;
         Microsoft.Phone.Net.NetworkInformation.NetworkInterfaceType Net;
 
         public NoNetworkMessage()
@@ -38,7 +38,7 @@ namespace TeldeLor.Controls
             
         }
 
-        void thisTimer_Tick(object sender, EventArgs e)
+        void networkCheckTimer_Tick(object sender, EventArgs e)
         {
             Expand.Stop();
             Net = Microsoft.Phone.Net.NetworkInformation.NetworkInterface.NetworkInterfaceType;
@@ -47,7 +47,7 @@ namespace TeldeLor.Controls
             // every 5 seconds after Expand finishes.
             if (Net != NetworkInterfaceType.None)
             {
-                thisTimer.Stop();
+                networkCheckTimer.Stop();
                 Collapse.Begin();
             }
         }
@@ -56,13 +56,13 @@ namespace TeldeLor.Controls
         private void Expand_Completed(object sender, EventArgs e)
         {
             // The timer is created once and reused on later expansions.
-            if (thisTimer == null)
+            if (networkCheckTimer == null)
             {
-                thisTimer = new DispatcherTimer();
-                thisTimer.Tick += new EventHandler(thisTimer_Tick);
+                networkCheckTimer = new DispatcherTimer();
+                networkCheckTimer.Tick += new EventHandler(networkCheckTimer_Tick);
             }
-            thisTimer.Interval = new TimeSpan(0, 0, 5);
-            thisTimer.Start();
+            networkCheckTimer.Interval = new TimeSpan(0, 0, 5);
+            networkCheckTimer.Start();
         }
 
         private void GestureListener_Flick(object sender, Microsoft.Phone.Controls.FlickGestureEventArgs e)
@@ -70,9 +70,9 @@ namespace TeldeLor.Controls
             // Only a rightward horizontal flick dismisses the message.
             if ((e.Direction == Orientation.Horizontal) && (e.HorizontalVelocity > 0))
             {
-                if (thisTimer != null)
+                if (networkCheckTimer != null)
                 {
-                    thisTimer.Stop();
+                    networkCheckTimer.Stop();
                 }
                 Dismiss.Begin();
             }
